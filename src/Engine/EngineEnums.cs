@@ -1,0 +1,89 @@
+namespace CylaRex.Engine;
+
+/// <summary>
+/// Blocks the user arranges; not one-to-one with InstructionType.
+/// </summary>
+public enum CodeBlockType
+{
+    WhenRun,
+    DigitalWrite,
+    DigitalRead,
+    AnalogWrite,
+    Delay,
+    If,
+    Loop,
+    Forever,
+    While,
+    For,
+    MapValue,
+    MotorControl,
+    ServoWrite,
+    SerialBegin,
+    SerialPrint,
+    SerialPrintln,
+    SerialRead,
+    UltrasonicRead,
+    SetVariable,
+    ChangeVariable,
+    DefineFunction,
+    CallFunction,
+    RgbWrite,
+    AnalogRead,
+    LcdPrint,
+    LcdClear,
+    LcdBacklight,
+    LcdSetFont,
+    LcdSetCursor,
+    BluetoothBegin,
+    BluetoothPrint,
+    BluetoothPrintln,
+    BluetoothRead,
+    MotorInit,
+    PinMode,
+}
+
+public enum ConditionOperator { Equal, NotEqual, Greater, Less, GreaterOrEqual, LessOrEqual }
+
+/// <summary>
+/// Fewer members than CodeBlockType: there is no Println or WhenRun here, so several block kinds
+/// map onto one instruction.
+/// </summary>
+public enum InstructionType
+{
+    DigitalWrite,
+    DigitalRead,
+    PinMode,
+    Delay,
+    If,
+    Loop,
+    Forever,
+    While,
+    For,
+    AnalogWrite,
+    MapValue,
+    MotorControl,
+    ServoWrite,
+    SerialBegin,
+    SerialPrint,
+    SerialRead,
+    UltrasonicRead,
+    SetVariable,
+    ChangeVariable,
+    DefineFunction,
+    CallFunction,
+    RgbWrite,
+    AnalogRead,
+    LcdPrint,
+    LcdClear,
+    LcdBacklight,
+    LcdSetFont,
+    LcdSetCursor,
+    BluetoothBegin,
+    BluetoothPrint,
+    BluetoothRead,
+}
+
+/// <summary>
+/// None means a single condition with nothing joined to it.
+/// </summary>
+public enum LogicOperator { None, And, Or }
