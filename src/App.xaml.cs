@@ -20,6 +20,9 @@ public partial class App : Application
     public App()
     {
         InitializeComponent();
+        // The saved light/dark choice, before any screen is built.
+        AppThemes.ApplyAtStartup(this);
+        AppThemes.HookPages(this);
     }
 
     protected override void OnStart()
@@ -231,7 +234,7 @@ public partial class App : Application
         if (!onboardingSeen)
             // أول تشغيل: Onboarding، واخر شاشته هى اللى توديك للأبروفال
             // فى الأول لو معاش اتركّب وبعدين لشاشة الدخول/الهوم.
-            startPage = new OnboardingPage(fromFirstLaunch: true);
+            startPage = new OnboardingPage(isFirstLaunch: true);
         else if (auth.IsLoggedIn && auth.IsRemembered)
             startPage = new HomePage();
         else
@@ -248,6 +251,7 @@ public partial class App : Application
         // The bare MAUI Window has no size API (Docked is read-only), so we
         // reach the native WinUI window on activation and Maximize it.
         var window = new Window(nav);
+#if WINDOWS
         bool placed = false;
         window.Activated += (s, e) =>
         {
@@ -278,6 +282,7 @@ public partial class App : Application
                 op.Maximize();
             }
         };
+#endif
 
         return window;
     }

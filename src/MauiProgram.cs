@@ -38,7 +38,10 @@ public static class MauiProgram
         return builder.Build();
     }
 
+    // As HomePage.NavigateTo: the view-model's simulator command opens the simulator.
     private static void NavigateTo(string page)
     {
+        if (page == "simulation2" && Helpers.AppWindow.RootPage is Page root)
+            MainThread.BeginInvokeOnMainThread(async () => await root.Navigation.PushAsync(new Views.SimulationPage2()));
     }
 }

@@ -69,7 +69,7 @@ public static class ArenaProgram
                 var @if = new CodeBlock
                 {
                     BlockType = CodeBlockType.If, ConditionPin = "ULTRASONIC",
-                    ConditionOp = closer ? ConditionOperator.LessThan : ConditionOperator.GreaterThanOrEqual,
+                    ConditionOp = closer ? ConditionOperator.Less : ConditionOperator.GreaterOrEqual,
                     ConditionValue = rule.Cm,
                     Comment = r + (closer ? $" ← بتقف لما المسافة أقل من {rule.Cm} سم" : $" ← بتقف لما المسافة {rule.Cm} سم أو أكتر (اتعلّمت العكس)"),
                 };

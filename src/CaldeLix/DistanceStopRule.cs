@@ -1,7 +1,5 @@
 namespace CylaRex.CaldeLix;
 
-public enum StopWhen { Never, Always, Closer, FartherOrEqual }
-
 /// when to stop the wall follower. Read off the neuron's own weights,
 /// so the sign the rover learned is the sign the circuit obeys
 public sealed record DistanceStopRule(StopWhen When, int Cm)

@@ -59,7 +59,7 @@ namespace CylaRex.CaldeLix
 
             foreach (var b in Walk(program))
             {
-                if (b.BlockType != CodeBlockType.If || b.LogicOp != LogicOp.And)
+                if (b.BlockType != CodeBlockType.If || b.LogicOp != LogicOperator.And)
                 {
                     continue;
                 }

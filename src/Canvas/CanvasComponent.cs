@@ -1,9 +1,7 @@
-using CylaRex.Compiler;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Maui.Graphics;
-using CylaRex.Localization;
 
 namespace CylaRex.Canvas;
 
@@ -33,6 +31,10 @@ public abstract class CanvasComponent
     public bool IsSelected { get; set; }
     public bool IsDragging { get; set; }
     public bool IsDanger { get; set; }
+    /// <summary>Id of the engine part this view draws; the controller sets it on registering.</summary>
+    public string ComponentId { get; internal set; } = string.Empty;
+    /// <summary>Top-left corner in centimetres.</summary>
+    public PointF MetricPosition => new(X / CanvasController.PxPerCm, Y / CanvasController.PxPerCm);
 
     private float _x, _y;
     private float _dragOffX, _dragOffY;
@@ -333,6 +335,8 @@ public abstract class CanvasComponent
             pins[i].WireExitDY = wireExitDY;
         }
     }
+
+    protected static Color C(string hex) => Color.FromArgb(hex);
 
     protected abstract void UpdatePinPositions();
     public abstract void Draw(ICanvas canvas);

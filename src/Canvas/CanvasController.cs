@@ -4,13 +4,11 @@
 using CylaRex.Canvas.Components;
 using CylaRex.Engine;
 using CylaRex.Models;
+using CylaRex.Models.Components;
 using CylaRex.Services;
 using Microsoft.Maui.Graphics;
 
 namespace CylaRex.Canvas;
-
-public enum InteractionMode { Select, Wire, Annotate }
-public enum PlacementType   { None, Arduino, ArduinoNano, Led, RgbLed, Button, Resistor, Potentiometer, Buzzer, Servo, SmokeSensor, LightSensor, QtrSensor, DcMotor, L298Driver, Infrared, Ultrasonic, Battery9V, MiniBreadboard, DhtSensor, ObstacleTarget, Relay, AcLamp, LcdDisplay, BluetoothModule }
 
 public class CanvasController
 {
@@ -42,7 +40,7 @@ public class CanvasController
                     if (dx * dx + dy * dy > 8100f) continue;
                     if (c is LedComponent led && led.Model.Brightness > 0.05f) return true;
                     if (c is RgbLedComponent rgb && rgb.Model.IsOn) return true;
-                    if (c is DcMotorComponent mot && mot.Model.SpinState != SpinDirection.Stop) return true;
+                    if (c is DcMotorComponent mot && mot.Model.SpinState != DcMotorState.Stopped) return true;
                     if (c is AcLampComponent lamp && lamp.Model.IsOn) return true;
                     if (c is Battery9VComponent bat && bat.Model.Positive.State == PinState.High) return true;
                     if (c is BuzzerComponent bz && bz.Model.IsActive) return true;
@@ -265,7 +263,7 @@ public class CanvasController
     /// new board are dropped; returns how many were lost so the page can warn the
     /// student. Pushes an undo step.
     /// </summary>
-    public int SwapArduinoBoard(bool nano)
+    public int SwapArduinoBoard(BoardKind board)
     {
         // The snapshot is taken before the undo push and is then edited in place. Only the board
         // type changes; every position and wire entry is replayed as is.
@@ -275,8 +273,8 @@ public class CanvasController
 
         PushUndoSnapshot();
         int wiresBefore = snap.wires.Count;
-        // A null board means the full-size board when the component is rebuilt.
-        snap.comps[boardIdx].Board = nano ? "Nano" : null;
+        // A null board means the Uno when the component is rebuilt.
+        snap.comps[boardIdx].Board = ArduinoUno.BoardTag(board);
         ApplyCircuitSnapshot(snap);
         ComponentListChanged?.Invoke();
         // Wires whose pin names do not exist on the new board are dropped during replay, so the
@@ -284,12 +282,28 @@ public class CanvasController
         return Math.Max(0, wiresBefore - Wires.Count);
     }
 
+    /// <summary>
+    /// How many wires SwapArduinoBoard(board) would drop, counted before anything changes: those
+    /// on a pin of the current board that the new board does not have.
+    /// </summary>
+    public int WiresLostBySwap(BoardKind board)
+    {
+        var current = Components.OfType<ArduinoComponent>().FirstOrDefault();
+        if (current is null) return 0;
+        var kept = new ArduinoComponent(new ArduinoUno(board)).Pins.Select(p => p.PinName).ToHashSet();
+        bool Lost(PinPoint? p) => p is not null && current.Pins.Contains(p) && !kept.Contains(p.PinName);
+        return Wires.Count(w => w.EndPin is not null && (Lost(w.StartPin) || Lost(w.EndPin)));
+    }
+
     // ─────────────────────────────────────────────
     // PLACEMENT
     // ─────────────────────────────────────────────
 
-    public ArduinoComponent AddArduino(float x=40f, float y=60f, bool nano=false)
-    { var c=new ArduinoComponent(_engine.AddArduino(nano), x, y); Register(c); return c; }
+    public ArduinoComponent AddArduino(float x, float y, bool nano)
+        => AddArduino(x, y, nano ? BoardKind.Nano : BoardKind.Uno);
+
+    public ArduinoComponent AddArduino(float x=40f, float y=60f, BoardKind board=BoardKind.Uno)
+    { var c=new ArduinoComponent(_engine.AddArduino(board), x, y); Register(c); return c; }
 
     public LedComponent AddLed(CylaRex.Models.Components.LedColor color=CylaRex.Models.Components.LedColor.Red, float x=360f, float y=100f)
     { var c=new LedComponent(_engine.AddLed(color, x, y), x, y); Register(c); return c; }
@@ -346,9 +360,13 @@ public class CanvasController
     { var c=new LcdDisplayComponent(_engine.AddLcdDisplay(x,y),x,y); Register(c); return c; }
     public BluetoothComponent AddBluetoothModule(float x=300f, float y=200f)
     { var c=new BluetoothComponent(_engine.AddBluetoothModule(x,y),x,y); Register(c); return c; }
+    public LedMatrixComponent AddLedMatrix(float x=300f, float y=200f)
+    { var c=new LedMatrixComponent(_engine.AddLedMatrix(x,y),x,y); Register(c); return c; }
 
     private void Register(CanvasComponent c)
     {
+        // The engine part behind the view is the one that owns its pins.
+        c.ComponentId = _engine.Components.FirstOrDefault(m => c.Pins.Any(p => p.ModelPin != null && m.Pins.Contains(p.ModelPin)))?.Id ?? "";
         Components.Add(c);
         Sync(); Invalidate();
         ComponentListChanged?.Invoke();
@@ -478,7 +496,7 @@ public class CanvasController
             var sc = new SavedComponent { X = c.X, Y = c.Y };
             switch (c)
             {
-                case ArduinoComponent ac:      sc.Type = "Arduino";        sc.Board = ac.Model.IsNano ? "Nano" : null; break;
+                case ArduinoComponent ac:      sc.Type = "Arduino";        sc.Board = ArduinoUno.BoardTag(ac.Model.Board); break;
                 case LedComponent lc:          sc.Type = "Led";            sc.LedColor = (int)lc.Model.Color;       break;
                 case ButtonComponent:          sc.Type = "Button";                                                    break;
                 case ResistorComponent rc:     sc.Type = "Resistor";       sc.ResistorValueIndex = rc.Model.ValueIndex; break;
@@ -501,6 +519,7 @@ public class CanvasController
                 case AcLampComponent:               sc.Type = "AcLamp"; break;
                 case LcdDisplayComponent lcdc:      sc.Type = "LcdDisplay"; sc.LcdFontSize = lcdc.Model.FontSize; sc.LcdFontColor = lcdc.Model.FontColor; break;
                 case BluetoothComponent:            sc.Type = "BluetoothModule"; break;
+                case LedMatrixComponent:            sc.Type = "LedMatrix"; break;
                 default: continue;
             }
             savedComps.Add(sc);
@@ -540,7 +559,7 @@ public class CanvasController
             // same order as snap.comps, which is what the saved wire indices rely on.
             CanvasComponent comp = sc.Type switch
             {
-                "Arduino"    => AddArduino(sc.X, sc.Y, sc.Board == "Nano"),
+                "Arduino"    => AddArduino(sc.X, sc.Y, ArduinoUno.ParseBoard(sc.Board)),
                 "Led"        => AddLed((CylaRex.Models.Components.LedColor)sc.LedColor, sc.X, sc.Y),
                 "Button"     => AddButton(sc.X, sc.Y),
                 "Resistor"   => AddResistor(sc.X, sc.Y),
@@ -563,6 +582,7 @@ public class CanvasController
                 "AcLamp"     => AddAcLamp(sc.X, sc.Y),
                 "LcdDisplay" => AddLcdDisplay(sc.X, sc.Y),
                 "BluetoothModule" => AddBluetoothModule(sc.X, sc.Y),
+                "LedMatrix"  => AddLedMatrix(sc.X, sc.Y),
                 _ => null!
             };
             // Zero in the saved settings for light, DHT and obstacle values is treated as unset,
@@ -781,8 +801,8 @@ public class CanvasController
         }
         // Full-footprint hit: the whole component is touchable, not just the
         // little drag handle overlapping its pins.
-        else if (Components.LastOrDefault(c => c.HitBody(x, y))
-                 ?? Components.LastOrDefault(c => c.HitBodyPadded(x, y, 8f)) is { } comp)
+        else if ((Components.LastOrDefault(c => c.HitBody(x, y))
+                 ?? Components.LastOrDefault(c => c.HitBodyPadded(x, y, 8f))) is { } comp)
         { PushUndoSnapshot(); Select(comp); comp.BeginDrag(x, y); _dragging = comp; }
         // Wire hit — select it to show delete button
         else if (WireAt(x, y) is { } wire)
@@ -1061,7 +1081,10 @@ public class CanvasController
         switch (type)
         {
             case PlacementType.Arduino:       AddArduino(gx, gy); break;
-            case PlacementType.ArduinoNano:   AddArduino(gx, gy, true); break;
+            case PlacementType.ArduinoNano:   AddArduino(gx, gy, BoardKind.Nano); break;
+            case PlacementType.ArduinoMega:   AddArduino(gx, gy, BoardKind.Mega); break;
+            case PlacementType.Esp32:         AddArduino(gx, gy, BoardKind.Esp32); break;
+            case PlacementType.LedMatrix:     AddLedMatrix(gx, gy); break;
             case PlacementType.Led:           AddLed(CylaRex.Models.Components.LedColor.Red, gx, gy); break;
             case PlacementType.RgbLed:        AddRgbLed(gx, gy); break;
             case PlacementType.Button:        AddButton(gx, gy); break;
@@ -1277,7 +1300,7 @@ public class CanvasController
     // SAVE / LOAD CIRCUIT
     // ─────────────────────────────────────────────
 
-    public void CaptureCircuit(Project p)
+    public void CaptureCircuit(Models.Project p)
     {
         // The target project's components, wires and strokes are cleared first, so calling this
         // repeatedly never duplicates entries.
@@ -1287,7 +1310,7 @@ public class CanvasController
             var sc = new SavedComponent { X=c.X, Y=c.Y };
             switch (c)
             {
-                case ArduinoComponent ac:         sc.Type="Arduino";        sc.Board = ac.Model.IsNano ? "Nano" : null; break;
+                case ArduinoComponent ac:         sc.Type="Arduino";        sc.Board = ArduinoUno.BoardTag(ac.Model.Board); break;
                 case LedComponent lc:             sc.Type="Led";            sc.LedColor=(int)lc.Model.Color;  break;
                 case ButtonComponent:             sc.Type="Button";                                           break;
                 case ResistorComponent rc:        sc.Type="Resistor";       sc.ResistorValueIndex=rc.Model.ValueIndex; break;
@@ -1310,6 +1333,7 @@ public class CanvasController
                 case AcLampComponent:   sc.Type="AcLamp";  break;
                 case LcdDisplayComponent lcd: sc.Type="LcdDisplay"; sc.LcdFontSize=lcd.Model.FontSize; sc.LcdFontColor=lcd.Model.FontColor; break;
                 case BluetoothComponent:      sc.Type="BluetoothModule"; break;
+                case LedMatrixComponent:      sc.Type="LedMatrix"; break;
                 default: continue;
             }
             p.Components.Add(sc);
@@ -1338,7 +1362,7 @@ public class CanvasController
         p.PanX=Transform.OffsetX; p.PanY=Transform.OffsetY; p.Zoom=Transform.Scale;
     }
 
-    public void RestoreCircuit(Project p)
+    public void RestoreCircuit(Models.Project p)
     {
         // Starts from a reset that leaves the undo and redo stacks as they were.
         ResetAll();
@@ -1346,7 +1370,7 @@ public class CanvasController
         {
             CanvasComponent? comp = sc.Type switch
             {
-                "Arduino"    => AddArduino(sc.X, sc.Y, sc.Board == "Nano"),
+                "Arduino"    => AddArduino(sc.X, sc.Y, ArduinoUno.ParseBoard(sc.Board)),
                 "Led"        => AddLed((CylaRex.Models.Components.LedColor)sc.LedColor, sc.X, sc.Y),
                 "Button"     => AddButton(sc.X, sc.Y),
                 "Resistor"   => AddResistor(sc.X, sc.Y),
@@ -1369,6 +1393,7 @@ public class CanvasController
                 "AcLamp"  => AddAcLamp(sc.X, sc.Y),
                 "LcdDisplay" => AddLcdDisplay(sc.X, sc.Y),
                 "BluetoothModule" => AddBluetoothModule(sc.X, sc.Y),
+                "LedMatrix"  => AddLedMatrix(sc.X, sc.Y),
                 _ => null
             };
             if (comp is ResistorComponent rc)               rc.Model.ValueIndex  = sc.ResistorValueIndex;
@@ -1588,7 +1613,7 @@ public class CanvasController
     private const float KeepOnScreen = 64f;
 
     /// Canvas logical pixels per centimetre.
-    private const float PxPerCm = 2f;
+    internal const float PxPerCm = 2f;
 
     private float _viewW, _viewH; // actual viewport size, set by the page once laid out
     private bool _ensureVisiblePending; // circuit arrived before the viewport was measured
@@ -1747,12 +1772,12 @@ public class CanvasController
             {
                 // A driver with either channel spinning counts as running, even if no motor
                 // component is wired to it.
-                if (l298.Model.MotorAState != SpinDirection.Stop ||
-                    l298.Model.MotorBState != SpinDirection.Stop)
+                if (l298.Model.MotorAState != DcMotorState.Stopped ||
+                    l298.Model.MotorBState != DcMotorState.Stopped)
                 { isRunning = true; break; }
             }
             else if (c is DcMotorComponent dc &&
-                dc.Model.SpinState != SpinDirection.Stop)
+                dc.Model.SpinState != DcMotorState.Stopped)
             { isRunning = true; break; }
         }
 
@@ -2128,5 +2153,44 @@ public class CanvasController
 
     // Asks the page to redraw the canvas
     public void RequestRedraw() => Invalidated?.Invoke();
+
+    // ── Stadium signal kit (penalty room) ─────────────────────────────────────
+    // The room drives the student's own button on D2 and pot on A0 and reads the duty on the LED
+    // pins; SignalKitInspector checks the wiring first.
+
+    public SignalKitInspector.Result InspectSignalKit(string kind, bool requireResistor,
+                                                      IReadOnlyCollection<string>? needs)
+        => SignalKitInspector.Inspect(_engine, kind, requireResistor, needs);
+
+    /// <summary>Duty 0..1 the sketch drives on a board pin (D9, the kit's LED pin, by default).</summary>
+    public float SignalPinDuty(string pin = SignalKitInspector.LedPin) => _engine.PinDuty(pin);
+
+    public void SetSignalButtonsPressed(SignalKitInspector.Result kit, bool pressed)
+    {
+        foreach (var b in kit.Buttons)
+            if (pressed) b.Press(); else b.Release();
+        _engine.PropagateAll(); _engine.UpdateAll();
+        Invalidate();
+    }
+
+    /// <summary>Turns the kit's pots to the room's value (0..1023).</summary>
+    public void SetSignalPot(SignalKitInspector.Result kit, int value)
+    {
+        foreach (var p in kit.Pots) { p.Value = value; p.Update(); }
+        _engine.PropagateAll(); _engine.UpdateAll();
+        Invalidate();
+    }
+
+    /// <summary>
+    /// Re-applies every button and pot to the pins after a restart, once the sketch has set its
+    /// pin modes again.
+    /// </summary>
+    public void RefreshSignalInputs()
+    {
+        foreach (var b in Components.OfType<ButtonComponent>()) b.Model.Update();
+        foreach (var p in Components.OfType<PotentiometerComponent>()) p.Model.Update();
+        _engine.PropagateAll(); _engine.UpdateAll();
+        Invalidate();
+    }
 
 }

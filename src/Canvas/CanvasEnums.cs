@@ -10,7 +10,7 @@ public enum DisplayMode { Physical, Schematic }
 /// <summary>
 /// The kinds of wiring mistake flagged in engineer mode.
 /// </summary>
-public enum EngineerIssueKind { ShortCircuit, WrongPolarity, FloatingPin }
+public enum EngineerIssueKind { ShortCircuit, WrongPolarity, FloatingPin, WrongWire, UnusedPwmWire }
 
 public enum InteractionMode { Select, Wire, Delete, Annotate }
 
@@ -78,6 +78,9 @@ public enum PlacementType
     AcLamp,
     LcdDisplay,
     BluetoothModule,
+    ArduinoMega,
+    Esp32,
+    LedMatrix,
 }
 
 /// <summary>

@@ -51,7 +51,7 @@ namespace CylaRex.Canvas
         public AnnotationLayer? Annotation { get; set; }
 
         // ── Display mode ──
-        public DisplayMode DisplayMode { get; set; } = DisplayMode.Circuit;
+        public DisplayMode DisplayMode { get; set; } = DisplayMode.Physical;
 
         // ── Drawing theme (Dark / Light) ──
         public CanvasTheme Theme { get; set; } = CanvasTheme.Dark;

@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using CylaRex;
 using CylaRex.Canvas.Components;
-using CylaRex.Elements;
 using CylaRex.ViewModels;
 
 namespace CylaRex.Canvas

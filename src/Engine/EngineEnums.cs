@@ -40,6 +40,18 @@ public enum CodeBlockType
     BluetoothRead,
     MotorInit,
     PinMode,
+    MatrixInit,
+    MatrixDraw,
+    MatrixDot,
+    MatrixText,
+    MatrixClear,
+    MatrixBrightness,
+    WifiStart,
+    WebControl,
+    WebShow,
+    ArrayCreate,
+    ArraySet,
+    ArrayGet,
 }
 
 public enum ConditionOperator { Equal, NotEqual, Greater, Less, GreaterOrEqual, LessOrEqual }
@@ -81,9 +93,22 @@ public enum InstructionType
     BluetoothBegin,
     BluetoothPrint,
     BluetoothRead,
+    MatrixInit,
+    MatrixDraw,
+    MatrixDot,
+    MatrixText,
+    MatrixClear,
+    MatrixBrightness,
+    WebShow,
+    ArrayCreate,
+    ArraySet,
+    ArrayGet,
 }
 
 /// <summary>
 /// None means a single condition with nothing joined to it.
 /// </summary>
 public enum LogicOperator { None, And, Or }
+
+/// <summary>Kinds of control a WebControl block puts on the ESP32 control page.</summary>
+public enum WebControlKind { Switch, Button, Slider }

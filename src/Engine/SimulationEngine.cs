@@ -204,6 +204,10 @@ public class SimulationEngine
     public IReadOnlyList<Component> Components => _components;
     public IReadOnlyList<Connection> Connections => _connections;
     public ArduinoUno? Arduino => _arduino;
+    /// <summary>The board's 5V pin, or null without a board.</summary>
+    public Pin? FivePin => _arduino?.VCC5V;
+    /// <summary>The component with this Id, or null.</summary>
+    public Component? GetComponent(string id) => _components.FirstOrDefault(c => c.Id == id);
 
     /// <summary>
     /// Channels consulted through TraceInputActive during the last Trace, so a caller can see which
@@ -268,6 +272,9 @@ public class SimulationEngine
     /// controller conditions and value reads use.
     /// </summary>
     public void SetWebValue(string name, int value) => _gamepadState[CodeBlock.WebPin(name)] = value;
+
+    /// <summary>The value last set for a web control; 0 before any.</summary>
+    public int GetWebValue(string name) => _gamepadState.GetValueOrDefault(CodeBlock.WebPin(name));
 
     public static bool IsLinePin(string? p) => p != null && p.StartsWith("LINE_", StringComparison.Ordinal);
 

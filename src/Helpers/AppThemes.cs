@@ -82,6 +82,40 @@ public static partial class AppThemes
             win.Page = new NavigationPage(new HomePage()) { BarBackgroundColor = Theme.BoardDeep, BarTextColor = Theme.Silkscreen };
     }
 
+    /// <summary>
+    /// Swaps the theme dictionary (ArdSimTheme ↔ ArdSimThemeLight) among the app's merged
+    /// dictionaries, and the legacy colour keys with it; their dark values are kept to come back.
+    /// </summary>
+    private static void Apply(Application app, bool light)
+    {
+        var merged = app.Resources.MergedDictionaries;
+        // App.xaml merges the dark theme by its Source.
+        _darkTheme ??= merged.FirstOrDefault(d => d is CylaRex.Resources.Styles.ArdSimTheme
+                           || d.Source?.OriginalString.EndsWith("ArdSimTheme.xaml") == true)
+                       ?? new CylaRex.Resources.Styles.ArdSimTheme();
+        _lightTheme ??= new CylaRex.Resources.Styles.ArdSimThemeLight();
+
+        // The theme's keys appear in no other dictionary of the app, so their order does not matter.
+        merged.Remove(light ? _darkTheme : _lightTheme);
+        var to = light ? _lightTheme : _darkTheme;
+        if (!merged.Contains(to)) merged.Add(to);
+
+        if (_legacyDark == null)
+        {
+            _legacyDark = new Dictionary<string, object>();
+            foreach (var key in LegacyLight.Keys)
+                if (app.Resources.TryGetValue(key, out var v))
+                    _legacyDark[key] = v;
+        }
+        foreach (var (key, hex) in LegacyLight)
+        {
+            if (light)
+                app.Resources[key] = Color.FromArgb(hex);
+            else if (_legacyDark.TryGetValue(key, out var dark))
+                app.Resources[key] = dark;
+        }
+    }
+
     // الصفحات اللي متصممة للمظهر بنفسها.
     private static bool Themed(Page p) =>
         p is HomePage || p is ProfilePage || p is WhatsNewPage;

@@ -11,8 +11,10 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
+#if WINDOWS
 using Microsoft.UI.Input;
 using WView = Microsoft.UI.Xaml.UIElement;
+#endif
 using System.Reflection;
 using System.Linq;
 
@@ -67,6 +69,7 @@ public static class DrawerResizeGrip
         };
         grip.GestureRecognizers.Add(hover);
 
+#if WINDOWS
         // مؤشّر السحب: أفقي bidirectional: حجز WinUI ProtectedCursor للعنصر
         grip.HandlerChanged += (_, _) =>
         {
@@ -83,6 +86,7 @@ public static class DrawerResizeGrip
             }
             catch { /* ميزة بصرية فقط */ }
         };
+#endif
 
         // Both values are shared by successive pan events: Started fills them and Running reads
         // them, and sign stays -1 if Running ever arrives without a Started.

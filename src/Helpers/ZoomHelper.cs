@@ -1,8 +1,10 @@
 namespace CylaRex.Helpers;
 
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
+#endif
 
 /// <summary>
 /// Scroll-wheel / pinch / drag + double-tap zoom-and-pan for an image view.
@@ -72,6 +74,7 @@ internal static class ZoomHelper
         };
         gestureHost.GestureRecognizers.Add(doubleTap);
 
+#if WINDOWS
         // Wire up the native wheel handler once the platform view is created.
         gestureHost.HandlerChanged += (_, _) =>
         {
@@ -116,6 +119,8 @@ internal static class ZoomHelper
                 e.Handled = true;
             };
         };
+#endif
+
     }
 
     /// <summary>

@@ -2,22 +2,6 @@ using System;
 
 namespace CylaRex.Models;
 
-/// <summary>
-/// مستويات المهارة للطالب (مبتدئ / متوسط / متقدم).
-/// </summary>
-public enum SkillLevel
-{
-    /// <summary>
-    /// Id, NameAr and TokenKey each end in a discard arm. Any value other than Beginner or
-    /// Intermediate, including an undefined cast integer, therefore maps to the Advanced strings.
-    /// Parse trims and lowercases its input before matching, so " Beginner " is accepted. A null or
-    /// unknown id gives null.
-    /// </summary>
-    Beginner,
-    Intermediate,
-    Advanced
-}
-
 /// <summary>توسيعات مستوى المهارة: الترميز والاسم واسم مفتاح اللون.</summary>
 public static class SkillLevels
 {

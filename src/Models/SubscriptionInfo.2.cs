@@ -7,17 +7,17 @@ namespace CylaRex.Models;
 /// </summary>
 public class SubscriptionInfo
 {
-    public SubscriptionTier Tier { get; set; } = SubscriptionTier.Free;
+    public SubscriptionTier Tier { get; set; } = SubscriptionTier.None;
     public DateTime? ExpiryDate { get; set; } = null;
     public bool HasCurriculumAccess { get; set; } = false;
     public string ActivePromoCode { get; set; } = null;
 
     /// <summary>
-    /// Free is never active. A null ExpiryDate means no end date. The expiry is compared with
+    /// None is never active. A null ExpiryDate means no end date. The expiry is compared with
     /// DateTime.UtcNow, so it must be stored in UTC, or the cutoff shifts by the local offset.
     /// </summary>
     public bool IsActive =>
-        Tier != SubscriptionTier.Free &&
+        Tier != SubscriptionTier.None &&
         (ExpiryDate == null || ExpiryDate > DateTime.UtcNow);
 
     /// <summary>

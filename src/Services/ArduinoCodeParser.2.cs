@@ -9,12 +9,11 @@ namespace CylaRex.Services;
 
 public static partial class ArduinoCodeParser
 {
-    sealed record StrE(int Line, string V) : Expr(Line);
     sealed record NameE(int Line, string Name) : Expr(Line);
     sealed record CallE(int Line, string Target, string Name, List<Expr> Args) : Expr(Line);
     sealed record UnE(int Line, string Op, Expr E) : Expr(Line);
     sealed record BinE(int Line, string Op, Expr L, Expr R) : Expr(Line);
     sealed record AssignE(int Line, string Op, Expr Target, Expr Value) : Expr(Line);
     sealed record OtherE(int Line, string What) : Expr(Line);
-    sealed record IdxE(int Line, Expr Arr, Expr Index) : Expr(Line);
+    sealed partial record IdxE(int Line, Expr Arr, Expr Index) : Expr(Line);
 }

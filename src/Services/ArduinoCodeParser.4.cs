@@ -114,7 +114,7 @@ public static partial class ArduinoCodeParser
             _ => "متوقع «" + punct + "» هنا" + (Cur.Kind == K.End ? "" : " بدل «" + Cur.Text + "»"),
         };
 
-        private string IdentOrFail(string what)
+        private string IdentOrFail(string what = "اسم")
         {
             if (Cur.Kind == K.Ident) return Next().Text;
             throw new ParseError(Cur.Line, "متوقع " + what + " هنا" + (Cur.Kind == K.End ? "" : " بدل «" + Cur.Text + "»"));

@@ -787,17 +787,17 @@ public static partial class ArduinoCodeParser
         private readonly HashSet<string> _expanding = new();
 
         /// <summary>
-        /// Maps a name to a size and a line. Since it is keyed by name, a later entry for the same
-        /// name replaces the earlier one.
+        /// Maps a name to its rows and columns. Since it is keyed by name, a later entry for the
+        /// same name replaces the earlier one.
         /// </summary>
-        private readonly Dictionary<string, (int Size, int Line)> _arrays
-            = new Dictionary<string, (int Size, int Line)>();
+        private readonly Dictionary<string, (int Rows, int Cols)> _arrays
+            = new Dictionary<string, (int Rows, int Cols)>();
 
         /// <summary>
-        /// Name and (size, line) pairs kept as a list, which preserves order and allows repeated
+        /// Name and (rows, cols) pairs kept as a list, which preserves order and allows repeated
         /// names, unlike _arrays.
         /// </summary>
-        private readonly List<(string Name, (int Size, int Line))> _globalArrays = new();
+        private readonly List<(string Name, (int Rows, int Cols))> _globalArrays = new();
 
         private bool _inSetup;
 

@@ -26,13 +26,6 @@ public static partial class ArduinoCodeParser
     private sealed partial class Lowerer
     {
         /// <summary>
-        /// Names of globals declared as LiquidCrystal_I2C. LowerList merges a setCursor/print pair
-        /// into one block only when its target is in this set, and HardwareChecks asks for the LCD
-        /// include whenever the set is non-empty.
-        /// </summary>
-        private readonly HashSet<string> _lcds;
-
-        /// <summary>
         /// The order of steps matters. Defines and the mutation scan must finish before globals are
         /// sorted, because that scan decides which globals become constants. ScanAttach runs over
         /// every body before any body is lowered, so a servo's pin is known even when the attach

@@ -96,7 +96,7 @@ namespace CylaRex.Services
                     if (inner.Count == 1 && ReadsPort(inner[0], port))
                     {
                         outList.Add(new CodeBlock { BlockType = port == "Serial"
-                            ? CodeBlockType.IfSerialInput : CodeBlockType.IfBTInput });
+                            ? CodeBlockType.SerialRead : CodeBlockType.BluetoothRead });
                         // Only the first Serial input check is recorded; later ones keep the
                         // earlier line.
                         if (port == "Serial") _serialUseLine = _serialUseLine == 0 ? s.Line : _serialUseLine;
@@ -108,7 +108,7 @@ namespace CylaRex.Services
                 var b = new CodeBlock { BlockType = CodeBlockType.If };
                 // If the condition of the head or of any else-if fails to fill, the whole if block
                 // is dropped, including branches already built.
-                if (!FillCondition(s.Cond, b, and: false)) return;
+                if (!FillCondition(s.Cond, b, quiet: false)) return;
                 b.Children.AddRange(LowerList(s.Then, s.Line));
                 var elsePart = s.Else;
                 // An else whose only non-empty statement is another if is flattened into
@@ -121,7 +121,7 @@ namespace CylaRex.Services
                     if (inner.Count == 1 && inner[0] is IfS nested && !IsAvailableCheck(nested.Cond, out _))
                     {
                         var branch = new CodeBlock { BlockType = CodeBlockType.If };
-                        if (!FillCondition(nested.Cond, branch, and: false)) return;
+                        if (!FillCondition(nested.Cond, branch, quiet: false)) return;
                         branch.Children.AddRange(LowerList(nested.Then, nested.Line));
                         b.ElseIfBranches.Add(branch);
                         elsePart = nested.Else;   // 入れ子のelse を今度はこの分岐へ
@@ -181,7 +181,7 @@ namespace CylaRex.Services
                     return;
                 }
                 var b = new CodeBlock { BlockType = CodeBlockType.While };
-                if (!FillCondition(w.Cond, b, and: false)) return;
+                if (!FillCondition(w.Cond, b, quiet: false)) return;
                 b.Children.AddRange(LowerList(w.Body, w.Line));
                 outList.Add(b);
             }
@@ -247,7 +247,7 @@ namespace CylaRex.Services
 
             /// <summary>متغير الحلقة بيتقري جوّاها؟</summary>
             private static bool Mentions(IEnumerable<Stmt> body, string name)
-                => body.Any(s => Walk(s, name));
+                => body.Any(s => MentionsNameIn(s, name));
 
             private void LowerExprStmt(Expr e, List<CodeBlock> outList)
             {

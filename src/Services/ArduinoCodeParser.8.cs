@@ -520,8 +520,8 @@ public static partial class ArduinoCodeParser
                     var b = new CodeBlock
                     {
                         BlockType = isBt
-                            ? (ln ? CodeBlockType.BluetoothPrintLine : CodeBlockType.BluetoothPrint)
-                            : (ln ? CodeBlockType.SerialPrintLine : CodeBlockType.SerialPrint),
+                            ? (ln ? CodeBlockType.BluetoothPrintln : CodeBlockType.BluetoothPrint)
+                            : (ln ? CodeBlockType.SerialPrintln : CodeBlockType.SerialPrint),
                     };
                     // println() with no arguments prints an empty line, but print() with no
                     // arguments is an error.

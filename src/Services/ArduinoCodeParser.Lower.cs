@@ -364,13 +364,13 @@ public static partial class ArduinoCodeParser
             {
                 // Each subscript is checked against its own dimension: the column count for a row
                 // array, and rows then columns for a table.
-                if (Subscript(subs[0], dim.Cols) is not string k) return null;
+                if (IndexText(subs[0], dim.Cols, e, an) is not string k) return null;
                 b.ArrayCol = k;
             }
             else
             {
-                if (Subscript(subs[0], dim.Rows) is not string r) return null;
-                if (Subscript(subs[1], dim.Cols) is not string c) return null;
+                if (IndexText(subs[0], dim.Rows, e, an) is not string r) return null;
+                if (IndexText(subs[1], dim.Cols, e, an) is not string c) return null;
                 b.ArrayRow = r;
                 b.ArrayCol = c;
             }
@@ -404,11 +404,11 @@ public static partial class ArduinoCodeParser
         // العدّاد لازم يلف على المصفوفة كلها بالظبط، وإلا null.
         private CodeBlock ArrayFill(ForS f)
         {
-            // The loop must be a counting loop according to CountLoop. Its first item is the
+            // The loop must be a counting loop according to CountingLoop. Its first item is the
             // counter name matched against the subscripts, and its second is the count compared
             // with the array size.
-            if (CountLoop(f) is not { } outer) return null;
-            var bodyStmt = Single(f.Body);
+            if (CountingLoop(f) is not { } outer) return null;
+            var bodyStmt = SingleStatement(f.Body);
             // صف
             if (bodyStmt is ExprS es && es.E is AssignE col1
                 && col1.Op == "=" && col1.Target is IdxE c1
@@ -419,8 +419,8 @@ public static partial class ArduinoCodeParser
                 return new CodeBlock { BlockType = CodeBlockType.ArrayCreate,
                     ArrayName = a1.Name, ArrayRows = 1, ArrayCols = d1.Cols, VariableValue = (int)c1v };
             // جدول بحلقتين
-            if (bodyStmt is ForS inner && CountLoop(inner) is { } innerLoop
-                && Single(inner.Body) is ExprS es2 && es2.E is AssignE ce
+            if (bodyStmt is ForS inner && CountingLoop(inner) is { } innerLoop
+                && SingleStatement(inner.Body) is ExprS es2 && es2.E is AssignE ce
                 && ce.Op == "=" && ce.Target is IdxE ete
                 && ete.Arr is IdxE ia && ia.Arr is NameE an
                 && ia.Index is NameE ir && ete.Index is NameE ic

@@ -53,7 +53,7 @@ public static partial class ArduinoCodeParser
 
 	static class Lexer
 	{
-		public static (List<Tok>, List<Comment>) Run(string s)
+		public static (List<Tok> Toks, List<Comment> Comments) Run(string s)
 		{
 			var toks=new List<Tok>(); var comments=new List<Comment>();
 			// lastTokLine holds the line of the most recent token and is compared with each
@@ -143,7 +143,7 @@ public static partial class ArduinoCodeParser
 					else
 					{
 						while(i<s.Length && char.IsDigit(s[i])) i++;
-						// A decimal point or exponent makes a Num token whose Text is the literal,
+						// A decimal point or exponent makes a Float token whose Text is the literal,
 						// for example "2.5e-3f", with Value left at 0; continue skips the suffix
 						// and letter checks below.
 						if(i<s.Length && (s[i]=='.' || s[i]=='e' || s[i]=='E'))
@@ -156,7 +156,7 @@ public static partial class ArduinoCodeParser
 								while(i<s.Length && char.IsDigit(s[i])) i++;
 							}
 							if(i<s.Length && (s[i]=='f' || s[i]=='F')) i++;
-							toks.Add(new Tok(K.Num,s.Substring(start,i-start),line));
+							toks.Add(new Tok(K.Float,s.Substring(start,i-start),line));
 							lastTokLine=line;
 							continue;
 						}
@@ -170,7 +170,7 @@ public static partial class ArduinoCodeParser
 					// After the L/U suffixes, a following letter such as in "2abc" is an error;
 					// the Text keeps the suffixes, so "10UL" has Value 10.
 					if(i<s.Length && (char.IsLetter(s[i]) || s[i]=='_')) throw new ParseError(line,"اسم مينفعش يبدأ برقم");
-					toks.Add(new Tok(K.Int,s.Substring(start,i-start),line,value));
+					toks.Add(new Tok(K.Num,s.Substring(start,i-start),line,value));
 					lastTokLine=line;
 				}
 				else if(c=='"')
@@ -207,9 +207,9 @@ public static partial class ArduinoCodeParser
 					if(body.Length==2 && body[0]=='\\') ch=body[1] switch { 'n'=>'\n', 't'=>'\t', '0'=>'\0', _=>body[1] };
 					else if(body.Length==1) ch=body[0];
 					else throw new ParseError(line,"الحرف بين ' ' لازم يكون حرف واحد");
-					// A character literal becomes an Int token whose Value is the character code,
+					// A character literal becomes a Num token whose Value is the character code,
 					// so 'A' gives 65; the Text keeps the quotes.
-					toks.Add(new Tok(K.Int,s.Substring(i,end+1-i),line,ch));
+					toks.Add(new Tok(K.Num,s.Substring(i,end+1-i),line,ch));
 					i=end+1;
 					lastTokLine=line;
 				}
@@ -240,11 +240,11 @@ public static partial class ArduinoCodeParser
 	sealed partial record StrE(int Line, string V) : Expr(Line);
 
 	/// <summary>
-	/// The nano flag chooses BoardKind.UnoR3Nano; otherwise BoardKind.UnoR3 is used.
+	/// The nano flag chooses BoardKind.Nano; otherwise BoardKind.Uno is used.
 	/// </summary>
 	public static CodeParseResult Parse(string source, Func<string,bool>? buttonOnGround=null, bool nano=false)
 		=> Parse(source, buttonOnGround,
-			nano ? Models.Components.BoardKind.UnoR3Nano : Models.Components.BoardKind.UnoR3);
+			nano ? Models.Components.BoardKind.Nano : Models.Components.BoardKind.Uno);
 
 	public static CodeParseResult Parse(string source, Func<string,bool>? buttonOnGround,
 		Models.Components.BoardKind board)

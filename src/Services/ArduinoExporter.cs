@@ -1087,7 +1087,7 @@ public static class ArduinoExporter
     /// handled elsewhere, so they never count toward loop() or the run-once shape.
     /// </summary>
     static List<CodeBlock> LoopCandidates(List<CodeBlock> blocks) =>
-        blocks.Where(b => b.BlockType != CodeBlockType.None &&
+        blocks.Where(b => b.BlockType != CodeBlockType.WhenRun &&
             b.BlockType != CodeBlockType.DefineFunction && b.BlockType != CodeBlockType.SetVariable &&
             b.BlockType != CodeBlockType.SerialBegin && b.BlockType != CodeBlockType.BluetoothBegin &&
             b.BlockType != CodeBlockType.MotorInit && b.BlockType != CodeBlockType.PinMode &&

@@ -209,7 +209,7 @@ public static class CircuitValidator
 
         // Passing: score ≥ 6, at least half of connection checks pass, no critical polarity errors
         int connPassed = result.ConnectionChecks.Count;
-        int connTotal  = result.ConnectionChecks.Count(c => c.Passed);
+        int connTotal  = result.ConnectionChecks.Count(c => c.OK);
         // The ratio includes the motor-code checks appended after scoring, so those checks affect
         // passing but not the score. With no checks at all, this condition is met.
         bool connOk    = connPassed == 0 || (float)connTotal / connPassed >= 0.5f;

@@ -20,7 +20,7 @@ public class ClassroomService
     // المفتاح العام لكل فصل (من solution_key/pk) — ذاكرة مؤقتة
     private readonly Dictionary<string, string> _classKeys = new();
 
-    private static string BaseUrl => "https://YOUR_FIREBASE_PROJECT-default-rtdb.firebasedatabase.app";
+    private static string BaseUrl => FirebaseService.DatabaseUrl;
     // أبجدية الكود: حروف كبيرة وأرقام — بدون أحرف ملتبسة (O/0/I/1/L)
     private const string CodeAlphabet = "ABCDEFGHJKMNPQRSTUVWXYZ23456789";
 

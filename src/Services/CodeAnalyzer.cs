@@ -56,10 +56,9 @@ public static class CodeAnalyzer
         // FirstOrDefault), and Flatten is a lazy recursive enumeration that would otherwise be
         // re-walked.
         var all = Flatten(blocks).ToList();
-        // Only the three control-page block types trigger the check; a program with a WifiStart
+        // Only the control-page block types trigger the check; a program with a WifiStart
         // block but no control-page block gets no WiFi issues at all.
-        if (!all.Any(b => b.BlockType is CodeBlockType.ControlPageOpen or CodeBlockType.ControlPage
-            or CodeBlockType.ControlValue))
+        if (!all.Any(b => b.BlockType is CodeBlockType.WebControl or CodeBlockType.WebShow))
             return;
 
         // This error does not return early, so a non-ESP32 program can also receive the
@@ -116,9 +115,9 @@ public static class CodeAnalyzer
     {
         // Same materialise-once reason as in CheckWifiPage: the list is scanned twice.
         var all = Flatten(blocks).ToList();
-        // Any one of the five drawing or show block types counts as using the matrix; without one
-        // of them the missing-init check does not run.
-        if (!all.Any(b => b.BlockType is CodeBlockType.MatrixSetPixel or CodeBlockType.MatrixClear or CodeBlockType.MatrixText or CodeBlockType.MatrixShow or CodeBlockType.MatrixRow))
+        // Any one of the drawing block types counts as using the matrix; without one of them the
+        // missing-init check does not run.
+        if (!all.Any(b => b.BlockType is CodeBlockType.MatrixDot or CodeBlockType.MatrixClear or CodeBlockType.MatrixText or CodeBlockType.MatrixDraw or CodeBlockType.MatrixBrightness))
             return;
         // A MatrixInit anywhere in the tree satisfies the rule, whatever its position relative to
         // the drawing blocks.

@@ -17,7 +17,7 @@ public sealed class CupService
         = System.Globalization.CultureInfo.GetCultureInfo("ar-EG");
 
     private static string Url(string path) =>
-        "https://YOUR_PROJECT_ID-default-rtdb.firebasedatabase.app/" + path + ".json";
+        FirebaseService.DbUrl + path + ".json";
     private static StringContent Json(JsonNode n) =>
         new(n.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
 

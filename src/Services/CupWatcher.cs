@@ -33,7 +33,7 @@ public static class CupWatcher
     static readonly HttpClient Http = new(new FirebaseAuthHandler()) { Timeout = TimeSpan.FromSeconds(8) };
     static readonly SemaphoreSlim Gate = new(1, 1);
 
-    static string Url(string path) => $"https://realtime-db.example/{path}.json";
+    static string Url(string path) => FirebaseService.DbUrl + path + ".json";
 
     /// <summary>
     /// حساب إشعارات الفريق من شجرة البطولة.

@@ -28,7 +28,7 @@ public sealed class PracticeService
     /// as an exception that most callers catch.
     /// </summary>
     static readonly HttpClient Http = new(new FirebaseAuthHandler()) { Timeout = TimeSpan.FromSeconds(8) };
-    static string Url(string path) => "https://practice-db.example/" + path + ".json";
+    static string Url(string path) => FirebaseService.DbUrl + path + ".json";
     static StringContent Json(JsonNode n) =>
         new(n.ToJsonString(), Encoding.UTF8, "application/json");
 

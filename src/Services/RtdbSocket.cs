@@ -12,9 +12,12 @@ namespace CylaRex.Services;
 public sealed class RtdbSocket : IDisposable
 {
     /// <summary>
-    /// Only the host part is kept; the scheme and any path are dropped before building the wss URL.
+    /// Only the host (and port) is kept; the scheme and any path are dropped before building the
+    /// socket URL, which is ws:// when the database URL is http://.
     /// </summary>
-    static readonly string DbHost = new Uri("https://realtime-db.example").Host;
+    static readonly Uri DbUri = new(FirebaseService.DatabaseUrl);
+    static readonly string DbHost = DbUri.Authority;
+    static readonly string WsScheme = DbUri.Scheme == "http" ? "ws://" : "wss://";
     /// <summary>
     /// The first DNS label is the database namespace, e.g. host "abc.firebaseio.com" gives ns
     /// "abc".
@@ -53,7 +56,7 @@ public sealed class RtdbSocket : IDisposable
             {
                 using var connectCts = CancellationTokenSource.CreateLinkedTokenSource(_life.Token);
                 connectCts.CancelAfter(TimeSpan.FromSeconds(10));
-                await ws.ConnectAsync(new Uri("wss://" + host + "/.ws?v=5&ns=" + Namespace), connectCts.Token);
+                await ws.ConnectAsync(new Uri(WsScheme + host + "/.ws?v=5&ns=" + Namespace), connectCts.Token);
                 // Backoff resets only after a connect succeeds, so repeated connect failures keep
                 // growing the delay.
                 backoffMs = 1000;

@@ -50,6 +50,7 @@ public static class ScreenshotGuard
 
     static void Apply(bool secure)
     {
+#if WINDOWS
         try
         {
             // Only the app's first window is protected. If there is no window yet, nothing is
@@ -62,11 +63,14 @@ public static class ScreenshotGuard
                 secure ? WDA_EXCLUDEFROMCAPTURE : WDA_NONE);
         }
         catch { /* platform lookup failed: app stays usable */ }
+#endif
     }
 
+#if WINDOWS
     static class NativeMethods
     {
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool SetWindowDisplayAffinity(nint hWnd, uint dwAffinity);
     }
+#endif
 }

@@ -28,7 +28,7 @@ public class SeasonService
     private static readonly JsonSerializerOptions _json = new()
         { PropertyNameCaseInsensitive = true };
 
-    private static string BaseUrl => "https://league-data.example";
+    private static string BaseUrl => FirebaseService.DatabaseUrl;
 
     public class Season
     {
@@ -187,10 +187,10 @@ public class SeasonService
             var payload = new
             {
                 season.Id, season.Title, season.StartUtc,
-                EndedUtc = DateTime.UtcNow.ToString("o"),
+                EndUtc = DateTime.UtcNow.ToString("o"),
                 LevelId = level.Id(),
                 Participants = standings.Count,
-                Champions = standings.Take(10).Select(s => new { s.Name, s.Pts, s.T }).ToList()
+                Champions = standings.Take(10).Select(s => new { s.Name, Points = s.Pts, Tournaments = s.T }).ToList()
             };
             var json = JsonSerializer.Serialize(payload);
             var r = await _http.PutAsync(

@@ -52,7 +52,7 @@ public static class SolutionSimilarity
 
         // Only names that a block declares or reads are collected. Names are trimmed, so spacing
         // differences still match, but case is kept.
-        if (b.BlockType is CodeBlockType.SetVariable or CodeBlockType.CounterVariable) AddVar(f, b.VariableName);
+        if (b.BlockType is CodeBlockType.SetVariable or CodeBlockType.ChangeVariable) AddVar(f, b.VariableName);
         if (b.UseVariableForValue) AddVar(f, b.ValueVariableName);
 
         // Children, then else-if branches, then else children: this order is part of the sequence,

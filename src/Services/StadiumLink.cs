@@ -660,7 +660,7 @@ public sealed class StadiumLink
     /// Every request goes to a path under stadium/{code}, with .json appended as the REST API
     /// requires.
     /// </summary>
-    static string Url(string code, string path) => $"{Fb.Db}/stadium/{code}/{path}.json";
+    static string Url(string code, string path) => $"{FirebaseService.DatabaseUrl}/stadium/{code}/{path}.json";
     static StringContent Json(JsonNode node) =>
         new(node.ToJsonString(), Encoding.UTF8, "application/json");
 

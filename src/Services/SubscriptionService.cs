@@ -90,7 +90,7 @@ public class SubscriptionService
             ActivePromoCode   = string.IsNullOrEmpty(promo) ? null : promo,
         };
 
-        if (DateTime.TryParse(expiry, out var parsed))
+        if (DateTime.TryParse(expiry, null, System.Globalization.DateTimeStyles.RoundtripKind, out var parsed))
             _current.ExpiryDate = parsed;
     }
 

@@ -29,8 +29,8 @@ public static class TamperReporter
             string deviceId = FirebaseService.GetOrCreateDeviceId();
 
             // اسم الطالب وكود الفصل ليظهرا للأدمن مع البلاغ.
-            string name = Preferences.Get("student_name", "");
-            string classCode = Preferences.Get("joined_class_code", "");
+            string name = Preferences.Get("class_student_name", "");
+            string classCode = Preferences.Get("class_joined_code", "");
 
             var payload = new Dictionary<string, object?>
             {
@@ -46,7 +46,7 @@ public static class TamperReporter
                 ["detectedAt"] = new Dictionary<string, string> { [".sv"] = "timestamp" },
                 ["appVersion"] = AppInfo.Current.VersionString,
             };
-            string url = "https://app-backend-default-rtdb.example/tamper_events/"
+            string url = FirebaseService.DbUrl + "tamper_events/"
                          + Uri.EscapeDataString(deviceId) + ".json";
 
             using var http = new HttpClient(new FirebaseAuthHandler());

@@ -24,7 +24,7 @@ public static class TeamAssemblyCheck
         /// wiring came from a version that kept no pin map). It does not
         /// count as an error.</summary>
         public bool Pending { get; set; }
-        public int Errors => Findings.Count(x => x.Level == FindingLevel.Error);
+        public int Errors => Findings.Count(x => x.Level == TeamFinding.Error);
     }
 
     public sealed class Result
@@ -175,8 +175,7 @@ public static class TeamAssemblyCheck
     private static Station CoderStation(List<CodeBlock>? source, CircuitPinMap? pins, long codeAt, long builderAt, long wiringAt)
     {
         var st = new Station { Key = "coder", Title = "الكود ↔ التوصيلات" };
-        // NoOp blocks are dropped first, so a program made only of NoOps counts as not sent.
-        var blocks = source?.Where(x => x.BlockType != CodeBlockType.NoOp).ToList();
+        var blocks = source?.ToList();
 
         if (blocks == null || blocks.Count == 0) { st.Findings.Add(TeamFinding.Err("الكود لسه ما اتبعتش.")); return st; }
         if (pins == null) { st.Pending = true; st.Findings.Add(TeamFinding.Note("بيتفحص على التوصيلات لما تتبعت.")); return st; }
@@ -330,7 +329,7 @@ public static class TeamAssemblyCheck
             F(TeamFinding.Note("في حساسات متوصّلة والكود مش بيقرا أي واحد منهم."));
 
         // The OK line is added only when nothing at error level came out of the checks above.
-        if (f.All(x => x.Level != FindingLevel.Error))
+        if (f.All(x => x.Level != TeamFinding.Error))
             f.Add(TeamFinding.Ok("كل الأطراف اللي الكود بيستخدمها متوصّلة صح."));
 
     }

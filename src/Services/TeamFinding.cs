@@ -2,6 +2,9 @@ namespace CylaRex.Services;
 
 public sealed class TeamFinding
 {
+    /// <summary>Level of a finding made by Err.</summary>
+    public const int Error = 2;
+
     public int Level { get; set; }
 
     public string Text { get; set; } = "";
@@ -10,5 +13,5 @@ public sealed class TeamFinding
 
     public static TeamFinding Note(string t) => new() { Level = 1, Text = t };
 
-    public static TeamFinding Err(string t)  => new() { Level = 2, Text = t };
+    public static TeamFinding Err(string t)  => new() { Level = Error, Text = t };
 }

@@ -82,7 +82,7 @@ public sealed class TeamService
     public string MyUid => FirebaseAuthService.Instance.Uid;
 
     private static string Url(string code, string path = "") =>
-        $"https://team-database.example/squads/{code}{(path.Length > 0 ? "/" + path : "")}.json";
+        $"{FirebaseService.DatabaseUrl}/squads/{code}{(path.Length > 0 ? "/" + path : "")}.json";
 
     private static StringContent Json(JsonNode n) =>
         new(n.ToJsonString(), Encoding.UTF8, "application/json");

@@ -34,7 +34,7 @@ public sealed class TeamService
     /// </summary>
     private static readonly HttpClient Http = new(new FirebaseAuthHandler()) { Timeout = TimeSpan.FromSeconds(8) };
 
-    private const string RtdbUrl = "https://your-project-default-rtdb.firebasedatabase.app";
+    private static string RtdbUrl => FirebaseService.DatabaseUrl;
     private const string PrefKey = "team_code";
     /// <summary>
     /// Holds 31 characters, with I, L, O, 0 and 1 absent, which gives 31^6 = 887,503,681 possible

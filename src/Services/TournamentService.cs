@@ -19,7 +19,7 @@ public class TournamentService
 
     public static TournamentService Instance { get; } = new();
     // ⚠️ الـ URL لازم يكون مطابق لـ FirebaseService (من غير / في الآخر)
-    private static string BaseUrl => "https://tournaments-rtdb.example";
+    private static string BaseUrl => FirebaseService.DatabaseUrl;
     private static readonly JsonSerializerOptions _json = new() { PropertyNameCaseInsensitive = true };
 
     // رقم نسخة التطبيق — من AssemblyMetadata (BuildNumber) + احتياط من AppInfo.

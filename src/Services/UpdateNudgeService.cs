@@ -31,8 +31,7 @@ public static class UpdateNudgeService
         {
             // The 10 second timeout keeps a slow network from holding the startup check open.
             using var http = new HttpClient(new FirebaseAuthHandler()) { Timeout = TimeSpan.FromSeconds(10) };
-            var json = await http.GetStringAsync(
-                "https://YOUR_FIREBASE_PROJECT-default-rtdb.asia-southeast1.firebasedatabase.app/app_update.json");
+            var json = await http.GetStringAsync(FirebaseService.DbUrl + "app_update.json");
             // The database answers a missing node with the literal text null, not an error, so
             // this is the unpublished case.
             if (json == "null") return;                                // node not published → no-op

@@ -1,8 +1,10 @@
+#if WINDOWS
 using Windows.Media.Capture;
 using Windows.Media.MediaProperties;
 using Windows.Media.Playback;
 using Windows.Storage;
 using Windows.Media.Core;
+#endif
 
 namespace CylaRex.Services;
 
@@ -11,11 +13,16 @@ namespace CylaRex.Services;
 /// MediaPlayer directly from the file path.</summary>
 public static class VoiceRecorderService
 {
+#if WINDOWS
     static MediaCapture? _capture;
     static MediaPlayer? _player;
     static string _path = "";
 
     public static bool IsSupported => true;
+#else
+    // Recording and playback use Windows media types only.
+    public static bool IsSupported => false;
+#endif
     public static bool IsRecording { get; private set; }
     public static bool IsPlaying { get; private set; }
 
@@ -39,6 +46,7 @@ public static class VoiceRecorderService
         // Only one capture may run at a time; a second start is refused rather than replacing the
         // live session.
         if (IsRecording) return false;
+#if WINDOWS
         try
         {
             var dir = Path.GetDirectoryName(path)!;
@@ -70,11 +78,15 @@ public static class VoiceRecorderService
             IsRecording = false;
             return false;
         }
+#else
+        return false;
+#endif
     }
 
     public static async Task<string?> StopAsync()
     {
         // Calling stop while idle is harmless and returns null.
+#if WINDOWS
         if (!IsRecording || _capture == null) return null;
         string? path = _path;
         // A failed stop yields null so callers never treat a possibly incomplete file as a
@@ -90,11 +102,15 @@ public static class VoiceRecorderService
             IsRecording = false;
         }
         return path;
+#else
+        return null;
+#endif
     }
 
     public static Task PlayAsync(string path)
     {
         StopPlayback();
+#if WINDOWS
         try
         {
             // A missing file is ignored silently; IsPlaying stays false.
@@ -108,11 +124,13 @@ public static class VoiceRecorderService
             player.Play();
         }
         catch { StopPlayback(); }
+#endif
         return Task.CompletedTask;
     }
 
     public static void StopPlayback()
     {
+#if WINDOWS
         try
         {
             // Errors during teardown are swallowed so the fields below are always reset.
@@ -121,6 +139,7 @@ public static class VoiceRecorderService
         }
         catch { }
         _player = null;
+#endif
         IsPlaying = false;
     }
 }

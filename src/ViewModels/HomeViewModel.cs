@@ -68,7 +68,7 @@ public class HomeViewModel : BaseViewModel
     public HomeViewModel(Action<string> navigate)
     {
         _navigate = navigate;
-        NavigateToSimulationCommand = new RelayCommand(() => _navigate("simulation"));
+        NavigateToSimulationCommand = new RelayCommand(() => _navigate("simulation2"));
         NavigateToTutorialsCommand  = new RelayCommand(() => _navigate("tutorials"));
         NavigateToChallengesCommand = new RelayCommand(() => _navigate("challenges"));
         NavigateToProjectsCommand   = new RelayCommand(() => _navigate("projects"));

@@ -65,7 +65,7 @@ public partial class ActivationPage : ContentPage
         AuthService auth = AuthService.Instance;
         ContentPage dest;
         if (!isOnboardingSeen)
-            dest = new OnboardingPage(showLoginAfter: true);
+            dest = new OnboardingPage(isFirstLaunch: true);
         else if (auth.IsLoggedIn && auth.IsRemembered)
             dest = new HomePage();
         else

@@ -74,6 +74,7 @@ public sealed class BlocklyEditorView : ContentView
     /// </summary>
     private async Task DropStaleCacheAsync()
     {
+#if WINDOWS
         if (_web.Handler?.PlatformView is not Microsoft.UI.Xaml.Controls.WebView2 wv2) return;
         var stamp = await EditorFilesStampAsync();
         if (Preferences.Default.Get("blockly_files", "") == stamp) return;
@@ -101,6 +102,7 @@ public sealed class BlocklyEditorView : ContentView
         // the next ready flushes them together with the saved load.
         _ready = false;
         core.Reload();
+#endif
     }
 
     private static async Task<string> EditorFilesStampAsync()
@@ -151,7 +153,11 @@ public sealed class BlocklyEditorView : ContentView
     {
         try
         {
+#if WINDOWS
             return new Windows.UI.ViewManagement.UISettings().TextScaleFactor;
+#else
+            return 1;
+#endif
         }
         catch { return 1; }
     }

@@ -3,6 +3,7 @@ using CylaRex.Models.Buddy;
 using CylaRex.Models.Structures;
 using CylaRex.Services;
 using CylaRex.Canvas.Buddy;
+using Microsoft.Maui.Controls.Shapes;
 
 namespace CylaRex.Views;
 
@@ -33,7 +34,7 @@ public partial class BuddyAdventurePage
         // notice the problem.
         if (!HasSensorFor(sense))
         {
-            var need = RoboCatalog.Get(Adventure.SenseCard(sense).Type);
+            var need = RoboCatalog.Get(Adventure.SenseCard(sense).Mount);
             // Back to the workshop to mount it.
             if (await DisplayAlertAsync(
                     $"بطلك محتاج {need.NameAr}",
@@ -130,7 +131,7 @@ public partial class BuddyAdventurePage
                 StrokeShape = new RoundRectangle { CornerRadius = 12 },
                 Padding = IsPhone ? new Thickness(9, 5) : new Thickness(12, 6),
                 Content = Fa.Row(aEmoji, aName, Colors.White,
-                                 IsPhone ? 11.5 : 13, compact: true),
+                                 IsPhone ? 11.5 : 13),
             };
             var capturedAct = act;
             var tap = new TapGestureRecognizer();
@@ -147,9 +148,9 @@ public partial class BuddyAdventurePage
         // nothing are no help on a page that has to be simple.
         if (!HasActuatorFor(act))
         {
-            var need = RoboCatalog.Get(Adventure.ActCard(act).Actuator!.Value);
+            var need = RoboCatalog.Get(Adventure.ActCard(act).NeedsMount!.Value);
             await DisplayAlertAsync($"محتاج {need.NameAr}",
-                $"عشان بطلك يقدر «{Adventure.ActCard(act).Name}» لازم يكون عنده {need.RealNameAr}.\n" +
+                $"عشان بطلك يقدر «{Adventure.ActCard(act).Idea}» لازم يكون عنده {need.RealNameAr}.\n" +
                 "ارجع لورشة البناء وركّبه!", "تمام");
             return;
         }

@@ -33,7 +33,7 @@ public partial class BuddyAdventurePage : ContentPage
                 HeroName = who, CharKind = sc, ProblemKind = sp,
                 Text = _mission.SuccessText,
             });
-            OpenStoryBook(who, sc, sp, lifted: false);
+            OpenStoryBook(who, sc, sp, fromAlbum: false);
             return;
         }
 

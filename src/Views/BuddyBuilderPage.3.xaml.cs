@@ -212,7 +212,7 @@ public partial class BuddyBuilderPage
     private bool HasEyes => Body.Components.Any(c => c.Type == MountType.Ultrasonic);
     private bool HasBuzzer => Body.Components.Any(c => c.Type == MountType.Buzzer);
     private bool HasLightSensor => Body.Components.Any(c => c.Type == MountType.Light);
-    private bool HasLamp => Body.Components.Any(c => c.Type is MountType.LedRed or MountType.LedGreen or MountType.Lamp);
+    private bool HasLamp => Body.Components.Any(c => c.Type is MountType.Led or MountType.RgbLed or MountType.Lamp);
 
     // ───── Energy & care: the hero lives off its battery ─────
 

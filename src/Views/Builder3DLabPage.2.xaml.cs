@@ -188,7 +188,7 @@ public partial class Builder3DLabPage : ContentPage
         // When the user accepts replacing the default box, OfferDropDefaultBoxAsync has already
         // sent, synced and saved, so returning here avoids doing it twice.
         if (await OfferDropDefaultBoxAsync(b)) return; // الاستبدال بيبعت المشروع لوحده
-        SendProject(selectBodyId: b.Id);
+        SendProject(placeBodyId: b.Id);
         SyncBodyControls();
         ScheduleSave();
     }
@@ -223,7 +223,7 @@ public partial class Builder3DLabPage : ContentPage
         // inside it.
         fresh.X = fresh.Z = 0; // نقعد تحت القلب: الكل في مكانه الصح جوّا علبته
         _selectedBodyId = fresh.Id;
-        SendProject(frame: true);
+        SendProject(resolve: true);
         SyncBodyControls();
         ScheduleSave();
         if (grew)
@@ -243,7 +243,7 @@ public partial class Builder3DLabPage : ContentPage
         _selectedBodyId = null;
         PickCard.IsVisible = false;
         SyncBodyControls();
-        SendProject(frame: true);
+        SendProject(resolve: true);
         ScheduleSave();
     }
 
@@ -280,8 +280,8 @@ public partial class Builder3DLabPage : ContentPage
             }
         }
         var p = EnclosureKit.Add(_project, type, hostId);
-        // Adding a motor reframes the view.
-        SendProject(p.Id, frame: type == "motor");
+        // Adding a motor asks the view to re-resolve the layout.
+        SendProject(p.Id, resolve: type == "motor");
         ScheduleSave();
     }
 
@@ -296,9 +296,6 @@ public partial class Builder3DLabPage : ContentPage
         PickDetails.IsVisible = _pickOpen;
         PickToggleGlyph.Text = _pickOpen ? "\uF077" : "\uF078"; // شفرون فوق / تحت
     }
-
-    EnclosurePart Selected =>
-        _project?.Parts.FirstOrDefault(p => p.Id == _selectedId);
 
     void ShowPick(bool bodyPicked)
     {
@@ -429,13 +426,13 @@ public partial class Builder3DLabPage : ContentPage
         // no heir happens without a prompt.
         if (ask.Length > 0 && !await DisplayAlertAsync("تشيل الجسم؟", ask,
                 "شيله", "إلغاء")) return;
-        // The view reframes only when an heir body received the electronics.
+        // The view re-resolves the layout only when an heir body received the electronics.
         var heirless = heir != null;
         EnclosureKit.RemoveBody(_project, b);
         _selectedBodyId = null;
         PickCard.IsVisible = false;
         SyncBodyControls();
-        SendProject(frame: heirless);
+        SendProject(resolve: heirless);
         ScheduleSave();
     }
 
@@ -458,10 +455,10 @@ public partial class Builder3DLabPage : ContentPage
             return;
         }
         var i = _issues[0];
-        var who = PartLabel(Str(i, "id"));
+        var who = PartKindName(Str(i, "id"));
         string msg = Str(i, "code") switch
         {
-            "overlap" => who + " و" + PartLabel(Str(i, "other")) + " راكبين على بعض — اسحب واحد فيهم بعيد.",
+            "overlap" => who + " و" + PartKindName(Str(i, "other")) + " راكبين على بعض — اسحب واحد فيهم بعيد.",
             "tooBig" => who + " أكبر من الوش اللي عليه — كبّر الجسم أو انقله لوش أكبر.",
             "outside" => who + " طالع برّه حدود الرسمة — اسحبه لجوّه الشكل.",
             "lid" => $"الغطا مش هيتقفل: {who} محتاج ارتفاع جوّه {Theme.Digits(i.GetProperty("need").GetInt32())} مم، والمتاح {Theme.Digits(i.GetProperty("have").GetInt32())} مم.",

@@ -6,6 +6,7 @@ using CylaRex.Engine;
 using CylaRex.Models.Structures;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Path = System.IO.Path;
 
 namespace CylaRex.Views;
 
@@ -103,7 +104,7 @@ public partial class Builder3DLabPage : ContentPage
         if (_demo) OnDemo();
         // The simulator page gets a circuit built from the project as it is now; later edits to
         // the enclosure do not reach an editor already open.
-        var proj = EnclosureCircuit.Build(_project).Project;
+        var proj = EnclosureCircuit.Build(_project).proj;
         var p = _project;
         await Navigation.PushAsync(new SimulationPage2(proj, "كود «" + p.Name + "»",
             (blocks, elseAdded) =>
@@ -121,7 +122,7 @@ public partial class Builder3DLabPage : ContentPage
     {
         // Setup blocks alone do not count as code; the label switches only when some other block
         // exists, matching the check in OnDemo.
-        bool has = _project?.CodeBlocks.Any(b => b.BlockType != BlockType.Setup) == true;
+        bool has = _project?.CodeBlocks.Any(b => b.BlockType != CodeBlockType.WhenRun) == true;
         if (_tools.TryGetValue("code", out var c))
             c.Text.Text = has ? "عدّل الكود" : "اكتب الكود";
     }
@@ -135,7 +136,7 @@ public partial class Builder3DLabPage : ContentPage
         if (!_demo) { StopRun(); return; }
         // With no real code there is no bridge or input panel; a 500 ms blink toggles every output
         // instead.
-        if (!_project.CodeBlocks.Any(b => b.BlockType != BlockType.Setup))
+        if (!_project.CodeBlocks.Any(b => b.BlockType != CodeBlockType.WhenRun))
         {
             // من غير كود — بس بيلمع على كل خرج كأنه كود موجود.
             ShowRunHint("مفيش كود لسه — ده تشغيل تجريبي. دوس «اكتب الكود» عشان تبرمج مشروعك.");
@@ -205,10 +206,10 @@ public partial class Builder3DLabPage : ContentPage
         {
             // Skip a part whose on/off is unchanged and whose level moved by less than 0.02, so
             // the 60 ms poll does not resend the same state every tick.
-            if (_sent.TryGetValue(id, out var prev) && prev.on == s.on &&
-                Math.Abs(prev.level - s.level) < 0.02f) continue;
+            if (_sent.TryGetValue(id, out var prev) && prev.On == s.On &&
+                Math.Abs(prev.Level - s.Level) < 0.02f) continue;
             _sent[id] = s;
-            Send(new JsonObject { ["cmd"] = "state", ["id"] = id, ["on"] = s.on, ["level"] = s.level });
+            Send(new JsonObject { ["cmd"] = "state", ["id"] = id, ["on"] = s.On, ["level"] = s.Level });
         }
     }
 
@@ -245,10 +246,10 @@ public partial class Builder3DLabPage : ContentPage
                         MinimumTrackColor = Theme.Led, ThumbColor = Theme.Led };
                     // The label shows the distance truncated to whole centimetres, while the
                     // bridge receives the exact slider value.
-                    sld.ValueChanged += (_, e) => { _bridge.SetEchoCm(part.Id, e.NewValue); lbl.Text = "مسافة الصدى: " + Theme.Digits((long)e.NewValue) + " سم"; };
+                    sld.ValueChanged += (_, e) => { _bridge.SetDistance(part.Id, (int)e.NewValue); lbl.Text = "مسافة الصدى: " + Theme.Digits((long)e.NewValue) + " سم"; };
                     // Set the bridge and label to the slider's starting value of 200 cm by hand,
                     // since ValueChanged does not fire for the initial value.
-                    _bridge.SetEchoCm(part.Id, 200); lbl.Text = "مسافة الصدى: " + Theme.Digits(200L) + " سم";
+                    _bridge.SetDistance(part.Id, 200); lbl.Text = "مسافة الصدى: " + Theme.Digits(200L) + " سم";
                     var row = new Microsoft.Maui.Controls.Grid { ColumnDefinitions = new ColumnDefinitionCollection { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) }, ColumnSpacing = 8 };
                     row.Add(lbl, 0, 0);
                     row.Add(sld, 1, 0);

@@ -1,7 +1,6 @@
 using CylaRex.Helpers;
 using CylaRex.Models;
 using CylaRex.Models.Structures;
-using CylaRex.Services.Profiles;
 using CylaRex.ViewModels;
 namespace CylaRex.Views;
 

@@ -61,12 +61,12 @@ public partial class Builder3DLabPage
             PresetHost.Add(gallery);
 
             // actions
-            SketchActions.Add(Tile("\uf2ea", "رجوع", Theme.Copper, Theme.CopperSoft, UndoShape).tile);
+            SketchActions.Add(Tile("\uf2ea", "رجوع", Theme.Copper, Theme.CopperSoft, UndoShape).Card);
             SketchActions.Add(Tile("\uf12d", "امسح", Theme.Copper, Theme.CopperSoft,
-                () => ShowSketchPreview(null, null)).tile);
-            _sketchCreate = Tile("\uf00c", "اعمله مجسم", Theme.Copper, Theme.CopperSoft, OnSketchCreate).tile;
+                () => ShowSketchPreview(null, null)).Card);
+            _sketchCreate = Tile("\uf00c", "اعمله مجسم", Theme.Copper, Theme.CopperSoft, OnSketchCreate).Card;
             SketchActions.Add(_sketchCreate);
-            SketchActions.Add(Tile("\uf00d", "إلغاء", Theme.Copper, Theme.CopperSoft, CloseSketch).tile);
+            SketchActions.Add(Tile("\uf00d", "إلغاء", Theme.Copper, Theme.CopperSoft, CloseSketch).Card);
 
             SelectSketchTool("free");
         }

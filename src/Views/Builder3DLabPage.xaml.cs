@@ -1,12 +1,11 @@
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using CylaRex.Canvas.View3D;
 using CylaRex.Engine;
 using CylaRex.Helpers;
-using CylaRex.Models.Profiles;
 using CylaRex.Models.Structures;
 using CylaRex.Services;
+using Microsoft.Maui.Controls.Shapes;
 
 namespace CylaRex.Views;
 
@@ -32,7 +31,7 @@ public partial class Builder3DLabPage : ContentPage
     // رموز الخامات والألوان والتبويبات.
     readonly Dictionary<string, Border> _materialChips = new(), _colorChips = new(), _tabs = new();
     // أدوات الشريط — كل واحدة زر يفتح لوحتها.
-    readonly Dictionary<string, (Label Glyph, Label Name)> _tools = new();
+    readonly Dictionary<string, (Label Glyph, Label Text)> _tools = new();
     Border _sketchCreate, _bodyDeleteTile;
 
     PointF _dragStart;
@@ -49,7 +48,7 @@ public partial class Builder3DLabPage : ContentPage
     // إظهار/إخفاء رموز الخانات.
     bool _labelsOn = true;
     // اخر قيمة اترسلت لكل خانة.
-    readonly Dictionary<string, (bool Held, float Value)> _sent = new();
+    readonly Dictionary<string, (bool On, float Level)> _sent = new();
     readonly CylaRex.Canvas.Project.SketchDrawable _sketch = new();
 
     EnclosurePart Selected => _project?.Parts.FirstOrDefault(p => p.Id == _selectedId);
@@ -169,7 +168,7 @@ public partial class Builder3DLabPage : ContentPage
         var three = DeviceInfo.Idiom == DeviceIdiom.Desktop && !wide;
         foreach (var r in new View[] { WRow, DRow, HRow })
         {
-            FlexLayout.SetBasis(r, new FlexBasis(three ? 0.3333f : 1f, true));
+            FlexLayout.SetBasis(r, new Microsoft.Maui.Layouts.FlexBasis(three ? 0.3333f : 1f, true));
             r.Margin = three ? new Thickness(0, 0, 14, 0) : new Thickness(0);
         }
     }

@@ -80,7 +80,7 @@ public partial class CaldeLixPage
         // Ghost paths and crash flags are both reset together so they stay the same length.
         _thinkScene.GhostPaths = Array.Empty<IReadOnlyList<P2>>();
         _thinkScene.GhostCrashed = Array.Empty<bool>();
-        _thinkScene.Robots = new[] { new ThinkMarker(p0, h0, withFanDice: false, glow: true) };
+        _thinkScene.Robots = new[] { new ThinkMarker(p0, h0, IsAi: false, ShowRays: true) };
         FitThinkView();
         ThinkView.Invalidate();
     }
@@ -253,7 +253,7 @@ public partial class CaldeLixPage
                 ? $"برافو! قاعدتك عدّت التلات ممرات في المحاولة رقم {_myTries}."
                 : $"عدّت {finished} من {results.Count} ممرات. دي المحاولة رقم {_myTries}. عدّل سطر أو ضيف سطر وجرّب تاني، أو شوف الذكاء الاصطناعي هيعمل إيه.";
             SoundService.PlayGentle();
-            if (ThinkCompareCard.IsVisible) RefreshThinkCompare();
+            if (ThinkCompareCard.IsVisible) RefreshThinkCompare(null);
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { CrashLogger.Write("CaldeLixPage.OnThinkTryRules", ex); }

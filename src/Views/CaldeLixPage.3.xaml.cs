@@ -33,8 +33,6 @@ public partial class CaldeLixPage : ContentPage
     private readonly List<(double, double)> _lossHistory = new();
     private int _thinkHomeIndex = -1;
     private int _signHomeIndex = -1;
-    private readonly List<CorridorExample> _drive = new();
-    private readonly List<P2> _drivePath = new();
     private double ColW = 124;
     private double BoxW = 112;
     private readonly TreeChartDrawable _treeEdges = new();
@@ -212,9 +210,9 @@ InitProgress(); IntroView.Completed += OnIntroCompleted;
         IntroAgainBtn.IsVisible = introDone;
         if (!introDone)
             IntroView.Load(CaldeLixIntro.For(introKey),
-                explorerClassic: level == CaldeLixLevel.Explorer,
-                mayReadEditable: ClassroomService.Instance.IsTeacher,
-                startText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
+                big: level == CaldeLixLevel.Explorer,
+                canSkip: ClassroomService.Instance.IsTeacher,
+                finishText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
 
         // اللوحة الصحيحة بس، وبنفس الترتيب اللي كانت قبل التمهيد
         ExplorerPanel.IsVisible = introDone && level == CaldeLixLevel.Explorer;
@@ -378,9 +376,9 @@ InitProgress(); IntroView.Completed += OnIntroCompleted;
     {
         if (_busy || _level is not CaldeLixLevel level) return;
         IntroView.Load(CaldeLixIntro.For(CaldeLixIntro.KeyOf(level)),
-            explorerClassic: level == CaldeLixLevel.Explorer,
-            mayReadEditable: true,
-            startText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
+            big: level == CaldeLixLevel.Explorer,
+            canSkip: true,
+            finishText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
         IntroView.IsVisible = true;
         IntroAgainBtn.IsVisible = false;
         // Hiding every panel at once is simpler than finding which one is showing;
@@ -420,6 +418,6 @@ InitProgress(); IntroView.Completed += OnIntroCompleted;
             MoveRobotTo(_scene.DistanceAt((float)p.X));
     }
 
-    private void OnTeachStop(object s, TappedEventArgs e) => Teach(teachStop: true);
-    private void OnTeachGo(object s, TappedEventArgs e) => Teach(teachStop: false);
+    private void OnTeachStop(object s, TappedEventArgs e) => Teach(stop: true);
+    private void OnTeachGo(object s, TappedEventArgs e) => Teach(stop: false);
 }

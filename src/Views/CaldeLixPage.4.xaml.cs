@@ -2,6 +2,7 @@ using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
 using CylaRex.Services;
 using PerceptronStep = CylaRex.CaldeLix.Engine.PerceptronStep;
+using ArduinoExporter = CylaRex.CaldeLix.Engine.ArduinoExporter;
 
 namespace CylaRex.Views;
 
@@ -67,7 +68,7 @@ public partial class CaldeLixPage : ContentPage
         // can satisfy both, so training would loop without end.
         var clash = Perceptron.FindContradictions(Data());
         return clash.Count > 0
-            ? "في مثالين على بعد " + MistakesChartDrawable.Digits(clash[0].x[0]) + " بيقولوا عكس بعض… الروبوت مش هيعرف يرضي الاتنين. شيل واحد منهم."
+            ? "في مثالين على بعد " + MistakesChartDrawable.Digits(clash[0].X[0]) + " بيقولوا عكس بعض… الروبوت مش هيعرف يرضي الاتنين. شيل واحد منهم."
             : null;
     }
 
@@ -113,7 +114,7 @@ public partial class CaldeLixPage : ContentPage
             _flowWall.Light(("a4", step.WasCorrect), ("a5", true), ("a6", n == 0));
 
             if (n == 0) { StatusLbl.Text = "الروبوت اتعلّم كل أمثلتك! جرّبه في المشهد."; SoundService.PlayGentle(); }
-            else if (!Perceptron.BestSplit1D(Data()).separable)
+            else if (!Perceptron.BestSplit1D(Data()).Separable)
                 StatusLbl.Text += "\nخلي بالك: مفيش خط واحد على الأرض يفصل أمثلتك، فمش هيوصل لصفر أخطاء.";
         }
 

@@ -20,7 +20,7 @@ public partial class CaldeLixPage
         // exactly the current set of examples.
         _ep.Reset();
         _ep.Train(_exExamples.Select(kv
-            => new BinaryExample(new[] { kv.Key }, kv.Value)).ToList(), epochs: 30);
+            => new BinaryExample(new[] { kv.Key }, kv.Value)).ToList(), maxEpochs: 30);
         // Counted only after training, so ShowStopTree and the progress dots see the new answer.
         _exAsked++;
         SetBusy(true);
@@ -205,7 +205,7 @@ public partial class CaldeLixPage
             cv.DrawLine(cx - r * 0.45f, cy, cx + r * 0.45f, cy);
         }
         else
-            KidTreeDrawable.Arrow(cv, cx, cy, r * 0.8f, up: true, ink);
+            KidTreeDrawable.Arrow(cv, cx, cy, r * 0.8f, right: true, ink);
     }
 
     void RefreshExplorer()
@@ -213,7 +213,7 @@ public partial class CaldeLixPage
         // With no examples yet there is no boundary to draw, whatever the untrained brain holds.
         _exScene.Boundary = _exExamples.Count == 0 ? null : _ep.Boundary1D;
         _exScene.Markers = _exExamples.Select(kv
-            => new FloorMarker(kv.Key, kv.Value)).ToList();
+            => new FloorMarker(kv.Key, kv.Value, false)).ToList();
         ExplorerView.Invalidate();
         for (int i = 0; i < _exDots.Count; i++)
         {

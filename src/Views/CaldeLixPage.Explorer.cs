@@ -4,7 +4,6 @@ using Microsoft.Maui.Graphics;
 using CylaRex.CaldeLix;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
-using CylaRex.CaldeLix.Shared;
 using CylaRex.Services;
 
 namespace CylaRex.Views;
@@ -12,12 +11,7 @@ namespace CylaRex.Views;
 // ثانياً — متفاعل: إنتي بتجربي، والروبوت ذاكر اللي علمتيه.
 public partial class CaldeLixPage
 {
-    private readonly ExplorerScene _exScene = new();
-    private readonly EpisodeMemory _ep = new();
-    private readonly List<Border> _exDots = new();
-
     private KidTreeView? _exStopTree;
-    private readonly List<KidExample> _exExamples = new();
 
     private void InitExplorer()
     {
@@ -36,7 +30,6 @@ public partial class CaldeLixPage
         ExplorerStart(false);
     }
 
-    private readonly List<int> _exQueue = new();
     private bool _exReversed;
 
     private void ExplorerStart(bool reversed)

@@ -3,7 +3,6 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
-using CylaRex.CaldeLix.Shared;
 using CylaRex.Services;
 
 namespace CylaRex.Views;
@@ -31,10 +30,10 @@ public partial class CaldeLixPage
     // ---------------- سواقة الروبوت بالأزرار ----------------
     private readonly List<CorridorExample> _drive = new();
     /// <summary>
-    /// Null until the first tap of a drive; every later tap in the same drive reuses it until a
+    /// Set at the first tap of a drive; every later tap in the same drive reuses it until a
     /// crash, the corridor end, a clear or a tree run sets _driving to false.
     /// </summary>
-    private ThinkRobot? _driver;
+    private ThinkRobot _driver;
     private bool _driving, _driveAnimating;
     private readonly List<P2> _drivePath = new();
 
@@ -120,7 +119,7 @@ public partial class CaldeLixPage
         _thinkScene.GhostCrashed = Array.Empty<bool>();
         // No limit, so the whole driven path is drawn instead of a partial replay.
         _thinkScene.PathLimit = int.MaxValue;
-        _thinkScene.Robots = new[] { new ThinkMarker(_driver!.Pos, _driver.Heading, false, showSonar: true) };
+        _thinkScene.Robots = new[] { new ThinkMarker(_driver!.Pos, _driver.Heading, false, ShowRays: true) };
         ThinkView.Invalidate();
     }
 
@@ -209,7 +208,7 @@ public partial class CaldeLixPage
             var shown = runs[Math.Max(0, _thinkTrack)];
             var track = CurrentThinkTrack;
             int lastSig = -1;
-            await PlayAsync([(shown.Path, true)], ct, onRobot: r =>
+            await PlayAsync([(shown.Path, true)], ct, onFrame: r =>
             {
                 var ids = tree.PathIds(r.Sense(track));
                 int sig = ids[^1];
@@ -286,7 +285,7 @@ public partial class CaldeLixPage
 
         foreach (FlowNode n in _treeFlow)
         {
-            var center = new Microsoft.Maui.Graphics.Point(Pos(n.Id), n.Y);
+            var center = new Microsoft.Maui.Graphics.Point(Pos(n.Id), n.Depth * LevelH);
             var stack = new VerticalStackLayout { Spacing = 1, VerticalOptions = LayoutOptions.Center, FlowDirection = FlowDirection.RightToLeft };
             if (n.IsLeaf)
             {
@@ -309,14 +308,14 @@ public partial class CaldeLixPage
             };
             _treeBoxes[n.Id] = box;
             ThinkTreeChart.Add(box);
-            AbsoluteLayout.SetLayoutBounds(box, new Rect(center.X - BoxW / 2, n.Y, BoxW, BoxH));
+            AbsoluteLayout.SetLayoutBounds(box, new Rect(center.X - BoxW / 2, n.Depth * LevelH, BoxW, BoxH));
 
             if (n.Parent >= 0)
             {
                 var badge = new Label { Text = n.YesBranch ? "أيوه" : "لأ", Style = (Style)Application.Current!.Resources["BodyText"], FontSize = 11, TextColor = Token("SilkscreenDim"), HorizontalTextAlignment = n.YesBranch ? TextAlignment.Start : TextAlignment.End };
                 ThinkTreeChart.Add(badge);
                 double bx = n.YesBranch ? center.X + 4 : center.X - 44;
-                AbsoluteLayout.SetLayoutBounds(badge, new Rect(bx, n.Y - 18, 40, 18));
+                AbsoluteLayout.SetLayoutBounds(badge, new Rect(bx, n.Depth * LevelH - 18, 40, 18));
             }
         }
 
@@ -345,7 +344,7 @@ public partial class CaldeLixPage
         double ox = (ThinkTreeChart.WidthRequest - leaves * ColW) / 2;
         double Pos(int i) => ox + _treeFlow[i].X * ColW + ColW / 2;
         _treeEdges.Edges = _treeFlow.Where(n => n.Parent >= 0)
-            .Select(n => (new PointF(Pos(n.Parent), _treeFlow[n.Parent].Y + BoxH), new PointF(Pos(n.Id), n.Y), path.Contains(n.Id))).ToList();
+            .Select(n => (new PointF((float)Pos(n.Parent), (float)(_treeFlow[n.Parent].Depth * LevelH + BoxH)), new PointF((float)Pos(n.Id), (float)(n.Depth * LevelH)), path.Contains(n.Id))).ToList();
         _treeLines.Invalidate();
     }
 

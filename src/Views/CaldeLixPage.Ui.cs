@@ -22,10 +22,10 @@ public partial class CaldeLixPage
             {
                 new FlowStep("a1", FlowKind.Start, "خد مثال من أمثلتك"),
                 new FlowStep("a2", FlowKind.Step,  "احسب: الأهمية × المسافة + الميل", "sum = w × d + b"),
-                new FlowStep("a3", FlowKind.Ask,   "المجموع أكبر من صفر؟", yes: "تخمينها «اقف»", no: "تخمينها «امشي»"),
-                new FlowStep("a4", FlowKind.Ask,   "التخمين زي المثال؟", yes: "مفيش تغيير", no: "صلّح الأهمية والميل"),
-                new FlowStep("a5", FlowKind.Ask,   "خلصت كل الأمثلة؟", yes: "عدّ الأخطاء", no: "المثال اللي بعده ↩ 1"),
-                new FlowStep("a6", FlowKind.Ask,   "ولا غلطة في الجولة؟", yes: "اتعلّم!", no: "جولة جديدة ↩ 1"),
+                new FlowStep("a3", FlowKind.Ask,   "المجموع أكبر من صفر؟", Yes: "تخمينها «اقف»", No: "تخمينها «امشي»"),
+                new FlowStep("a4", FlowKind.Ask,   "التخمين زي المثال؟", Yes: "مفيش تغيير", No: "صلّح الأهمية والميل"),
+                new FlowStep("a5", FlowKind.Ask,   "خلصت كل الأمثلة؟", Yes: "عدّ الأخطاء", No: "المثال اللي بعده ↩ 1"),
+                new FlowStep("a6", FlowKind.Ask,   "ولا غلطة في الجولة؟", Yes: "اتعلّم!", No: "جولة جديدة ↩ 1"),
             },
             "وانت بتدرّب أو بتجرّب، المربع المنوّر = الخطوة اللي بتحصل دلوقتي، والإجابة المنوّرة = الطريق اللي خده.");
 
@@ -36,23 +36,21 @@ public partial class CaldeLixPage
                 new FlowStep("l1", FlowKind.Start, "اقرا الحساسين: شمال ويمين (1 = شايف الخط)"),
                 new FlowStep("l2", FlowKind.Step, "خلية الموتور الشمال", "wL·L + wR·R + b"),
                 new FlowStep("l3", FlowKind.Step, "خلية الموتور اليمين", "wL·L + wR·R + b"),
-                new FlowStep("l4", FlowKind.Ask,  "مجموع كل خلية أكبر من صفر؟", yes: "الموتور يدور", no: "الموتور يقف"),
+                new FlowStep("l4", FlowKind.Ask,  "مجموع كل خلية أكبر من صفر؟", Yes: "الموتور يدور", No: "الموتور يقف"),
                 new FlowStep("l5", FlowKind.End,  "الفرق بين الموتورين = اللفة ↩ اقرا تاني"),
             },
-            "كل موتور ليه خلية لوحده، والاتنين بيشوفوا الحساسين.",
-            vertical: false);
+            "كل موتور ليه خلية لوحده، والاتنين بيشوفوا الحساسين.");
 
         _flowRules = new AiFlowView(
             "الروبوت بيقرا قاعدتك إزاي",
             new[]
             {
                 new FlowStep("r1", FlowKind.Start, "اقرا 3 حساسات: شمال، قدّام، يمين"),
-                new FlowStep("r2", FlowKind.Ask,   "السطر 1 بينطبق؟", yes: "نفّذ فعله", no: "السطر اللي بعده"),
-                new FlowStep("r3", FlowKind.Ask,   "أي سطر بعده بينطبق؟", yes: "نفّذ فعل أول واحد", no: "«وغير كده»"),
+                new FlowStep("r2", FlowKind.Ask,   "السطر 1 بينطبق؟", Yes: "نفّذ فعله", No: "السطر اللي بعده"),
+                new FlowStep("r3", FlowKind.Ask,   "أي سطر بعده بينطبق؟", Yes: "نفّذ فعل أول واحد", No: "«وغير كده»"),
                 new FlowStep("r4", FlowKind.End,   "اتحرّك نص لحظة ↩ اقرا تاني"),
             },
-            "أول سطر ينطبق من فوق هو اللي بيتنفّذ، فترتيب السطور بيفرق.",
-            vertical: false);
+            "أول سطر ينطبق من فوق هو اللي بيتنفّذ، فترتيب السطور بيفرق.");
 
         _flowEvolve = new AiFlowView(
             "التطوّر بيشتغل إزاي",
@@ -61,7 +59,7 @@ public partial class CaldeLixPage
                 new FlowStep("v1", FlowKind.Start, "جيل: 50 روبوت بقواعد مختلفة"),
                 new FlowStep("v2", FlowKind.Step,  "كل روبوت يسوق التلات ممرات"),
                 new FlowStep("v3", FlowKind.Step,  "رتّبهم: مين وصل أبعد"),
-                new FlowStep("v4", FlowKind.Ask,   "الأحسن عدّى التلات ممرات؟", yes: "دي قاعدته!", no: "نسخ بتغيير صغير ↩ 2"),
+                new FlowStep("v4", FlowKind.Ask,   "الأحسن عدّى التلات ممرات؟", Yes: "دي قاعدته!", No: "نسخ بتغيير صغير ↩ 2"),
             },
             "وانت بتدوس «سيبه يفكّر»، المربع المنوّر = الجيل فين دلوقتي.");
 
@@ -74,7 +72,7 @@ public partial class CaldeLixPage
                 new FlowStep("g3", FlowKind.Step,  "درجة لكل إشارة: وزن لكل مربع", "z = Σ w·x + b"),
                 new FlowStep("g4", FlowKind.Step,  "حوّل الدرجات لاحتمالات (softmax)"),
                 new FlowStep("g5", FlowKind.Ask,   "الأكبر هو الإجابة. طلعت صح؟",
-                             yes: "ارسم تاني", no: "دوس الاسم الصح ↩ يتدرّب"),
+                             Yes: "ارسم تاني", No: "دوس الاسم الصح ↩ يتدرّب"),
             },
             "لما ترسم أو تصحّح، المربع المنوّر = اللي بيحصل.");
 
@@ -86,7 +84,7 @@ public partial class CaldeLixPage
                 new FlowStep("d2", FlowKind.Step, "قيس الغلط",                         "L = (ŷ − y)²"),
                 new FlowStep("d3", FlowKind.Step, "احسب الميل: لو زوّدنا w، الغلط يزيد ولا يقل؟", "∂L/∂w"),
                 new FlowStep("d4", FlowKind.Step, "خطوة عكس الميل، حجمها η",            "w ← w − η · ∂L/∂w"),
-                new FlowStep("d5", FlowKind.Ask,  "الغلط صغير كفاية؟", yes: "اتعلّم", no: "كرّر ↩ 1"),
+                new FlowStep("d5", FlowKind.Ask,  "الغلط صغير كفاية؟", Yes: "اتعلّم", No: "كرّر ↩ 1"),
             },
             "كل «خطوة واحدة» = لفّة كاملة هنا. زي النزول من جبل في ضباب.");
 
@@ -100,8 +98,7 @@ public partial class CaldeLixPage
                 new FlowStep("n4", FlowKind.Step,  "احتمالات (softmax): امشي، اقف، لف"),
                 new FlowStep("n5", FlowKind.End,   "الأكبر = الفعل"),
             },
-            "التدريب بيظبط الأوزان على 80% من الأمثلة، والاختبار على 20% بيقول: حفظ ولا فهم؟",
-            vertical: false);
+            "التدريب بيظبط الأوزان على 80% من الأمثلة، والاختبار على 20% بيقول: حفظ ولا فهم؟");
 
         _flowPid = new AiFlowView(
             "دورة PID",
@@ -113,7 +110,7 @@ public partial class CaldeLixPage
                 new FlowStep("p4", FlowKind.Step,  "موتور يسرّع وموتور يبطّأ على قد التصحيح"),
                 new FlowStep("p5", FlowKind.End,   "كرّر بسرعة ↩ 1"),
             },
-            "ده قانون تحكّم ثابت، مش تعلّم من أمثلة.", vertical: false);
+            "ده قانون تحكّم ثابت، مش تعلّم من أمثلة.");
 
         // Each flow is built once and placed right after the card it explains. ThinkStage receives
         // two, one after its rules card and one after its scene card.
@@ -183,7 +180,7 @@ public partial class CaldeLixPage
             return;
         // Shared stages are reset to their non-neural placement before the visibility flags are
         // applied.
-        PlaceSharedStages(neuralUp: false);
+        PlaceSharedStages(engineer: false);
         WallStage.IsVisible = stage == 0;
         LineStage.IsVisible = stage == 1;
         CompareStage.IsVisible = stage == 2;

@@ -7,6 +7,7 @@ using Microsoft.Maui.Controls;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
 using CylaRex.Services;
+using ArduinoExporter = CylaRex.CaldeLix.Engine.ArduinoExporter;
 
 namespace CylaRex.Views;
 
@@ -113,16 +114,10 @@ public partial class CaldeLixPage
     /// <summary>One generation. Pure, so it runs on a thread.</summary>
     static (int passed, RuleSet best) EvolveOnce(RuleEvolution evo)
     {
-        // Scores must be written before Train, which reads them to choose the parents of the next
-        // generation.
-        foreach (var r in evo.Population)
-            r.Score = ThinkSim.Score(ThinkTrack.Training, r.Decide);
-        evo.Train();
+        // NextGeneration scores the population, keeps the best so far and breeds the next one.
+        evo.NextGeneration();
 
         var best = evo.Best;
-        // Prune edits the best rule in place before the pass count is taken. The count and the
-        // lines shown describe the pruned rule.
-        best.Prune(ThinkTrack.Training, ThinkTrack.Familiarize.Points);
         var passed = ThinkTrack.Training.Count(t => ThinkSim.Run(t, best.Decide).Finished);
         return (passed, best);
     }
@@ -172,8 +167,8 @@ public partial class CaldeLixPage
         string Short(RunResult r) => r.Finished ? "عدّى" : "وقف عند " + Pct(r.Percent);
         var g = CompareGrid();
         g.Add(Cell(name, header: false, dim: true), 0, 0);
-        g.Add(Cell(Short(mine)), 1, 0);
-        g.Add(Cell(Short(ai)), 2, 0);
+        g.Add(Cell(Short(mine), header: false), 1, 0);
+        g.Add(Cell(Short(ai), header: false), 2, 0);
         return g;
     }
 

@@ -2,6 +2,7 @@ using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
 using CylaRex.Helpers;
 using CylaRex.Services;
+using ArduinoExporter = CylaRex.CaldeLix.Engine.ArduinoExporter;
 
 namespace CylaRex.Views;
 

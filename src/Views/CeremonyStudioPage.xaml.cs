@@ -575,7 +575,7 @@ public partial class CeremonyStudioPage : ContentPage
         // Award bonus shows only for an untied single winner, since one line cannot belong to
         // several names.
         if (winners.Count == 1 && !string.IsNullOrWhiteSpace(entry.Award) && entry.SharedRank == 0)
-            stack.Add(BigLabel("🌟 " + TournamentPage.SplitAwardBonus(entry.Award).Bonus, 13, Gold));
+            stack.Add(BigLabel("🌟 " + TournamentPage.SplitAwardBonus(entry.Award).BonusChip, 13, Gold));
 
         return new Border
         {

@@ -1,7 +1,9 @@
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Input;
-using CylaRex.Canvas;
 using UiElement = Microsoft.UI.Xaml.UIElement;
+#endif
+using CylaRex.Canvas;
 
 namespace CylaRex.Views;
 
@@ -231,6 +233,7 @@ public class CircuitCanvasView : Microsoft.Maui.Controls.GraphicsView
         return System.MathF.Sqrt(dx*dx + dy*dy);
     }
 
+#if WINDOWS
     protected override void OnHandlerChanged()
     {
         base.OnHandlerChanged();
@@ -311,6 +314,7 @@ public class CircuitCanvasView : Microsoft.Maui.Controls.GraphicsView
         // Only a release of the middle button ends a middle-drag.
         if (!e.GetCurrentPoint(sender as UiElement).Properties.IsMiddleButtonPressed) { _midPanning = false; e.Handled = true; }
     }
+#endif
 
     protected override void OnSizeAllocated(double width, double height)
     {

@@ -11,11 +11,12 @@ using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using CylaRex.Canvas;
-using CylaRex.Controllers;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
+#if WINDOWS
 using Windows.UI.ViewManagement;
+#endif
 
 namespace CylaRex.Views;
 
@@ -36,10 +37,10 @@ public partial class SimulationPage2 : ContentPage
         foreach (var b in blocks) { yield return b; foreach (var d in AllBlocks(b.Children)) yield return d; foreach (var d in AllBlocks(b.ElseIfBranches)) yield return d; foreach (var d in AllBlocks(b.ElseChildren)) yield return d; }
     }
 
-    /// <summary>All unique variable names defined by the JSON-read and analog-read blocks.</summary>
+    /// <summary>All unique variable names defined by the variable and analog-read blocks.</summary>
     private IEnumerable<string> GetDefinedVariableNames() =>
         AllBlocks(_blocks)
-            .Where(b => b.BlockType is CodeBlockType.ReadSensorJson or CodeBlockType.ReadJsonArray or CodeBlockType.AnalogRead)
+            .Where(b => b.BlockType is CodeBlockType.SetVariable or CodeBlockType.ChangeVariable or CodeBlockType.AnalogRead)
             .Select(b => b.VariableName)
             .Where(n => !string.IsNullOrWhiteSpace(n))
             .Distinct();
@@ -165,7 +166,9 @@ public partial class SimulationPage2 : ContentPage
         entry.ClearButtonVisibility        = ClearButtonVisibility.Never;
         // The native WinUI TextBox exists only once the handler attaches. Its minimum width is
         // then cleared and its side padding cut to 2 so the field can shrink to fit the block.
+#if WINDOWS
         entry.HandlerChanged += (_, _) => { if (entry.Handler?.PlatformView is Microsoft.UI.Xaml.Controls.TextBox tb) { tb.MinWidth = 0; tb.Padding = new Microsoft.UI.Xaml.Thickness(2, tb.Padding.Top, 2, tb.Padding.Bottom); } };
+#endif
         entry.TextChanged += (_, e) =>
         {
             // Text that fails to parse (empty, a lone "-", letters, or beyond the int range) is

@@ -1,5 +1,4 @@
 using CylaRex.Services;
-using CylaRex.Views.Controls;
 using System.Text.Json;
 
 namespace CylaRex.Views;
@@ -55,11 +54,11 @@ public partial class ClassroomDashboardPage : ContentPage
     /// Builds the same label as CreateLabel; color must be a hex string accepted by Color.FromArgb,
     /// and text defaults to end alignment for right-to-left layout.
     /// </summary>
-    internal static Label CreateTextLabel(string text, string color, double size, bool bold = false, TextAlignment align = TextAlignment.End)
+    internal static Label CenterLabel(string text, string color, double size, bool bold = false, TextAlignment align = TextAlignment.End)
         => new() { Text = text, TextColor = Color.FromArgb(color), FontSize = size, FontAttributes = bold ? FontAttributes.Bold : FontAttributes.None, HorizontalTextAlignment = align, LineBreakMode = LineBreakMode.WordWrap };
     /// <summary>
     /// Builds the same label as CreateLabel, with word wrap so long Arabic text is not cut off.
     /// </summary>
-    internal static Label CreateInfoLabel(string text, string color, double size, bool bold = false, TextAlignment align = TextAlignment.End)
+    internal static Label Lbl(string text, string color, double size, bool bold = false, TextAlignment align = TextAlignment.End)
         => new() { Text = text, TextColor = Color.FromArgb(color), FontSize = size, FontAttributes = bold ? FontAttributes.Bold : FontAttributes.None, HorizontalTextAlignment = align, LineBreakMode = LineBreakMode.WordWrap };
 }

@@ -290,7 +290,7 @@ public partial class ClassroomDashboardPage
             if (shot is null) { await DisplayAlertAsync("تعذّر إنشاء الصورة", "أعد المحاولة", "حسناً"); return; }
             // The file name carries the time down to the minute, so a share made in the same
             // minute overwrites the earlier file in the cache.
-            var path = Path.Combine(FileSystem.CacheDirectory, $"ArdSim_daily_{DateTime.Now:yyyyMMdd_HHmm}.png");
+            var path = System.IO.Path.Combine(FileSystem.CacheDirectory, $"ArdSim_daily_{DateTime.Now:yyyyMMdd_HHmm}.png");
             // Both streams are disposed before sharing, so the PNG is fully written when the share
             // request reads it.
             await using (var stream = await shot.OpenReadAsync()) await using (var fs = File.Create(path)) await stream.CopyToAsync(fs);

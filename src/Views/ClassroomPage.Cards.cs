@@ -1,7 +1,6 @@
 using CylaRex.Helpers;
 using CylaRex.Models;
 using CylaRex.Services;
-using static CylaRex.Views.ClassroomUi;
 
 namespace CylaRex.Views;
 
@@ -123,7 +122,7 @@ public partial class ClassroomPage
         changeLevel.Tapped += async (_, _) => await ChangeClassLevelAsync(c, levelChip, levelLbl);
         levelChip.GestureRecognizers.Add(changeLevel);
 
-        var copyBtn = Sq("📋", "#0D2047", null);
+        var copyBtn = Btn("📋", "#0D2047", null);
         copyBtn.Clicked += async (_, _) =>
         {
             await Microsoft.Maui.ApplicationModel.DataTransfer.Clipboard.Default.SetTextAsync(c.Code);
@@ -135,13 +134,13 @@ public partial class ClassroomPage
         };
 
         // The analytics dashboard.
-        var dashBtn = Sq("📊", "#4BE6EC", null);
+        var dashBtn = Btn("📊", "#4BE6EC", null);
         dashBtn.Clicked += async (_, _) => await Navigation.PushAsync(new ClassroomDashboardPage(c));
 
-        var toggleBtn = Sq("👥", "#0D2047", null);
+        var toggleBtn = Btn("👥", "#0D2047", null);
 
         // Archive: hides the class and keeps its data. Asks first; restorable from the archive drawer.
-        var archBtn = Sq("📦", "#0D2047", "#8A9CC2");
+        var archBtn = Btn("📦", "#0D2047", "#8A9CC2");
 
         var studentsBox = new VerticalStackLayout
         {
@@ -199,7 +198,7 @@ public partial class ClassroomPage
         // Verification key — only on the qualify classes.
         if (ExamService.QualifyClasses.Contains(c.Code))
         {
-            var keyBtn = Sq("🔑", "#0D2047", null);
+            var keyBtn = Btn("🔑", "#0D2047", null);
             keyBtn.Clicked += async (_, _) => await GenerateQualifyCodesAsync(c, keyBtn);
             // Index 3 puts the key button after the students toggle and before archive, so archive
             // stays last; this relies on exactly four buttons being added above.
@@ -249,7 +248,7 @@ public partial class ClassroomPage
             // Name + code together, copied as one list.
             var sb = new System.Text.StringBuilder();
             sb.AppendLine($"أكواد النظري — {c.Name}");
-            // Rows are sorted by name so the pasted list reads alphabetically; the IsNew flag is
+            // Rows are sorted by name so the pasted list reads alphabetically; the New flag is
             // only used for the count below.
             foreach (var (name, code, _) in rows.OrderBy(r => r.Name))
                 sb.AppendLine($"{name}: {code}");
@@ -258,7 +257,7 @@ public partial class ClassroomPage
 
             // The message counts every row that has a code, with the new ones in brackets; for
             // example, 30 rows with 5 new reads "30 (5 new)".
-            var fresh = rows.Count(r => r.IsNew);
+            var fresh = rows.Count(r => r.New);
             var msg = $"{rows.Count} طالب عندهم أكواد ({fresh} جديد).\nالقائمة كلها اتنسخت — الصقها في جروب الفصل.";
             if (failed > 0) msg += $"\n\n⚠️ {failed} طالب ماتعملهمش كود (مشكلة اتصال) — اضغط 🔑 تاني.";
             // Students who already hold a code in another class are listed by name for the teacher

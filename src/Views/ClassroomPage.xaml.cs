@@ -13,34 +13,6 @@ public partial class ClassroomPage : ContentPage
     private bool _busy;
     private bool _archiveOpen;
 
-    private Border StudentCard;
-    private VerticalStackLayout JoinForm;
-    private Entry JoinCodeEntry;
-    private Entry StudentNameEntry;
-    private Button JoinBtn;
-    private VerticalStackLayout JoinedView;
-    private Label JoinedClassLbl;
-    private Label StudentNameLbl;
-    private Border MyRatingCard;
-    private Label MyRatingStarsLbl;
-    private Label MyRatingChallengeLbl;
-    private Label MyRatingCommentLbl;
-    private Label StudentProgressStatus;
-    private VerticalStackLayout StudentProgressList;
-    private Border TeacherCard;
-    private VerticalStackLayout TeacherActivateForm;
-    private Entry TeacherCodeEntry;
-    private Button ActivateTeacherBtn;
-    private VerticalStackLayout TeacherPanel;
-    private Button CopyTeacherCodeBtn;
-    private Label MyTeacherCodeLbl;
-    private Button RefreshInboxBtn;
-    private Label InboxEmptyLbl;
-    private VerticalStackLayout InboxList;
-    private Button CreateClassBtn;
-    private Entry ClassNameEntry;
-    private VerticalStackLayout MyClassesList;
-
     private readonly ClassroomService _svc = ClassroomService.Instance;
     private readonly List<Challenge> _allChallenges = ChallengeLibrary.GetAll();
     private readonly HashSet<string> _expanded = new();

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Networking;
-using QRCoder;
 using Application = Microsoft.Maui.Controls.Application;
 using Point = Microsoft.Maui.Graphics.Point;
 

@@ -306,6 +306,7 @@ namespace CylaRex.Views
             PaintCachedBanners();
             RefreshBannersAsync(false);
             HookConnectivity(true);
+            MaybeShowWhatsNewAsync();
         }
         protected override void OnDisappearing()
         {
@@ -472,7 +473,7 @@ namespace CylaRex.Views
         }
 
         async void OnGuideClicked(object sender, System.EventArgs e) =>
-            await OpenAsync(() => new OnboardingPage(isFirstTime: false), nameof(OnboardingPage));
+            await OpenAsync(() => new OnboardingPage(isFirstLaunch: false), nameof(OnboardingPage));
         async void OnStartSimulationClicked(object sender, System.EventArgs e) =>
             await OpenAsync(() => new SimulationPage2(), nameof(SimulationPage2));
         async void Button_Clicked(object sender, System.EventArgs e) =>

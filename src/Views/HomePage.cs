@@ -63,7 +63,7 @@ namespace CylaRex.Views
         catch { return false; } // السيرفر مش واصل → ابقِ اللي ظاهر (ماتمسحش)
     }
     async void OnSeasonBannerTapped(object? sender, TappedEventArgs e)
-        => await OpenAsync(() => new CylaRex.Views.LeaderboardPage(isSeason: true), "LeaderboardPage");
+        => await OpenAsync(() => new CylaRex.Views.LeaderboardPage(season: true), "LeaderboardPage");
 
     // ===== بانر الامتحان النظري (كود الطالب) =====
     async Task<bool> LoadExamBannerAsync()
@@ -205,12 +205,12 @@ namespace CylaRex.Views
 
     async void OnSubBannerTapped(object? sender, EventArgs e)
     {
-        await Navigation.PushModalAsync(new PaywallPage(isUpgrade: true));
+        await Navigation.PushModalAsync(new PaywallPage(manageMode: true));
         RefreshSubscriptionBanner();
     }
 
     async void OnLeaderboardTapped(object? sender, TappedEventArgs e)
-        => await OpenAsync(() => new CylaRex.Views.LeaderboardPage(isSeason: false), "LeaderboardPage");
+        => await OpenAsync(() => new CylaRex.Views.LeaderboardPage(season: false), "LeaderboardPage");
 
     async void OnCaldeLixTapped(object? sender, TappedEventArgs e)
     {
@@ -224,6 +224,43 @@ namespace CylaRex.Views
             return;
         }
         await OpenAsync(() => new CylaRex.Views.CaldeLixPage(), "CaldeLixPage");
+    }
+
+    // ما الجديد: مرة واحدة لكل إصدار، فوق الرئيسية بعد ما تستقر
+    bool _whatsNewChecked;
+
+    async Task MaybeShowWhatsNewAsync()
+    {
+        if (_whatsNewChecked || !WhatsNewPage.ShouldShow())
+            return;
+        _whatsNewChecked = true;
+
+        // Let the OnAppearing navigation settle before layering a modal over it.
+        await Task.Delay(900);
+        // لو خرج من الرئيسية في الأثناء متفرضش عليه العرض
+        if (Navigation.ModalStack.Count > 0 ||
+            Navigation.NavigationStack.LastOrDefault() != this)
+        {
+            _whatsNewChecked = false;
+            return;
+        }
+
+        try
+        {
+            await Navigation.PushModalAsync(new WhatsNewPage(async () =>
+            {
+                var project = new SimulationPage2();
+                await Navigation.PushAsync(project);
+                project.OpenBlocksSoon();
+            }));
+            // Only mark it read once it's actually on screen — if PushModalAsync
+            // throws, the modal never shows and the feature would vanish forever.
+            WhatsNewPage.MarkSeen();
+        }
+        catch (Exception ex)
+        {
+            CylaRex.Services.CrashLogger.Write("WhatsNew/show", ex);
+        }
     }
 
     async void OnDismissComingSoon(object? sender, EventArgs e)

@@ -47,7 +47,7 @@ public partial class MazeLabPage : ContentPage
 
         // الاتنين وقفوا — نقول كل واحد وقف ليه ونقفل.
         StatusLbl.Text = $"اتفقوا في {_agree} من {_decisions} قرار. " +
-            $"المبرمَج: {cav(a.Outcome)} · المتعلّم: {cav(b.Outcome)}.\n" +
+            $"المبرمَج: {OutcomeText(a.Outcome)} · المتعلّم: {OutcomeText(b.Outcome)}.\n" +
             ((_agree == _decisions && a.Outcome == b.Outcome)
                 ? "نفس السلوك، ومصدر مختلف: واحد كتبه إنسان، والتاني طلع من 36 رقم اتعلّمهم."
                 : "اختلفوا: الشبكة بتعرف اللي ورّيتهولها بس.");

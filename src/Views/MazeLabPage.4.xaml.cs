@@ -23,10 +23,10 @@ public partial class MazeLabPage : ContentPage
         var body = new VerticalStackLayout { Spacing = 8, Padding = new Thickness(16, 0, 16, 16), IsVisible = false };
         var chevron = new Label
         {
-            Style      = cs("IconGlyph"),
+            Style      = ResStyle("IconGlyph"),
             FontSize   = 14,
             Text       = "\uF078",
-            TextColor  = c(""),
+            TextColor  = ResColor("Mute"),
             VerticalOptions = LayoutOptions.Center,
         };
         var head = new Grid
@@ -41,13 +41,13 @@ public partial class MazeLabPage : ContentPage
         };
         head.Add(new Border
         {
-            Style = cs("IconChip"), WidthRequest = 36, HeightRequest = 36,
-            BackgroundColor = c("TealSoft"),
+            Style = ResStyle("IconChip"), WidthRequest = 36, HeightRequest = 36,
+            BackgroundColor = ResColor("TealSoft"),
             VerticalOptions = LayoutOptions.Center,
             Content = new Label
             {
-                Style = cs("IconGlyph"), FontSize = 15,
-                Text = "\uF51C", TextColor = c("Teal"),
+                Style = ResStyle("IconGlyph"), FontSize = 15,
+                Text = "\uF51C", TextColor = ResColor("Teal"),
             },
         }, 0, 0);
         head.Add(new VerticalStackLayout
@@ -55,8 +55,8 @@ public partial class MazeLabPage : ContentPage
             Spacing = 1, VerticalOptions = LayoutOptions.Center,
             Children =
             {
-                new Label { Style = cs("SectionTitle"), Text = "الشرح النظري" },
-                new Label { Style = cs("SilkLabel"), Text = "TEACHER · MAZE THEORY" },
+                new Label { Style = ResStyle("SectionTitle"), Text = "الشرح النظري" },
+                new Label { Style = ResStyle("SilkLabel"), Text = "TEACHER · MAZE THEORY" },
             },
         }, 1, 0);
         head.Add(chevron, 2, 0);
@@ -68,10 +68,10 @@ public partial class MazeLabPage : ContentPage
         };
         head.GestureRecognizers.Add(tap);
 
-        body.Children.Add(new BoxView { HeightRequest = 1, Color = c("TraceLine") });
+        body.Children.Add(new BoxView { HeightRequest = 1, Color = ResColor("TraceLine") });
         body.Children.Add(new Label
         {
-            Style    = cs("BodyText"), FontSize = 12.5,
+            Style    = ResStyle("BodyText"), FontSize = 12.5,
             Text     = "دروس تشرحها للطلاب قبل التجربة. اضغط على أي درس عشان يتفتح. الطلاب مش بيشوفوا التاب ده.",
         });
 
@@ -87,17 +87,17 @@ public partial class MazeLabPage : ContentPage
             foreach (var para in lesson.Paragraphs)
                 text.Children.Add(new Label
                 {
-                    Style = cs("BodyText"), FontSize = 14, TextColor = c(""), Text = para,
+                    Style = ResStyle("BodyText"), FontSize = 14, TextColor = ResColor("Ink"), Text = para,
                 });
             if (lesson.Formula != null)
                 text.Children.Add(new Border
                 {
-                    BackgroundColor = c("BoardRaised"), Stroke = (Brush)c("TraceLine"),
+                    BackgroundColor = ResColor("BoardRaised"), Stroke = (Brush)ResColor("TraceLine"),
                     StrokeShape = new RoundRectangle { CornerRadius = 10 },
                     Padding = new Thickness(12, 10),
                     Content = new Label
                     {
-                        Style = cs("MonoData"), FontSize = 13, TextColor = c(""),
+                        Style = ResStyle("MonoData"), FontSize = 13, TextColor = ResColor("Ink"),
                         FlowDirection = FlowDirection.LeftToRight,
                         HorizontalTextAlignment = TextAlignment.Center,
                         Text = lesson.Formula,
@@ -115,12 +115,12 @@ public partial class MazeLabPage : ContentPage
             };
             step.Add(new Border
             {
-                Style = cs("IconChip"), WidthRequest = 34, HeightRequest = 34,
-                BackgroundColor = c("BoardRaised"),
+                Style = ResStyle("IconChip"), WidthRequest = 34, HeightRequest = 34,
+                BackgroundColor = ResColor("BoardRaised"),
                 VerticalOptions = LayoutOptions.Center,
                 Content = new Label
                 {
-                    Style = cs("MonoData"), FontSize = 13, TextColor = c(""),
+                    Style = ResStyle("MonoData"), FontSize = 13, TextColor = ResColor("Ink"),
                     Text = mi.ToString(),
                     HorizontalOptions = LayoutOptions.Center,
                     VerticalOptions   = LayoutOptions.Center,
@@ -131,8 +131,8 @@ public partial class MazeLabPage : ContentPage
                 Spacing = 1, VerticalOptions = LayoutOptions.Center,
                 Children =
                 {
-                    new Label { Style = cs("TileTitle"), FontSize = 14.5, Text = lesson.Title },
-                    new Label { Style = cs("SilkLabel"), Text = lesson.Code },
+                    new Label { Style = ResStyle("TileTitle"), FontSize = 14.5, Text = lesson.Title },
+                    new Label { Style = ResStyle("SilkLabel"), Text = lesson.Code },
                 },
             }, 1, 0);
 
@@ -150,7 +150,7 @@ public partial class MazeLabPage : ContentPage
 
         MazeLessonsHost.Children.Add(new Border
         {
-            Style = cs("Surface"), Padding = 0,
+            Style = ResStyle("Surface"), Padding = 0,
             Content = new VerticalStackLayout { Spacing = 0, Children = { head, body } },
         });
     }

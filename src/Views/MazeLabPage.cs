@@ -191,7 +191,7 @@ public partial class MazeLabPage : ContentPage
                 // Total steps add the outbound and return legs.
                 FloodInfoLbl.Text = $"خطوات: {_ff.StepsToGoal + _ff.StepsBack} · عوائق اتشافت: {_ff.KnownInnerWalls}";
                 return true;
-            case FloodEvent.ArrivedGoal:
+            case FloodEvent.ReachedGoal:
                 _flowFlood?.Light(("f4", true));
                 SoundService.PlayGentle();
                 FloodPhaseLbl.Text = "الجولة 2: رجوع للبداية وهو بيستكشف";
@@ -200,7 +200,7 @@ public partial class MazeLabPage : ContentPage
                 // start the return round.
                 _running = false;
                 return false;
-            case FloodEvent.ArrivedStart:
+            case FloodEvent.ReachedStart:
                 FloodPhaseLbl.Text = "الجولة 3: جولة السرعة";
                 var len = _ff.KnownPathLength;
                 StatusLbl.Text = _ff.IsProvenShortest

@@ -1,3 +1,4 @@
+using Microsoft.Maui.Controls.Shapes;
 using CylaRex.Models;
 using CylaRex.Services;
 

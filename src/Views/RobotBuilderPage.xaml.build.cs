@@ -354,7 +354,7 @@ public partial class RobotBuilderPage
     {
         // Team progress is sent before leaving, so a send failure throws here and stops the
         // navigation.
-        if (_teamBar is not null) await _teamBar.SendAsync();
+        if (_teamBar is not null) await _teamBar.SendAsync(false);
         await Navigation.PushAsync(new RobotSimulationPage(_config, _challenge));
     }
 

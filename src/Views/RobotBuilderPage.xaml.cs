@@ -1,7 +1,6 @@
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using CylaRex.Canvas.Robot;
-using CylaRex.Generator;
 using CylaRex.Helpers;
 using CylaRex.Models.Robot;
 using CylaRex.Services;
@@ -305,7 +304,7 @@ public partial class RobotBuilderPage : ContentPage
     private static bool Fits(string type, SlotPosition pos) => type switch
     {
         "IR" or "Ultrasonic" or "QTR8" => RobotConfig.IsSensorSlot(pos),
-        "DcMotor" => pos is SlotPosition.MotorLeft or SlotPosition.MotorRight,
+        "DcMotor" => pos is SlotPosition.LeftWheel or SlotPosition.RightWheel,
         "ArduinoL298N" => pos is SlotPosition.Top,
         "CasterWheel" => pos is SlotPosition.Caster,
         _ => false,

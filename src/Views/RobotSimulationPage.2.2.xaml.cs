@@ -155,7 +155,7 @@ namespace CylaRex.Views
                 Name          = _challenge.TitleAr,
                 ChallengeId    = _challenge.Id,
                 ChallengeTitle = _challenge.TitleAr,
-                CodeBlocks     = _blocks.Where(b => b.BlockType != BlockType.Action).ToList(),
+                CodeBlocks     = _blocks.Where(b => b.BlockType != CodeBlockType.WhenRun).ToList(),
                 ElseAdded      = _elseAdded.ToList(),
                 ScreenshotPath = screenshotPath,
                 RobotConfig    = _config.Clone(),
@@ -312,7 +312,7 @@ namespace CylaRex.Views
 
         private void PrewarmCodeDrawer()
         {
-            Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(700), cci);
+            Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(700), PrimeCodeDrawer);
         }
 
         private async void OnToggleCodePanel(object? s, EventArgs e)
@@ -359,7 +359,7 @@ namespace CylaRex.Views
             if (_selectedIds.Count == 1)
             {
                 var loc = FindBlockLocation(_selectedIds.First(), _blocks);
-                if (loc != null && loc.Value.list[loc.Value.idx].BlockType != BlockType.Action)
+                if (loc != null && loc.Value.list[loc.Value.idx].BlockType != CodeBlockType.WhenRun)
                 {
                     ShowAddBlockPanel(loc.Value.list, loc.Value.idx + 1);
                     return;

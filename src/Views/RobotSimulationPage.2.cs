@@ -255,7 +255,7 @@ public partial class RobotSimulationPage
             // RebuildCodeUI.
             if (!insertAt && targetList == _blocks)
             {
-                if (newBlock.BlockType != CodeBlockType.Start)
+                if (newBlock.BlockType != CodeBlockType.WhenRun)
                     DynamicBlocks.Children.Add(WrapWithDragDrop(MakeBlockRow(newBlock), newBlock));
                 NotifyCodeModified();
             }
@@ -383,7 +383,7 @@ public partial class RobotSimulationPage
 
         // Only top-level blocks are drawn here, sorted by Order rather than list position, and
         // Start blocks never get a row.
-        foreach (var block in _blocks.Where(b => b.BlockType != CodeBlockType.Start).OrderBy(b => b.Order))
+        foreach (var block in _blocks.Where(b => b.BlockType != CodeBlockType.WhenRun).OrderBy(b => b.Order))
             DynamicBlocks.Children.Add(WrapWithDragDrop(MakeBlockRow(block), block));
 
         DynamicBlocks.BatchCommit();

@@ -189,7 +189,7 @@ public partial class RobotSimulationPage : ContentPage
         _view3d = new Canvas.Robot.Robot3DView("arena");
         Grid.SetColumn(_view3d.Web, 1);
         host.Children.Insert(arenaIndex + 1, _view3d.Web);
-        _view3d.SetRobot(_config);
+        _view3d.SetRobot(_config, false);
         _view3d.SetArena(_arena);
         // The handler does nothing in 2D. _posePending allows at most one queued pose push, and it
         // is cleared before the state is read, so an invalidation during the push queues a fresh
@@ -275,8 +275,6 @@ public partial class RobotSimulationPage : ContentPage
     { _follow3D = !_follow3D; _view3d?.SetFollow(_follow3D); ApplyArena3D(); }
 
     // ── Toolbar ──────────────────────────────────────────────────────
-
-    enum RunVisual { Idle, Running, Continue }
 
     /// <summary>
     /// RunBtn.Text also serves as state: OnLiveTick looks for "CONTINUE", so renaming that label

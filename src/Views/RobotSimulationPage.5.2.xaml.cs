@@ -368,6 +368,7 @@ public partial class RobotSimulationPage : ContentPage
         // while the clipboard holds a block.
         FlyoutBase.SetContextFlyout(view, menu);
 
+#if WINDOWS
         // The WinUI element exists only once a handler is attached, so the right-tap hook has to
         // wait for HandlerChanged.
         view.HandlerChanged += (_, _) =>
@@ -387,6 +388,7 @@ public partial class RobotSimulationPage : ContentPage
                 if (_clipboardBlock != null) menu.Add(pasteItem);
             };
         };
+#endif
     }
 
     // ═══════════════════════════════════════════════════════════════════════
@@ -466,7 +468,7 @@ public partial class RobotSimulationPage : ContentPage
     {
         // Setup blocks are kept; every other top-level block is removed, and nested blocks go with
         // their parents.
-        _blocks.RemoveAll(b => b.BlockType != BlockType.Setup);
+        _blocks.RemoveAll(b => b.BlockType != CodeBlockType.WhenRun);
         // Else-state and selection are cleared too, so no else section or selected id is left
         // pointing at a removed block.
         _elseAdded.Clear();

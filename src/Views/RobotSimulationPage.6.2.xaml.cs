@@ -81,7 +81,7 @@ public partial class RobotSimulationPage : ContentPage
         // Pre-select the slot matching the block's CURRENT pins (switching
         // from an old project/hardware carries whatever the block defaulted
         // to — usually sensor 0 — so fall back to index 0 if no match).
-        int current = usSlots.FindIndex(s => _config.PinsFor(s.Position).Trig == block.UltrasonicTrigPin);
+        int current = usSlots.FindIndex(s => _config.PinsFor(s.Position).UsTrig == block.UltrasonicTrigPin);
         // FindIndex returns -1 when no installed slot uses the block's trig pin; index 0 is chosen
         // then so the picker never starts without a selection.
         pk.SelectedIndex = current >= 0 ? current : 0;
@@ -312,7 +312,7 @@ public partial class RobotSimulationPage : ContentPage
     private void OnExportArduino(object sender, EventArgs e)
     {
         _exportedCode = ArduinoExporter.Export(_blocks,
-            hardware: _config.Hardware);
+            robot: _config.Hardware);
         ExportCodeLbl.Text  = _exportedCode;
         ExportOverlay.IsVisible = true;
     }

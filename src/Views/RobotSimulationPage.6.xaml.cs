@@ -45,7 +45,7 @@ public partial class RobotSimulationPage : ContentPage
 		{
 			// For example, a Setup with no children yields false, a Forever with one child yields
 			// true, and any other block yields true even when empty; null Children counts as zero.
-			bool container = b.BlockType == CodeBlockType.Setup || b.BlockType == CodeBlockType.Forever;
+			bool container = b.BlockType == CodeBlockType.WhenRun || b.BlockType == CodeBlockType.Forever;
 			return !container || (b.Children?.Count ?? 0) > 0;
 		});
 

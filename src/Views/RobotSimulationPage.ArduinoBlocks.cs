@@ -229,7 +229,7 @@ public partial class RobotSimulationPage
         // If the block's trigger pin matches no ultrasonic sensor currently fitted in a sensor
         // slot, rebind it to the first such sensor's pins, or to D11/D12 when none is fitted. This
         // runs on every rebuild, so removing a sensor silently repoints blocks that used it.
-        if (!realSensors.Any(s => _config.PinsFor(s.Position).trig == block.UltrasonicTrigPin))
+        if (!realSensors.Any(s => _config.PinsFor(s.Position).UsTrig == block.UltrasonicTrigPin))
         {
             if (first != null)
             {
@@ -257,7 +257,7 @@ public partial class RobotSimulationPage
         g.Add(Lbl("📏 read distance", "#44DDDD", true), 1, 0);
         g.Add(Lbl("sensor:"), 2, 0);
         g.Add(UsSensorPicker(block), 3, 0);
-        g.Add(Lbl("→ ULTRASONIC", "#44DDDD"), 4, 0);
+        g.Add(Lbl("→ ULTRASONIC", "#44DDDD", false), 4, 0);
         g.Add(DeleteBtn(block), 5, 0);
         border.Content = g;
         return border;

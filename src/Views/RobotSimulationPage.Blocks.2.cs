@@ -91,8 +91,8 @@ public partial class RobotSimulationPage : ContentPage
     }
 
     static bool IsContainerBlock(CodeBlock b) =>
-        b.BlockType is CodeBlockType.If or CodeBlockType.Repeat or CodeBlockType.While
-                     or CodeBlockType.DoWhile or CodeBlockType.DefineFunction;
+        b.BlockType is CodeBlockType.If or CodeBlockType.For or CodeBlockType.While
+                     or CodeBlockType.Forever or CodeBlockType.DefineFunction;
 
     CodeBlock DeepCopy(CodeBlock src)
     {
@@ -301,7 +301,7 @@ public partial class RobotSimulationPage : ContentPage
         // AnalogRead also stores into VariableName, so its name counts as defined. Blank names are
         // dropped, and Distinct keeps the first occurrence in tree order.
         return AllBlocks(_blocks)
-            .Where(b => b.BlockType == CodeBlockType.DefineVariable ||
+            .Where(b => b.BlockType == CodeBlockType.SetVariable ||
                         b.BlockType == CodeBlockType.ChangeVariable ||
                         b.BlockType == CodeBlockType.AnalogRead)
             .Select(b => b.VariableName)
@@ -364,7 +364,7 @@ public partial class RobotSimulationPage : ContentPage
         // Key = pin name, Value = that module's short slot label.
         var irMap        = _config.Slots
             .Where(s => s.ComponentType == "IR" && !s.IsFixed && RobotConfig.IsSensorSlot(s.Position))
-            .GroupBy(s => _config.PinsFor(s.Position).Pin)
+            .GroupBy(s => _config.PinsFor(s.Position).IrRc)
             .ToDictionary(g => g.Key, g => SlotShortLabel(g.First().Position));
         var digitalOptions = ArduinoUno.DigitalPinNames
             .Select(p => irMap.TryGetValue(p, out var irLabel) ? p + "  (IR@" + irLabel + ")" : p)

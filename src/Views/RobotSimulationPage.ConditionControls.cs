@@ -14,6 +14,7 @@ using CylaRex.Models.Robot;
 using Microsoft.Maui.Graphics;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using Color = Microsoft.Maui.Graphics.Color;
+using Button = Microsoft.Maui.Controls.Button;
 
 namespace CylaRex.Views;
 
@@ -66,6 +67,52 @@ public partial class RobotSimulationPage
         // second condition, with no separate toggle code.
         extrasHost.SetBinding(View.IsVisibleProperty, new Binding("IsVisible", source: extrasGrid));
         Button? addCondBtn = null;
+        // One extra condition: AND/OR toggle, pin, operator, value and a remove button, all
+        // writing straight into the term.
+        View MakeExtraRow(ConditionTerm t)
+        {
+            var slot = new ContentView { Content = ConditionValueControl(block, _ => t.Pin, _ => t.Op,
+                _ => t.State, (_, v) => t.State = v, _ => t.Value, (_, v) => t.Value = v),
+                HorizontalOptions = LayoutOptions.Fill };
+            var row = new Grid
+            {
+                ColumnDefinitions = {
+                    new ColumnDefinition(4), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(76),
+                    new ColumnDefinition(50), new ColumnDefinition(GridLength.Star), new ColumnDefinition(40),
+                    new ColumnDefinition(30)
+                },
+                ColumnSpacing = 5
+            };
+            var join = new Button { Text = t.LogicOp == LogicOperator.Or ? "OR" : "AND", BackgroundColor = Theme.BoardRaised,
+                TextColor = Color.FromArgb(accentColor), FontSize = 11, FontAttributes = FontAttributes.Bold,
+                CornerRadius = 6, HeightRequest = 28, Padding = 0 };
+            join.Clicked += (_, _) =>
+            {
+                t.LogicOp = t.LogicOp == LogicOperator.Or ? LogicOperator.And : LogicOperator.Or;
+                join.Text = t.LogicOp == LogicOperator.Or ? "OR" : "AND";
+                NotifyCodeModified();
+            };
+            row.Add(join, 1, 0);
+            row.Add(ConditionPinPicker(block, _ => t.Pin, (_, v) => t.Pin = v, slot, _ => t.Op, _ => t.State,
+                (_, v) => t.State = v, _ => t.Value, (_, v) => t.Value = v), 2, 0);
+            row.Add(OperatorPicker(block, _ => t.Op, (_, v) => t.Op = v, slot, _ => t.Pin, _ => t.State,
+                (_, v) => t.State = v, _ => t.Value, (_, v) => t.Value = v), 3, 0);
+            row.Add(slot, 4, 0);
+            var del = DeleteButtonShell();
+            del.Clicked += (_, _) =>
+            {
+                block.ExtraConditions.Remove(t);
+                extrasHost.Children.Remove(row);
+                RefreshAddCondButton();
+                NotifyCodeModified();
+            };
+            row.Add(del, 6, 0);
+            return row;
+        }
+        void RefreshAddCondButton()
+        {
+            if (addCondBtn != null) addCondBtn.IsEnabled = block.ExtraConditions.Count < 4;
+        }
         // Rows are built only for conditions already stored on the block; later ones are added by
         // the button's handler.
         foreach (var t2 in block.ExtraConditions) extrasHost.Children.Add(MakeExtraRow(t2));
@@ -218,8 +265,8 @@ public partial class RobotSimulationPage
         // BindVariablePicker gets the pin list and three delegates that read the block, write the
         // block, and format each entry for display.
         BindVariablePicker(pinPicker, pins,
-            getter: () => getter(block),
-            setter: p =>
+            current: () => getter(block),
+            onPick: p =>
             {
                 // The pin is stored first, so the rebuilt value control below already sees the new
                 // pin.
@@ -228,7 +275,7 @@ public partial class RobotSimulationPage
                     valueSlot.Content = ConditionValueControl(block, getter, opGetter, stateGetter, stateSetter, valGetter, valSetter);
                 NotifyCodeModified();
             },
-            display: p =>
+            label: p =>
             {
                 // Display lookups run in order: IR pins get their slot label appended, then
                 // ultrasonic options, and anything else goes to LinePinLabel.

@@ -29,17 +29,6 @@ public partial class RobotSimulationPage : ContentPage
     private bool _noRoomDraft;
     private const int MaxRoomDrafts = 6;
 
-    private sealed class PracticeRun
-    {
-        public string Code, Squad, TeamName, MyName, RoomName;
-        public int Seed;           // the maze seed currently being driven
-        public int Tries;          // runs started in this room
-        public int Ticks;          // 20-second polls so far
-        public StadiumMaze? Pending; // a newer maze, held until I stop driving
-        public IDispatcherTimer? Poll;
-        public bool Polling;
-    }
-
     // A team-practice room, or null when this is a normal simulation.
     private PracticeRun? _practice;
 
@@ -277,6 +266,6 @@ public partial class RobotSimulationPage : ContentPage
         if (p == null) return;
         if (p.Pending != null) PracticeApplyPendingMaze();   // latest maze before driving
         p.Tries++;
-        _ = PracticeActAsync(start: true);
+        _ = PracticeActAsync(addRuns: 1);
     }
 }

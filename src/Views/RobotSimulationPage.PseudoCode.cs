@@ -62,7 +62,7 @@ public partial class RobotSimulationPage
         };
         r1.Add(AccentBar("#E3B341"), 0, 0);
         r1.Add(Lbl("🔀 map", "#E3B341", true), 1);
-        r1.Add(AllPinPicker(block, b => b.MapSourcePin, (b, v) => b.MapSourcePin = v, null, excludeOutput: false), 2);
+        r1.Add(AllPinPicker(block, b => b.MapSourcePin, (b, v) => b.MapSourcePin = v, null, readsValue: false), 2);
         r1.Add(Lbl("from"), 3);
         r1.Add(NumberEntry(block.MapFromLow, v => block.MapFromLow = v, "#2A1F00"), 4);
         r1.Add(Lbl("–"), 5);
@@ -97,7 +97,7 @@ public partial class RobotSimulationPage
         r2.Add(Lbl("–"), 3);
         r2.Add(NumberEntry(block.MapToHigh, v => block.MapToHigh = v, "#2A1F00"), 4);
         r2.Add(Lbl("→"), 5);
-        r2.Add(AllPinPicker(block, b => b.MapTargetPin, (b, v) => b.MapTargetPin = v, null, excludeOutput: false), 6);
+        r2.Add(AllPinPicker(block, b => b.MapTargetPin, (b, v) => b.MapTargetPin = v, null, readsValue: false), 6);
         root.Children.Add(r2);
 
         f.Content = root;

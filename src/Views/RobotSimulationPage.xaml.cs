@@ -22,36 +22,6 @@ namespace CylaRex.Views;
 
 public partial class RobotSimulationPage : ContentPage
 {
-    // ── تحدّي «تدريب مجموعة» (من بيت الفريق) ──
-    private sealed class PracticeRun
-    {
-        public string Code = "";     // لوحة الفريق
-        public string Squad = "";    // مجموعة الطالب
-        public string TeamName = ""; // فريق الطالب
-        public string MyName = "";   // باسم الطالب
-        public int Tries;            // محاولاته «قبل أقوى»
-        public int Seed;
-        public string RoomName = "";
-        public string AckFile = "";  // بصمة «وصل» لو القائد فتح اللعبة أونلاين
-        // 📊 تقرير النشاط اللحظي — أثناء الجلسة كلها
-        public int Runs;             // محاولاته المكتملة المحفوظة
-        /// <summary>
-        /// Only values above zero count as a known start; PracticeActAsync replaces -1 or 0 with
-        /// the current time on the first successful upload.
-        /// </summary>
-        public long First = -1;      // بداية أول محاولة (ms) — -1 = لسه ما اتعرفش
-        public bool ActLoaded;       // العدّاد اتقري من الكلاود
-        /// <summary>
-        /// Runs added while an upload is awaiting collect here, and the sending loop picks them up
-        /// on its next pass.
-        /// </summary>
-        public int PendingRuns;      // دفعات لسه بتروح
-        /// <summary>
-        /// Allows one sender at a time; PracticeActAsync tries it with a zero timeout, so a second
-        /// caller only adds to PendingRuns and returns at once.
-        /// </summary>
-        public System.Threading.SemaphoreSlim ActLock = new(1, 1);
-    } 
     /// <summary>
     /// Reports one goal time with the tries counted since the last report. Tries is read and zeroed
     /// before the await, so tries made during the upload count toward the next report; non-positive
@@ -74,7 +44,7 @@ public partial class RobotSimulationPage : ContentPage
             err == null ? "#3FB950" : "#F0BB5C", 4000);
     }
     // ⚡ تقرير نشاط فوري: المحاولات اللي لسه ما اتبعتتش بتروح في دفعة واحدة.
-    private async Task PracticeActAsync(int addRuns)
+    private async Task PracticeActAsync(int addRuns = 0)
     {
         // The run is captured so that the loop ends if _practice is replaced or cleared during any
         // await (ReferenceEquals check).
@@ -168,7 +138,7 @@ public partial class RobotSimulationPage : ContentPage
                 // only when rejoining the remembered room on the first attempt. Otherwise the user
                 // is prompted for it.
                 var acct = await StadiumLink.MySquadAsync();
-                var squad = acct?.Squad;
+                var squad = acct?.Name;
                 if (Window == null) return;
                 if (squad == null && remembered != null && attempt == 0)
                 {
@@ -312,11 +282,11 @@ public partial class RobotSimulationPage : ContentPage
             draft = JsonSerializer.Deserialize<RoomDraft>(File.ReadAllText(path));
         }
         catch { return false; }
-        if (draft == null || !HasRealCode(draft.Blocks)) return false;
-        if (CodeSig(draft.Blocks, draft.ElseAdded) == CodeSig(_blocks, _elseAdded)) return false;
+        if (draft == null || !HasMeaningfulBlocks(draft.Blocks)) return false;
+        if (DraftSignature(draft.Blocks, draft.ElseAdded) == DraftSignature(_blocks, _elseAdded)) return false;
         // The user is asked only when the current editor holds real code. Declining saves the
         // current code over the stored draft, so the room keeps what is on screen.
-        if (HasRealCode(_blocks))
+        if (HasMeaningfulBlocks(_blocks))
         {
             var pick = await DisplayActionSheetAsync("فيه كود محفوظ من تدريبكم في الغرفة دي",
                 null, null, "حمّل كود الغرفة", "خلّي الكود الحالي");
@@ -579,7 +549,7 @@ public partial class RobotSimulationPage : ContentPage
         // Sends only when the page has been removed, not when it is merely covered; the send is
         // fire-and-forget so navigation is not delayed.
         if (_teamBar != null && !Navigation.NavigationStack.Contains(this))
-            _ = _teamBar.SendAsync();
+            _ = _teamBar.SendAsync(false);
     }
 
     // ---- Code drawer ----

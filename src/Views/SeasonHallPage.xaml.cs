@@ -81,7 +81,7 @@ public partial class SeasonHallPage : ContentPage
         labels.Children.Add(Title(season.Title, 16));
         // PinLtr keeps the date range left-to-right inside the right-to-left page so the dates and
         // arrow are not reordered.
-        labels.Children.Add(PinLtr(Mono(Span(season), SilkscreenFaint, 11)));
+        labels.Children.Add(Mono(Span(season), SilkscreenFaint, 11).PinLtr());
         Grid.SetColumn(labels, 0);
         head.Children.Add(labels);
 

@@ -227,10 +227,10 @@ public partial class SimulationPage2 : ContentPage
     bool UsesNanoOnlyPins()
     {
         // In code mode the user's editor text is scanned as written. Otherwise the blocks are
-        // exported with adaptToBoard set to true.
+        // exported.
         string code = _codeMode
             ? _codeText
-            : ArduinoExporter.Export(_blocks, _engine.IsButtonOnGround, adaptToBoard: true);
+            : ArduinoExporter.Export(_blocks, _engine.IsButtonOnGround);
         // A null export is treated as empty text, which gives false. The word boundaries match
         // "A6" or "A7" as whole tokens, so "A60" or "A7x" do not count.
         return System.Text.RegularExpressions.Regex.IsMatch(code ?? "", @"\bA[67]\b");
@@ -242,11 +242,11 @@ public partial class SimulationPage2 : ContentPage
     /// boards carry them.</summary>
     bool UsesMegaOnlyPins()
     {
-        // The export targets the Mega with adaptToBoard set to false, so high pin numbers in the
-        // blocks stay in the text where the regex can see them.
+        // The export targets the Mega, so high pin numbers in the blocks stay in the text where
+        // the regex can see them.
         string code = _codeMode
             ? _codeText
-            : ArduinoExporter.Export(_blocks, _engine.IsButtonOnGround, adaptToBoard: false, forBoard: BoardKind.Mega);
+            : ArduinoExporter.Export(_blocks, _engine.IsButtonOnGround, board: BoardKind.Mega);
         // The first alternative catches the analog names A8 to A15. The second catches a pinMode,
         // digitalWrite, digitalRead or analogWrite call whose first argument is 14 to 53. For
         // example, "digitalWrite(22, HIGH)" matches through [2-4][0-9], while "digitalWrite(54"
@@ -329,7 +329,7 @@ public partial class SimulationPage2 : ContentPage
             // type first appears in Components.
             if (!seen.Add(t)) continue;                              // one card per type
             if (_compPhotoMap.TryGetValue(t, out var info))
-                PhotoStripPanel.Children.Add(BuildPhotoCard(info.photo, info.label));
+                PhotoStripPanel.Children.Add(BuildPhotoCard(info.Photo, info.Label));
         }
         // The hint label appears both for an empty canvas and for a canvas whose components have
         // no mapped photos.

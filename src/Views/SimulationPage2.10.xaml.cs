@@ -55,18 +55,18 @@ public partial class SimulationPage2
         // can bind to any of the three colour pins without knowing which property it edits.
         header.Add(PwmPinPicker(
             block,
-            get: b => b.RgbRedPin,
-            set: (b, v) => b.RgbRedPin = v), 3, 0);
+            getter: b => b.RgbRedPin,
+            setter: (b, v) => b.RgbRedPin = v), 3, 0);
         header.Add(Lbl("G:", "#66FF88"), 4, 0);
         header.Add(PwmPinPicker(
             block,
-            get: b => b.RgbGreenPin,
-            set: (b, v) => b.RgbGreenPin = v), 5, 0);
+            getter: b => b.RgbGreenPin,
+            setter: (b, v) => b.RgbGreenPin = v), 5, 0);
         header.Add(Lbl("B:", "#6688FF"), 6, 0);
         header.Add(PwmPinPicker(
             block,
-            get: b => b.RgbBluePin,
-            set: (b, v) => b.RgbBluePin = v), 7, 0);
+            getter: b => b.RgbBluePin,
+            setter: (b, v) => b.RgbBluePin = v), 7, 0);
         // Column 8 is left empty on purpose: its Star width takes up the spare space and pushes
         // the delete button in column 9 to the right edge.
         header.Add(DeleteBtn(block), 9, 0);
@@ -153,13 +153,12 @@ public partial class SimulationPage2
         };
         header.Add(AccentBar("#E3B341"), 0, 0);
         header.Add(Lbl("🔀 map", "#E3B341", bold: true), 1, 0);
-        // Both pin pickers on this card pass getModeSrc as null and differ only in the property
-        // they bind and in the isTarget flag.
+        // The source picker also offers the readable analog sources; the target picker does not.
         header.Add(AllPinPicker(
             block,
-            get: b => b.MapSourcePin,
-            set: (b, v) => b.MapSourcePin = v,
-            getModeSrc: null, isTarget: true), 2, 0);
+            getter: b => b.MapSourcePin,
+            setter: (b, v) => b.MapSourcePin = v,
+            analogSource: true), 2, 0);
         header.Add(Lbl("from"), 3, 0);
         // The bounds are stored exactly as typed, with no clamp and no ordering check. A reversed
         // pair such as from 0–1023 to 255–0 is kept as entered, and so is a pair where low equals
@@ -207,13 +206,11 @@ public partial class SimulationPage2
         row2.Add(NumberEntry(block.MapToHigh,
             v => { block.MapToHigh = v; }, "#2A1F00", true), 4, 0);
         row2.Add(Lbl("→"), 5, 0);
-        // The target picker writes MapTargetPin. It is built the same way as the source picker,
-        // with isTarget set to false.
+        // The target picker writes MapTargetPin.
         row2.Add(AllPinPicker(
             block,
-            get: b => b.MapTargetPin,
-            set: (b, v) => b.MapTargetPin = v,
-            getModeSrc: null, isTarget: false), 6, 0);
+            getter: b => b.MapTargetPin,
+            setter: (b, v) => b.MapTargetPin = v), 6, 0);
         // The source row and the destination row are added in reading order, so the card reads top
         // to bottom as one statement.
         col.Children.Add(row2);
@@ -323,18 +320,18 @@ public partial class SimulationPage2
         // the new wiring.
         row.Add(PwmPinPicker(
             block,
-            get: b => b.MotorEnaPin,
-            set: (b, v) => { b.MotorEnaPin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 2, 0);
+            getter: b => b.MotorEnaPin,
+            setter: (b, v) => { b.MotorEnaPin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 2, 0);
         row.Add(Lbl("IN1"), 3, 0);
         row.Add(PinPicker(
             block,
-            get: b => b.MotorIn1Pin,
-            set: (b, v) => { b.MotorIn1Pin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 4, 0);
+            getter: b => b.MotorIn1Pin,
+            setter: (b, v) => { b.MotorIn1Pin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 4, 0);
         row.Add(Lbl("IN2"), 5, 0);
         row.Add(PinPicker(
             block,
-            get: b => b.MotorIn2Pin,
-            set: (b, v) => { b.MotorIn2Pin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 6, 0);
+            getter: b => b.MotorIn2Pin,
+            setter: (b, v) => { b.MotorIn2Pin = v; CodeBlock.ResolveMotorReferences(_blocks); }), 6, 0);
         // The pin row comes after the header, so the motor's name field sits above its three pins.
         col.Children.Add(row);
 

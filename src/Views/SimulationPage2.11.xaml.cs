@@ -15,9 +15,6 @@ using Microsoft.Maui.Media;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using AppTheme = CylaRex.Helpers.Theme;
-using DColors = CylaRex.Helpers.DifficultyColors;
-using UiColors = CylaRex.Helpers.UiColors;
-using ArdMessageBox = CylaRex.Views.ArdDialog;
 
 namespace CylaRex.Views;
 

@@ -13,9 +13,7 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using Microsoft.Maui.Controls.Shapes;
 using QRCoder;
-using CylaRex.Auth;
 using CylaRex.Canvas;
-using CylaRex.CodeGen.Cpp;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
@@ -88,8 +86,8 @@ namespace CylaRex.Views
         /// <summary>Blocks that contain child lists — a paste target by body.</summary>
         private static bool IsContainerBlock(CodeBlock b) => b.BlockType switch
         {
-            CodeBlockType.If or CodeBlockType.ForLoop or CodeBlockType.While
-                or CodeBlockType.DoWhile or CodeBlockType.DefineFunction => true,
+            CodeBlockType.If or CodeBlockType.For or CodeBlockType.While
+                or CodeBlockType.Forever or CodeBlockType.DefineFunction => true,
             _ => false,
         };
 

@@ -15,12 +15,10 @@ using System.Threading.Tasks;
 using System;
 using System.Linq;
 using CylaRex.Engine;
-using CylaRex.Drawing;
 using CylaRex.Models;
 using CylaRex.Models.Components;
 using CylaRex.Services;
 using CylaRex.Helpers;
-using CylaRex.Services.Export;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Platform;
 using System.Net.Http;
@@ -385,6 +383,7 @@ public partial class SimulationPage2 : ContentPage
 
         HookTopBarWheelScroll();
 
+#if WINDOWS
         // The remaining setup needs the WinUI window behind the page. Without it, the closing
         // hook, the key handlers and the tip toast are all skipped.
         var winUI = (this.Window)?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
@@ -403,6 +402,7 @@ public partial class SimulationPage2 : ContentPage
         // Show quick start toast (not during a challenge)
         if (_classChallenge == null)
             _ = ShowTipToastAsync();
+#endif
     }
 
     // The top toolbar is wider than the screen and scrolls horizontally only,
@@ -425,6 +425,7 @@ public partial class SimulationPage2 : ContentPage
 
     private void AttachTopBarWheel()
     {
+#if WINDOWS
         // If the native view does not exist yet, this returns; a later HandlerChanged or Loaded
         // event calls it again.
         if (TopBar?.Handler?.PlatformView is not Microsoft.UI.Xaml.UIElement native) return;
@@ -448,8 +449,10 @@ public partial class SimulationPage2 : ContentPage
         native.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerWheelChangedEvent, _topBarWheelHnd);
         native.AddHandler(Microsoft.UI.Xaml.UIElement.PointerWheelChangedEvent,
                           _topBarWheelHnd, handledEventsToo: true);
+#endif
     }
 
+#if WINDOWS
     /// <summary>
     /// Hooks the AppWindow Closing event at most once, because a non-null _closingHandler means the
     /// hook is already in place. The AppWindow is found through the native window handle and its
@@ -585,6 +588,7 @@ public partial class SimulationPage2 : ContentPage
             || e.Key == Windows.System.VirtualKey.RightControl)
             _ctrlDown = false;
     }
+#endif
 
 
     private async void OnSaveProject(object s, EventArgs e) => await SaveProjectAsync();
@@ -652,8 +656,8 @@ public partial class SimulationPage2 : ContentPage
     private async Task<bool> SaveProjectAsync(bool showToast = true)
     {
         // Asks for a name only for an untitled project that has parts. An empty or cancelled
-        // answer keeps "Untitled".
-        if (_currentProject.Name == "Untitled" && _controller.Components.Count > 0)
+        // answer keeps the default name "مشروع جديد".
+        if (_currentProject.Name == "مشروع جديد" && _controller.Components.Count > 0)
         {
             string? name = await SafeDisplayPromptAsync(
                 "حفظ المشروع", "اختر اسماً للمشروع:", "مشروعي الجديد", 60, Keyboard.Text);
@@ -717,7 +721,7 @@ public partial class SimulationPage2 : ContentPage
     private async void OnExportCopy(object sender, EventArgs e)
     {
         // The button shows a confirmation for 1.5 seconds and then its normal label again.
-        await DataTransfer.Clipboard.Default.SetTextAsync(_exportedCode);
+        await Clipboard.Default.SetTextAsync(_exportedCode);
         ExportCopyBtn.Text = "✅ تم النسخ!";
         await Task.Delay(1500);
         ExportCopyBtn.Text = "📋 نسخ الكود";

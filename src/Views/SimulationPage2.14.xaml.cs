@@ -469,7 +469,7 @@ namespace CylaRex.Views {
             _isDirty = false; // ما فيش حاجة بيخسرها — ما يعطلش الرجوع
             // The end time is converted to local time and formatted as hour, minutes and AM/PM
             // marker in the ar-EG culture, then passed through Theme.Digits.
-            string when = Theme.Digits(held.Value.ends.ToLocalTime().ToString(
+            string when = Theme.Digits(held.Value.end.ToLocalTime().ToString(
                 "h:mm tt", new System.Globalization.CultureInfo("ar-EG")));
             await SafeAlertAsync("🔒 المحاكي مقفول أثناء البطولة",
                 $"بطولة «{held.Value.title}» شغالة دلوقتي لحد الساعة " +

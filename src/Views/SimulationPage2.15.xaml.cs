@@ -137,6 +137,7 @@ public partial class SimulationPage2 : ContentPage
         CylaRex.Services.ScreenshotGuard.Disable(this);
         // Without a native WinUI window the key handlers cannot be removed, so that step is
         // skipped.
+#if WINDOWS
         var win = (this.Window)?.Handler?.PlatformView as Microsoft.UI.Xaml.Window;
         if (win is not null)
         {
@@ -153,5 +154,6 @@ public partial class SimulationPage2 : ContentPage
             _closingHandler = null;
             _appWindow = null;
         }
+#endif
     }
 }

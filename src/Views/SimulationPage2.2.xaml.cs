@@ -12,9 +12,9 @@ using CylaRex.Models.Robot;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Canvas;
-using CylaRex.Data;
 using CylaRex.Services;
 using CylaRex.Models.Components;
+using Button = Microsoft.Maui.Controls.Button;
 using System.Timers;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Graphics.Text;
@@ -176,7 +176,7 @@ namespace CylaRex.Views
                         {
                             on = _engine.GetWebValue(name) != 0;
                             b.BackgroundColor = on ? Theme.Teal : Theme.BoardRaised;
-                            b.TextColor = on ? Theme.DeviceText : Theme.Silkscreen;
+                            b.TextColor = on ? Theme.BoardDeep : Theme.Silkscreen;
                         }
                         // Must run before the click handler is attached: it paints the starting
                         // colours and gives on a value.
@@ -308,7 +308,7 @@ namespace CylaRex.Views
 
             // ── Wire controller & simulation ──────────────────────
             _controller = new CanvasController(_engine);
-            _controller.DeleteRequested += component => DeleteComponentWithAnimation(component);
+            _controller.DeleteRequested += ConfirmDeleteSelected;
             _controller.PinChoiceRequested += OnPinChoiceRequested;
             CircuitCanvas.Attach(_controller);
             // Native pin-tap pipeline → the controller's existing empty-pin menu

@@ -12,8 +12,8 @@ using CylaRex.Canvas;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
-using CylaRex.Models.Boards;
 using CylaRex.Models.Components;
+using Button = Microsoft.Maui.Controls.Button;
 using CylaRex.Services;
 
 namespace CylaRex.Views;

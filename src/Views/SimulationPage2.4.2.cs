@@ -1,9 +1,7 @@
-using CylaRex.Controls;
 using CylaRex.Canvas;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
-using CylaRex.Serial;
 using CylaRex.Services;
 
 namespace CylaRex.Views;
@@ -358,21 +356,21 @@ public partial class SimulationPage2 : ContentPage
             var active = challenge.ExpectedBehaviorByInputs.Count == 0 && challenge.ExpectedBehaviorActive.Count > 0
                 ? TraceBlocks(true, true, true, null, none) : null;
             var gamepad = challenge.ExpectedBehaviorByGamepad
-                .Select(kv => (DecodeTraceText(kv.Key), DecodeTraceList(kv.Value))).ToList();
+                .Select(kv => (kv.Value, TraceBlocks(false, true, true, kv.Key, none))).ToList();
             return GradeAcrossScenarios(challenge, passive, active, gamepad).Match;
         }
         var trace = TraceBlocks(false, detTrace, motorTrace, null, null);
-        bool passiveMatch = CircuitChallengeEvaluator.CompareBehavior(DecodeTraceList(challenge.ExpectedBehavior), trace).Match;
+        bool passiveMatch = CircuitChallengeEvaluator.CompareBehavior(challenge.ExpectedBehavior, trace).Match;
         bool activeMatch = challenge.ExpectedBehaviorActive.Count == 0
             || CircuitChallengeEvaluator.CompareBehavior(
-                DecodeTraceList(challenge.ExpectedBehaviorActive),
-                TraceBlocks(active: true, true, motorTrace)).Match;
+                challenge.ExpectedBehaviorActive,
+                TraceBlocks(inputsActive: true, true, motorTrace)).Match;
         // All() is true for an empty set, so a challenge with no gamepad behavior passes this
         // part.
         bool gamepadMatch = challenge.ExpectedBehaviorByGamepad.All(kv =>
             CircuitChallengeEvaluator.CompareBehavior(
-                DecodeTraceList(kv.Value),
-                TraceBlocks(active: false, detTrace, motorTrace, kv.Key is "A" or "B" ? kv.Key : null)).Match);
+                kv.Value,
+                TraceBlocks(inputsActive: false, detTrace, motorTrace, kv.Key is "A" or "B" ? kv.Key : null)).Match);
         return passiveMatch && activeMatch && gamepadMatch;
     }
     /// <summary>

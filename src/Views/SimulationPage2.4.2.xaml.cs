@@ -388,10 +388,10 @@ public partial class SimulationPage2 : ContentPage
         {
             // البطولة: تحديث التحدّي جوّاها بدل ما ينزل تحدّي جديد.
             var tsvc = TournamentService.Instance;
-            // The tournament is re-fetched with forceRefresh so the edit is applied to the current
+            // The tournament (drafts included) is re-fetched so the edit is applied to the current
             // server copy; if the active tournament for this level is a different one, saving
             // stops rather than overwriting it.
-            var current = await tsvc.GetActiveTournamentAsync(forceRefresh: true, levelOverride: level);
+            var current = await tsvc.GetActiveTournamentAsync(true, level);
             if (current is null || current.Id != tournament.Id)
             {
                 await DisplayAlertAsync("تعذّر الحفظ", "مش لاقي البطولة دي على السيرفر — يا إما النت فاصل، يا إما اتحذفت أو اتبدّلت ببطولة جديدة.\nتعديلاتك لسه على الكانفاس.", "حسناً");

@@ -12,7 +12,6 @@ using CylaRex.Canvas;
 using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
-using CylaRex.Platforms;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Dispatching;
@@ -239,11 +238,11 @@ public partial class SimulationPage2 : ContentPage
         var thisCts = new CancellationTokenSource();
         _cts = thisCts;
 
-        // PinState blocks are skipped, the rest run in ascending Order, and blocks whose
+        // The start block is skipped, the rest run in ascending Order, and blocks whose
         // ToInstruction gives null produce no instruction. The Cast only narrows the type after
         // those nulls are removed.
         var instructions = _blocks
-            .Where(b => b.BlockType != BlockType.PinState)
+            .Where(b => b.BlockType != CodeBlockType.WhenRun)
             .OrderBy(b => b.Order)
             .Select(b => b.ToInstruction())
             .Where(i => i != null)
@@ -313,7 +312,7 @@ public partial class SimulationPage2 : ContentPage
         ClearHighlight();
         SetMascotSimRunning(false);
         // Clears the scope trace and redraws it empty, so the next run starts on a blank scope.
-        _oscDrawable.Reset();
+        _oscDrawable.Reset(0);
         OscView.Invalidate();
         SetFullscreen(false);
         UpdateFloatCtrlDodge();
@@ -338,7 +337,7 @@ public partial class SimulationPage2 : ContentPage
         _cts = thisCts;
 
         var instructions = _blocks
-            .Where(b => b.BlockType != BlockType.PinState)
+            .Where(b => b.BlockType != CodeBlockType.WhenRun)
             .OrderBy(b => b.Order)
             .Select(b => b.ToInstruction())
             .Where(i => i != null)

@@ -46,7 +46,7 @@ public partial class SimulationPage2
             used = await TournamentService.Instance.SpendHelpAsync(cc.Id, tid, used);
             if (_helpBtn != null) _helpBtn.Text = HelpButtonText(used);
 
-            await ValidateClassChallengeAsync(showHelp: true);
+            await ValidateClassChallengeAsync(helpOnly: true);
         }
         finally { _validatingChallenge = false; }
     }

@@ -74,7 +74,7 @@ public partial class SimulationPage2 : ContentPage
         // Polarity failures are failed items whose text contains either the reversed-polarity
         // phrase or the direct-power phrase. This count picks the red summary and splits the error
         // count in the report.
-        int polarity = items.Count(x => !x.Ok && (x.Item.Contains("قطبية مقلوبة") || x.Item.Contains("موصل لطاقة مباشرة")));
+        int polarity = items.Count(x => !x.Ok && (x.Label.Contains("قطبية مقلوبة") || x.Label.Contains("موصل لطاقة مباشرة")));
 
         await AiScanOverlay.FadeTo(0, 220, Easing.CubicIn);
         AiScanOverlay.IsVisible = false;
@@ -137,7 +137,7 @@ public partial class SimulationPage2 : ContentPage
         var items  = BuildWireCheckItems();
         int total  = items.Count;
         int passed = items.Count(x => x.Ok);
-        int polarity = items.Count(x => !x.Ok && (x.Item.Contains("قطبية مقلوبة") || x.Item.Contains("موصل لطاقة مباشرة")));
+        int polarity = items.Count(x => !x.Ok && (x.Label.Contains("قطبية مقلوبة") || x.Label.Contains("موصل لطاقة مباشرة")));
         PopulateWireCheckOverlay(items, total, passed, polarity);
         WireCheckOverlay.IsVisible = true;
     }
@@ -273,11 +273,11 @@ public partial class SimulationPage2 : ContentPage
             .Where(w => !w.Ok)
             .Select(w => new AnalysisIssue
             {
-                Icon        = w.Item.Contains("قطبية") ? "🔴" : "❌",
-                TitleAr     = CleanWireLabel(w.Item),
-                ExplanationAr = GetCircuitExplanation(w.Item),
+                Icon        = w.Label.Contains("قطبية") ? "🔴" : "❌",
+                TitleAr     = CleanWireLabel(w.Label),
+                ExplanationAr = GetCircuitExplanation(w.Label),
                 FixAr       = string.IsNullOrWhiteSpace(w.Hint) ? "💡 تحقق من التوصيلات" : "💡 " + w.Hint,
-                Severity    = w.Item.Contains("قطبية") ? IssueSeverity.Error : IssueSeverity.Warning,
+                Severity    = w.Label.Contains("قطبية") ? IssueSeverity.Error : IssueSeverity.Warning,
                 Category    = IssueCategory.Circuit,
             })
             .ToList();

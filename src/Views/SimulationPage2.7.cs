@@ -11,6 +11,7 @@ using CylaRex.Helpers;
 using CylaRex.Models;
 using CylaRex.Models.Components;
 using Microsoft.Maui.Controls.Shapes;
+using Button = Microsoft.Maui.Controls.Button;
 
 namespace CylaRex.Views;
 
@@ -109,7 +110,7 @@ public partial class SimulationPage2
         // four-way picker, whatever the operator.
         if (pin == "LINE_SIDE")
             return LineSidePicker(block, valGetter, valSetter);
-        if (!analogSrc && op is ConditionOperator.Eq or ConditionOperator.Neq)
+        if (!analogSrc && op is ConditionOperator.Equal or ConditionOperator.NotEqual)
             return StatePicker(block, stateGetter, stateSetter);
 
         // LINE_POS is the signed line position; the others are
@@ -157,7 +158,7 @@ public partial class SimulationPage2
         var active   = Color.FromArgb(accentColor);
         var btn = new Button
         {
-            Text = LogicOpLabel(block.LogicOp), BackgroundColor = block.LogicOp == LogicOperator.None ? inactive : active,
+            Text = LogicOperatorSymbol(block.LogicOp), BackgroundColor = block.LogicOp == LogicOperator.None ? inactive : active,
             TextColor = Colors.White, FontSize = 11, FontAttributes = FontAttributes.Bold,
             CornerRadius = 6, WidthRequest = 36, HeightRequest = 28, Padding = 0
         };
@@ -168,7 +169,7 @@ public partial class SimulationPage2
             block.LogicOp    = block.LogicOp == LogicOperator.None ? LogicOperator.And
                              : block.LogicOp == LogicOperator.And  ? LogicOperator.Or
                              : (block.ExtraConditions.Count > 0 ? LogicOperator.And : LogicOperator.None);
-            btn.Text         = LogicOpLabel(block.LogicOp);
+            btn.Text         = LogicOperatorSymbol(block.LogicOp);
             btn.BackgroundColor = block.LogicOp == LogicOperator.None ? inactive : active;
             // With None this still shows "OR", but the row is hidden on the next line.
             logicLabel2.Text    = block.LogicOp == LogicOperator.And ? "AND" : "OR";
@@ -182,11 +183,10 @@ public partial class SimulationPage2
 
     private View MakeConditionalBlock(CodeBlock block, string label, string accentColor, string bgColor)
     {
-        // The header is asked for a second value row, and the children container holds the nested
-        // blocks run under the condition.
+        // The children container holds the nested blocks run under the condition.
         var shell = BlockShell(bgColor, block);
         var stack = new VerticalStackLayout { Spacing = 6 };
-        stack.Children.Add(MakeConditionHeader(block, label, accentColor, showValueRow2: true));
+        stack.Children.Add(MakeConditionHeader(block, label, accentColor));
         stack.Children.Add(BuildChildrenContainer(block, accentColor));
         shell.Content = stack;
         return shell;
@@ -205,7 +205,7 @@ public partial class SimulationPage2
         // in the same grid cell.
         var (valueControl, varPicker, varSwitch) =
             ValueOrVarControls(block, block.RepeatCount, v => block.RepeatCount = v,
-                               bg: "#6E3060");
+                               bgColor: "#6E3060");
 
         // Columns: 4px accent bar, title, 60px value cell, "times", "var" legend, ⚙ switch, an
         // empty star column that pushes the delete button into the last 30px column.
@@ -244,7 +244,7 @@ public partial class SimulationPage2
         // value (0-255): number control (±) or variable Picker, with the ⚙ toggle
         var (valueControl, varPicker, varSwitch) =
             ValueOrVarControls(block, block.PwmValue, v => block.PwmValue = Math.Clamp(v, 0, 255),
-                               bg: "#0A2A4A");
+                               bgColor: "#0A2A4A");
 
         // Nine columns: accent, title, 76px pin picker, "value", 72px value cell, legend, ⚙
         // switch, star spacer, 30px delete.

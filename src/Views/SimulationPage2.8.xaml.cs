@@ -5,10 +5,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using CylaRex.Engine;
 using CylaRex.Models;
-using CylaRex.Simulation;
-using Channel = CylaRex.Models.CompiledSketch.IotChannel;
-using CylaRex.Views.Tutorials;
-using CylaRex.Views.Sketches;
 using CylaRex.Services;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Controls.Shapes;
@@ -44,7 +40,7 @@ public partial class SimulationPage2 : ContentPage
 
         DynamicBlocks.BatchBegin();
         DynamicBlocks.Children.Clear();
-        foreach (var block in _blocks.Where(b => b.BlockType != CodeBlockType.Start).OrderBy(b => b.Order))
+        foreach (var block in _blocks.Where(b => b.BlockType != CodeBlockType.WhenRun).OrderBy(b => b.Order))
             DynamicBlocks.Children.Add(WrapWithDragDrop(MakeBlockRow(block), block));
         DynamicBlocks.BatchCommit();
     }
@@ -57,7 +53,7 @@ public partial class SimulationPage2 : ContentPage
 
     private void AppendBlockToUI(CodeBlock block)
     {
-        if (block.BlockType == CodeBlockType.Start)
+        if (block.BlockType == CodeBlockType.WhenRun)
             return;
         if (_useBlockly)
         {

@@ -615,9 +615,9 @@ public partial class SimulationPage2 : ContentPage
         if (_selectedIds.Count == 1)
         {
             var loc = FindBlockLocation(_selectedIds.First(), _blocks);
-            // When a non-normal block is selected, the new block goes right after it in the same
+            // When a block other than the start block is selected, the new block goes right after it in the same
             // list; otherwise -1 is passed with the top-level list.
-            if (loc is { } l && l.Item1[l.Item2].BlockType != CodeBlockType.Normal)
+            if (loc is { } l && l.Item1[l.Item2].BlockType != CodeBlockType.WhenRun)
             { ShowAddBlockPanel(l.Item1, l.Item2 + 1); return; }
         }
         ShowAddBlockPanel(_blocks, -1);

@@ -48,11 +48,11 @@ public partial class SimulationPage2 : ContentPage
         modePk.SelectedIndexChanged += (_, _) =>
         {
             // The selection is written back to the block before the hint is refreshed and the
-            // change is reported. This way UpdateHint and NotifyChanged both see the new mode.
+            // change is reported. This way UpdateHint and NotifyCodeModified both see the new mode.
             block.InputMode = modePk.SelectedIndex == 0
                               ? PinMode.InputPullup : PinMode.Input;
             UpdateHint();
-            NotifyChanged();
+            NotifyCodeModified();
         };
 
         var modeBorder = new Border
@@ -174,7 +174,7 @@ public partial class SimulationPage2 : ContentPage
     {
         var root = new VerticalStackLayout { Spacing = 6 };
 
-        root.Children.Add(MakeConditionHeader(block, "❓ if", "#D29922", deletable: true));
+        root.Children.Add(MakeConditionHeader(block, "❓ if", "#D29922", withDelete: true));
         root.Children.Add(BuildChildrenContainer(block, "#D29922"));
 
         foreach (var elseIf in block.ElseIfBranches)
@@ -184,7 +184,7 @@ public partial class SimulationPage2 : ContentPage
             // Each else-if header is wrapped in SelectableBorder using the branch's own Id, so
             // branches are selected separately from the parent if.
             root.Children.Add(SelectableBorder(elseIf.Id,
-                              MakeConditionHeader(elseIf, "❓ else if", "#B08620", deletable: true)));
+                              MakeConditionHeader(elseIf, "❓ else if", "#B08620", withDelete: true)));
             root.Children.Add(BuildChildrenContainer(elseIf, "#B08620"));
         }
 

@@ -222,8 +222,10 @@ public partial class SimulationPage2 : ContentPage
     {
         // Reads the Control key state from WinUI at the moment of the tap and also stores the
         // result in _ctrlDown.
+#if WINDOWS
         var winUiKeyState = Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(Windows.System.VirtualKey.Control);
         _ctrlDown = winUiKeyState.HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
+#endif
         return _ctrlDown;
     }
 
@@ -383,6 +385,7 @@ public partial class SimulationPage2 : ContentPage
         // The flyout is attached once; its items are filled in on each right-tap.
         FlyoutBase.SetContextFlyout(view, menu);
 
+#if WINDOWS
         // WinUI RightTapped → build menu with only available items
         view.HandlerChanged += (_, _) =>
         {
@@ -403,6 +406,7 @@ public partial class SimulationPage2 : ContentPage
                 // MAUI auto-reads ContextFlyout on right-click
             };
         };
+#endif
     }
 
     // ── UI atoms ──────────────────────────────────────────────────────────
@@ -412,7 +416,7 @@ public partial class SimulationPage2 : ContentPage
     private static Label Lbl(string t) => new()
         { Text = t, TextColor = Theme.Silkscreen, FontSize = BlkFont, VerticalOptions = LayoutOptions.Center };
 
-    private static Label Lbl(string t, string color, bool bold) => new()
+    private static Label Lbl(string t, string color, bool bold = false) => new()
     {
         Text = t, TextColor = Color.FromArgb(color), FontSize = BlkFont,
         FontAttributes = bold ? FontAttributes.Bold : FontAttributes.None,
@@ -474,7 +478,7 @@ public partial class SimulationPage2 : ContentPage
         RebuildAndNotify();
     }
 
-    private void OnDeleteSelected(object? s, EventArgs e) => DeleteSelectedBlock();
+    private void OnDeleteSelectedBlock(object? s, EventArgs e) => DeleteSelectedBlock();
     private void OnCopyBlock(object? s, EventArgs e)      => CopySelectedBlock();
     private void OnPasteBlock(object? s, EventArgs e)     => PasteBlock();
 

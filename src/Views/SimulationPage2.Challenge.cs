@@ -58,13 +58,13 @@ public partial class SimulationPage2 : ContentPage
         // to the active or gamepad traces that run after it.
         var evalTimings = new List<int>(_engine.LastTraceTimings); // الـ Delays الفعلية
 
-        var beh = CircuitChallengeEvaluator.CompareBehavior(ExpectedForTrace(cc.ExpectedBehavior), studentTrace);
+        var beh = CircuitChallengeEvaluator.CompareBehavior(cc.ExpectedBehavior, studentTrace);
         // تتبّع الحالة اللي الحساس فيها متفعّل
         var studentActive = !gateScenarios && cc.ExpectedBehaviorActive.Count > 0
             ? TraceBlocks(true, true, motorTrace, null, noOverrides)
             : null;
         var behAct = studentActive != null
-            ? CircuitChallengeEvaluator.CompareBehavior(ExpectedForTrace(cc.ExpectedBehaviorActive), studentActive)
+            ? CircuitChallengeEvaluator.CompareBehavior(cc.ExpectedBehaviorActive, studentActive)
             : null;
 
         // التسلسل مقاس بكل تركيبة جويستك على حدة
@@ -244,7 +244,7 @@ public partial class SimulationPage2 : ContentPage
             int fwantC = CircuitChallengeEvaluator.FrameCount(WORSET.ExpectedFrame),
                 flitC = CircuitChallengeEvaluator.FrameCount(WORSET.ActualFrame);
             string fliteralAr = CircuitChallengeEvaluator.FramePinsAr(WORSET.ActualFrameRaw);
-            string flitD = flitC > 0 && fliteralAr.Length > 0 ? FrameLitAr(flitC) + " (" + fliteralAr + ")" : FrameLitAr(flitC);
+            string flitD = flitC > 0 && fliteralAr.Length > 0 ? DescribeLitLeds(flitC) + " (" + fliteralAr + ")" : DescribeLitLeds(flitC);
             // حالة الموتور الكاملة (مشي أو لف) في المطلوب وفي اللي حصل
             var wantMotorD = CircuitChallengeEvaluator.MotorMotionAr(WORSET.ExpectedFrame);
             var flitCtrlD = CircuitChallengeEvaluator.MotorMotionAr(WORSET.ActualFrame);
@@ -294,9 +294,9 @@ public partial class SimulationPage2 : ContentPage
                     ? "عندك خطوة زيادة في التسلسل مش مطلوبة"
                       + (flitC > 0 ? "\n💡 المنوّر فيها: " + fliteralAr + " — شيل الخطوة دي (الأمر والـ Delay بتاعه) وجرّب." : "\n💡 غالبًا Delay زيادة بيضيف خطوة كله فيها مطفأ — شيله وجرّب.")
                     : WORSET.DiffKind == CircuitChallengeEvaluator.BehaviorDiffKind.MissingFrame
-                        ? "ناقصك خطوة في التسلسل\n💡 المطلوب في الخطوة دي: " + FrameLitAr(fwantC) + " — ضيف الأمر والـ Delay بتوعها."
+                        ? "ناقصك خطوة في التسلسل\n💡 المطلوب في الخطوة دي: " + DescribeLitLeds(fwantC) + " — ضيف الأمر والـ Delay بتوعها."
                         : (fwantC != flitC
-                            ? "المطلوب: " + FrameLitAr(fwantC) + "\n💡 عندك: " + flitD
+                            ? "المطلوب: " + DescribeLitLeds(fwantC) + "\n💡 عندك: " + flitD
                             : "المفروض تنوّر لمبة غير اللي نوّرتها في التسلسل ده."
                               + (fliteralAr.Length > 0 ? "\n💡 المنوّر عندك دلوقتي: " + fliteralAr + "." : ""));
                 behaviorDiagnosis = diagAr;

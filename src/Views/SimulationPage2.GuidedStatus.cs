@@ -48,10 +48,10 @@ public partial class SimulationPage2
 
         bool IsPwmPin(Pin pin)
         {
-            // Regex.Match takes the first run of digits after a "P" anywhere in the Id, so an Id
-            // of "P9" is tested as "D9" against the board list; an Id with no such match is never
+            // Regex.Match takes the first run of digits after a "P" anywhere in the Name, so a Name
+            // of "P9" is tested as "D9" against the board list; a Name with no such match is never
             // PWM.
-            var m = System.Text.RegularExpressions.Regex.Match(pin.Id, @"P(\d+)");
+            var m = System.Text.RegularExpressions.Regex.Match(pin.Name, @"P(\d+)");
             return m.Success && boardPwm.Contains("D" + m.Groups[1].Value);
         }
 
@@ -71,8 +71,8 @@ public partial class SimulationPage2
                 // Input pairs pass if either input of the pair is connected, while output pairs
                 // need both outputs connected.
                 case L298Driver drv:
-                    items.Add(CheckPin(drv.VCC,    "L298N — طاقة VCC",        true,  "وصّل VCC بـ (+) البطارية 9V"));
-                    items.Add(CheckPin(drv.GND,    "L298N — أرضي GND",        false, "وصّل GND بـ (−) البطارية أو GND الأردوينو"));
+                    items.Add(CheckPolarity(drv.VCC,    "L298N — طاقة VCC",        true,  "وصّل VCC بـ (+) البطارية 9V"));
+                    items.Add(CheckPolarity(drv.GND,    "L298N — أرضي GND",        false, "وصّل GND بـ (−) البطارية أو GND الأردوينو"));
                     items.Add(("L298N — IN1/IN2 (موتور A)",  drv.IN1.Connections.Any() || drv.IN2.Connections.Any(), "وصّل IN1 أو IN2 بـ Digital Pin (مثل D2, D3)"));
                     items.Add(("L298N — IN3/IN4 (موتور B)",  drv.IN3.Connections.Any() || drv.IN4.Connections.Any(), "وصّل IN3 أو IN4 بـ Digital Pin (مثل D4, D5)"));
                     items.Add(("L298N — OUT1/OUT2 → موتور A", drv.OUT1.Connections.Any() && drv.OUT2.Connections.Any(), "وصّل OUT1 وOUT2 بـ Motor+ وMotor− للموتور A"));
@@ -86,13 +86,13 @@ public partial class SimulationPage2
                     items.Add((mm ? "موتور DC — Motor− ⚠️ موصل لطاقة مباشرة!" : "موتور DC — Motor−", mot.MotorMinus.Connections.Any() && !mm, mm ? "افصل Motor− عن VCC/GND — وصّله بـ OUT2 أو OUT4 من L298N" : "وصّل Motor− بـ OUT2 أو OUT4 من L298N"));
                     break;
                 case InfraredSensor ir:
-                    items.Add(CheckPin(ir.VCC, "IR — VCC",         true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(ir.GND, "IR — GND",         false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(ir.VCC, "IR — VCC",         true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(ir.GND, "IR — GND",         false, "وصّل GND بالأرضي"));
                     items.Add(("IR — OUT (إشارة)", ir.OUT.Connections.Any(), "وصّل OUT بـ Digital Pin على الأردوينو"));
                     break;
                 case UltrasonicSensor us:
-                    items.Add(CheckPin(us.VCC,  "HC-SR04 — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(us.GND,  "HC-SR04 — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(us.VCC,  "HC-SR04 — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(us.GND,  "HC-SR04 — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("HC-SR04 — TRIG", us.Trig.Connections.Any(), "وصّل TRIG بـ Digital Pin (مثل D9)"));
                     items.Add(("HC-SR04 — ECHO", us.Echo.Connections.Any(), "وصّل ECHO بـ Digital Pin (مثل D10)"));
                     break;
@@ -100,21 +100,21 @@ public partial class SimulationPage2
                     // Three outcomes: unconnected fails with a plain hint, connected to a non-PWM
                     // pin fails with a warning label, and only connected plus PWM passes.
                     bool sConn = srv.Signal.Connections.Any(), sPwm = IsPwmPin(srv.Signal);
-                    items.Add(CheckPin(srv.VCC, "Servo — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(srv.GND, "Servo — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(srv.VCC, "Servo — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(srv.GND, "Servo — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("Servo — Signal" + (sConn && !sPwm ? " ⚠️ مش على PWM Pin!" : ""), sConn && sPwm, sConn && !sPwm ? "افصل Signal وأعد توصيله بـ PWM Pin (D3,D5,D6,D9,D10,D11)" : "وصّل Signal بـ PWM Pin (مثل D9, D10, D11)"));
                     break;
                 case Potentiometer pot:
                     // Same three-way split as the servo, except the wiper is judged by the type of
                     // the pins it connects to rather than by its own Id.
                     bool wConn = pot.Wiper.Connections.Any(), wAn = ToAnalog(pot.Wiper);
-                    items.Add(CheckPin(pot.VCC, "Pote — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(pot.GND, "Pote — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(pot.VCC, "Pote — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(pot.GND, "Pote — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("Pote — Wiper" + (wConn && !wAn ? " ⚠️ مش على Analog Pin!" : ""), wConn && wAn, wConn && !wAn ? "افصل Wiper وأعد توصيله بـ Analog Pin (مثل A0, A1)" : "وصّل Wiper بـ Analog Pin (مثل A0, A1)"));
                     break;
                 case LightSensor ls:
-                    items.Add(CheckPin(ls.VCC, "LDR — VCC",         true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(ls.GND, "LDR — GND",         false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(ls.VCC, "LDR — VCC",         true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(ls.GND, "LDR — GND",         false, "وصّل GND بالأرضي"));
                     items.Add(("LDR — OUT (إشارة)", ls.OUT.Connections.Any(), "وصّل OUT بـ Digital Pin على الأردوينو"));
                     break;
                 case Led led:
@@ -125,18 +125,18 @@ public partial class SimulationPage2
                     if (anodeOr5v)
                         items.Add(("LED — Anode (+) 🚨 موصول مباشرة لـ 5V — سيحترق!", false, "افصل فوراً! أضف مقاومة 220Ω بين الأنود وأي Digital Pin"));
                     else
-                        items.Add(CheckPin(led.Anode, "LED — Anode (+)", true, "وصّل الأنود (+) بـ Digital Pin عبر مقاومة 220Ω"));
-                    items.Add(CheckPin(led.Cathode, "LED — Cathode (−)", false, "وصّل الكاثود (−) بالأرضي GND"));
+                        items.Add(CheckPolarity(led.Anode, "LED — Anode (+)", true, "وصّل الأنود (+) بـ Digital Pin عبر مقاومة 220Ω"));
+                    items.Add(CheckPolarity(led.Cathode, "LED — Cathode (−)", false, "وصّل الكاثود (−) بالأرضي GND"));
                     break;
                 case Buzzer bz:
-                    items.Add(CheckPin(bz.Positive, "Buzzer — (+)", true, "وصّل (+) بـ Digital Pin"));
-                    items.Add(CheckPin(bz.Negative, "Buzzer — (−)", false, "وصّل (−) بالأرضي GND"));
+                    items.Add(CheckPolarity(bz.Positive, "Buzzer — (+)", true, "وصّل (+) بـ Digital Pin"));
+                    items.Add(CheckPolarity(bz.Negative, "Buzzer — (−)", false, "وصّل (−) بالأرضي GND"));
                     break;
                 case RgbLed rgb:
-                    items.Add(CheckPin(rgb.RedPin,   "RGB LED — R (+) أحمر",    true,  "وصّل R(+) بـ Digital/PWM Pin عبر مقاومة (مثل D9)"));
-                    items.Add(CheckPin(rgb.GreenPin, "RGB LED — G (+) أخضر",    true,  "وصّل G(+) بـ Digital/PWM Pin عبر مقاومة (مثل D10)"));
-                    items.Add(CheckPin(rgb.BluePin,  "RGB LED — B (+) أزرق",    true,  "وصّل B(+) بـ Digital/PWM Pin عبر مقاومة (مثل D11)"));
-                    items.Add(CheckPin(rgb.Cathode,  "RGB LED — Cathode (−)",    false, "وصّل الكاثود (−) بالأرضي GND"));
+                    items.Add(CheckPolarity(rgb.RedPin,   "RGB LED — R (+) أحمر",    true,  "وصّل R(+) بـ Digital/PWM Pin عبر مقاومة (مثل D9)"));
+                    items.Add(CheckPolarity(rgb.GreenPin, "RGB LED — G (+) أخضر",    true,  "وصّل G(+) بـ Digital/PWM Pin عبر مقاومة (مثل D10)"));
+                    items.Add(CheckPolarity(rgb.BluePin,  "RGB LED — B (+) أزرق",    true,  "وصّل B(+) بـ Digital/PWM Pin عبر مقاومة (مثل D11)"));
+                    items.Add(CheckPolarity(rgb.Cathode,  "RGB LED — Cathode (−)",    false, "وصّل الكاثود (−) بالأرضي GND"));
                     break;
                 case Resistor res:
                     bool aOk = res.PinA.Connections.Any();
@@ -151,34 +151,34 @@ public partial class SimulationPage2
                         items.Add(("مقاومة — موصولة ✔", true, ""));
                     break;
                 case DhtSensor dht:
-                    items.Add(CheckPin(dht.VCC,  "DHT — VCC",           true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(dht.GND,  "DHT — GND",           false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(dht.VCC,  "DHT — VCC",           true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(dht.GND,  "DHT — GND",           false, "وصّل GND بالأرضي"));
                     items.Add(("DHT — Data (بيانات)", dht.Data.Connections.Any(), "وصّل Data بـ Digital Pin (مثل D2)"));
                     break;
                 case BluetoothModule bt:
-                    items.Add(CheckPin(bt.VCC, "Bluetooth — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(bt.GND, "Bluetooth — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(bt.VCC, "Bluetooth — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(bt.GND, "Bluetooth — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("Bluetooth — TXD (إرسال)", bt.TXD.Connections.Any(), "وصّل TXD بـ RX الأردوينو"));
                     items.Add(("Bluetooth — RXD (استقبال)", bt.RXD.Connections.Any(), "وصّل RXD بـ TX الأردوينو"));
                     break;
                 case LedMatrix ledM:
-                    items.Add(CheckPin(ledM.VCC, "Matrix — VCC", true, "وصّل VCC بـ 5V"));
-                    items.Add(CheckPin(ledM.GND, "Matrix — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(ledM.VCC, "Matrix — VCC", true, "وصّل VCC بـ 5V"));
+                    items.Add(CheckPolarity(ledM.GND, "Matrix — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("Matrix — DIN", ledM.DIN.Connections.Any(), "وصّل DIN بطرف ديجيتال"));
                     items.Add(("Matrix — CS", ledM.CS.Connections.Any(), "وصّل CS بطرف ديجيتال"));
                     items.Add(("Matrix — CLK", ledM.CLK.Connections.Any(), "وصّل CLK بطرف ديجيتال"));
                     break;
                 case LcdDisplay lcd:
-                    items.Add(CheckPin(lcd.VCC, "LCD — VCC", true, "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(lcd.GND, "LCD — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(lcd.VCC, "LCD — VCC", true, "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(lcd.GND, "LCD — GND", false, "وصّل GND بالأرضي"));
                     // The SDA and SCL hints change with CurrentBoard, but whether they pass
                     // depends only on the pin having any connection.
                     items.Add(("LCD — SDA (I2C Data)", lcd.SDA.Connections.Any(), CurrentBoard == BoardKind.Esp32 ? "وصّل SDA بـ D21 على ESP32" : "وصّل SDA بـ A4 على الأردوينو Uno"));
                     items.Add(("LCD — SCL (I2C Clock)", lcd.SCL.Connections.Any(), CurrentBoard == BoardKind.Esp32 ? "وصّل SCL بـ D22 على ESP32" : "وصّل SCL بـ A5 على الأردوينو Uno"));
                     break;
                 case SmokeSensor smoke:
-                    items.Add(CheckPin(smoke.VCC, "Smoke — VCC", true, "وصّل VCC بـ 5V الأردوينو"));
-                    items.Add(CheckPin(smoke.GND, "Smoke — GND", false, "وصّل GND بالأرضي"));
+                    items.Add(CheckPolarity(smoke.VCC, "Smoke — VCC", true, "وصّل VCC بـ 5V الأردوينو"));
+                    items.Add(CheckPolarity(smoke.GND, "Smoke — GND", false, "وصّل GND بالأرضي"));
                     items.Add(("Smoke — DO (رقمي)", smoke.DO.Connections.Any(), "وصّل DO بـ Digital Pin (مثل D3)"));
                     items.Add(("Smoke — AO (تماثلي، اختياري)", smoke.AO.Connections.Any(), "وصّل AO بـ Analog Pin (مثل A0) لقراءة القيم الدقيقة"));
                     break;
@@ -188,8 +188,8 @@ public partial class SimulationPage2
                     if (bat.Positive.Connections.Any(at => (at.SourcePin == bat.Positive ? at.TargetPin : at.SourcePin) == _engine.FivePin))
                         items.Add(("بطارية 9V — (+) 🚨 موصولة بـ 5V الأردوينو — خطر تلف!", false, "افصل فوراً! 9V على دبوس 5V يتلف الأردوينو — وصّل (+) بـ VIN أو VCC من L298N"));
                     else
-                        items.Add(CheckPin(bat.Positive, "بطارية 9V — (+)", true, "وصّل (+) بـ VIN الأردوينو أو VCC من L298N"));
-                    items.Add(CheckPin(bat.Negative, "بطارية 9V — (−)", false, "وصّل (−) بالأرضي GND"));
+                        items.Add(CheckPolarity(bat.Positive, "بطارية 9V — (+)", true, "وصّل (+) بـ VIN الأردوينو أو VCC من L298N"));
+                    items.Add(CheckPolarity(bat.Negative, "بطارية 9V — (−)", false, "وصّل (−) بالأرضي GND"));
                     break;
             }
         }

@@ -82,7 +82,7 @@ public partial class SimulationPage2
         };
         // The title goes in the star-sized column 0, and the 30-wide column 1 holds the close
         // button.
-        titleRow.Children.Add(new Microsoft.Maui.Controls.Label
+        titleRow.Add(new Microsoft.Maui.Controls.Label
         {
             Text = "Add Block",
             TextColor = Microsoft.Maui.Graphics.Colors.White,
@@ -103,7 +103,7 @@ public partial class SimulationPage2
             CornerRadius = 8
         };
         closeBtn.Clicked += (_, _) => CloseAddBlockPanel();
-        titleRow.Children.Add(closeBtn, 1, 0);
+        titleRow.Add(closeBtn, 1, 0);
         stack.Children.Add(titleRow);
 
         // ── Output ──
@@ -384,7 +384,7 @@ public partial class SimulationPage2
             // ceil(n / 2) rows. No cards means no rows.
             if (row >= g.RowDefinitions.Count)
                 g.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
-            g.Children.Add(cards[i], col, row);
+            g.Add(cards[i], col, row);
         }
         return g;
     }

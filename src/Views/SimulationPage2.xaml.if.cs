@@ -10,17 +10,12 @@
 using CylaRex.Canvas;
 using CylaRex.Canvas.Components;
 using CylaRex.Engine;
-using CylaRex.Engine.Commands;
 using CylaRex.Helpers;
-using CylaRex.Localization;
 using CylaRex.Models;
 using CylaRex.Models.Components;
 using CylaRex.Services;
 using Plugin.InAppBilling;
 using CylaRex.Models.Robot;
-using CylaRex.Models.Robot.Algorithms;
-using CylaRex.Models.Robot.Geometry;
-using CylaRex.Models.Robot.Physics;
 
 namespace CylaRex.Views;
 
@@ -42,6 +37,10 @@ public partial class SimulationPage2
         // Each holder is created before the rows and passed to the matching OperatorPicker, so the
         // value area can be rebuilt later without rebuilding the row.
         var valueHolder2 = new Microsoft.Maui.Controls.ContentView { HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill };
+        void RefreshValue() => valueHolder1.Content = ConditionValueControl(block, b => b.ConditionPin, b => b.ConditionOp,
+            b => b.ConditionState, (b, v) => b.ConditionState = v, b => b.ConditionValue, (b, v) => b.ConditionValue = v);
+        void RefreshValue2() => valueHolder2.Content = ConditionValueControl(block, b => b.Condition2Pin, b => b.Condition2Op,
+            b => b.Condition2State, (b, v) => b.Condition2State = v, b => b.Condition2Value, (b, v) => b.Condition2Value = v);
         // Filled once here, before any row exists. The same callbacks are handed to the pickers,
         // which call them after every pin or operator change.
         RefreshValue();
@@ -130,14 +129,13 @@ public partial class SimulationPage2
         {
             // Guards against a click that arrives before IsEnabled is updated.
             if (block.ExtraConditions.Count >= 4) return;
-            var term = new ConditionTerm { Logic = LogicOperator.And };
+            var term = new ConditionTerm { LogicOp = LogicOperator.And };
             block.ExtraConditions.Add(term);
             extrasHost.Children.Add(MakeExtraConditionRow(block, term, RebuildExtras));
             RebuildExtras();
-            // Persists the blocks and raises CodeStructureChanged, because adding a term changes
-            // the block's structure, not just a value.
-            SaveLogicBlocks();
-            CodeStructureChanged?.Invoke(this, EventArgs.Empty);
+            // Reports the change, because adding a term changes the block's structure, not just a
+            // value.
+            NotifyCodeModified();
         };
         row2.Add(addCondBtn, 5);
 
@@ -277,7 +275,7 @@ public partial class SimulationPage2
         // Sensors are ordered by their canvas X position, left to right, and the same model is
         // counted once even if it appears on several components.
         var sensors = _controller.Components
-            .Select(c => (pos: c.X, sensor: (c as UltrasonicSensorComponent)?.Model))
+            .Select(c => (pos: c.X, sensor: (c as UltrasonicComponent)?.Model))
             .Where(t => t.sensor != null)
             .OrderBy(t => t.pos)
             .Select(t => t.sensor!)
@@ -290,10 +288,10 @@ public partial class SimulationPage2
             // n counts before the wiring checks, so numbers follow canvas order. With three
             // sensors and the middle one unwired, the labels are 1 and 3.
             n++;
-            var trig = FindPin(ardPins, s.Trig);
+            var trig = PinNameOf(s.Trig, ardPins);
             // A sensor whose trigger or echo pin is not on the board is left out of the map.
             if (trig == null) continue;
-            var echo = FindPin(ardPins, s.Echo);
+            var echo = PinNameOf(s.Echo, ardPins);
             if (echo == null) continue;
             // Converts each decimal digit to its Arabic-Indic form by offsetting from U+0660, so
             // 12 becomes ١٢. This only affects the label.
@@ -379,7 +377,7 @@ public partial class SimulationPage2
         return new RobotHardware(
             _engine.Arduino?.IsNano ?? false,
             MotorDriverKind.L298N,
-            sensor.Model.Analog ? LineArrayKind.NativeAnalog : LineArrayKind.Digital)
+            sensor.Model.Analog ? LineArrayKind.Analog : LineArrayKind.RC)
         { QtrPinsOverride = pins };
     }
 
@@ -401,9 +399,9 @@ public partial class SimulationPage2
             var m = _engine.Components.OfType<LedMatrix>().FirstOrDefault();
             var ard = _engine.Arduino;
             if (m == null || ard == null) return null;
-            // Each signal is resolved with Only. If any of DIN, CLK or CS comes back null, the
+            // Each signal is resolved with PinNameOf. If any of DIN, CLK or CS comes back null, the
             // whole result is null.
-            return (Only(m.DIN), Only(m.CLK), Only(m.CS)) is var (din, clk, cs)
+            return (PinNameOf(m.DIN, ard.Pins), PinNameOf(m.CLK, ard.Pins), PinNameOf(m.CS, ard.Pins)) is var (din, clk, cs)
                 && din != null && clk != null && cs != null
                 ? (din, clk, cs) : null;
         }

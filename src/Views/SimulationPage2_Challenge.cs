@@ -14,6 +14,8 @@ using CylaRex.Engine;
 using CylaRex.Helpers;
 using CylaRex.Models;
 using CylaRex.Models.Components;
+using Button = Microsoft.Maui.Controls.Button;
+using Path = System.IO.Path;
 using CylaRex.Models.Robot;
 using CylaRex.Services;
 using System.Text.Json;
@@ -504,11 +506,11 @@ public partial class SimulationPage2
         // Resolving mutates the blocks before conversion, so ToInstruction sees the resolved motor
         // references.
         CodeBlock.ResolveMotorReferences(_blocks);
-        // Variable blocks are skipped, the rest are sorted by Order, and blocks whose
-        // ToInstruction returns null are dropped. For example, orders 2, 0 and 1 plus a variable
+        // The start block is skipped, the rest are sorted by Order, and blocks whose
+        // ToInstruction returns null are dropped. For example, orders 2, 0 and 1 plus a start
         // block give three instructions in order 0, 1, 2.
         return _blocks
-            .Where(b => b.BlockType != CodeBlockType.Variable)
+            .Where(b => b.BlockType != CodeBlockType.WhenRun)
             .OrderBy(b => b.Order)
             .Select(b => b.ToInstruction())
             .Where(i => i != null)

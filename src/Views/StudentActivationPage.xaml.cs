@@ -56,7 +56,7 @@ public partial class StudentActivationPage : ContentPage
         ContentPage start;
         // Onboarding takes precedence over login state; a remembered login skips LoginPage.
         if (!onboardingSeen)
-            start = new OnboardingPage(pickStoreOnFinish: true);
+            start = new OnboardingPage(isFirstLaunch: true);
         else if (auth.IsLoggedIn && auth.IsRemembered)
             start = new HomePage();
         else

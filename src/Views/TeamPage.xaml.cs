@@ -331,9 +331,9 @@ public partial class TeamPage
     void RenderMatch()
     {
         var m = _match;
-        // The match panel hides for a null or Idle match, and the enter button shows only while
+        // The match panel hides for a null or NoDraw match, and the enter button shows only while
         // the match is Live.
-        CupMatchPanel.IsVisible = m != null && m.State != CupService.MatchState.Idle;
+        CupMatchPanel.IsVisible = m != null && m.State != CupService.MatchState.NoDraw;
         EnterRaceBtn.IsVisible  = m?.State == CupService.MatchState.Live;
         if (m == null) return;
 
@@ -553,7 +553,7 @@ public partial class TeamPage
             if (choice != "افتح الشغل") return;
         }
 
-        await OpenPartAsync(team, role);
+        await OpenRoleWorkAsync(team, role);
     }
     void OnCrestTapped(object sender, TappedEventArgs e)
     {

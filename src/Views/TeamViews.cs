@@ -138,7 +138,7 @@ public sealed class TeamBuildBar : Border
                 {
                     // Only Error-level findings count; lower levels never change the status or
                     // raise the alert.
-                    int serious = wr.Findings.Count(x => x.Level == TeamFindingLevel.Error);
+                    int serious = wr.Findings.Count(x => x.Level == TeamFinding.Error);
                     if (serious > 0)
                     {
                         // One and two errors get their own wording. From three to ten the plural
@@ -153,7 +153,7 @@ public sealed class TeamBuildBar : Border
                         if (showResult)
                             await (Window?.Page ?? Microsoft.Maui.Controls.Application.Current?.Windows.FirstOrDefault()?.Page)!
                                 .DisplayAlertAsync("الفحص الفني للتوصيلات",
-                                    string.Join("\n", wr.Findings.Where(x => x.Level == TeamFindingLevel.Error)
+                                    string.Join("\n", wr.Findings.Where(x => x.Level == TeamFinding.Error)
                                         .Select(x => "• " + x.Text)),
                                     "هصلّحها");
                     }

@@ -181,9 +181,9 @@ namespace CylaRex.Views
             }
 
             // The first attempt never allows late credit. A SeasonEnded status leads to a single
-            // retry with allowLateCredit set, but only if the teacher confirms.
+            // retry with allowAfterSeasonEnd set, but only if the teacher confirms.
             var result = await SeasonService.Instance.CreditTournamentAsync(
-                chosen.Id, board, _level, allowLateCredit: false);
+                chosen.Id, board, _level, allowAfterSeasonEnd: false);
 
             if (result.Status == SeasonService.CreditStatus.SeasonEnded)
             {
@@ -214,7 +214,7 @@ namespace CylaRex.Views
                 // The same board is reused, so the late credit counts exactly the rows the teacher
                 // was asked about.
                 result = await SeasonService.Instance.CreditTournamentAsync(
-                    chosen.Id, board, _level, allowLateCredit: true);
+                    chosen.Id, board, _level, allowAfterSeasonEnd: true);
             }
 
             if (result.Ok)

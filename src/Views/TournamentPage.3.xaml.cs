@@ -51,7 +51,7 @@ namespace CylaRex.Views
             t.EndUtc = start.Add(duration).ToString("O");
             // Whole minutes only; a custom 1 hour 30 minutes is stored as 90.
             t.DurationMinutes = (int)duration.TotalMinutes;
-            if (await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level) == global::CylaRex.Services.TournamentService.PublishOutcome.Success)
+            if (await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level) == global::CylaRex.Services.TournamentService.PublishOutcome.Ok)
             {
                 await DisplayAlertAsync("اتجدولت 🗓",
                     $"تبدأ: {start.ToLocalTime():dd/MM/yyyy HH:mm}\n" +
@@ -110,7 +110,7 @@ namespace CylaRex.Views
             }
             t.IsDraft = false;
             var pr = await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level);
-            if (pr == global::CylaRex.Services.TournamentService.PublishOutcome.Success)
+            if (pr == global::CylaRex.Services.TournamentService.PublishOutcome.Ok)
             {
                 await DisplayAlertAsync("انطلقت البطولة 🏆",
                     t.Start is DateTime s && s > DateTime.UtcNow
@@ -205,7 +205,7 @@ namespace CylaRex.Views
             // the start; "keep as is" or cancel leaves EndUtc untouched.
             if (days.HasValue) t.EndUtc = DateTime.UtcNow.AddDays(days.Value).ToString("O");
 
-            if (await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level) == global::CylaRex.Services.TournamentService.PublishOutcome.Success)
+            if (await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level) == global::CylaRex.Services.TournamentService.PublishOutcome.Ok)
                 await LoadAsync();
             else await DisplayAlertAsync("تعذّر الحفظ", "تحقق من الإنترنت وحاول تاني.", "حسناً");
         }

@@ -1,6 +1,6 @@
 using CylaRex.Helpers;
 using CylaRex.Services;
-using CylaRex.Services.TournamentService;
+using static CylaRex.Services.TournamentService;
 using QRCoder;
 using System.Runtime.InteropServices;
 

@@ -128,7 +128,7 @@ public partial class TournamentPage : ContentPage
     {
         // Render the chosen student, capture, then reset with null, so the page never keeps
         // showing the shared student's certificate after sharing.
-        RenderCertificate(s, stripped: false);
+        RenderCertificate(s, manual: false);
         await CaptureAndShareCertAsync();
         RenderCertificate(null);
     }
@@ -150,7 +150,7 @@ public partial class TournamentPage : ContentPage
         // A manual certificate has no real device, so the id is built from the trimmed name; two
         // manual certificates with the same name get the same id.
         var s = new TournamentService.TournamentScore { Name = name.Trim(), Award = award, DeviceId = "manual:" + name.Trim() };
-        RenderCertificate(s, stripped: true);
+        RenderCertificate(s, manual: true);
         await CaptureAndShareCertAsync();
         RenderCertificate(null);
     }

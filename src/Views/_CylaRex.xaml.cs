@@ -9,6 +9,7 @@ using Microsoft.Maui.Graphics;
 using CylaRex.CaldeLix;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.Services;
+using ArduinoExporter = CylaRex.CaldeLix.Engine.ArduinoExporter;
 
 namespace CylaRex.Views;
 

@@ -9,8 +9,6 @@ public enum LineAction { Forward, TurnLeft, TurnRight, Stop }
 
 public enum LineRunState { Running, Lap, LeftTrack, Stuck, TimeUp }
 
-public enum PinNeed { Digital, Pwm, Analog }
-
 public enum Sign { Right, Left, Stop }
 
 /// <summary>

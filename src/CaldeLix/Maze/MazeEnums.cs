@@ -5,13 +5,6 @@ namespace CylaRex.CaldeLix.Maze;
 /// </summary>
 public enum Dir { N, E, S, W }
 
-public enum FloodEvent { Moved, ArrivedGoal, ArrivedStart, NoPath, Idle }
-
-/// <summary>
-/// The flood run goes to the goal then back to start; Done and NoPath end it.
-/// </summary>
-public enum FloodPhase { ToGoal, ToStart, Done, NoPath }
-
 public enum FollowOutcome { Moved, ReachedGoal, Loop, Bumped }
 
 /// <summary>

@@ -162,9 +162,9 @@ public sealed partial class MazeGrid
     public Sensors Sense(int x, int y, Dir heading)
     {
         return new Sensors(
-            wallLeft: HasWall(x, y, Moves.Apply(heading, Move.L)),
-            wallAhead: HasWall(x, y, heading),
-            wallRight: HasWall(x, y, Moves.Apply(heading, Move.R)));
+            Left: HasWall(x, y, Moves.Apply(heading, Move.L)),
+            Front: HasWall(x, y, heading),
+            Right: HasWall(x, y, Moves.Apply(heading, Move.R)));
     }
 
     public MazeGrid Clone()

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using CylaRex.CaldeLix.Engine;
-using RP = CylaRex.CaldeLix.Engine.RobotPinLayout.Maze;
 
 namespace CylaRex.CaldeLix.Maze;
 
@@ -42,7 +41,7 @@ public static class MazeSketch
         // The rule's hand is read from the first letter, so an order starting with L gets the
         // left-hand header text and any other order gets the right-hand text.
         bool leftHand = moves[0] == Move.L;
-        var p = RP.Sanitize(pins);
+        var p = RobotPinLayout.Maze.Sanitize(pins);
         var sb = new StringBuilder();
 
         Header(sb, p, leftHand ? "LEFT-HAND RULE (L F R B)" : "RIGHT-HAND RULE (R F L B)", cellCm,
@@ -88,7 +87,7 @@ public static class MazeSketch
         if (!net.Sizes.SequenceEqual(MazeLearning.Layers))
             throw new ArgumentException("Expected a 3 -> 4 -> 4 network.", nameof(net));
 
-        var p = RP.Sanitize(pins);
+        var p = RobotPinLayout.Maze.Sanitize(pins);
         var sb = new StringBuilder();
 
         Header(sb, p, $"NEURAL NETWORK {string.Join(" -> ", net.Sizes)} ({net.ParameterCount} learned numbers)", cellCm,

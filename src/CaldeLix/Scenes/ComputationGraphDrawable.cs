@@ -53,12 +53,12 @@ public sealed class ComputationGraphDrawable : IDrawable
             string op = node.Label.Length > 0 ? node.Label : node.Op;
             cv.FontColor = text;
             cv.DrawString(op + (node.Op.Length > 0 && node.Label != node.Op ? "  " + node.Op : ""),
-                          p.X - boxW / 2, p.Y - boxH / 2 + 2, boxW, 14, HorizontalAlignment.Center);
+                          p.X - boxW / 2, p.Y - boxH / 2 + 2, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
             cv.FontColor = white;
-            cv.DrawString(Tok.N(node.Data), p.X - boxW / 2, p.Y - 6, boxW, 14, HorizontalAlignment.Center);
+            cv.DrawString(Tok.N(node.Data), p.X - boxW / 2, p.Y - 6, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
             cv.FontColor = key;
             cv.DrawString(GradDone.Contains(node) ? "∂ " + Tok.N(node.Grad) : "∂ ?",
-                          p.X - boxW / 2, p.Y + 8, boxW, 14, HorizontalAlignment.Center);
+                          p.X - boxW / 2, p.Y + 8, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
         }
         cv.FillColor = board;
         cv.FillRoundedRectangle(diffY.X - boxW / 2, diffY.Y - 16, boxW, 32, 8);
@@ -66,6 +66,6 @@ public sealed class ComputationGraphDrawable : IDrawable
         cv.DrawRoundedRectangle(diffY.X - boxW / 2, diffY.Y - 16, boxW, 32, 8);
         cv.FontColor = white;
         cv.DrawString("y = " + Tok.N(g.Diff.Children.Count > 1 ? g.Diff.Children[1].Data : 0, "0"),
-                      diffY.X - boxW / 2, diffY.Y - 8, boxW, 16, HorizontalAlignment.Center);
+                      diffY.X - boxW / 2, diffY.Y - 8, boxW, 16, HorizontalAlignment.Center, VerticalAlignment.Center);
     }
 }

@@ -222,7 +222,7 @@ public class RoboBuilderView : GraphicsView
             {
                 // Only the drag point is replaced. The component id and wire kind stay as grabbed,
                 // so the drop is judged where the finger was last seen.
-                if (_drawable.DragWire is { } dw) { _drawable.DragWire = (dw.partId, dw.kind, x, y); Invalidate(); }
+                if (_drawable.DragWire is { } dw) { _drawable.DragWire = (dw.compId, dw.kind, x, y); Invalidate(); }
                 return;
             }
             if (_drawable.Live)
@@ -265,14 +265,14 @@ public class RoboBuilderView : GraphicsView
                     // A non-empty id means the drag began on a component and its next needed wire
                     // is being carried to a board socket. An empty id means the drag began on a
                     // socket, so the drop must land on a component that still needs a wire.
-                    if (dw.partId.Length > 0)      // grabbed off an existing wire — needs a free socket
+                    if (dw.compId.Length > 0)      // grabbed off an existing wire — needs a free socket
                     {
-                        var under2 = _drawable.SocketAt(dw.x, dw.y, W(), H());
-                        if (under2 is not null) WireDropped?.Invoke(dw.partId, dw.kind, under2.Value);
+                        var under2 = _drawable.SocketAt(dw.fx, dw.fy, W(), H());
+                        if (under2 is not null) WireDropped?.Invoke(dw.compId, dw.kind, under2.Value);
                     }
                     else                           // drag started on the component itself — base-level connect
                     {
-                        var cid = _drawable.WiringComponentAt(dw.x, dw.y, W(), H());
+                        var cid = _drawable.WiringComponentAt(dw.fx, dw.fy, W(), H());
                         if (cid is not null)
                         {
                             var comp = Structure.Components.FirstOrDefault(k => k.Id == cid);

@@ -1,7 +1,7 @@
 using Microsoft.Maui.Graphics;
-using Models = CylaRex.Models.Components;
 
 namespace CylaRex.Canvas.Components;
+using Models = CylaRex.Models.Components;
 
 /// <summary>
 /// Drawable LED whose glow follows Model.Brightness; BuildPins and UpdatePinPositions must stay in

@@ -1,7 +1,7 @@
 using Microsoft.Maui.Graphics;
-using Models = CylaRex.Models.Components;
 
 namespace CylaRex.Canvas.Components;
+using Models = CylaRex.Models.Components;
 
 /// <summary>
 /// Light sensor module whose light level is set with a slider; Model.Brightness runs 0..1023.

@@ -98,13 +98,13 @@ public class RgbLedComponent : CanvasComponent
         {
             float cR = ledR * 0.55f;
             // Red chip
-            cv.FillColor = Color.FromRgb((byte)(Model.RedBrightness   * 220), 0, 0).WithAlpha(0.7f * Model.RedBrightness);
+            cv.FillColor = Color.FromRgb((int)(Model.RedBrightness   * 220), 0, 0).WithAlpha(0.7f * Model.RedBrightness);
             cv.FillEllipse(cx - cR * 1.1f, ledTop + ledR * 0.4f, cR * 0.7f, cR * 0.7f);
             // Green chip
-            cv.FillColor = Color.FromRgb(0, (byte)(Model.GreenBrightness * 220), 0).WithAlpha(0.7f * Model.GreenBrightness);
+            cv.FillColor = Color.FromRgb(0, (int)(Model.GreenBrightness * 220), 0).WithAlpha(0.7f * Model.GreenBrightness);
             cv.FillEllipse(cx - cR * 0.35f, ledTop + ledR * 0.2f, cR * 0.7f, cR * 0.7f);
             // Blue chip
-            cv.FillColor = Color.FromRgb(0, 0, (byte)(Model.BlueBrightness * 255)).WithAlpha(0.7f * Model.BlueBrightness);
+            cv.FillColor = Color.FromRgb(0, 0, (int)(Model.BlueBrightness * 255)).WithAlpha(0.7f * Model.BlueBrightness);
             cv.FillEllipse(cx + cR * 0.35f, ledTop + ledR * 0.4f, cR * 0.7f, cR * 0.7f);
         }
 

@@ -1,6 +1,8 @@
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Xaml.Input;
 using UX = Microsoft.UI.Xaml;
+#endif
 
 namespace CylaRex.Canvas.Robot
 {
@@ -96,6 +98,7 @@ namespace CylaRex.Canvas.Robot
                 _mayPan = false;
             };
 
+#if WINDOWS
             // --- Mouse wheel zoom (WinUI) ---
             HandlerChanged += (s, e) =>
             {
@@ -117,8 +120,10 @@ namespace CylaRex.Canvas.Robot
                     };
                 }
             };
+#endif
         }
 
+#if WINDOWS
         /// <summary>
         /// Holds the same logic as the inline wheel lambda in WireInput.
         /// </summary>
@@ -132,5 +137,6 @@ namespace CylaRex.Canvas.Robot
             _ctrl.Transform.ZoomAt((float)wheelPt.Position.X, (float)wheelPt.Position.Y, targetScale);
             Invalidate();
         }
+#endif
     }
 }

@@ -3,18 +3,6 @@ namespace CylaRex.Models.Buddy;
 /// <summary>
 /// One "if SOMETHING, DO SOMETHING" step of the hero's brain.
 /// </summary>
-public enum BrainSense
-{
-    Button, Darkness, Movement, Distance, Always, Sound,
-    Night, Dawn, Sunlight
-}
-
-public enum BrainAct
-{
-    LightsOn, LightsOff, Blink, Beep, Stop, MotorOn, MotorOff,
-    Spray, Smile, Frown, ShowDistance, ShowLight
-}
-
 public class BrainRule
 {
     public BrainSense Sense { get; set; }

@@ -30,7 +30,7 @@ public static class BuddySketch
         var buzzer = First(MountType.Buzzer);
         var servo = First(MountType.Servo);
         var motor = First(MountType.Motor);
-        var lamps = comps.Where(c => c.Type is MountType.LED or MountType.RGB or MountType.Lamp).ToList();
+        var lamps = comps.Where(c => c.Type is MountType.Led or MountType.RgbLed or MountType.Lamp).ToList();
 
         var rules = new List<BuddyRule>();
         var loopBody = new StringBuilder();

@@ -105,7 +105,7 @@ public static class HeroCircuit
                 {
                     var (x, y) = Top(150);
                     int rIdx = Add("Resistor", x, y + 90);
-                    int sIdx = plan.Index[c.Id] = Add("Led", x + 60, y, c.Type == MountType.Lamp ? (int)LedColor.White : (int)LedColor.Red);
+                    int sIdx = plan.Index[c.Id] = Add("Led", x + 60, y, c.Type == MountType.Lamp ? (int)Components.LedColor.White : (int)Components.LedColor.Red);
                     Wire(arduino, pin, sIdx, "Anode (+)", "#FFB300");
                     Wire(sIdx, "Cathode (−)", rIdx, "Pin A", "#263238");
                     Wire(rIdx, "Pin B", arduino, GND, "#263238");

@@ -75,7 +75,7 @@ public static class HeroJourney
                 b.Brain.Any(r => r.Act == BrainAct.Light) || Adventure.IsDone("dark"),
             MountType.Button => b.Brain.Any(r => r.Sense == BrainSense.Poke),
             MountType.Buzzer => b.Brain.Any(r => r.Act == BrainAct.Sound) || Adventure.IsDone("thief"),
-            MountType.Motor => b.Brain.Any(r => r.Act is BrainAct.Forward or BrainAct.Stop),
+            MountType.Motor => b.Brain.Any(r => r.Act is BrainAct.Move or BrainAct.Stop),
             MountType.Servo => b.Brain.Any(r => r.Act == BrainAct.Wave),
             MountType.Ultrasonic => b.Brain.Any(r => r.Sense == BrainSense.Obstacle) || Adventure.IsDone("cat"),
             MountType.Light => b.Brain.Any(r => r.Sense == BrainSense.Dark) || Adventure.IsDone("dark"),

@@ -1,4 +1,3 @@
-using CylaRex.Models.Hardware;
 using System.Text.Json.Serialization;
 
 namespace CylaRex.Models.Buddy;

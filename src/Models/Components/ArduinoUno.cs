@@ -1,5 +1,8 @@
 namespace CylaRex.Models.Components;
 
+/// <summary>The controller boards the simulator offers.</summary>
+public enum BoardKind { Uno, Nano, Mega, Esp32 }
+
 public class ArduinoUno : Component
 {
     /// <summary>
@@ -17,9 +20,81 @@ public class ArduinoUno : Component
     /// <summary>True for Nano's analog-only pins.</summary>
     public static bool IsAnalogOnlyPin(string pin) => pin == "A6" || pin == "A7";
 
-    /// <summary>Nano vs Uno — decides the analog pin map. Set once in the
-    /// constructor.</summary>
-    public bool IsNano { get; }
+    /// <summary>Mega: D2–D53 (D0/D1 stay the serial port) and A0–A15.</summary>
+    public static readonly string[] MegaDigitalPinNames =
+        Enumerable.Range(2, 52).Select(i => "D" + i).ToArray();
+    public static readonly string[] MegaAnalogPinNames =
+        Enumerable.Range(0, 16).Select(i => "A" + i).ToArray();
+    public static readonly string[] MegaPwmPinNames =
+        Enumerable.Range(2, 12).Select(i => "D" + i).Concat(new[] { "D44", "D45", "D46" }).ToArray();
+
+    /// <summary>ESP32 DevKit V1 GPIOs on the header, named D&lt;gpio&gt; (TX0/RX0 = D1/D3 left out).</summary>
+    public static readonly string[] Esp32DigitalPinNames =
+        { "D2","D4","D5","D12","D13","D14","D15","D16","D17","D18","D19","D21","D22","D23","D25","D26","D27" };
+    /// <summary>ESP32 ADC1 inputs: board pin name → GPIO (A0 = VP, A3 = VN).</summary>
+    public static readonly Dictionary<string, int> Esp32AnalogGpio = new()
+        { ["A0"] = 36, ["A3"] = 39, ["A4"] = 32, ["A5"] = 33, ["A6"] = 34, ["A7"] = 35 };
+    /// <summary>GPIO 34, 35, 36 and 39 are inputs only.</summary>
+    public static readonly string[] Esp32InputOnlyPinNames = { "A0", "A3", "A6", "A7" };
+
+    /// <summary>Board pin name of an ESP32 GPIO, or null when the DevKit has no such pin.</summary>
+    public static string? Esp32PinForGpio(long gpio)
+    {
+        foreach (var (name, g) in Esp32AnalogGpio)
+            if (g == gpio) return name;
+        var d = "D" + gpio;
+        return Esp32DigitalPinNames.Contains(d) ? d : null;
+    }
+
+    public static string[] DigitalPinsFor(BoardKind board) => board switch
+    {
+        BoardKind.Mega  => MegaDigitalPinNames,
+        BoardKind.Esp32 => Esp32DigitalPinNames,
+        _               => DigitalPinNames,
+    };
+
+    public static string[] PwmPinsFor(BoardKind board) => board switch
+    {
+        BoardKind.Mega  => MegaPwmPinNames,
+        BoardKind.Esp32 => Esp32DigitalPinNames.Concat(AnalogIoPinsFor(board)).ToArray(),
+        _               => PwmPinNames,
+    };
+
+    public static string[] AnalogPinsFor(BoardKind board) => board switch
+    {
+        BoardKind.Mega  => MegaAnalogPinNames,
+        BoardKind.Esp32 => Esp32AnalogGpio.Keys.ToArray(),
+        BoardKind.Nano  => NanoAnalogPinNames,
+        _               => AnalogPinNames,
+    };
+
+    /// <summary>Analog pins that can also be driven as outputs.</summary>
+    public static string[] AnalogIoPinsFor(BoardKind board) => board switch
+    {
+        BoardKind.Mega  => MegaAnalogPinNames,
+        BoardKind.Esp32 => AnalogPinsFor(board).Except(Esp32InputOnlyPinNames).ToArray(),
+        _               => AnalogPinNames,
+    };
+
+    /// <summary>Top of analogRead: 12-bit on ESP32, 10-bit elsewhere.</summary>
+    public static int AnalogMaxFor(BoardKind board) => board == BoardKind.Esp32 ? 4095 : 1023;
+
+    /// <summary>Tag stored in saves and preferences; null for the Uno.</summary>
+    public static string? BoardTag(BoardKind board) => board == BoardKind.Uno ? null : board.ToString();
+
+    public static BoardKind ParseBoard(string? tag) => tag switch
+    {
+        "Nano"  => BoardKind.Nano,
+        "Mega"  => BoardKind.Mega,
+        "Esp32" => BoardKind.Esp32,
+        _       => BoardKind.Uno,
+    };
+
+    /// <summary>Set once in the constructor; decides the pin map.</summary>
+    public BoardKind Board { get; }
+    public bool IsNano  => Board == BoardKind.Nano;
+    public bool IsMega  => Board == BoardKind.Mega;
+    public bool IsEsp32 => Board == BoardKind.Esp32;
 
     // Power pins
     public Pin VCC5V  { get; private set; } = null!;
@@ -36,12 +111,17 @@ public class ArduinoUno : Component
     public Dictionary<string, PinState> PinStates { get; private set; } = new();
 
     /// <summary>
-    /// Both boards get D0–D13; only the analog list differs, adding A6 and A7 on the Nano.
+    /// Uno and Nano get D0–D13, the Nano adding A6 and A7; the Mega D0–D53 and A0–A15; the ESP32
+    /// its DevKit header GPIOs with TX0/RX0 (D1/D3) and its ADC1 inputs.
     /// </summary>
-    public ArduinoUno(bool nano = false)
+    public ArduinoUno(BoardKind board = BoardKind.Uno)
     {
-        IsNano = nano;
-        Name = nano ? "Arduino Nano" : "Arduino Uno";
+        Board = board;
+        Name = board switch
+        {
+            BoardKind.Nano => "Arduino Nano", BoardKind.Mega => "Arduino Mega",
+            BoardKind.Esp32 => "ESP32", _ => "Arduino Uno",
+        };
 
         VCC5V  = new Pin("5V",   PinType.Power)   { State = PinState.High,  Mode = PinMode.Output };
         VCC33  = new Pin("3.3V", PinType.Power)   { State = PinState.High,  Mode = PinMode.Output };
@@ -56,7 +136,12 @@ public class ArduinoUno : Component
         Pins.Add(VCC5V); Pins.Add(VCC33); Pins.Add(VIN); Pins.Add(IOREF);
         Pins.Add(GND);   Pins.Add(GND2);  Pins.Add(RST);
 
-        string[] digitalPins = { "D0","D1","D2","D3","D4","D5","D6","D7","D8","D9","D10","D11","D12","D13" };
+        string[] digitalPins = board switch
+        {
+            BoardKind.Mega  => new[] { "D0", "D1" }.Concat(MegaDigitalPinNames).ToArray(),
+            BoardKind.Esp32 => new[] { "D1", "D3" }.Concat(Esp32DigitalPinNames).ToArray(),
+            _               => new[] { "D0", "D1" }.Concat(DigitalPinNames).ToArray(),
+        };
         foreach (var p in digitalPins)
         {
             var pin = new Pin(p, PinType.Digital) { Mode = PinMode.Output, State = PinState.Low };
@@ -64,7 +149,7 @@ public class ArduinoUno : Component
             PinStates[p] = PinState.Low;
         }
 
-        foreach (var p in AnalogPinsFor(nano))
+        foreach (var p in AnalogPinsFor(board))
         {
             var pin = new Pin(p, PinType.Analog) { Mode = PinMode.Input, State = PinState.Floating };
             Pins.Add(pin);
@@ -76,9 +161,9 @@ public class ArduinoUno : Component
     public void DigitalWrite(string pinName, PinState state)
     {
         var pin = GetPin(pinName);
-        // Throws rather than ignoring the call, so a sketch writing to an analog or missing pin
-        // fails loudly.
-        if (pin == null || pin.Type != PinType.Digital)
+        // Throws rather than ignoring the call, so a sketch writing to a missing or power pin
+        // fails loudly. Analog pins double as digital outputs, as on the real board.
+        if (pin == null || pin.Type is not (PinType.Digital or PinType.Analog))
             throw new InvalidOperationException($"Pin {pinName} not found or not digital");
         pin.Mode = PinMode.Output;
         pin.State = state;

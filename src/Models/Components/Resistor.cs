@@ -38,10 +38,10 @@ public class Resistor : Component
     {
         get
         {
-            // Integer division picks the unit, so 10_000 gives "10kΩ" and 470 gives "470Ω".
+            // The unit is picked by size, so 10_000 gives "10kΩ", 2_200 "2.2kΩ" and 470 "470Ω".
             int r = Resistance;
             if (r >= 1_000_000) return $"{Resistance / 1_000_000}MΩ";
-            if (r >= 1_000) return $"{Resistance / 1_000}kΩ";
+            if (r >= 1_000) return (Resistance / 1_000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + "kΩ";
             return $"{Resistance}Ω";
         }
     }
@@ -49,7 +49,7 @@ public class Resistor : Component
     /// <summary>Standard 4-band color codes for the value.</summary>
     public (string b1, string b2, string b3, string tol) ColorBands => Resistance switch
     {
-        100    => ("#8B4513","#000000","#000000","#C0C0C0"),
+        100    => ("#8B4513","#000000","#8B4513","#C0C0C0"),
         220    => ("#CC0000","#CC0000","#8B4513","#C0C0C0"),
         330    => ("#FF6600","#FF6600","#8B4513","#C0C0C0"),
         470    => ("#FFFF00","#A020F0","#8B4513","#C0C0C0"),

@@ -1,0 +1,185 @@
+// Canvas (issue 4): the circuit board as SimulationPage2 drives it — parts placed from the
+// palette, wires dragged pin to pin, the sketch run through CanvasController — and the
+// robot/hero drawables painted onto a canvas.
+using System.Reflection;
+using CylaRex.Canvas;
+using CylaRex.Canvas.Buddy;
+using CylaRex.Canvas.Components;
+using CylaRex.Canvas.Robot;
+using CylaRex.Engine;
+using CylaRex.Models;
+using CylaRex.Models.Buddy;
+using CylaRex.Models.Components;
+using CylaRex.Models.Structures;
+using Microsoft.Maui.Graphics;
+
+namespace CylaRex.Tests;
+
+public class CanvasTests
+{
+    public CanvasTests() => TestEnv.Init();
+
+    /// <summary>An ICanvas that keeps every fill colour it is given.</summary>
+    public class FillRecorder : DispatchProxy
+    {
+        public List<Color> Fills { get; } = new();
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            if (m!.Name == "set_FillColor") Fills.Add((Color)a![0]!);
+            return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+        }
+    }
+
+    static (CanvasController ctl, SimulationEngine eng) NewBoard()
+    {
+        var eng = new SimulationEngine();
+        var ctl = new CanvasController(eng);
+        // The page shows a chooser when several pins sit under the finger; the nearest is the one tapped.
+        ctl.PinChoiceRequested += (cands, choose) => choose(cands[0].Pin);
+        return (ctl, eng);
+    }
+
+    static T Place<T>(CanvasController ctl, PlacementType type) where T : CanvasComponent
+    {
+        ctl.PlaceAtViewCenter(type, 1000, 700);
+        return (T)ctl.Components[^1];
+    }
+
+    static PinPoint Pin(CanvasComponent c, string name) => c.Pins.First(p => p.PinName == name);
+
+    /// <summary>Drags a wire from one pin to another, as a finger does.</summary>
+    static void Wire(CanvasController ctl, PinPoint a, PinPoint b)
+    {
+        ctl.TouchDown(a.CanvasX, a.CanvasY);
+        ctl.TouchMove(b.CanvasX, b.CanvasY);
+        ctl.TouchUp(b.CanvasX, b.CanvasY);
+    }
+
+    static List<CodeInstruction> Sketch(params CodeBlock[] blocks) =>
+        blocks.Select(b => b.ToInstruction()!).ToList();
+
+    static int Glow(LedComponent led)
+    {
+        var rec = DispatchProxy.Create<ICanvas, FillRecorder>();
+        led.Draw(rec);
+        var lit = Color.FromArgb(led.Model.ColorHex);
+        return ((FillRecorder)(object)rec).Fills.Count(c => c.Alpha < 0.5f
+            && Math.Abs(c.Red - lit.Red) < 0.01f && Math.Abs(c.Green - lit.Green) < 0.01f && Math.Abs(c.Blue - lit.Blue) < 0.01f);
+    }
+
+    [Fact]
+    public async Task LedWiredToD9GlowsAfterTheSketchDrivesIt()
+    {
+        var (ctl, eng) = NewBoard();
+        var board = Place<ArduinoComponent>(ctl, PlacementType.Arduino);
+        var led = Place<LedComponent>(ctl, PlacementType.Led);
+        Wire(ctl, Pin(board, "D9"), Pin(led, "Anode (+)"));
+        Wire(ctl, Pin(led, "Cathode (−)"), Pin(board, "GND"));
+        Assert.Equal(2, ctl.Wires.Count);
+        Assert.Equal(0, Glow(led));
+        Assert.Same(led.Model, eng.GetComponent(led.ComponentId));
+
+        await ctl.RunAsync(Sketch(new CodeBlock { BlockType = CodeBlockType.DigitalWrite, SelectedPin = "D9", SelectedState = PinState.High }),
+                           CancellationToken.None);
+
+        Assert.True(led.Model.IsOn);
+        Assert.True(Glow(led) > 0);
+    }
+
+    [Fact]
+    public async Task StadiumSignalKitIsInspectedDrivenAndRead()
+    {
+        var (ctl, _) = NewBoard();
+        var board = Place<ArduinoComponent>(ctl, PlacementType.Arduino);
+        var btn = Place<ButtonComponent>(ctl, PlacementType.Button);
+        var led = Place<LedComponent>(ctl, PlacementType.Led);
+        var pot = Place<PotentiometerComponent>(ctl, PlacementType.Potentiometer);
+        var gnd = Pin(board, "GND");
+        Wire(ctl, Pin(board, "D2"), Pin(btn, "Signal"));
+        Wire(ctl, Pin(btn, "GND"), gnd);
+
+        // No LED on D9 yet: the technical check refuses with its message.
+        var bad = ctl.InspectSignalKit(SignalKitInspector.KindButton, false, null);
+        Assert.False(bad.Ok);
+        Assert.Contains("D9", bad.Problem);
+
+        Wire(ctl, Pin(board, "D9"), Pin(led, "Anode (+)"));
+        Wire(ctl, Pin(led, "Cathode (−)"), gnd);
+        Wire(ctl, Pin(board, "A0"), Pin(pot, "Wiper (OUT)"));
+        Wire(ctl, Pin(pot, "VCC"), Pin(board, "5V"));
+        Wire(ctl, Pin(pot, "GND"), gnd);
+        var kit = ctl.InspectSignalKit(SignalKitInspector.KindCards, false, new[] { "btn", "pot" });
+        Assert.True(kit.Ok, kit.Problem);
+        Assert.Same(btn.Model, Assert.Single(kit.Buttons));
+        Assert.Same(pot.Model, Assert.Single(kit.Pots));
+
+        ctl.SetSignalButtonsPressed(kit, true);
+        Assert.True(btn.Model.IsPressed);
+        ctl.SetSignalButtonsPressed(kit, false);
+        Assert.False(btn.Model.IsPressed);
+        ctl.SetSignalPot(kit, 100);
+        Assert.Equal(100, pot.Model.Value);
+
+        await ctl.RunAsync(Sketch(new CodeBlock { BlockType = CodeBlockType.AnalogWrite, SelectedPin = "D9", PwmValue = 51 }),
+                           CancellationToken.None);
+        Assert.Equal(0.2f, ctl.SignalPinDuty(), 3);
+        Assert.Equal(0f, ctl.SignalPinDuty("D10"));
+    }
+
+    [Fact]
+    public void BoardSwapCountsLostWiresAndUndoRestoresThem()
+    {
+        var (ctl, _) = NewBoard();
+        var board = Place<ArduinoComponent>(ctl, PlacementType.Arduino);
+        var led = Place<LedComponent>(ctl, PlacementType.Led);
+        Wire(ctl, Pin(board, "D9"), Pin(led, "Anode (+)"));
+        Wire(ctl, Pin(led, "Cathode (−)"), Pin(board, "GND"));
+
+        Assert.Equal(0, ctl.WiresLostBySwap(BoardKind.Nano));
+        // The ESP32 DevKit has a GND but no D9.
+        Assert.Equal(1, ctl.WiresLostBySwap(BoardKind.Esp32));
+        Assert.Equal(1, ctl.SwapArduinoBoard(BoardKind.Esp32));
+        Assert.True(ctl.Components.OfType<ArduinoComponent>().Single().Model.IsEsp32);
+        Assert.Single(ctl.Wires);
+
+        ctl.UndoCircuit();
+        Assert.Equal(BoardKind.Uno, ctl.Components.OfType<ArduinoComponent>().Single().Model.Board);
+        Assert.Equal(2, ctl.Wires.Count);
+    }
+
+    [Fact]
+    public void MegaAndLedMatrixSurviveSaveAndReopen()
+    {
+        var (ctl, _) = NewBoard();
+        var board = Place<ArduinoComponent>(ctl, PlacementType.ArduinoMega);
+        var matrix = Place<LedMatrixComponent>(ctl, PlacementType.LedMatrix);
+        Wire(ctl, Pin(matrix, "VCC"), Pin(board, "5V"));
+        var p = new Project { Name = "m" };
+        ctl.CaptureCircuit(p);
+
+        var (again, eng) = NewBoard();
+        again.RestoreCircuit(p);
+        Assert.True(again.Components.OfType<ArduinoComponent>().Single().Model.IsMega);
+        Assert.Same(eng.Components.OfType<LedMatrix>().Single(), again.Components.OfType<LedMatrixComponent>().Single().Model);
+        Assert.Single(again.Wires);
+    }
+
+    [Fact]
+    public void DrawablesPaintOntoARecordingCanvas()
+    {
+        var (ctl, _) = NewBoard();
+        foreach (var t in new[] { PlacementType.Arduino, PlacementType.Led, PlacementType.RgbLed, PlacementType.Servo,
+                                  PlacementType.LcdDisplay, PlacementType.LedMatrix, PlacementType.L298Driver, PlacementType.DcMotor })
+            ctl.PlaceAtViewCenter(t, 1000, 700);
+        var rect = new RectF(0, 0, 1000, 700);
+        ctl.Drawable.Draw(new PictureCanvas(0, 0, 1000, 700), rect);
+        ctl.SetDisplayMode(DisplayMode.Schematic);
+        ctl.Drawable.Draw(new PictureCanvas(0, 0, 1000, 700), rect);
+
+        // J33 hero and J27 robot builder pictures.
+        var body = new ProjectStructure();
+        BuddyTemplates.Apply(body, BuddyTemplates.Robot);
+        new RoboBuilderDrawable { Structure = body }.Draw(new PictureCanvas(0, 0, 600, 400), new RectF(0, 0, 600, 400));
+        new LegoBuilderDrawable().Draw(new PictureCanvas(0, 0, 600, 400), new RectF(0, 0, 600, 400));
+    }
+}

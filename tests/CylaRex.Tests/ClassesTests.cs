@@ -1,0 +1,315 @@
+using System.Reflection;
+using System.Text.Json.Nodes;
+using CylaRex.Helpers;
+using CylaRex.Models;
+using CylaRex.Services;
+using CylaRex.Views;
+
+namespace CylaRex.Tests;
+
+public class ClassesTests
+{
+    public ClassesTests() => TestEnv.Init();
+
+    static readonly HttpClient Http = new(new FirebaseAuthHandler());
+
+    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
+    static Task Main(Action a) => HostPlatform.RunOnMain(a);
+    static T F<T>(object o, string name) => TestEnv.Field<T>(o, name);
+    static Task Call(object page, string method, params object?[] args) =>
+        HostPlatform.RunOnMain(() => (Task)TestEnv.Invoke(page, method, args)!);
+    static Task Raise(object page, string handler) => Main(() => { TestEnv.Invoke(page, handler, null, EventArgs.Empty); });
+
+    static async Task Until(Func<bool> cond, string what)
+    {
+        var end = DateTime.UtcNow.AddSeconds(15);
+        while (!await Main(cond))
+        {
+            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what + " | alerts: "
+                + string.Join(" / ", HostPlatform.Alerts.Select(a => a.Title)) + " | errors: " + string.Join(" / ", HostPlatform.Errors.Select(e => e.Message)));
+            await Task.Delay(40);
+        }
+    }
+
+    // One device: its own data folder and anonymous account. Teacher mode is the preference,
+    // set here by the test only (the database holds no teacher codes).
+    static async Task<string> Device(bool teacher = false, string? dir = null)
+    {
+        dir ??= TestEnv.NewDataFolder();
+        HostPlatform.UseDataFolder(dir);
+        if (teacher) Preferences.Default.Set("class_teacher", true);
+        FirebaseAuthService.Instance.ResetCachedToken();
+        await FirebaseAuthService.Instance.EnsureSignedInAsync();
+        HostPlatform.Alerts.Clear();
+        HostPlatform.Answers.Clear();
+        if (Application.Current is null) await Main(() => { HostPlatform.Start(MauiProgram.CreateMauiApp); });
+        return dir;
+    }
+
+    // Replacing the window's page drops the host's alert hook, so it is hooked again.
+    static Task<T> Show<T>(Func<T> make) where T : Page =>
+        Main(() => { var p = make(); HostPlatform.Show(p); HostPlatform.Attach(HostPlatform.Window!); return p; });
+
+    static IEnumerable<Element> Tree(Element e) =>
+        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
+
+    static string Texts(Element e) => string.Join("\n", Tree(e).Select(x => x switch
+        { Label l => l.Text, Button b => b.Text, _ => null }).Where(s => !string.IsNullOrEmpty(s)));
+
+    static void Tap(View v)
+    {
+        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
+        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
+        var args = new object?[m.GetParameters().Length];
+        args[0] = v;
+        m.Invoke(tap, args);
+    }
+
+    static async Task<ClassroomService.MyClass> TeacherCreatesClass(string name, SkillLevel level)
+    {
+        var (ok, code) = await ClassroomService.Instance.CreateClassAsync(name, level);
+        Assert.True(ok, code);
+        return ClassroomService.Instance.GetActiveClasses().Single(c => c.Code == code);
+    }
+
+    // J39/J40/J42: a teacher creates a class on the classroom page, publishes a circuit challenge,
+    // two students join from their own devices and send graded results; the teacher's dashboard
+    // lists both and the class leaderboard ranks the better grade first.
+    [Fact]
+    public async Task Class_CreateJoinGrade_ReportAndLeaderboardRankStudents()
+    {
+        var teacherDir = await Device(teacher: true);
+        var hub = await Show(() => new ClassroomPage());
+        await Main(() =>
+        {
+            F<Entry>(hub, "ClassNameEntry").Text = "Robotics 5A";
+            HostPlatform.Answers.Enqueue(SkillLevel.Beginner.NameAr());
+            F<Button>(hub, "CreateClassBtn").SendClicked();
+        });
+        await Until(() => ClassroomService.Instance.GetActiveClasses().Count == 1, "class created");
+        var cls = ClassroomService.Instance.GetActiveClasses()[0];
+        await Until(() => HostPlatform.Alerts.Any(a => a.Message.Contains(cls.Code)), "join code shown");
+        Assert.Equal(SkillLevel.Beginner, ClassroomService.Instance.MyLevel);
+        var cc = new CircuitChallenge { Id = "cc_blink_" + cls.Code, Title = "Blink", MaxGrade = 100 };
+        Assert.True(await ClassroomService.Instance.UploadCircuitChallengeAsync(cls.Code, cc));
+
+        await Device();
+        var join = await Show(() => new ClassroomPage());
+        await Main(() =>
+        {
+            F<Entry>(join, "JoinCodeEntry").Text = cls.Code.ToLowerInvariant();
+            F<Entry>(join, "StudentNameEntry").Text = "Omar";
+            F<Button>(join, "JoinBtn").SendClicked();
+        });
+        await Until(() => ClassroomService.Instance.JoinedClassCode == cls.Code, "Omar joined");
+        Assert.Equal(SkillLevel.Beginner, ClassroomService.Instance.MyLevel);
+        Assert.Contains(await ClassroomService.Instance.GetCircuitChallengesAsync(cls.Code), c => c.Id == cc.Id);
+        await ClassroomService.Instance.SubmitResultAsync(cc.Id, 60, 30, 3, 42f);
+
+        await Device();
+        Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, "Sara")).ok);
+        await ClassroomService.Instance.SubmitResultAsync(cc.Id, 40, 10, 1, 80f);
+
+        await Device(teacher: true, dir: teacherDir);
+        var dash = await Main(() => new ClassroomDashboardPage(cls));
+        await Until(() => F<VerticalStackLayout>(dash, "StudentsList").Children.Count == 2, "two report cards");
+        var cards = await Main(() => Texts(F<VerticalStackLayout>(dash, "StudentsList")));
+        Assert.Contains("Omar", cards);
+        Assert.Contains("Sara", cards);
+
+        var board = await Main(() => new LeaderboardPage());
+        await Call(board, "LoadAsync");
+        var rows = await Main(() => F<VerticalStackLayout>(board, "RankList").Children.Select(r => Texts((Element)r)).ToList());
+        Assert.Equal(2, rows.Count);
+        Assert.Contains("Omar", rows[0]);
+        Assert.Contains(CircuitChallengeEvaluator.FinalGrade(60, 30, 100).ToString(), rows[0]);
+        Assert.Contains("Sara", rows[1]);
+    }
+
+    // J39 rule: teacher mode stays behind its code; the database holds none, so a made-up code
+    // is refused and a student cannot create classes.
+    [Fact]
+    public async Task Classroom_TeacherCodeIsChecked_UnknownCodeRefused()
+    {
+        await Device();
+        var hub = await Show(() => new ClassroomPage());
+        await Main(() => { F<Entry>(hub, "TeacherCodeEntry").Text = "ZZZ999"; F<Button>(hub, "ActivateTeacherBtn").SendClicked(); });
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title == "تعذّر التفعيل"), "refusal shown");
+        Assert.False(ClassroomService.Instance.IsTeacher);
+        Assert.False((await ClassroomService.Instance.CreateClassAsync("Sneaky", SkillLevel.Beginner)).ok);
+    }
+
+    // J44: a result graded while offline stays queued and is sent when the app next starts.
+    [Fact]
+    public async Task OfflineResult_IsQueued_AndFlushedAtNextStart()
+    {
+        await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Offline class", SkillLevel.Beginner);
+
+        await Device();
+        Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, "Nour")).ok);
+        var dev = FirebaseService.GetOrCreateDeviceId();
+        var online = Environment.GetEnvironmentVariable("CYLAREX_DATABASE_URL");
+        Environment.SetEnvironmentVariable("CYLAREX_DATABASE_URL", "http://127.0.0.1:1");
+        try { await ClassroomService.Instance.SubmitResultAsync("cc_off", 55, 20, 2, 30f); }
+        finally { Environment.SetEnvironmentVariable("CYLAREX_DATABASE_URL", online); }
+        Assert.Contains("cc_off", Preferences.Default.Get("class_pending_results", "[]"));
+        var url = $"{FirebaseService.DbUrl}classrooms/{cls.Code}/results/{dev}/cc_off.json";
+        Assert.Equal("null", await Http.GetStringAsync(url));
+
+        await Main(() => { HostPlatform.Start(MauiProgram.CreateMauiApp); });
+        for (int i = 0; i < 200 && await Http.GetStringAsync(url) == "null"; i++) await Task.Delay(50);
+        var stored = JsonNode.Parse(await Http.GetStringAsync(url))!;
+        Assert.Equal(55, (int)stored["circuitScore"]!);
+        Assert.Equal("Nour", (string)stored["name"]!);
+        Assert.DoesNotContain("cc_off", Preferences.Default.Get("class_pending_results", "[]"));
+    }
+
+    // J25: the multi-class picker starts with every class on; select-all toggles them off, an
+    // empty choice cannot be published, and publish hands back exactly the chosen codes.
+    [Fact]
+    public async Task MultiClassPicker_ReturnsChosenCodes_RefusesEmptyChoice()
+    {
+        await Device(teacher: true);
+        var classes = new List<ClassroomService.MyClass>
+        {
+            new() { Code = "AAA111", Name = "5A" }, new() { Code = "BBB222", Name = "5B" }, new() { Code = "CCC333", Name = "5C" },
+        };
+        var host = await Show(() => new ContentPage());
+        Task<List<string>?> pick = null!;
+        await Main(() => { pick = MultiClassPickerPage.PickAsync(host.Navigation, "Blink", classes); });
+        await Until(() => HostPlatform.CurrentPage is MultiClassPickerPage, "picker shown");
+        var picker = await Main(() => HostPlatform.CurrentPage!);
+        Button Btn(string start) => Tree(picker).OfType<Button>().First(b => b.Text.StartsWith(start));
+        Assert.Equal("🚀 نشر لـ 3 فصول", await Main(() => F<Button>(picker, "_publishBtn").Text));
+
+        await Main(() => Btn("تحديد / إلغاء الكل").SendClicked());
+        await Main(() => F<Button>(picker, "_publishBtn").SendClicked());
+        Assert.False(pick.IsCompleted);
+        Assert.Equal("اختر فصلاً واحداً على الأقل", await Main(() => F<Button>(picker, "_publishBtn").Text));
+
+        await Main(() => Tap(Tree(picker).OfType<Border>().First(b => Texts(b).Contains("CCC333"))));
+        await Main(() => F<Button>(picker, "_publishBtn").SendClicked());
+        Assert.Equal(new[] { "CCC333" }, await pick);
+        await Until(() => HostPlatform.CurrentPage == host, "picker closed");
+    }
+
+    // J37: a student opens the review centre, picks the class challenge and Braralin walks
+    // through the teacher's lesson points one by one.
+    [Fact]
+    public async Task SmartReview_BraralinWalksThroughLessonPoints()
+    {
+        await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Review class", SkillLevel.Beginner);
+        var cc = new CircuitChallenge { Id = "cc_rev_" + cls.Code, Title = "Traffic light", LessonPoints = "- Red pin 13\n- Wait 1 s\n" };
+        Assert.True(await ClassroomService.Instance.UploadCircuitChallengeAsync(cls.Code, cc));
+
+        await Device();
+        Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, "Laila")).ok);
+        var review = await Show(() => new SmartReviewPage());
+        await Call(review, "LoadAsync");
+        await Until(() => Texts(review).Contains("Traffic light"), "lesson card listed");
+        await Main(() => Tree(review).OfType<Button>().First(b => b.Text.Contains("راجع مع Braralin")).SendClicked());
+        await Until(() => HostPlatform.CurrentPage is BraralinReviewPage, "Braralin opened");
+        var bra = await Main(() => HostPlatform.CurrentPage!);
+        await Main(() => F<Button>(bra, "NextBtn").SendClicked());
+        await Main(() => F<Button>(bra, "NextBtn").SendClicked());
+        var chat = await Main(() => Texts(F<VerticalStackLayout>(bra, "ChatStack")));
+        Assert.Contains("Red pin 13", chat);
+        Assert.Contains("Wait 1 s", chat);
+        Assert.Equal("خلّصنا المراجعة  ✅", await Main(() => F<Button>(bra, "NextBtn").Text));
+    }
+
+    // J41: the teacher opens a season and publishes a drafted tournament from the tournament
+    // page; two students' graded results are submitted when they open it and the board ranks
+    // them; deleting it archives the tournament and credits the season table in rank order.
+    [Fact]
+    public async Task Tournament_PublishSubmitRank_SeasonTableCredited()
+    {
+        var level = SkillLevel.Intermediate;
+        var teacherDir = await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Cup class", level);
+        var tp = await Show(() => new TournamentPage());
+        await Call(tp, "LoadAsync");
+        HostPlatform.Answers.Enqueue("Cup Season");
+        await Raise(tp, "OnSeasonClicked");
+        await Until(() => F<SeasonService.Season?>(tp, "_season") != null, "season opened");
+
+        var id = "t_" + Guid.NewGuid().ToString("N")[..8];
+        var draft = new TournamentService.Tournament
+        {
+            Id = id, Title = "LED Cup", IsDraft = true,
+            Challenge = new CircuitChallenge { Id = "tc_" + id, Title = "Blink" },
+        };
+        Assert.Equal(TournamentService.PublishOutcome.Ok, await TournamentService.Instance.PublishTournamentDetailedAsync(draft, level));
+        await Call(tp, "LoadAsync");
+        Assert.True(await Main(() => F<Button>(tp, "PublishDraftBtn").IsVisible));
+        var draftBoard = await Main(() => F<object>(tp, "_board"));
+        await Main(() => F<Button>(tp, "PublishDraftBtn").SendClicked());
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title == "انطلقت البطولة 🏆"), "published");
+        Assert.Equal(TournamentService.TournamentPhase.Running,
+            (await TournamentService.Instance.GetActiveTournamentAsync(false, level))?.Phase);
+        await Until(() => !ReferenceEquals(F<object>(tp, "_board"), draftBoard), "teacher page reloaded");
+        await Task.Delay(300);
+
+        async Task<TournamentPage> Student(string name, int graded)
+        {
+            await Device();
+            Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, name)).ok);
+            Preferences.Default.Set("ccbest_tc_" + id, graded);   // what the simulator keeps after grading
+            var page = await Show(() => new TournamentPage());
+            await Call(page, "LoadAsync");
+            return page;
+        }
+        var omar = await Student("Omar", 90);
+        Assert.Equal(1, await Main(() => F<int>(omar, "_myRank")));
+        var sara = await Student("Sara", 60);
+        Assert.Equal(2, await Main(() => F<int>(sara, "_myRank")));
+        Assert.Contains("Omar", await Main(() => Texts(F<VerticalStackLayout>(sara, "BoardList"))));
+
+        await Device(teacher: true, dir: teacherDir);
+        tp = await Show(() => new TournamentPage());
+        await Call(tp, "LoadAsync");
+        var names = await Main(() => F<List<TournamentService.TournamentScore>>(tp, "_board").Select(s => s.Name).ToList());
+        Assert.Equal(new[] { "Omar", "Sara" }, names);
+        await Raise(tp, "OnDeleteClicked");
+        await Until(() => F<TournamentService.Tournament?>(tp, "_tournament") == null
+                          && F<List<SeasonService.SeasonStanding>>(tp, "_seasonBoard").Count == 2, "season credited");
+        var table = await Main(() => F<List<SeasonService.SeasonStanding>>(tp, "_seasonBoard"));
+        Assert.Equal(("Omar", SeasonService.PointsForRank(1)), (table[0].Name, table[0].Pts));
+        Assert.Equal(("Sara", SeasonService.PointsForRank(2)), (table[1].Name, table[1].Pts));
+        Assert.Contains("LED Cup", await Main(() => Texts(F<VerticalStackLayout>(tp, "ArchiveList"))));
+    }
+
+    // J42: ending a season from the tournament page archives its champions; the season hall
+    // shows them with their points and tournament count.
+    [Fact]
+    public async Task SeasonHall_ShowsEndedSeasonChampionsWithPoints()
+    {
+        var level = SkillLevel.Advanced;
+        await Device(teacher: true);
+        await TeacherCreatesClass("Hall class", level);
+        Assert.True(await SeasonService.Instance.CreateSeasonAsync("Hall Season", DateTime.UtcNow.AddDays(30), level));
+        var board = new List<TournamentService.TournamentScore>
+        {
+            new() { DeviceId = "dev_lina", Name = "Lina", Points = 95 },
+            new() { DeviceId = "dev_karim", Name = "Karim", Points = 70 },
+        };
+        Assert.True((await SeasonService.Instance.CreditTournamentAsync("t_hall", board, level)).Ok);
+
+        var tp = await Show(() => new TournamentPage());
+        await Call(tp, "LoadAsync");
+        await Until(() => F<SeasonService.Season?>(tp, "_season") != null, "season loaded");
+        HostPlatform.Answers.Enqueue("🏆 إنهاء الموسم وإعلان البطل");
+        await Raise(tp, "OnSeasonClicked");
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title == "🎉 أبطال Hall Season"), "champions announced");
+
+        var hall = await Main(() => new SeasonHallPage());
+        await Until(() => Texts(hall).Contains("Hall Season"), "season hall loaded");
+        var text = await Main(() => Texts(hall));
+        Assert.Contains("Lina", text);
+        Assert.Contains(Theme.Digits(SeasonService.PointsForRank(1)) + " نقطة", text);
+        Assert.Contains(Theme.Digits(SeasonService.PointsForRank(2)) + " نقطة", text);
+        Assert.Contains(Theme.Digits(1) + " بطولة", text);
+    }
+}

@@ -1,0 +1,201 @@
+// Robots (issue 9): challenge list and sandbox, robot builder, arena run, joystick —
+// driven as a user would, through the host stand-in.
+using CylaRex.Engine;
+using CylaRex.Host;
+using CylaRex.Models.Robot;
+using CylaRex.Services;
+using CylaRex.Views;
+using Xunit;
+
+namespace CylaRex.Tests;
+
+public class RobotsTests
+{
+    static void Fresh()
+    {
+        TestEnv.Init();
+        HostPlatform.Alerts.Clear();
+        HostPlatform.Answers.Clear();
+    }
+
+    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
+
+    static async Task Until(Func<bool> cond, string what, int ms = 15000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!await Main(cond))
+        {
+            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
+            await Task.Delay(40);
+        }
+    }
+
+    static async Task<T> ShowAsync<T>(Func<T> make) where T : Page
+    {
+        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
+        await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
+        return page;
+    }
+
+    static IEnumerable<T> All<T>(Element root) => root.GetVisualTreeDescendants().OfType<T>();
+    static List<string> Texts(Element root) => All<Label>(root).Select(l => l.Text ?? "").ToList();
+    static Button ButtonWith(Element root, string text) => All<Button>(root).First(b => b.Text == text);
+
+    [Fact]
+    public async Task Challenges_ListBuiltIns_AndCustomSavedAndEditedInSandbox()
+    {
+        Fresh();
+        var list = await ShowAsync(() => new ChallengesPage());
+        foreach (var c in ChallengeLibrary.GetAll())
+            await Until(() => Texts(list).Any(t => t.Contains(c.TitleAr)), "built-in card " + c.Id);
+
+        // A new custom challenge from the sandbox: an empty name is refused, a named one is saved.
+        var box = await Main(() => { var p = new SandboxPage(); _ = list.Navigation.PushAsync(p); return p; });
+        await Until(() => HostPlatform.CurrentPage == box, "sandbox shown");
+        await Main(() => { ButtonWith(box, "💾 حفظ").SendClicked(); return 0; });
+        await Until(() => HostPlatform.Alerts.Any(a => a.Message.Contains("اسم التحدي")), "empty name refused");
+        var name = "حلبة " + Guid.NewGuid().ToString("N")[..6];
+        await Main(() =>
+        {
+            All<Entry>(box).First(e => e.Placeholder == "اسم التحدي").Text = name;
+            All<Entry>(box).First(e => e.Placeholder == "X سم").Text = "40";
+            All<Entry>(box).First(e => e.Placeholder == "Y سم").Text = "50";
+            ButtonWith(box, "＋ عائق").SendClicked();
+            ButtonWith(box, "💾 حفظ").SendClicked();
+            return 0;
+        });
+        await Until(() => HostPlatform.CurrentPage == list, "back on the list");
+        await Until(() => Texts(list).Any(t => t.Contains(name)), "custom card listed");
+        var saved = CustomChallengeService.Instance.GetAll().Single(c => c.TitleAr == name);
+        Assert.True(saved.IsCustom);
+        Assert.Single(saved.CustomArena!.Obstacles, o => o.X == 40 && o.Y == 50);
+
+        // Editing it through the card's ✏️ updates the same challenge instead of adding one.
+        var count = CustomChallengeService.Instance.Count;
+        var edit = await Main(() => { var p = new SandboxPage(saved); _ = list.Navigation.PushAsync(p); return p; });
+        await Until(() => HostPlatform.CurrentPage == edit, "edit shown");
+        await Main(() => { All<Entry>(edit).First(e => e.Placeholder == "اسم التحدي").Text = name + " ٢"; ButtonWith(edit, "💾 حفظ").SendClicked(); return 0; });
+        await Until(() => Texts(list).Any(t => t.Contains(name + " ٢")), "edited card listed");
+        Assert.Equal(count, CustomChallengeService.Instance.Count);
+        Assert.Equal(saved.Id, CustomChallengeService.Instance.GetAll().Single(c => c.TitleAr == name + " ٢").Id);
+    }
+
+    [Fact]
+    public async Task Builder_ValidatesWithBuilderValidator_ThenOpensArena()
+    {
+        Fresh();
+        var challenge = ChallengeLibrary.GetAll().First(c => c.Id == "obs_single");   // needs the ultrasonic in front
+        var page = await ShowAsync(() => new RobotBuilderPage(challenge, new List<CodeBlock>(), 8, null));
+        var validate = await Main(() => page.FindByName<Button>("ValidateBtn"));
+
+        // Gameplay mode starts from empty slots: the drive parts are asked for first.
+        await Main(() => { validate.SendClicked(); return 0; });
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title.Contains("البناء غير مكتمل")), "missing parts alert");
+
+        async Task Mount(SlotPosition pos, string option)
+        {
+            HostPlatform.Answers.Enqueue(option);
+            await Main(() => TestEnv.Invoke(page, "OnSlot3DTapped", pos));
+            await Until(() => HostPlatform.Answers.IsEmpty, "slot sheet answered");
+        }
+        await Mount(SlotPosition.LeftWheel, "محرك DC بعجلة");
+        await Mount(SlotPosition.RightWheel, "محرك DC بعجلة");
+        await Mount(SlotPosition.Top, "أردوينو + درايفر المحركات");
+
+        // A wrong sensor fails the check and stays on the builder.
+        await Mount(SlotPosition.FrontCenter, "حساس IR (تتبّع الخط)");
+        HostPlatform.Alerts.Clear();
+        await Main(() => { validate.SendClicked(); return 0; });
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title.StartsWith("نتيجة البناء")), "failed result");
+        Assert.Same(page, await Main(() => HostPlatform.CurrentPage));
+
+        // The right one passes (10/10) and, confirmed, opens the arena.
+        await Mount(SlotPosition.FrontCenter, "حساس المسافة HC-SR04");
+        HostPlatform.Alerts.Clear();
+        HostPlatform.Answers.Enqueue("accept");
+        await Main(() => { validate.SendClicked(); return 0; });
+        await Until(() => HostPlatform.CurrentPage is RobotSimulationPage, "arena opened");
+        Assert.Contains(HostPlatform.Alerts, a => a.Title == "✓ نتيجة البناء: 10/10");
+    }
+
+    [Fact]
+    public async Task Arena_ForwardAndTurnOnUltrasonic_ReachesGoal_AndSavesStars()
+    {
+        Fresh();
+        Preferences.Default.Set("blockly_editor", false);   // the native block editor (no web view here)
+        var cfg = new RobotConfig();
+        cfg.Slots.First(s => s.Position == SlotPosition.FrontCenter).ComponentType = "Ultrasonic";
+        var (_, trig, echo) = cfg.PinsFor(SlotPosition.FrontCenter);
+        var mp = cfg.MotorPins;
+        CodeBlock Motor(bool left, string dir) => new()
+        {
+            BlockType = CodeBlockType.MotorControl, MotorSpeed = 200, MotorDirection = dir,
+            MotorEnaPin = left ? mp.Ena : mp.Enb, MotorIn1Pin = left ? mp.In1 : mp.In3, MotorIn2Pin = left ? mp.In2 : mp.In4,
+        };
+        // forever { read distance; if ULTRASONIC < 30 { spin right } else { forward } }
+        var iff = new CodeBlock
+        {
+            BlockType = CodeBlockType.If, ConditionPin = "ULTRASONIC", ConditionOp = ConditionOperator.Less, ConditionValue = 30,
+            Children = { Motor(true, "Forward"), Motor(false, "Backward") },
+            ElseChildren = { Motor(true, "Forward"), Motor(false, "Forward") },
+        };
+        var blocks = new List<CodeBlock>
+        {
+            new() { BlockType = CodeBlockType.Forever, Order = 1, Children =
+            {
+                new CodeBlock { BlockType = CodeBlockType.UltrasonicRead, UltrasonicTrigPin = trig, UltrasonicEchoPin = echo },
+                iff,
+            } },
+        };
+        // A wall across the arena ahead of the robot; the goal lies to its right, past the turn.
+        var arena = new Arena
+        {
+            Id = "test_wall", Width = 200, Height = 200, StartX = 40, StartY = 170, StartHeadingRad = -MathF.PI / 2,
+            Obstacles = { new ArenaObstacle { X = 0, Y = 40, Width = 200, Height = 20 } },
+            GoalZone = new RectF(120, 60, 70, 60),
+        };
+        var challenge = new Challenge
+        {
+            Id = "robots_test_" + Guid.NewGuid().ToString("N")[..6], TitleAr = "جدار", IsCustom = true,
+            Goals = { new GoalCondition { Type = GoalType.ReachGoalZone } }, TimeLimitSeconds = 120, CustomArena = arena,
+        };
+        var page = await ShowAsync(() => new RobotSimulationPage(cfg, challenge, blocks, new List<string> { iff.Id },
+            null, null, 0, 0, challenge.CustomArena));
+
+        await Main(() => { page.FindByName<Button>("RunBtn").SendClicked(); return 0; });
+        await Until(() => page.FindByName<Border>("GoalOverlay").IsVisible, "goal overlay", 60000);
+        Assert.Equal("🎉 أنجزت التحدي!", await Main(() => page.FindByName<Label>("GoalTitleLbl").Text));
+        await Until(() => ChallengeProgressService.Instance.IsCompleted(challenge.Id), "result saved");
+        // About 3 s of a 120 s limit: the fast band, three stars.
+        Assert.Equal(3, ChallengeProgressService.Instance.GetStars(challenge.Id));
+        Assert.False(await Main(() => page.FindByName<Button>("StopBtn").IsEnabled));
+    }
+
+    [Fact]
+    public async Task Joystick_PadSetsTheAxesItSends_AndBluetoothIsRefusedHere()
+    {
+        Fresh();
+        var page = await ShowAsync(() => new JoystickPage());
+        int X() => TestEnv.Field<int>(page, "_stickX");
+        int Y() => TestEnv.Field<int>(page, "_stickY");
+
+        await Main(() => TestEnv.Invoke(page, "OnDpadUpPressed", page, EventArgs.Empty));
+        await Main(() => TestEnv.Invoke(page, "OnDpadRightPressed", page, EventArgs.Empty));
+        Assert.Equal((100, 100), (X(), Y()));
+        // Opposite arrows cancel out; release returns to rest.
+        await Main(() => TestEnv.Invoke(page, "OnDpadLeftPressed", page, EventArgs.Empty));
+        Assert.Equal(0, X());
+        await Main(() => { foreach (var m in new[] { "OnDpadUpReleased", "OnDpadLeftReleased", "OnDpadRightReleased" }) TestEnv.Invoke(page, m, page, EventArgs.Empty); return 0; });
+        Assert.Equal((0, 0), (X(), Y()));
+
+        // The stick clamps to its radius and reports ±100.
+        await Main(() => TestEnv.Invoke(page, "OnStickModeTapped", page, EventArgs.Empty));
+        await Main(() => TestEnv.Invoke(page, "OnStickPanUpdated", page, new PanUpdatedEventArgs(GestureStatus.Running, 1, 0, -300)));
+        Assert.Equal((0, 100), (X(), Y()));
+
+        // Off Android the code itself says Bluetooth is unsupported.
+        Assert.Equal("غير مدعوم هنا", await Main(() => page.FindByName<Label>("StatusLbl").Text));
+        await Main(() => TestEnv.Invoke(page, "OnConnectTapped", page, EventArgs.Empty));
+        await Until(() => HostPlatform.Alerts.Any(a => a.Title == "غير مدعوم"), "unsupported alert");
+    }
+}

@@ -1,0 +1,60 @@
+using System.Reflection;
+using CylaRex.Rtdb;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CylaRex.Tests;
+
+/// <summary>One database stand-in and one host platform for the whole test run.</summary>
+public static class TestEnv
+{
+    static readonly object Gate = new();
+    static RtdbServer? _db;
+
+    public static RtdbServer Db { get { Init(); return _db!; } }
+
+    public static void Init()
+    {
+        lock (Gate)
+        {
+            if (_db != null) return;
+            _db = RtdbServer.Start();
+            Environment.SetEnvironmentVariable("CYLAREX_DATABASE_URL", _db.BaseUrl);
+            Environment.SetEnvironmentVariable("CYLAREX_AUTH_URL", _db.AuthUrl);
+            HostPlatform.Init(NewDataFolder());
+            // The app as the program starts it: its resources, theme and window are there for every page.
+            HostPlatform.RunOnMain(() => { HostPlatform.Start(MauiProgram.CreateMauiApp); }).GetAwaiter().GetResult();
+        }
+    }
+
+    /// <summary>A fresh, empty folder for one device's data.</summary>
+    public static string NewDataFolder()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "cylarex-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    /// <summary>Calls a page's private handler as its XAML wiring would.</summary>
+    public static object? Invoke(object target, string method, params object?[] args)
+    {
+        for (var t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var m = t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly)
+                .FirstOrDefault(x => x.Name == method && x.GetParameters().Length == args.Length);
+            if (m != null) return m.Invoke(m.IsStatic ? null : target, args);
+        }
+        throw new MissingMethodException(target.GetType().Name, method);
+    }
+
+    /// <summary>Reads a page's private field (a named element or state).</summary>
+    public static T Field<T>(object target, string name)
+    {
+        for (var t = target.GetType(); t != null; t = t.BaseType)
+        {
+            var f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly);
+            if (f != null) return (T)f.GetValue(f.IsStatic ? null : target)!;
+        }
+        throw new MissingFieldException(target.GetType().Name, name);
+    }
+}
