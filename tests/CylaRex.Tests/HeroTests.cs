@@ -42,13 +42,10 @@ public class HeroTests
 
     static async Task<T> Show<T>(Func<T> make) where T : Page
     {
-        var page = await Main(() => { var p = make(); HostPlatform.Show(p); Rehook(); return p; });
+        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
         await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
         return page;
     }
-
-    // Setting the host window's page drops its alert hook (stubs/Host Show): hook it again.
-    static void Rehook() => HostPlatform.Attach(HostPlatform.Window!);
 
     static T Named<T>(Page p, string name) where T : Element => p.FindByName<T>(name);
 

@@ -1,0 +1,186 @@
+// The circuit simulator page (issue 6): SimulationPage2 driven as a user drives it — parts from
+// the palette, wires dragged pin to pin, blocks from the add-block panel, run, code mode, export,
+// save and reopen from ProjectsPage.
+using System.Reflection;
+using CylaRex.Canvas;
+using CylaRex.Canvas.Components;
+using CylaRex.Engine;
+using CylaRex.Host;
+using CylaRex.Models;
+using CylaRex.Views;
+using Xunit;
+
+namespace CylaRex.Tests;
+
+public class SimulationPageTests
+{
+    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
+    static Task Main(Action a) => HostPlatform.RunOnMain(() => { a(); return Task.CompletedTask; });
+
+    static async Task Until(Func<bool> cond, string what, int ms = 10000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!await Main(cond))
+        {
+            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
+            await Task.Delay(40);
+        }
+    }
+
+    static IEnumerable<Element> Tree(Element e) =>
+        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
+
+    static Button Btn(Element root, string text) => Tree(root).OfType<Button>().First(b => b.Text == text);
+
+    static void Tap(View v)
+    {
+        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
+        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
+        var args = new object?[m.GetParameters().Length];
+        args[0] = v;
+        m.Invoke(tap, args);
+    }
+
+    static async Task<SimulationPage2> OpenSimulator()
+    {
+        TestEnv.Init();
+        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
+        Preferences.Default.Set("sub_tier", (int)SubscriptionTier.Advanced);
+        Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
+        Services.SubscriptionService.Instance.ReloadFromCache();
+        HostPlatform.Alerts.Clear();
+        HostPlatform.Answers.Clear();
+        var page = await Main(() => { var p = new SimulationPage2(); HostPlatform.Show(p); return p; });
+        await Until(() => HostPlatform.CurrentPage == page, "simulator shown");
+        return page;
+    }
+
+    static IEnumerable<CodeBlock> All(IEnumerable<CodeBlock> blocks) =>
+        blocks.SelectMany(b => new[] { b }.Concat(All(b.Children)).Concat(All(b.ElseChildren)));
+
+    static CanvasController Ctl(SimulationPage2 page) => TestEnv.Field<CanvasController>(page, "_controller");
+    static PinPoint Pin(CanvasComponent c, string name) => c.Pins.First(p => p.PinName == name);
+
+    static void Wire(CanvasController ctl, PinPoint a, PinPoint b)
+    {
+        ctl.TouchDown(a.CanvasX, a.CanvasY);
+        ctl.TouchMove(b.CanvasX, b.CanvasY);
+        ctl.TouchUp(b.CanvasX, b.CanvasY);
+    }
+
+    /// <summary>LED and resistor from the palette onto the Uno: D13 → resistor → LED → GND,
+    /// and a digitalWrite block added inside the loop (it starts as D13 HIGH).</summary>
+    static async Task<LedComponent> BuildBlinkCircuit(SimulationPage2 page)
+    {
+        var ctl = Ctl(page);
+        var board = await Main(() => ctl.Components.OfType<ArduinoComponent>().Single());
+        await Main(() => { Btn(page, "LED").SendClicked(); Btn(page, "Resistor").SendClicked(); });
+        var led = await Main(() => ctl.Components.OfType<LedComponent>().Single());
+        var res = await Main(() => ctl.Components.OfType<ResistorComponent>().Single());
+        await Main(() =>
+        {
+            Wire(ctl, Pin(board, "D13"), Pin(res, "Pin A"));
+            Wire(ctl, Pin(res, "Pin B"), Pin(led, "Anode (+)"));
+            Wire(ctl, Pin(led, "Cathode (−)"), Pin(board, "GND"));
+        });
+        Assert.Equal(3, await Main(() => ctl.Wires.Count));
+
+        // The code panel opens on the web (Blockly) editor, which is not served here: switch to
+        // the page's own block editor. The new sketch starts as WhenRun + Forever; the block goes
+        // inside the loop.
+        await Main(() => { Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")); Tap(TestEnv.Field<Border>(page, "EditorSwitch")); });
+        await Main(() => Btn(TestEnv.Field<VerticalStackLayout>(page, "DynamicBlocks"), "+  Add inside").SendClicked());
+        await Main(() => Tap(Tree(TestEnv.Field<Grid>(page, "CodePanelGrid")).OfType<Border>()
+            .First(b => b.GestureRecognizers.Count > 0 && Tree(b).OfType<Label>().Any(l => l.Text == "Digital Write"))));
+        var blocks = TestEnv.Field<List<CodeBlock>>(page, "_blocks");
+        var forever = await Main(() => blocks.Single(b => b.BlockType == CodeBlockType.Forever));
+        var dw = await Main(() => forever.Children.Single(b => b.BlockType == CodeBlockType.DigitalWrite));
+        Assert.Equal(("D13", PinState.High), (dw.SelectedPin, dw.SelectedState));
+        return led;
+    }
+
+    [Fact]
+    public async Task LedWiredToTheUno_LightsWhenTheDigitalWriteBlockRuns()
+    {
+        var page = await OpenSimulator();
+        var led = await BuildBlinkCircuit(page);
+        Assert.False(led.Model.IsOn);
+
+        await Main(() => TestEnv.Field<Button>(page, "RunBtn").SendClicked());
+        await Until(() => led.Model.IsOn, "LED lit");
+        Assert.True(await Main(() => TestEnv.Field<Button>(page, "StopBtn").IsEnabled));
+        await Main(() => TestEnv.Field<Button>(page, "StopBtn").SendClicked());
+        await Until(() => TestEnv.Field<Button>(page, "RunBtn").IsEnabled, "stopped");
+    }
+
+    [Fact]
+    public async Task CodeMode_TypedSketchBecomesBlocks()
+    {
+        var page = await OpenSimulator();
+        await Main(() => { Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")); Tap(TestEnv.Field<Border>(page, "ModeCodePill")); });
+        await Until(() => TestEnv.Field<bool>(page, "_codeMode"), "code mode");
+
+        // What the editor page posts as the student types.
+        const string sketch = "void setup() {\n  pinMode(9, OUTPUT);\n}\n\nvoid loop() {\n  digitalWrite(9, HIGH);\n  delay(300);\n}\n";
+        var msg = System.Text.Json.JsonSerializer.Serialize(new { type = "text", text = sketch });
+        await Main(() => TestEnv.Invoke(page, "OnCodeWebMessage", TestEnv.Field<HybridWebView>(page, "CodeWeb"),
+            new HybridWebViewRawMessageReceivedEventArgs(msg)));
+
+        var blocks = TestEnv.Field<List<CodeBlock>>(page, "_blocks");
+        await Until(() => All(blocks).Any(b => b.BlockType == CodeBlockType.DigitalWrite && b.SelectedPin == "D9"), "blocks from the sketch");
+        var all = await Main(() => All(blocks).ToList());
+        Assert.Contains(all, b => b.BlockType == CodeBlockType.Delay);
+        Assert.Equal(PinState.High, all.Single(b => b.BlockType == CodeBlockType.DigitalWrite).SelectedState);
+        Assert.Equal("الكود سليم — والبلوكات اتحدّثت معاه", await Main(() => TestEnv.Field<Label>(page, "CodeStatusLbl").Text));
+    }
+
+    [Fact]
+    public async Task ExportIno_ShowsTheSketch_AndSavesAnInoFile()
+    {
+        var page = await OpenSimulator();
+        await BuildBlinkCircuit(page);
+
+        await Main(() => Btn(page, ".ino").SendClicked());
+        Assert.True(await Main(() => TestEnv.Field<Grid>(page, "ExportOverlay").IsVisible));
+        var shown = await Main(() => TestEnv.Field<Label>(page, "ExportCodeLbl").Text);
+        Assert.Contains("void loop()", shown);
+        Assert.Contains("HIGH", shown);
+
+        await Main(() => Btn(page, "💾 حفظ").SendClicked());
+        var dir = Path.Combine(FileSystem.AppDataDirectory, "Exports");
+        await Until(() => Directory.Exists(dir) && Directory.GetFiles(dir, "*.ino").Length == 1, ".ino saved");
+        Assert.Equal(shown, File.ReadAllText(Directory.GetFiles(dir, "*.ino")[0]));
+    }
+
+    [Fact]
+    public async Task SavedProject_ReopensFromProjectsPage_WithItsCircuitAndBlocks()
+    {
+        var page = await OpenSimulator();
+        await BuildBlinkCircuit(page);
+
+        await Main(() => Btn(page, "💾").SendClicked());
+        var saved = await Services.ProjectService.Instance.LoadAllAsync();
+        for (int i = 0; i < 100 && saved.Count == 0; i++) { await Task.Delay(50); saved = await Services.ProjectService.Instance.LoadAllAsync(); }
+        var name = Assert.Single(saved).Name;
+
+        await Main(() => Btn(page, "📂").SendClicked());
+        await Until(() => HostPlatform.CurrentPage is ProjectsPage, "projects page");
+        var projects = (ProjectsPage)(await Main(() => HostPlatform.CurrentPage))!;
+        await Until(() => Tree(projects).OfType<Label>().Any(l => l.Text == name), "project listed");
+        await Main(() =>
+        {
+            var card = Tree(projects).OfType<Border>().Last(b => Tree(b).OfType<Label>().Any(l => l.Text == name));
+            Btn(card, "افتح").SendClicked();
+        });
+        await Until(() => HostPlatform.CurrentPage is SimulationPage2 p && p != page, "project reopened");
+        var again = (SimulationPage2)(await Main(() => HostPlatform.CurrentPage))!;
+
+        var ctl = Ctl(again);
+        Assert.Equal(new[] { "ArduinoComponent", "LedComponent", "ResistorComponent" },
+            await Main(() => ctl.Components.Select(c => c.GetType().Name).OrderBy(n => n).ToArray()));
+        Assert.Equal(3, await Main(() => ctl.Wires.Count));
+        var blocks = await Main(() => All(TestEnv.Field<List<CodeBlock>>(again, "_blocks")).ToList());
+        Assert.Contains(blocks, b => b.BlockType == CodeBlockType.DigitalWrite && b.SelectedPin == "D13" && b.SelectedState == PinState.High);
+        Assert.Equal(name, await Main(() => TestEnv.Field<Label>(again, "ProjectNameLabel").Text));
+    }
+}
