@@ -158,9 +158,13 @@ namespace CylaRex.Services
         internal static string GetMachineHash()
         {
             // If MachineGuid is missing, the fixed text "unknown" is used, so every such machine
-            // gets the same hash.
+            // gets the same hash (as on every machine without the Windows registry).
+#if WINDOWS
             var raw = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Cryptography",
                                         "MachineGuid", "unknown")?.ToString() ?? "unknown";
+#else
+            var raw = "unknown";
+#endif
             // The result is upper-case hex, compared ordinally against the license field.
             return Sha256Hex(raw + Salt);
         }

@@ -46,9 +46,8 @@ public class ClassesTests
         return dir;
     }
 
-    // Replacing the window's page drops the host's alert hook, so it is hooked again.
     static Task<T> Show<T>(Func<T> make) where T : Page =>
-        Main(() => { var p = make(); HostPlatform.Show(p); HostPlatform.Attach(HostPlatform.Window!); return p; });
+        Main(() => { var p = make(); HostPlatform.Show(p); return p; });
 
     static IEnumerable<Element> Tree(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
@@ -162,6 +161,8 @@ public class ClassesTests
         var stored = JsonNode.Parse(await Http.GetStringAsync(url))!;
         Assert.Equal(55, (int)stored["circuitScore"]!);
         Assert.Equal("Nour", (string)stored["name"]!);
+        // The queue is cleared once the upload has answered.
+        for (int i = 0; i < 100 && Preferences.Default.Get("class_pending_results", "[]").Contains("cc_off"); i++) await Task.Delay(50);
         Assert.DoesNotContain("cc_off", Preferences.Default.Get("class_pending_results", "[]"));
     }
 
