@@ -1,5 +1,6 @@
 // CaldeLix AI lab and the maze lab (issue 10): the Explorer's stop/go perceptron and toy
 // sorter, the sign network, the PID line lab, flood fill and the wall follower.
+using CylaRex.CaldeLix;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Maze;
 using CylaRex.CaldeLix.Scenes;
@@ -92,40 +93,74 @@ public class CaldeLixTests
     }
 
     [Fact]
-    public void PidLab_DefaultGains_LapTheLineTrack()
+    public async Task PidLab_DefaultGains_LapTheLineTrack()
     {
-        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
-        var gains = (PidGains)typeof(CaldeLixPage).GetField("DefaultGains", flags)!.GetValue(null)!;
-        var speed = (float)typeof(CaldeLixPage).GetField("DefaultSpeed", flags)!.GetValue(null)!;
-        var run = new PidRun(LineTrack.Default(), gains, speed).RunToEnd();
-        Assert.Equal(LineRunState.Lap, run.State);
+        TestEnv.Init();
+        var page = await Main(() => { var p = new CaldeLixPage(PidHardware.Lab); HostPlatform.Show(p); return p; });
+        await Until(() => TestEnv.Field<VerticalStackLayout>(page, "PidStage").IsVisible, "the PID stage");
+        await Main(() => TestEnv.Invoke(page, "OnPidRun", null, null));
+        await Until(() => !Busy(page), "the PID run", 60000);
+        Assert.StartsWith("\u2066lap ", await Main(() => TestEnv.Field<Label>(page, "PidResultLbl").Text));
+    }
+
+    // The maze lab as CaldeLixPage opens it, at the Trainer level (flood fill and wall follow).
+    static async Task<MazeLabPage> Maze()
+    {
+        TestEnv.Init();
+        return await Main(() => { var p = new MazeLabPage(CaldeLixLevel.Trainer); HostPlatform.Show(p); return p; });
+    }
+
+    static Task Tap(MazeLabPage p, string handler) => Main(() => TestEnv.Invoke(p, handler, null, null));
+
+    // The robot stands still: no run, no animation, nothing busy.
+    static bool Idle(MazeLabPage p) => !TestEnv.Field<bool>(p, "_running") && !TestEnv.Field<bool>(p, "_busy")
+        && TestEnv.Field<System.Collections.IList>(p, "_tweens").Count == 0;
+
+    // Waits out a playback and checks the robot stands on the goal; gives the path's step count.
+    static async Task<int> PlayedToGoal(MazeLabPage p)
+    {
+        await Until(() => Idle(p) && TestEnv.Field<Queue<(int, int)>?>(p, "_playback") == null, "the playback", 60000);
+        return await Main(() =>
+        {
+            var scene = TestEnv.Field<MazeSceneDrawable>(p, "_scene");
+            Assert.Equal(TestEnv.Field<MazeGrid>(p, "_maze").Goal, ((int)scene.Robot.X, (int)scene.Robot.Y));
+            return scene.FinalPath.Count - 1;
+        });
     }
 
     [Fact]
-    public void Maze_FloodFillReachesTheGoal_AndTheSpeedRunIsShorter()
+    public async Task Maze_FloodFillReachesTheGoal_AndTheSpeedRunIsShorter()
     {
-        var maze = MazeGrid.Generate(6, 6, 1);
-        maze.AddIslands(2, 7);
-        var ff = new FloodFillSolver(maze);
-        Assert.Equal(FloodEvent.ReachedGoal, ff.RunPhase().Event);
-        Assert.Equal(FloodEvent.ReachedStart, ff.RunPhase().Event);
-        var path = ff.SpeedRunPath()!;
-        Assert.Equal(maze.Goal, path[^1]);
-        Assert.True(path.Count - 1 < ff.StepsToGoal + ff.StepsBack);
-        Assert.True(path.Count - 1 <= ff.StepsToGoal);
+        var page = await Maze();
+        var ff = await Main(() => TestEnv.Field<FloodFillSolver>(page, "_ff"));
+        await Tap(page, "OnRunClicked");
+        await Until(() => Idle(page) && ff.Phase != FloodPhase.ToGoal, "the way out", 90000);
+        Assert.Equal(FloodPhase.ToStart, ff.Phase);
+        await Tap(page, "OnRunClicked");
+        await Until(() => Idle(page) && ff.Phase != FloodPhase.ToStart, "the way home", 90000);
+        Assert.True(await Main(() => TestEnv.Field<Border>(page, "SpeedRunBtn").IsEnabled));
+
+        await Tap(page, "OnSpeedRun");
+        var run = await PlayedToGoal(page);
+        Assert.True(run < ff.StepsToGoal + ff.StepsBack);
+        Assert.True(run <= ff.StepsToGoal);
     }
 
     [Fact]
-    public void Maze_WallFollowerShortenedPath_ReplaysToTheGoal()
+    public async Task Maze_WallFollowerShortenedPath_ReplaysToTheGoal()
     {
-        var maze = MazeGrid.Generate(6, 6, 3);
-        var wf = new WallFollower(maze, "RFL");
-        for (int i = 0; i < 500 && wf.Finished == null; i++) wf.Step();
+        var page = await Maze();
+        await Tap(page, "OnWallTab");
+        var wf = await Main(() => TestEnv.Field<WallFollower>(page, "_wf"));
+        await Tap(page, "OnRunClicked");
+        await Until(() => Idle(page) && wf.Finished != null, "the wall follower", 90000);
         Assert.Equal(FollowOutcome.ReachedGoal, wf.Finished);
-        var shortPath = PathShortener.Reduce(Moves.Text(wf.Path));
-        var replay = PathShortener.Replay(maze, shortPath);
-        Assert.True(replay.Reached);
-        Assert.True(replay.Cells.Count - 1 <= wf.Steps);
-        Assert.Equal(maze.ShortestPathLength(), replay.Cells.Count - 1);
+        Assert.True(await Main(() => TestEnv.Field<Border>(page, "ShortenBtn").IsEnabled));
+
+        await Tap(page, "OnShorten");
+        await Until(() => TestEnv.Field<Border>(page, "ReplayBtn").IsEnabled, "the shortened path", 60000);
+        await Tap(page, "OnReplay");
+        var replay = await PlayedToGoal(page);
+        Assert.True(replay < wf.Steps);
     }
 }

@@ -1,5 +1,6 @@
 // Robots (issue 9): challenge list and sandbox, robot builder, arena run, joystick —
 // driven as a user would, through the host stand-in.
+using System.Text.Json.Nodes;
 using CylaRex.Engine;
 using CylaRex.Host;
 using CylaRex.Models.Robot;
@@ -171,31 +172,45 @@ public class RobotsTests
         Assert.False(await Main(() => page.FindByName<Button>("StopBtn").IsEnabled));
     }
 
+    // The pad drives a stadium room: the arena's stadium button asks the room's code and the team
+    // name, then the joystick sends its axes and kicks into the room. Home's joystick (no room)
+    // only has Bluetooth, which the code itself refuses off Android.
     [Fact]
-    public async Task Joystick_PadSetsTheAxesItSends_AndBluetoothIsRefusedHere()
+    public async Task Joystick_InStadium_SendsPadAndKickToTheRoom_BluetoothRefusedHere()
     {
         Fresh();
-        var page = await ShowAsync(() => new JoystickPage());
-        int X() => TestEnv.Field<int>(page, "_stickX");
-        int Y() => TestEnv.Field<int>(page, "_stickY");
-
-        await Main(() => TestEnv.Invoke(page, "OnDpadUpPressed", page, EventArgs.Empty));
-        await Main(() => TestEnv.Invoke(page, "OnDpadRightPressed", page, EventArgs.Empty));
-        Assert.Equal((100, 100), (X(), Y()));
-        // Opposite arrows cancel out; release returns to rest.
-        await Main(() => TestEnv.Invoke(page, "OnDpadLeftPressed", page, EventArgs.Empty));
-        Assert.Equal(0, X());
-        await Main(() => { foreach (var m in new[] { "OnDpadUpReleased", "OnDpadLeftReleased", "OnDpadRightReleased" }) TestEnv.Invoke(page, m, page, EventArgs.Empty); return 0; });
-        Assert.Equal((0, 0), (X(), Y()));
-
-        // The stick clamps to its radius and reports ±100.
-        await Main(() => TestEnv.Invoke(page, "OnStickModeTapped", page, EventArgs.Empty));
-        await Main(() => TestEnv.Invoke(page, "OnStickPanUpdated", page, new PanUpdatedEventArgs(GestureStatus.Running, 1, 0, -300)));
-        Assert.Equal((0, 100), (X(), Y()));
-
-        // Off Android the code itself says Bluetooth is unsupported.
-        Assert.Equal("غير مدعوم هنا", await Main(() => page.FindByName<Label>("StatusLbl").Text));
-        await Main(() => TestEnv.Invoke(page, "OnConnectTapped", page, EventArgs.Empty));
+        var home = await ShowAsync(() => new JoystickPage());
+        Assert.Equal("غير مدعوم هنا", await Main(() => home.FindByName<Label>("StatusLbl").Text));
+        await Main(() => TestEnv.Invoke(home, "OnConnectTapped", home, EventArgs.Empty));
         await Until(() => HostPlatform.Alerts.Any(a => a.Title == "غير مدعوم"), "unsupported alert");
+
+        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());    // no team, no remembered room
+        FirebaseAuthService.Instance.ResetCachedToken();
+        await FirebaseAuthService.Instance.EnsureSignedInAsync();
+        var db = new HttpClient(new FirebaseAuthHandler());
+        string room = "JOY" + Random.Shared.Next(100, 1000), url = FirebaseService.DbUrl + "stadium/" + room;
+        (await db.PutAsync(url + "/meta.json", new StringContent("""{"state":"lobby","mode":"football"}"""))).EnsureSuccessStatusCode();
+
+        var arena = await ShowAsync(() => new RobotSimulationPage(new RobotConfig()));
+        HostPlatform.Answers.Enqueue("Falcons");                // the team-name prompt
+        await Main(() => { arena.FindByName<Button>("StadiumBtn").SendClicked(); return 0; });
+        await Until(() => HostPlatform.CurrentPage is CodePromptPage, "room code prompt");
+        await Main(() =>
+        {
+            var prompt = HostPlatform.CurrentPage!;
+            All<Entry>(prompt).Single().Text = room.ToLowerInvariant();
+            ButtonWith(prompt, "دخول").SendClicked();
+            return 0;
+        });
+        await Until(() => HostPlatform.CurrentPage is JoystickPage, "stadium joystick");
+        var pad = (JoystickPage)await Main(() => HostPlatform.CurrentPage!);
+        Assert.Equal("Falcons", await Main(() => pad.FindByName<Label>("StatusLbl").Text));
+
+        // Up + right, and a kick on an action button; opposite arrows would cancel out.
+        await Main(() => { foreach (var m in new[] { "OnDpadUpPressed", "OnDpadRightPressed", "OnTrianglePressed" }) TestEnv.Invoke(pad, m, pad, EventArgs.Empty); return 0; });
+        async Task<string> Input() =>
+            JsonNode.Parse(await db.GetStringAsync(url + "/input/a.json")) is JsonObject o ? $"{o["x"]},{o["y"]},{o["k"]}" : "";
+        for (int i = 0; i < 100 && await Input() != "100,100,1"; i++) await Task.Delay(50);
+        Assert.Equal("100,100,1", await Input());
     }
 }

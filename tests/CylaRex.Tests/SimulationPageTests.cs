@@ -12,7 +12,7 @@ using Xunit;
 
 namespace CylaRex.Tests;
 
-public class SimulationPageTests
+public partial class SimulationPageTests
 {
     static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
     static Task Main(Action a) => HostPlatform.RunOnMain(() => { a(); return Task.CompletedTask; });
@@ -41,13 +41,14 @@ public class SimulationPageTests
         m.Invoke(tap, args);
     }
 
-    static async Task<SimulationPage2> OpenSimulator()
+    static async Task<SimulationPage2> OpenSimulator(bool teacher = false)
     {
         TestEnv.Init();
         HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
         Preferences.Default.Set("sub_tier", (int)SubscriptionTier.Advanced);
         Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
         Services.SubscriptionService.Instance.ReloadFromCache();
+        if (teacher) Preferences.Default.Set("class_teacher", true);   // teacher mode: test-only preference
         HostPlatform.Alerts.Clear();
         HostPlatform.Answers.Clear();
         var page = await Main(() => { var p = new SimulationPage2(); HostPlatform.Show(p); return p; });
@@ -160,8 +161,9 @@ public class SimulationPageTests
 
         await Main(() => Btn(page, "💾").SendClicked());
         var saved = await Services.ProjectService.Instance.LoadAllAsync();
-        for (int i = 0; i < 100 && saved.Count == 0; i++) { await Task.Delay(50); saved = await Services.ProjectService.Instance.LoadAllAsync(); }
-        var name = Assert.Single(saved).Name;
+        // An earlier test's late autosave may land beside it: this page's project is the one without a challenge.
+        for (int i = 0; i < 100 && !saved.Any(p => p.ChallengeId == null); i++) { await Task.Delay(50); saved = await Services.ProjectService.Instance.LoadAllAsync(); }
+        var name = Assert.Single(saved, p => p.ChallengeId == null).Name;
 
         await Main(() => Btn(page, "📂").SendClicked());
         await Until(() => HostPlatform.CurrentPage is ProjectsPage, "projects page");
