@@ -149,23 +149,9 @@ public partial class SimulationPage2
     // Team build
     private TeamBuildBar? _teamBar;
 
-    // The Arduino pin a part's pin reaches over wires (also through breadboard tie points), or null.
-    private static string? PinNameOf(Pin pin, ICollection<Pin> arduinoPins)
-    {
-        var seen = new HashSet<Pin> { pin };
-        var todo = new Queue<Pin>(seen);
-        while (todo.Count > 0)
-        {
-            var p = todo.Dequeue();
-            foreach (var c in p.Connections)
-            {
-                var other = c.SourcePin == p ? c.TargetPin : c.SourcePin;
-                if (arduinoPins.Contains(other)) return other.Name;
-                if (seen.Add(other)) todo.Enqueue(other);
-            }
-        }
-        return null;
-    }
+    // The Arduino pin a part's pin reaches over wires (through resistors and breadboard), or null.
+    private string? PinNameOf(Pin pin, ICollection<Pin> arduinoPins) =>
+        EffectiveEndpoints(pin).FirstOrDefault(arduinoPins.Contains)?.Name;
 
     // Small icon button (FA font) with a tooltip, for banner tool rows.
     private static View Btn(string icon, Action tap, string tip)
@@ -210,11 +196,7 @@ public partial class SimulationPage2
         row.Add(ConditionPinPicker(block, _ => t.Pin, (_, v) => t.Pin = v, RefreshValue), 2, 0);
         row.Add(OperatorPicker(block, _ => t.Op, (_, v) => t.Op = v, slot, RefreshValue), 3, 0);
         row.Add(slot, 4, 0);
-        var del = new Button
-        {
-            Text = "✕", BackgroundColor = Theme.BoardRaised, TextColor = Color.FromArgb("#FF6B6B"),
-            FontSize = 11, CornerRadius = 6, HeightRequest = 28, Padding = 0
-        };
+        var del = DeleteButtonShell();
         del.Clicked += (_, _) => { block.ExtraConditions.Remove(t); rebuild(); NotifyCodeModified(); };
         row.Add(del, 6, 0);
         return row;
