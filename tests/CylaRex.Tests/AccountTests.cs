@@ -5,6 +5,7 @@ using CylaRex.Models;
 using CylaRex.Services;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
@@ -24,28 +25,6 @@ public class AccountTests
         HostPlatform.Alerts.Clear();
         HostPlatform.Answers.Clear();
     }
-
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
-
-    static async Task Until(Func<bool> cond, string what, int ms = 10000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
-            await Task.Delay(40);
-        }
-    }
-
-    static T Named<T>(Page page, string name) where T : Element => page.FindByName<T>(name);
-
-    static async Task<T> ShowAsync<T>(Func<T> make) where T : Page
-    {
-        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
-        await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
-        return page;
-    }
-
     static async Task<T> OpenedAsync<T>() where T : Page
     {
         await Until(() => HostPlatform.CurrentPage is T, typeof(T).Name + " opened");

@@ -7,23 +7,12 @@ using CylaRex.CaldeLix.Scenes;
 using CylaRex.Host;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
 public class CaldeLixTests
 {
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
-
-    static async Task Until(Func<bool> cond, string what, int ms = 30000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
-            await Task.Delay(40);
-        }
-    }
-
     static async Task<CaldeLixPage> Page()
     {
         TestEnv.Init();

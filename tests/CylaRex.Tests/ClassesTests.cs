@@ -4,6 +4,7 @@ using CylaRex.Helpers;
 using CylaRex.Models;
 using CylaRex.Services;
 using CylaRex.Views;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
@@ -12,25 +13,10 @@ public class ClassesTests
     public ClassesTests() => TestEnv.Init();
 
     static readonly HttpClient Http = new(new FirebaseAuthHandler());
-
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
-    static Task Main(Action a) => HostPlatform.RunOnMain(a);
     static T F<T>(object o, string name) => TestEnv.Field<T>(o, name);
     static Task Call(object page, string method, params object?[] args) =>
         HostPlatform.RunOnMain(() => (Task)TestEnv.Invoke(page, method, args)!);
     static Task Raise(object page, string handler) => Main(() => { TestEnv.Invoke(page, handler, null, EventArgs.Empty); });
-
-    static async Task Until(Func<bool> cond, string what)
-    {
-        var end = DateTime.UtcNow.AddSeconds(15);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what + " | alerts: "
-                + string.Join(" / ", HostPlatform.Alerts.Select(a => a.Title)) + " | errors: " + string.Join(" / ", HostPlatform.Errors.Select(e => e.Message)));
-            await Task.Delay(40);
-        }
-    }
-
     // One device: its own data folder and anonymous account. Teacher mode is the preference,
     // set here by the test only (the database holds no teacher codes).
     static async Task<string> Device(bool teacher = false, string? dir = null)
@@ -48,10 +34,6 @@ public class ClassesTests
 
     static Task<T> Show<T>(Func<T> make) where T : Page =>
         Main(() => { var p = make(); HostPlatform.Show(p); return p; });
-
-    static IEnumerable<Element> Tree(Element e) =>
-        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
-
     static string Texts(Element e) => string.Join("\n", Tree(e).Select(x => x switch
         { Label l => l.Text, Button b => b.Text, _ => null }).Where(s => !string.IsNullOrEmpty(s)));
 

@@ -8,6 +8,7 @@ using CylaRex.Models.Structures;
 using CylaRex.Services;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
@@ -26,32 +27,7 @@ public class HeroTests
         HostPlatform.Alerts.Clear();
         HostPlatform.Answers.Clear();
     }
-
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
     static Task Do(Action a) => Main(() => { a(); return 0; });
-
-    static async Task Until(Func<bool> cond, string what, int ms = 10000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
-            await Task.Delay(40);
-        }
-    }
-
-    static async Task<T> Show<T>(Func<T> make) where T : Page
-    {
-        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
-        await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
-        return page;
-    }
-
-    static T Named<T>(Page p, string name) where T : Element => p.FindByName<T>(name);
-
-    static IEnumerable<Element> Tree(Element e) =>
-        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
-
     static void Tap(View v)
     {
         var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
@@ -84,7 +60,7 @@ public class HeroTests
     public async Task HeroBuilder_BuildTeachCodeSave_AndLoadFromGallery()
     {
         Fresh();
-        var page = await Show(() => new BuddyBuilderPage());
+        var page = await ShowAsync(() => new BuddyBuilderPage());
         Assert.True(await Main(() => Named<View>(page, "TemplateOverlay").IsVisible));
         await Do(() => TapChild(page, "TemplateHost", 0));
         int parts = await Main(() => Buddy(page).Body.Parts.Count);
@@ -126,7 +102,7 @@ public class HeroTests
         await Until(() => HostPlatform.Alerts.Any(a => a.Title == "تم"), "saved");
         var saved = BuddyStore.Instance.GetAll().Single(b => b.Name == name);
 
-        var again = await Show(() => new BuddyBuilderPage(new BuddyConfig()));
+        var again = await ShowAsync(() => new BuddyBuilderPage(new BuddyConfig()));
         await Do(() => Click(again, "OnOpenGallery"));
         await Until(() => Named<CollectionView>(again, "GalleryList").ItemsSource is IEnumerable<BuddyConfig> l && l.Any(b => b.Id == saved.Id), "gallery lists the hero");
         var item = await Main(() => ((IEnumerable<BuddyConfig>)Named<CollectionView>(again, "GalleryList").ItemsSource).First(b => b.Id == saved.Id));
@@ -144,7 +120,7 @@ public class HeroTests
         var hero = new BuddyConfig { Name = "نور" + Guid.NewGuid().ToString("N")[..4] };
         hero.Body.AddComponent(MountType.Light);
         hero.Body.AddComponent(MountType.Led);
-        var page = await Show(() => new BuddyAdventurePage(hero));
+        var page = await ShowAsync(() => new BuddyAdventurePage(hero));
 
         await Do(() =>
         {
@@ -175,7 +151,7 @@ public class HeroTests
     public async Task Builder3DLab_AddBoxAndPart_WriteCodeOpensCircuit()
     {
         Fresh(SubscriptionTier.Advanced);
-        var page = await Show(() => new Builder3DLabPage());
+        var page = await ShowAsync(() => new Builder3DLabPage());
         await Until(() => TestEnv.Field<EnclosureProject>(page, "_project") != null, "project loaded");
         var proj = await Main(() => TestEnv.Field<EnclosureProject>(page, "_project"));
         int bodies = proj.Bodies.Count;
@@ -198,7 +174,7 @@ public class HeroTests
     public async Task Builder3DLab_BasicTier_IsRefused()
     {
         Fresh(SubscriptionTier.Basic);
-        var home = await Show(() => new ContentPage());
+        var home = await ShowAsync(() => new ContentPage());
         HostPlatform.Answers.Enqueue("cancel");   // "later"
         var lab = await Main(() => { var p = new Builder3DLabPage(); _ = home.Navigation.PushAsync(p); return p; });
         await Until(() => HostPlatform.Alerts.Any(a => a.Title == "ترقية مطلوبة"), "upgrade prompt");
@@ -211,7 +187,7 @@ public class HeroTests
     {
         Fresh(SubscriptionTier.Basic);
         var lesson = LessonLibrary.GetAll().First(l => l.Quiz.Count > 0 && !LessonProgressService.Instance.IsCompleted(l.Id));
-        var page = await Show(() => new LessonDetailPage(lesson));
+        var page = await ShowAsync(() => new LessonDetailPage(lesson));
         var next = await Main(() => TestEnv.Field<Button>(page, "_nextBtn"));
         int quizStart = await Main(() => (int)page.GetType().GetProperty("QuizStart", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!);
         for (int guard = 0; guard < 60 && !LessonProgressService.Instance.IsCompleted(lesson.Id); guard++)
@@ -237,7 +213,7 @@ public class HeroTests
         Fresh(SubscriptionTier.Basic);
         var name = "مشروع " + Guid.NewGuid().ToString("N")[..6];
         Assert.Equal(ProjectService.SaveOutcome.Saved, await ProjectService.Instance.SaveAsync(new Project { Name = name }));
-        var page = await Show(() => new ProjectsPage());
+        var page = await ShowAsync(() => new ProjectsPage());
         Button Btn(string text) => Tree(page).OfType<Button>().First(b => b.Text == text && Tree(b.Parent.Parent).OfType<Label>().Any(l => l.Text == name || l.Text == name + " ٢"));
         await Until(() => Tree(page).OfType<Label>().Any(l => l.Text == name), "project listed");
 
@@ -256,7 +232,7 @@ public class HeroTests
     public async Task DialogueStudio_AddAndRemoveCustomQuestion()
     {
         Fresh();
-        var studio = await Show(() => new DialogueStudioPage());
+        var studio = await ShowAsync(() => new DialogueStudioPage());
         await Until(() => Tree(studio).OfType<Button>().Any(b => b.Text == "+  سؤال من عندك"), "studio built");
         await Do(() => Tree(studio).OfType<Button>().First(b => b.Text == "+  سؤال من عندك").SendClicked());
         await Until(() => HostPlatform.CurrentPage is DialogueEditorPage, "editor opened");

@@ -7,6 +7,7 @@ using CylaRex.Models.Robot;
 using CylaRex.Services;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
@@ -18,26 +19,6 @@ public class RobotsTests
         HostPlatform.Alerts.Clear();
         HostPlatform.Answers.Clear();
     }
-
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
-
-    static async Task Until(Func<bool> cond, string what, int ms = 15000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
-            await Task.Delay(40);
-        }
-    }
-
-    static async Task<T> ShowAsync<T>(Func<T> make) where T : Page
-    {
-        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
-        await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
-        return page;
-    }
-
     static IEnumerable<T> All<T>(Element root) => root.GetVisualTreeDescendants().OfType<T>();
     static List<string> Texts(Element root) => All<Label>(root).Select(l => l.Text ?? "").ToList();
     static Button ButtonWith(Element root, string text) => All<Button>(root).First(b => b.Text == text);

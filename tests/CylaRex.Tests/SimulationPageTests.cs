@@ -9,27 +9,12 @@ using CylaRex.Host;
 using CylaRex.Models;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
 public partial class SimulationPageTests
 {
-    static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
-    static Task Main(Action a) => HostPlatform.RunOnMain(() => { a(); return Task.CompletedTask; });
-
-    static async Task Until(Func<bool> cond, string what, int ms = 10000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (!await Main(cond))
-        {
-            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what);
-            await Task.Delay(40);
-        }
-    }
-
-    static IEnumerable<Element> Tree(Element e) =>
-        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
-
     static Button Btn(Element root, string text) => Tree(root).OfType<Button>().First(b => b.Text == text);
 
     static void Tap(View v)

@@ -7,6 +7,7 @@ using CylaRex.Models;
 using CylaRex.Services;
 using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 

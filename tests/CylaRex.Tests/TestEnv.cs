@@ -57,4 +57,34 @@ public static class TestEnv
         }
         throw new MissingFieldException(target.GetType().Name, name);
     }
+
+    /// <summary>Runs f on the app's main thread and returns its value.</summary>
+    public static Task<T> Main<T>(Func<T> f) => HostPlatform.RunOnMain(() => Task.FromResult(f()));
+    public static Task Main(Action a) => HostPlatform.RunOnMain(a);
+
+    /// <summary>Waits (polling on the main thread) until cond holds; fails after ms.</summary>
+    public static async Task Until(Func<bool> cond, string what, int ms = 30000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(ms);
+        while (!await Main(cond))
+        {
+            if (DateTime.UtcNow > end) Assert.Fail("timed out waiting for: " + what + " | alerts: "
+                + string.Join(" / ", HostPlatform.Alerts.Select(a => a.Title)) + " | errors: " + string.Join(" / ", HostPlatform.Errors.Select(e => e.Message)));
+            await Task.Delay(40);
+        }
+    }
+
+    /// <summary>Shows a page in the host's window and waits until it is on top.</summary>
+    public static async Task<T> ShowAsync<T>(Func<T> make) where T : Page
+    {
+        var page = await Main(() => { var p = make(); HostPlatform.Show(p); return p; });
+        await Until(() => HostPlatform.CurrentPage == page, typeof(T).Name + " shown");
+        return page;
+    }
+
+    public static T Named<T>(Page page, string name) where T : Element => page.FindByName<T>(name);
+
+    /// <summary>An element and everything drawn inside it.</summary>
+    public static IEnumerable<Element> Tree(Element e) =>
+        new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
 }
