@@ -13,17 +13,8 @@ public class AccountTests
 {
     static void FreshDevice(SubscriptionTier tier)
     {
-        TestEnv.Init();
-        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
-        if (tier != SubscriptionTier.None)
-        {
-            Preferences.Default.Set("sub_tier", (int)tier);
-            Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
-        }
-        SubscriptionService.Instance.ReloadFromCache();
+        TestEnv.FreshDevice(tier);
         FirebaseAuthService.Instance.ResetCachedToken();
-        HostPlatform.Alerts.Clear();
-        HostPlatform.Answers.Clear();
     }
     static async Task<T> OpenedAsync<T>() where T : Page
     {

@@ -102,7 +102,7 @@ public class CodeServicesTests
     [Fact]
     public async Task Upload_through_cli_stand_in()
     {
-        var board = InstallCliStub();
+        var board = TestEnv.InstallCliStub();
         Preferences.Default.Remove("upload_fqbn_COM3");
         var code = ArduinoExporter.Export(Parse(Sketch).Blocks, null, false, null, BoardKind.Uno);
 
@@ -123,21 +123,6 @@ public class CodeServicesTests
         Assert.True(nano.Success, nano.Message + "\n" + nano.Details);
         Assert.Contains("Arduino Uno", nano.Message);
         Assert.Equal("arduino:avr:uno", Preferences.Default.Get("upload_fqbn_COM3", ""));
-    }
-
-    // The stand-in is built with the tests (ProjectReference); it goes where the service looks
-    // first: <user profile>/.cylarex/tools/arduino-cli.exe. Returns the stand-in board's folder.
-    static string InstallCliStub()
-    {
-        var tools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cylarex", "tools");
-        Directory.CreateDirectory(tools);
-        foreach (var f in new[] { "arduino-cli.dll", "arduino-cli.runtimeconfig.json", "arduino-cli.deps.json" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(tools, f), true);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "arduino-cli.exe" : "arduino-cli"),
-            Path.Combine(tools, "arduino-cli.exe"), true);
-        var board = Path.Combine(tools, "board");
-        if (Directory.Exists(board)) Directory.Delete(board, true);
-        return board;
     }
 
     // J22: save, list, reopen, delete — and the Basic plan's project limit.

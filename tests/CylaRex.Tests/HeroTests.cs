@@ -14,19 +14,6 @@ namespace CylaRex.Tests;
 
 public class HeroTests
 {
-    static void Fresh(SubscriptionTier tier = SubscriptionTier.None)
-    {
-        TestEnv.Init();
-        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
-        if (tier != SubscriptionTier.None)
-        {
-            Preferences.Default.Set("sub_tier", (int)tier);
-            Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
-        }
-        SubscriptionService.Instance.ReloadFromCache();
-        HostPlatform.Alerts.Clear();
-        HostPlatform.Answers.Clear();
-    }
     static Task Do(Action a) => Main(() => { a(); return 0; });
     static void Tap(View v)
     {
@@ -59,7 +46,7 @@ public class HeroTests
     [Fact]
     public async Task HeroBuilder_BuildTeachCodeSave_AndLoadFromGallery()
     {
-        Fresh();
+        FreshDevice(SubscriptionTier.None);
         var page = await ShowAsync(() => new BuddyBuilderPage());
         Assert.True(await Main(() => Named<View>(page, "TemplateOverlay").IsVisible));
         await Do(() => TapChild(page, "TemplateHost", 0));
@@ -116,7 +103,7 @@ public class HeroTests
     [Fact]
     public async Task Adventure_StoryMission_Won_LandsInAlbum()
     {
-        Fresh();
+        FreshDevice(SubscriptionTier.None);
         var hero = new BuddyConfig { Name = "نور" + Guid.NewGuid().ToString("N")[..4] };
         hero.Body.AddComponent(MountType.Light);
         hero.Body.AddComponent(MountType.Led);
@@ -150,7 +137,7 @@ public class HeroTests
     [Fact]
     public async Task Builder3DLab_AddBoxAndPart_WriteCodeOpensCircuit()
     {
-        Fresh(SubscriptionTier.Advanced);
+        FreshDevice(SubscriptionTier.Advanced);
         var page = await ShowAsync(() => new Builder3DLabPage());
         await Until(() => TestEnv.Field<EnclosureProject>(page, "_project") != null, "project loaded");
         var proj = await Main(() => TestEnv.Field<EnclosureProject>(page, "_project"));
@@ -173,7 +160,7 @@ public class HeroTests
     [Fact]
     public async Task Builder3DLab_BasicTier_IsRefused()
     {
-        Fresh(SubscriptionTier.Basic);
+        FreshDevice(SubscriptionTier.Basic);
         var home = await ShowAsync(() => new ContentPage());
         HostPlatform.Answers.Enqueue("cancel");   // "later"
         var lab = await Main(() => { var p = new Builder3DLabPage(); _ = home.Navigation.PushAsync(p); return p; });
@@ -185,7 +172,7 @@ public class HeroTests
     [Fact]
     public async Task Lesson_PageThrough_PassQuiz_SavesProgress()
     {
-        Fresh(SubscriptionTier.Basic);
+        FreshDevice(SubscriptionTier.Basic);
         var lesson = LessonLibrary.GetAll().First(l => l.Quiz.Count > 0 && !LessonProgressService.Instance.IsCompleted(l.Id));
         var page = await ShowAsync(() => new LessonDetailPage(lesson));
         var next = await Main(() => TestEnv.Field<Button>(page, "_nextBtn"));
@@ -210,7 +197,7 @@ public class HeroTests
     [Fact]
     public async Task Projects_List_Rename_Delete()
     {
-        Fresh(SubscriptionTier.Basic);
+        FreshDevice(SubscriptionTier.Basic);
         var name = "مشروع " + Guid.NewGuid().ToString("N")[..6];
         Assert.Equal(ProjectService.SaveOutcome.Saved, await ProjectService.Instance.SaveAsync(new Project { Name = name }));
         var page = await ShowAsync(() => new ProjectsPage());
@@ -231,7 +218,7 @@ public class HeroTests
     [Fact]
     public async Task DialogueStudio_AddAndRemoveCustomQuestion()
     {
-        Fresh();
+        FreshDevice(SubscriptionTier.None);
         var studio = await ShowAsync(() => new DialogueStudioPage());
         await Until(() => Tree(studio).OfType<Button>().Any(b => b.Text == "+  سؤال من عندك"), "studio built");
         await Do(() => Tree(studio).OfType<Button>().First(b => b.Text == "+  سؤال من عندك").SendClicked());

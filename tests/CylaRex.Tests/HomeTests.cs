@@ -15,18 +15,9 @@ public class HomeTests
     // A fresh device; the subscription (and the seen flags) are set in test code only.
     static void FreshDevice(SubscriptionTier tier, bool onboardingSeen = true, bool whatsNewSeen = true)
     {
-        TestEnv.Init();
-        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
-        if (tier != SubscriptionTier.None)
-        {
-            Preferences.Default.Set("sub_tier", (int)tier);
-            Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
-        }
+        TestEnv.FreshDevice(tier);
         Preferences.Default.Set("onboarding_seen", onboardingSeen);
         if (whatsNewSeen) Preferences.Default.Set("whats_new_seen", WhatsNewPage.Release);
-        SubscriptionService.Instance.ReloadFromCache();
-        HostPlatform.Alerts.Clear();
-        HostPlatform.Answers.Clear();
     }
     [Fact]
     public async Task Start_WithoutSubscription_ShowsActivation_AndRefusesEmptyAndUnknownCodes()

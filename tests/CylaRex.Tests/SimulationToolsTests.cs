@@ -65,19 +65,6 @@ public partial class SimulationPageTests
         Assert.True(await TestEnv.Field<TaskCompletionSource<bool>>(setup, "_done").Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
-    static string InstallCliStub()
-    {
-        var tools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cylarex", "tools");
-        Directory.CreateDirectory(tools);
-        foreach (var f in new[] { "arduino-cli.dll", "arduino-cli.runtimeconfig.json", "arduino-cli.deps.json" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(tools, f), true);
-        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "arduino-cli.exe" : "arduino-cli"),
-            Path.Combine(tools, "arduino-cli.exe"), true);
-        var board = Path.Combine(tools, "board");
-        if (Directory.Exists(board)) Directory.Delete(board, true);
-        return board;
-    }
-
     // J25: a teacher publishes the blink circuit as a class challenge from the 🎓 button, keeps
     // the guided steps the editor suggests, and the challenge lands in the class in the database.
     [Fact]

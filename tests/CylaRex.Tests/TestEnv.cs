@@ -87,4 +87,34 @@ public static class TestEnv
     /// <summary>An element and everything drawn inside it.</summary>
     public static IEnumerable<Element> Tree(Element e) =>
         new[] { e }.Concat(((IVisualTreeElement)e).GetVisualChildren().OfType<Element>().SelectMany(Tree));
+
+    /// <summary>A new device: an empty data folder; the subscription is set in test code only.</summary>
+    public static void FreshDevice(Models.SubscriptionTier tier = Models.SubscriptionTier.None)
+    {
+        Init();
+        HostPlatform.UseDataFolder(NewDataFolder());
+        if (tier != Models.SubscriptionTier.None)
+        {
+            Preferences.Default.Set("sub_tier", (int)tier);
+            Preferences.Default.Set("sub_expiry", DateTime.UtcNow.AddMonths(1).ToString("O"));
+        }
+        Services.SubscriptionService.Instance.ReloadFromCache();
+        HostPlatform.Alerts.Clear();
+        HostPlatform.Answers.Clear();
+    }
+
+    // The stand-in is built with the tests (ProjectReference); it goes where the service looks
+    // first: <user profile>/.cylarex/tools/arduino-cli.exe. Returns the stand-in board's folder.
+    public static string InstallCliStub()
+    {
+        var tools = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".cylarex", "tools");
+        Directory.CreateDirectory(tools);
+        foreach (var f in new[] { "arduino-cli.dll", "arduino-cli.runtimeconfig.json", "arduino-cli.deps.json" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(tools, f), true);
+        File.Copy(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "arduino-cli.exe" : "arduino-cli"),
+            Path.Combine(tools, "arduino-cli.exe"), true);
+        var board = Path.Combine(tools, "board");
+        if (Directory.Exists(board)) Directory.Delete(board, true);
+        return board;
+    }
 }
