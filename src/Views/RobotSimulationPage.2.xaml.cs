@@ -402,7 +402,7 @@ public partial class RobotSimulationPage : ContentPage
         await _engine.ExecuteCodeAsync(instructions, cts.Token);
 
         // Only tear down if THIS run wasn't superseded (OnRun above cancels + restarts)
-        _engine.OnVisualStep = null;
+        if (ReferenceEquals(_cts, cts)) _engine.OnVisualStep = null;
         // The timer and run state belong to the newest run; the motor loop is stopped either way.
         if (ReferenceEquals(_cts, cts)) StopLiveHighlight();
         SoundService.StopMotorLoop();

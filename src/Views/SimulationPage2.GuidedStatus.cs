@@ -46,14 +46,8 @@ public partial class SimulationPage2
         // otherwise; the wiper passes only if some other end has PinType.Analog.
         bool ToAnalog(Pin @as) => @as.Connections.Any(at => (at.SourcePin == @as ? at.TargetPin : at.SourcePin).Type == PinType.Analog);
 
-        bool IsPwmPin(Pin pin)
-        {
-            // Regex.Match takes the first run of digits after a "P" anywhere in the Name, so a Name
-            // of "P9" is tested as "D9" against the board list; a Name with no such match is never
-            // PWM.
-            var m = System.Text.RegularExpressions.Regex.Match(pin.Name, @"P(\d+)");
-            return m.Success && boardPwm.Contains("D" + m.Groups[1].Value);
-        }
+        // Like ToAnalog, but the signal passes only if some other end's Name is in boardPwm.
+        bool IsPwmPin(Pin @as) => @as.Connections.Any(at => boardPwm.Contains((at.SourcePin == @as ? at.TargetPin : at.SourcePin).Name));
 
         // Items follow the order of _controller.Components, and each part's items stay together in
         // the order they are added.
@@ -106,7 +100,7 @@ public partial class SimulationPage2
                     break;
                 case Potentiometer pot:
                     // Same three-way split as the servo, except the wiper is judged by the type of
-                    // the pins it connects to rather than by its own Id.
+                    // the pins it connects to rather than by their names.
                     bool wConn = pot.Wiper.Connections.Any(), wAn = ToAnalog(pot.Wiper);
                     items.Add(CheckPolarity(pot.VCC, "Pote — VCC", true,  "وصّل VCC بـ 5V الأردوينو"));
                     items.Add(CheckPolarity(pot.GND, "Pote — GND", false, "وصّل GND بالأرضي"));

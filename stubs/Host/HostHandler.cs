@@ -1,6 +1,7 @@
 // Stand-in for the Windows platform host: the application's handler. It carries the
 // MauiContext that elements find by walking up to the application, with the services the
-// platform adds (the animation manager, ticking on the UI thread).
+// platform adds (the animation manager, ticking on the UI thread), and opens and closes the
+// windows the app asks for. Also the handlers the platform gives pages and navigation pages.
 using Microsoft.Maui.Animations;
 
 namespace CylaRex.Host;
@@ -14,7 +15,13 @@ sealed class HostAppHandler : IElementHandler
     public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
     public void SetVirtualView(IElement view) => VirtualView = view;
     public void UpdateValue(string property) { }
-    public void Invoke(string command, object? args = null) { }
+    public void Invoke(string command, object? args = null)
+    {
+        if (command == nameof(IApplication.OpenWindow) && args is Microsoft.Maui.Handlers.OpenWindowRequest request && VirtualView is IApplication app)
+            HostPlatform.OpenWindow(app, request.State is { } state ? new ActivationState(MauiContext!, state) : new ActivationState(MauiContext!));
+        else if (command == nameof(IApplication.CloseWindow) && args is Window window)
+            HostPlatform.CloseWindow(window);
+    }
     public void DisconnectHandler() => VirtualView = null;
 }
 
@@ -22,6 +29,21 @@ sealed class HostAppHandler : IElementHandler
 sealed class HostPageHandler : Microsoft.Maui.Handlers.ViewHandler<IView, object>
 {
     public HostPageHandler() : base(new PropertyMapper<IView, HostPageHandler>()) { }
+    protected override object CreatePlatformView() => new object();
+}
+
+/// <summary>A navigation page's handler: carries out each navigation request at once and
+/// reports it finished, as the platform's stack navigation does.</summary>
+sealed class HostNavigationHandler : Microsoft.Maui.Handlers.ViewHandler<IStackNavigationView, object>
+{
+    static readonly CommandMapper<IStackNavigationView, HostNavigationHandler> Commands = new()
+    {
+        [nameof(IStackNavigation.RequestNavigation)] = (handler, view, args) => HostPlatform.Loop!.Dispatch(() =>
+        {
+            if (handler.VirtualView == view) view.NavigationFinished(((NavigationRequest)args!).NavigationStack);
+        }),
+    };
+    public HostNavigationHandler() : base(new PropertyMapper<IStackNavigationView, HostNavigationHandler>(), Commands) { }
     protected override object CreatePlatformView() => new object();
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Windows platform host: installs the UI thread, the dispatcher and
-// the Essentials parts, creates the app's window as the platform does, raises start,
-// and answers alerts, action sheets and prompts (recorded, answered from Answers).
+// the Essentials parts, creates the app's window as the platform does, raises start, opens and
+// closes the windows the app asks for, and answers alerts, action sheets and prompts
+// (recorded, answered from Answers).
 using System.Collections.Concurrent;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
@@ -100,7 +101,9 @@ public static class HostPlatform
 
     // ---- the window ----
 
-    public static Window? Window { get; private set; }
+    static readonly List<Window> Windows = new();
+    /// <summary>The window on top: the last one opened and not yet closed.</summary>
+    public static Window? Window => Windows.LastOrDefault();
 
     /// <summary>Does what the platform does at launch: builds the app, asks it for its window, raises start.</summary>
     public static Window Start(Func<MauiApp> createMauiApp)
@@ -109,18 +112,35 @@ public static class HostPlatform
         var app = mauiApp.Services.GetRequiredService<IApplication>();
         var context = new MauiContext(new HostServices(mauiApp.Services, Loop!));
         ((Application)app).Handler = new HostAppHandler(context);
-        var window = (Window)app.CreateWindow(new ActivationState(context));
+        return OpenWindow(app, new ActivationState(context));
+    }
+
+    /// <summary>Does what the platform does for Application.OpenWindow: asks the app for the
+    /// requested window, attaches it, raises its start and puts it on top.</summary>
+    internal static Window OpenWindow(IApplication app, IActivationState state)
+    {
+        var window = (Window)app.CreateWindow(state);
+        (Window as IWindow)?.Deactivated();
         Attach(window);
         ((IWindow)window).Created();
         ((IWindow)window).Activated();
         return window;
     }
 
+    /// <summary>Does what the platform does for Application.CloseWindow: the window goes, the one under it is on top again.</summary>
+    internal static void CloseWindow(Window window)
+    {
+        bool top = window == Window;
+        if (!Windows.Remove(window)) return;
+        if (top) ((IWindow)window).Deactivated();
+        ((IWindow)window).Destroying();
+        if (top) (Window as IWindow)?.Activated();
+    }
+
     /// <summary>Hooks a window's alerts to the host and marks its pages as shown on the platform.</summary>
     public static void Attach(Window window)
     {
-        Window = window;
-        HookAlerts(window);
+        Windows.Add(window);
         window.DescendantAdded += (_, e) => Enable(e.Element);
         // A new root page drops the window's alert subscription once the change is done:
         // hook it again after that.
@@ -133,6 +153,8 @@ public static class HostPlatform
         if (window.Parent is Application app)
             app.ModalPushing += (_, e) => Enable(e.Modal);
         Enable(window);
+        // Giving the page its handler drops the window's alert subscription: hook it after that.
+        HookAlerts(window);
     }
 
     static void HookAlerts(Window window)
@@ -156,12 +178,13 @@ public static class HostPlatform
         if (element is Page p)
         {
             PlatformEnabled.SetValue(p, true);
-            // The platform gives every shown content page a handler; containers keep none, so
-            // their navigation completes without a platform view.
-            if (p.Handler is null && p is not (NavigationPage or FlyoutPage or TabbedPage or Shell)
+            // The platform gives every shown content page a handler, and a navigation page one
+            // that finishes its navigation (so pages hear NavigatedTo/From and a page that leaves
+            // the stack is disconnected).
+            if (p.Handler is null && p is not (FlyoutPage or TabbedPage or Shell)
                 && Application.Current?.Handler?.MauiContext is { } context)
             {
-                var handler = new HostPageHandler();
+                IViewHandler handler = p is NavigationPage ? new HostNavigationHandler() : new HostPageHandler();
                 handler.SetMauiContext(context);
                 p.Handler = handler;
             }

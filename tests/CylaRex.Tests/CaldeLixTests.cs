@@ -90,6 +90,15 @@ public class CaldeLixTests
         await Main(() => TestEnv.Invoke(page, "OnPidRun", null, null));
         await Until(() => !Busy(page), "the PID run", 60000);
         Assert.StartsWith("\u2066lap ", await Main(() => TestEnv.Field<Label>(page, "PidResultLbl").Text));
+
+        // Twiddle from the defaults: the replay runs on the sliders, which must hold the rounded best.
+        Slider S(string n) => TestEnv.Field<Slider>(page, n);
+        var (start, speed) = await Main(() => (new PidGains(S("KpSlider").Value, S("KiSlider").Value, S("KdSlider").Value), (float)S("SpeedSlider").Value));
+        await Main(() => TestEnv.Invoke(page, "OnTwiddle", null, null));
+        await Until(() => !Busy(page), "Twiddle and its replay", 120000);
+        var tw = new Twiddle(start, g => ((PidRun)TestEnv.Invoke(page, "RunRecorded", g, speed, new List<(float, float)>())!).Cost);
+        for (int i = 0; i < 30; i++) tw.NextTrial();
+        Assert.Equal(TestEnv.Invoke(page, "RoundGains", tw.Best), await Main(() => new PidGains(S("KpSlider").Value, S("KiSlider").Value, S("KdSlider").Value)));
     }
 
     // The maze lab as CaldeLixPage opens it, at the Trainer level (flood fill and wall follow).

@@ -168,13 +168,25 @@ public class HeroTests
         await Until(() => !home.Navigation.NavigationStack.Contains(lab), "lab closed");
     }
 
-    // J36: open a lesson, page through it, answer every question right; progress is saved.
+    // J36: from Home, the lessons tile, then a lesson card: the lesson opens in its own window on
+    // top; page through it, answer one question wrong and the rest right, pass: progress is saved
+    // and the lesson's window closes, leaving the list on top.
     [Fact]
-    public async Task Lesson_PageThrough_PassQuiz_SavesProgress()
+    public async Task Lesson_FromHome_PageThrough_PassQuiz_SavesProgress()
     {
         FreshDevice(SubscriptionTier.Basic);
-        var lesson = LessonLibrary.GetAll().First(l => l.Quiz.Count > 0 && !LessonProgressService.Instance.IsCompleted(l.Id));
-        var page = await ShowAsync(() => new LessonDetailPage(lesson));
+        var lesson = LessonLibrary.GetAll().First(l => l.Quiz.Count >= 4 && !LessonProgressService.Instance.IsCompleted(l.Id));
+        var home = await ShowAsync(() => new HomePage());
+        var tiles = await HomeTests.TilesAsync(home);
+        await Main(() => tiles["lessons"].Command.Execute("lessons"));
+        await Until(() => HostPlatform.CurrentPage is LessonsPage, "lessons list");
+        var list = await Main(() => HostPlatform.CurrentPage!);
+        await Main(() => Tree(list).OfType<Border>().First(b => b.GestureRecognizers.Count > 0
+                && Tree(b).OfType<Label>().Any(l => l.Text == lesson.Icon + "  " + lesson.TitleAr))
+            .GestureRecognizers.OfType<TapGestureRecognizer>().First().Command.Execute(null));
+        await Until(() => HostPlatform.CurrentPage is LessonDetailPage, "lesson window on top");
+        var page = (LessonDetailPage)await Main(() => HostPlatform.CurrentPage!);
+
         var next = await Main(() => TestEnv.Field<Button>(page, "_nextBtn"));
         int quizStart = await Main(() => (int)page.GetType().GetProperty("QuizStart", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(page)!);
         for (int guard = 0; guard < 60 && !LessonProgressService.Instance.IsCompleted(lesson.Id); guard++)
@@ -182,15 +194,18 @@ public class HeroTests
             int cur = await Main(() => TestEnv.Field<int>(page, "_current"));
             if (cur >= quizStart)
             {
-                var q = lesson.Quiz[cur - quizStart];
+                int qi = cur - quizStart, correct = lesson.Quiz[qi].CorrectIndex;
                 Assert.False(await Main(() => next.IsEnabled));   // an unanswered question blocks Next
-                await Do(() => TestEnv.Invoke(page, "TapOption", cur - quizStart, q.CorrectIndex, q));
+                var option = await Main(() => TestEnv.Field<List<Border[]>>(page, "_optionBorders")[qi][qi == 0 ? (correct + 1) % lesson.Quiz[qi].Options.Count : correct]);
+                await Main(() => option.GestureRecognizers.OfType<TapGestureRecognizer>().First().Command.Execute(null));
             }
-            await Do(() => next.SendClicked());
+            await Main(() => next.SendClicked());
             await Until(() => TestEnv.Field<int>(page, "_current") != cur || HostPlatform.Alerts.Count > 0, "slide moved");
         }
         Assert.True(LessonProgressService.Instance.IsCompleted(lesson.Id));
         Assert.StartsWith("🎉", HostPlatform.Alerts.Last().Title);
+        Assert.Contains($"{lesson.Quiz.Count - 1}/{lesson.Quiz.Count}", HostPlatform.Alerts.Last().Message);
+        await Until(() => HostPlatform.CurrentPage == list, "lesson window closed");
     }
 
     // J22: the projects list renames and deletes a saved project.

@@ -88,7 +88,7 @@ public class HomeTests
         ["remote"] = typeof(JoystickPage), ["builder3d"] = typeof(Builder3DLabPage),
     };
 
-    static async Task<Dictionary<string, TapGestureRecognizer>> TilesAsync(HomePage home)
+    internal static async Task<Dictionary<string, TapGestureRecognizer>> TilesAsync(HomePage home)
     {
         await Until(() => Named<FlexLayout>(home, "TilesFlex").Children.Count == 3, "three sections");
         return await Main(() => ((IVisualTreeElement)Named<FlexLayout>(home, "TilesFlex")).GetVisualTreeDescendants()

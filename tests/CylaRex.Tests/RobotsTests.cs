@@ -144,7 +144,15 @@ public class RobotsTests
         var page = await ShowAsync(() => new RobotSimulationPage(cfg, challenge, blocks, new List<string> { iff.Id },
             null, null, 0, 0, challenge.CustomArena));
 
-        await Main(() => { page.FindByName<Button>("RunBtn").SendClicked(); return 0; });
+        // Hot reload on and a block edited mid-run: the run restarts, and the new run still drives to the goal.
+        var first = await Main(() =>
+        {
+            page.FindByName<Button>("HotReloadBtn").SendClicked();
+            page.FindByName<Button>("RunBtn").SendClicked();
+            TestEnv.Invoke(page, "NotifyCodeModified");
+            return TestEnv.Field<CancellationTokenSource>(page, "_cts");
+        });
+        await Until(() => TestEnv.Field<CancellationTokenSource>(page, "_cts") != first, "hot-reload restart");
         await Until(() => page.FindByName<Border>("GoalOverlay").IsVisible, "goal overlay", 60000);
         Assert.Equal("🎉 أنجزت التحدي!", await Main(() => page.FindByName<Label>("GoalTitleLbl").Text));
         await Until(() => ChallengeProgressService.Instance.IsCompleted(challenge.Id), "result saved");

@@ -97,6 +97,15 @@ public partial class SimulationPageTests
         Assert.True(await Main(() => TestEnv.Field<Button>(page, "StopBtn").IsEnabled));
         await Main(() => TestEnv.Field<Button>(page, "StopBtn").SendClicked());
         await Until(() => TestEnv.Field<Button>(page, "RunBtn").IsEnabled, "stopped");
+
+        // Wiring check: a servo's Signal on D9 (PWM) passes; one on D8 does not.
+        var ctl = Ctl(page);
+        var board = await Main(() => ctl.Components.OfType<ArduinoComponent>().Single());
+        await Main(() => { Btn(page, "Servo").SendClicked(); Btn(page, "Servo").SendClicked(); });
+        var servos = await Main(() => ctl.Components.OfType<ServoComponent>().ToList());
+        await Main(() => { Wire(ctl, Pin(servos[0], "Signal"), Pin(board, "D9")); Wire(ctl, Pin(servos[1], "Signal"), Pin(board, "D8")); });
+        Assert.Equal(new[] { true, false }, await Main(() => ((List<(string Label, bool Ok, string Hint)>)TestEnv.Invoke(page, "BuildWireCheckItems")!)
+            .Where(c => c.Label.StartsWith("Servo — Signal")).Select(c => c.Ok).ToArray()));
     }
 
     [Fact]

@@ -297,6 +297,32 @@ public class TeamsTests
         a.Close();
     }
 
+    // J30 maze race from the arena: the stadium button joins a maze room and the maze loads in
+    // the arena; going back from the arena saves the room's code draft and leaves the room.
+    [Fact]
+    public async Task Stadium_MazeRoomFromArena_BackSavesDraftAndLeaves()
+    {
+        await Device();
+        await DbPut("stadium/MAZE12/meta", $$"""{"state":"lobby","mode":"maze","maze":{{Maze3}} }""");
+        var home = await TestEnv.ShowAsync(() => new ContentPage());
+        var arena = await TestEnv.Main(() => { var p = new RobotSimulationPage(new RobotConfig()); _ = home.Navigation.PushAsync(p); return p; });
+        HostPlatform.Answers.Enqueue("Falcons");                // the team-name prompt
+        await TestEnv.Main(() => arena.FindByName<Button>("StadiumBtn").SendClicked());
+        await TestEnv.Until(() => HostPlatform.CurrentPage is CodePromptPage, "room code prompt");
+        await TestEnv.Main(() =>
+        {
+            var prompt = HostPlatform.CurrentPage!;
+            TestEnv.Tree(prompt).OfType<Entry>().Single().Text = "maze12";
+            TestEnv.Tree(prompt).OfType<Button>().First(b => b.Text == "دخول").SendClicked();
+        });
+        await TestEnv.Until(() => HostPlatform.Alerts.Any(a => a.Title == "دخلتم سباق المتاهة"), "maze loaded in the arena");
+        Assert.Equal("Falcons", (string?)(await DbGet("stadium/MAZE12/teams/a"))?["name"]);
+
+        await HostPlatform.RunOnMain(async () => await home.Navigation.PopAsync(false));
+        await Until(async () => await DbGet("stadium/MAZE12/teams/a") is null);
+        Assert.True(File.Exists(Path.Combine(FileSystem.AppDataDirectory, "stadium_drafts", "MAZE12.json")));
+    }
+
     // Cup rooms admit only the two squads of the match; a teammate who comes in while the captain
     // drives only watches, and takes over once the captain leaves.
     [Fact]
