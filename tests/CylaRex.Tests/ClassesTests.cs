@@ -37,15 +37,6 @@ public class ClassesTests
     static string Texts(Element e) => string.Join("\n", Tree(e).Select(x => x switch
         { Label l => l.Text, Button b => b.Text, _ => null }).Where(s => !string.IsNullOrEmpty(s)));
 
-    static void Tap(View v)
-    {
-        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
-        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
-        var args = new object?[m.GetParameters().Length];
-        args[0] = v;
-        m.Invoke(tap, args);
-    }
-
     static async Task<ClassroomService.MyClass> TeacherCreatesClass(string name, SkillLevel level)
     {
         var (ok, code) = await ClassroomService.Instance.CreateClassAsync(name, level);

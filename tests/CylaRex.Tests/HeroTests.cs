@@ -15,15 +15,6 @@ namespace CylaRex.Tests;
 public class HeroTests
 {
     static Task Do(Action a) => Main(() => { a(); return 0; });
-    static void Tap(View v)
-    {
-        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
-        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
-        var args = new object?[m.GetParameters().Length];
-        args[0] = v;
-        m.Invoke(tap, args);
-    }
-
     static void TapChild(Page p, string host, int index) =>
         Tap((View)Named<Layout>(p, host).Children[index]);
 
@@ -181,9 +172,8 @@ public class HeroTests
         await Main(() => tiles["lessons"].Command.Execute("lessons"));
         await Until(() => HostPlatform.CurrentPage is LessonsPage, "lessons list");
         var list = await Main(() => HostPlatform.CurrentPage!);
-        await Main(() => Tree(list).OfType<Border>().First(b => b.GestureRecognizers.Count > 0
-                && Tree(b).OfType<Label>().Any(l => l.Text == lesson.Icon + "  " + lesson.TitleAr))
-            .GestureRecognizers.OfType<TapGestureRecognizer>().First().Command.Execute(null));
+        await Main(() => Tap(Tree(list).OfType<Border>().First(b => b.GestureRecognizers.Count > 0
+                && Tree(b).OfType<Label>().Any(l => l.Text == lesson.Icon + "  " + lesson.TitleAr))));
         await Until(() => HostPlatform.CurrentPage is LessonDetailPage, "lesson window on top");
         var page = (LessonDetailPage)await Main(() => HostPlatform.CurrentPage!);
 
@@ -197,7 +187,7 @@ public class HeroTests
                 int qi = cur - quizStart, correct = lesson.Quiz[qi].CorrectIndex;
                 Assert.False(await Main(() => next.IsEnabled));   // an unanswered question blocks Next
                 var option = await Main(() => TestEnv.Field<List<Border[]>>(page, "_optionBorders")[qi][qi == 0 ? (correct + 1) % lesson.Quiz[qi].Options.Count : correct]);
-                await Main(() => option.GestureRecognizers.OfType<TapGestureRecognizer>().First().Command.Execute(null));
+                await Main(() => Tap(option));
             }
             await Main(() => next.SendClicked());
             await Until(() => TestEnv.Field<int>(page, "_current") != cur || HostPlatform.Alerts.Count > 0, "slide moved");

@@ -17,15 +17,6 @@ public partial class SimulationPageTests
 {
     static Button Btn(Element root, string text) => Tree(root).OfType<Button>().First(b => b.Text == text);
 
-    static void Tap(View v)
-    {
-        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
-        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
-        var args = new object?[m.GetParameters().Length];
-        args[0] = v;
-        m.Invoke(tap, args);
-    }
-
     static async Task<SimulationPage2> OpenSimulator(bool teacher = false)
     {
         TestEnv.Init();

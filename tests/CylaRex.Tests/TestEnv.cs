@@ -82,6 +82,16 @@ public static class TestEnv
         return page;
     }
 
+    /// <summary>A tap on a view, as the platform raises it on its first tap recognizer.</summary>
+    public static void Tap(View v)
+    {
+        var tap = v.GestureRecognizers.OfType<TapGestureRecognizer>().First();
+        var m = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!;
+        var args = new object?[m.GetParameters().Length];
+        args[0] = v;
+        m.Invoke(tap, args);
+    }
+
     public static T Named<T>(Page page, string name) where T : Element => page.FindByName<T>(name);
 
     /// <summary>An element and everything drawn inside it.</summary>
