@@ -56,6 +56,8 @@ public partial class App : Application
         _ = Services.UpdateNudgeService.CheckAsync();
         _ = Services.ClassroomService.Instance.ReportMyBuildAsync();
         _ = Services.TournamentUpdateGate.CheckOnStartAsync();
+        // إشعارات البطولة وقت ما التطبيق شغّال
+        Services.CupWatcher.StartForeground();
 
         // حسابي منقول لجهاز تاني؟ (لو الـ QR اتفحص والكلمة السرية اتاخدت
         // والسيرفر مديني token) — اخرج فورًا هنا وما تستنيش الـ Resume.

@@ -8,6 +8,7 @@
  */
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
+using CylaRex.Helpers;
 
 namespace CylaRex.Services;
 
@@ -232,7 +233,11 @@ public static class CupWatcher
 
     static async Task ShowAsync(string cup, Note n)
     {
-        await Task.CompletedTask;
+        await MainThread.InvokeOnMainThreadAsync(async () =>
+        {
+            var page = AppWindow.RootPage;
+            if (page != null) await page.DisplayAlertAsync(n.Title, n.Msg, "تمام");
+        });
     }
 
     /// <summary>

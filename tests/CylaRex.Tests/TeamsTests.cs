@@ -223,6 +223,63 @@ public class TeamsTests
         Assert.Equal(CupService.MatchState.Champion, (await CupService.Instance.GetMatchAsync("CUPBR1", "T3"))!.State);
     }
 
+    // J45: the app, as it starts, watches the captain's cup: the draw, then a win, each shown
+    // once as an alert; a check with nothing new shows nothing.
+    [Fact]
+    public async Task CupWatcher_FromStart_ShowsEachNewEventOnce()
+    {
+        await Device();
+        var page = await OpenTeamPage("Nour", teamName: "Hawks");
+        var code = F<Label>(page, "TeamCodeLbl").Text;
+        await DbPut("cups/CUPNT1/meta", $$"""{"name":"كأس","execAt":{{Now + 3600_000}},"mode":"maze"}""");
+        await DbPut($"squads/{code}/meta/cup", "\"CUPNT1\"");
+
+        await HostPlatform.RunOnMain(() => { HostPlatform.Start(MauiProgram.CreateMauiApp); return Task.CompletedTask; });
+        HostPlatform.Alerts.Clear();
+        // The watcher started with the app looks at the cup (no bracket yet) within its 20 s beat.
+        await TestEnv.Until(() => Preferences.ContainsKey($"cupw_CUPNT1_{code}"), "first cup check", 30000);
+
+        IEnumerable<HostAlert> Cup() => HostPlatform.Alerts.Where(a => a.Title.Contains("القرعة") || a.Title.Contains("فزتم"));
+        async Task CheckUntil(int n) { for (int i = 0; i < 100 && Cup().Count() < n; i++) { await CupWatcher.CheckAndNotifyAsync(); await Task.Delay(50); } }
+
+        await DbPut("cups/CUPNT1/teams/RIVAL2", """{"name":"Tigers"}""");
+        await DbPut("cups/CUPNT1/bracket", $$"""{"size":4,"rounds":{"r1":{"m1":{"a":"{{code}}","b":"RIVAL2"},"m2":{"a":"X1","b":"X2"} } } }""");
+        await CheckUntil(1);
+        var draw = Assert.Single(Cup());
+        Assert.Equal("📋 القرعة اتعملت!", draw.Title);
+        Assert.StartsWith("مباراتكم أول ماتش — ", draw.Message);
+        Assert.Contains("«Tigers»", draw.Message);
+
+        await DbPut("cups/CUPNT1/bracket/rounds/r1/m1/w", $"\"{code}\"");
+        await CheckUntil(2);
+        Assert.Equal("🎉 فزتم على «Tigers»!", Cup().Last().Title);
+
+        await CupWatcher.CheckAndNotifyAsync();
+        Assert.Equal(2, Cup().Count());
+    }
+
+    // The notices' rules: a round-1 bye is announced without an opponent; the final won names
+    // the champion and ends the watch; a loss ends it too.
+    [Fact]
+    public void CupWatcher_Notes_ByeChampionLoss()
+    {
+        var names = new Dictionary<string, string> { ["O"] = "Owls" };
+        static JsonObject B(string json) => JsonNode.Parse(json)!.AsObject();
+
+        var bye = CupWatcher.Notes("S", B("""{"size":4,"rounds":{"r1":{"m1":{"a":"S"},"m2":{"a":"X","b":"Y"}}}}"""), names, out var done);
+        Assert.Contains("من غير مباراة", Assert.Single(bye).Msg);
+        Assert.False(done);
+
+        var final = CupWatcher.Notes("S", B("""{"size":2,"rounds":{"r1":{"m1":{"a":"O","b":"S","w":"S","res":{"t":12.34}}}}}"""), names, out done);
+        Assert.Equal("🏆 أبطال البطولة!", final[1].Title);
+        Assert.Contains("«Owls» · وصلتم في ١٢٫٣ ث", final[1].Msg);
+        Assert.True(done);
+
+        var lost = CupWatcher.Notes("S", B("""{"size":4,"rounds":{"r1":{"m1":{"a":"S","b":"O","w":"O"},"m2":{"a":"X","b":"Y"}}}}"""), names, out done);
+        Assert.Equal("خسرتم أمام «Owls»", lost[1].Title);
+        Assert.True(done);
+    }
+
     // J30 practice: the team joins a practice field by code; runs' times land on the practice
     // board: the team's best over today's maze, the member's own best and arrivals; a time from
     // another day's maze does not count.
