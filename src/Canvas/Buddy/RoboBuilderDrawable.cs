@@ -185,9 +185,9 @@ public (float x, float z) ScreenToWorld(float px, float py, float w, float h)
             // The part centre is half its height above its base Z, the same placement Draw uses.
             var cy = oy - (p.Z + p.H / 2f) * sc;
             var halfW = p.W / 2f * sc;
-            // Tilting a part about X shortens its visible height by cos(TiltX). The factor is
-            // floored at 0.3 so a part tilted near 90° can still be hit.
-            var halfH = p.H / 2f * sc * MathF.Max(0.3f, MathF.Cos(p.TiltX));
+            // The hit box uses the same full height that Draw paints, whatever the part's
+            // tilt about X.
+            var halfH = p.H / 2f * sc;
             // Cylinders are drawn without rotation, so they are hit-tested unrotated too.
             var angle = p.Type == PartType.Cylinder ? 0f : p.RotZ;
             float dx = px - cx, dy = py - cy;
