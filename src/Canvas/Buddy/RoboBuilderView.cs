@@ -40,7 +40,7 @@ public class RoboBuilderView : GraphicsView
             _drawable.Simulating = value;
             // The ticker is shared with live and wiring modes. It stops only when none of the
             // modes that use it are still on.
-            if (value) StartTimer(); else if (!_drawable.Live) _timer?.Stop();
+            if (value) StartTimer(); else if (!_drawable.Live && !_drawable.WiringMode) _timer?.Stop();
             Invalidate();
         }
     }
@@ -55,7 +55,7 @@ public class RoboBuilderView : GraphicsView
             // Entering live mode resets zoom before ticking starts, so finger positions map to
             // world points under the default view.
             if (value) { _drawable.ResetZoom(); StartTimer(); }
-            else if (!_drawable.Simulating) _timer?.Stop();
+            else if (!_drawable.Simulating && !_drawable.WiringMode) _timer?.Stop();
             // Clearing the finger on exit keeps a stale obstacle from being drawn or carried into
             // the next live run.
             if (!value) _drawable.Finger = null;
