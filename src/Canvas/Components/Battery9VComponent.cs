@@ -167,7 +167,7 @@ public class Battery9VComponent: CanvasComponent
 
         cv.FontSize  = 7.5f;
         cv.FontColor = Colors.DimGray;
-        cv.DrawString("9V", X, Y + H + 2, W, 12, HorizontalAlignment.Center, VerticalAlignment.Top);
+        cv.DrawString(Model.VoltageLabel, X, Y + H + 2, W, 12, HorizontalAlignment.Center, VerticalAlignment.Top);
 
         DrawPinDotsOnly(cv);
     }
