@@ -79,7 +79,7 @@ public class BluetoothComponent : CanvasComponent
         cv.StrokeColor = C("#5A6472");
         cv.StrokeSize = 1;
         cv.DrawRoundedRectangle(midsX, midsY, midsSize, midsSize, 2);
-        cv.FillColor = C("#7A8492");
+        cv.StrokeColor = C("#7A8492");
         for (int i = 1; i < 3; i++)
             cv.DrawLine(midsX, midsY + midsSize * i / 3f, midsX + midsSize, midsY + midsSize * i / 3f);
         cv.FontColor = Colors.White; cv.FontSize = 10;
