@@ -240,7 +240,7 @@ public class DcMotorComponent : CanvasComponent
         // ---- Model label at bottom ------------------------------------------
         cv.FontColor = Color.FromArgb("#8B949E");
         cv.FontSize  = 8f;
-        cv.DrawString(Label, X, Y + H + 4, W, 12,
+        cv.DrawString(Label, X, cy + r + 4 + 12, W, 12,
             HorizontalAlignment.Center, VerticalAlignment.Center);
 
         // ---- Pin endpoint dots ----------------------------------------------
