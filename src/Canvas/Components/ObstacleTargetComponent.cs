@@ -57,7 +57,7 @@ public class ObstacleTargetComponent : CanvasComponent
             // Stroke width runs 2.8, 1.4, about 0.93, 0.7 and 0.56.
             cv.StrokeSize = 2f / i * 1.4f; // farther = thinner
             // 180° arc centred on the wall, left half only
-            cv.DrawArc(wallX - r, wallCY - r, r * 2, r * 2, 270, 180, false, false);
+            cv.DrawArc(wallX - r, wallCY - r, r * 2, r * 2, 90, 270, false, false);
         }
     }
 
