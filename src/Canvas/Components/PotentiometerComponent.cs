@@ -133,7 +133,7 @@ public class PotentiometerComponent : CanvasComponent
         cv.DrawEllipse(cx - KnobR, cy - KnobR, KnobR * 2, KnobR * 2);
 
         // ── Pointer needle ────────────────────────────────────────────────────
-        float needleAngleDeg = -135f + frac * 270f;
+        float needleAngleDeg = 135f + frac * 270f;
         float needleAngleRad = needleAngleDeg * MathF.PI / 180f;
         float nx = cx + MathF.Cos(needleAngleRad) * (KnobR - 4);
         float ny = cy + MathF.Sin(needleAngleRad) * (KnobR - 4);
