@@ -112,8 +112,8 @@ public class UltrasonicComponent : CanvasComponent
                 cv.StrokeSize  = 1.5f;
                 // The two half-arcs face away from each other, and each is offset 2 units from the
                 // middle, so they leave a small gap at the centre between the transducers.
-                cv.DrawArc(mx-wr-2, cy2-wr, wr*2, wr*2, 90, 180, false, false);
-                cv.DrawArc(mx-wr+2, cy2-wr, wr*2, wr*2, 270, 180, false, false);
+                cv.DrawArc(mx-wr-2, cy2-wr, wr*2, wr*2, 90, 270, false, false);
+                cv.DrawArc(mx-wr+2, cy2-wr, wr*2, wr*2, 270, 90, false, false);
             }
         }
 
