@@ -258,8 +258,8 @@ public class OscilloscopeDrawable : IDrawable
             bool first = true;
             float prevDrawnX = labelW;
             float prevDrawnY = yLow;
-            // The X coordinate is kept from the previous sample and only Y jumps, so the trace
-            // draws square steps like a logic analyser instead of slopes.
+            // The Y level is held from the previous sample until the next sample's X, where it
+            // jumps, so the trace draws square steps like a logic analyser instead of slopes.
             const float edgeEps = 0.5f; // draw a vertical step only when the level changes
             foreach (var (T, V) in tr.Samples)
             {
@@ -276,7 +276,7 @@ public class OscilloscopeDrawable : IDrawable
                 else
                 {
                     if (Math.Abs(sy - prevDrawnY) > edgeEps)
-                        path.LineTo(prevDrawnX, sy);
+                        path.LineTo(sx, prevDrawnY);
                     path.LineTo(sx, sy);
                 }
                 prevDrawnX = sx;
