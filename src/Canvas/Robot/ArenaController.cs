@@ -32,6 +32,9 @@ namespace CylaRex.Canvas.Robot
             // tracking the drawn robot.
             _robotState = new RobotState();
             _robotState.Reset(arena.StartX, arena.StartY, arena.StartHeadingRad);
+            Drawable.GoalReached = false;
+            Drawable.ElapsedSeconds = 0;
+            Drawable.StatusText = "";
             SyncDrawable();
         }
 
