@@ -225,8 +225,11 @@ public class LegoBuilderCanvasView : GraphicsView
                 {
                     // Clear any other sensor slots
                     foreach (var s in _drawable.Config.Slots.Where(
-                        s => RobotConfig.IsSensorSlot(s.Position) && !s.IsFixed))
+                        s => RobotConfig.IsSensorSlot(s.Position) && !s.IsFixed && s.ComponentType != null))
+                    {
                         s.ComponentType = null;
+                        PieceRemoved?.Invoke(s.Position);
+                    }
 
                     // Wherever a QTR8 lands on a sensor slot, it always ends up in FrontCenter;
                     // fixed sensor slots keep their contents.
