@@ -26,6 +26,8 @@ public sealed class Robot3DView
     /// Set while one delayed pose is queued, so a burst of calls schedules at most one extra send.
     /// </summary>
     private bool _trailingPose;
+    /// <summary>The newest deferred pose; the trailing send uses it.</summary>
+    private RobotState _pendingPose = default!;
 
     public event Action<SlotPosition>? SlotTapped;
 
@@ -85,8 +87,9 @@ public sealed class Robot3DView
         long now = Environment.TickCount64;
         if (!force && now - _lastPoseTicks < 33)
         {
-            // The delayed call captures this state s, not the newest one. Later poses inside the
-            // window are dropped until it fires.
+            // The delayed call sends the newest deferred state. Later poses inside the window
+            // replace it until it fires.
+            _pendingPose = s;
             if (_trailingPose) return;             // coalesce: one trailing frame always follows
             _trailingPose = true;
             // 40 ms is longer than the 33 ms window, so the forced resend lands after the window
@@ -94,7 +97,7 @@ public sealed class Robot3DView
             Web.Dispatcher.DispatchDelayed(TimeSpan.FromMilliseconds(40), () =>
             {
                 _trailingPose = false;
-                SendPose(s, force: true);
+                SendPose(_pendingPose, force: true);
             });
             return;
         }
