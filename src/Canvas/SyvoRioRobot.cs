@@ -414,7 +414,7 @@ namespace CylaRex.Canvas
             {
                 // The random mood changes every 4 to 10 s; states that take over set
                 // _nextStateChange to 999 or more so this never fires during them.
-                if (_nextStateChange <= 0f) { PickNewState(components); _nextStateChange = 4f + (float)_rng.NextDouble() * 6f; }
+                if (_nextStateChange <= 0f) { PickNewState(components); if (_nextStateChange <= 0f) _nextStateChange = 4f + (float)_rng.NextDouble() * 6f; }
                 ReactToComponents(components);
             }
             MoveByState(dt, components);
@@ -2017,7 +2017,7 @@ namespace CylaRex.Canvas
             bool sleeping = State == MascotState.Sleeping;
             float sit  = _fedUpSitProgress;
             float sitS = _sleepSitProgress;
-            cv.FillColor = Color.FromArgb("#00000040");
+            cv.FillColor = Color.FromArgb("#40000000");
             float shadowW = 28f + sit * 14f + sitS * 12f;
             cv.FillEllipse(-shadowW / 2f, 31f, shadowW, 8f);
             cv.StrokeColor = Color.FromArgb("#607080");
@@ -2819,7 +2819,7 @@ namespace CylaRex.Canvas
         private void DrawElectricSparks(ICanvas cv)
         {
 
-            if (_shockEffectTimer > 0.9f)
+            if (_shockEffectTimer > 0.9f && _shockEffectTimer <= 1.2f)
             {
                 // The flash lasts while the timer falls from 1.2 to 0.9, fading from full to
                 // nothing.
