@@ -206,15 +206,15 @@ public class RobotBridge
         // the wheel-odometry integration independent of the `dt` argument.
         long nowTicks = _stopwatch.ElapsedTicks;
         float dt = (nowTicks - _lastStepTicks) / (float)Stopwatch.Frequency;
-        _lastStepTicks = nowTicks;
         // Frames shorter than 5 ms refresh the sensors but do not move the robot. _lastStepTicks
-        // has already advanced, so the skipped time is dropped rather than carried into the next
-        // step.
+        // is not advanced, so the skipped time is carried into the next step rather than
+        // dropped.
         if (dt < 0.005f)
         {
             UpdateSensorsFromArena();
             return;
         }
+        _lastStepTicks = nowTicks;
         // Clamping dt to 100 ms keeps a stall, such as a debugger pause, from turning into one
         // large jump that could carry the chassis through a wall.
         dt = MathF.Min(dt, 0.1f);
