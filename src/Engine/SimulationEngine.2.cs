@@ -578,7 +578,7 @@ public class SimulationEngine
 
         // Step-through mode: pause after every instruction except control-flow wrappers,
         // whose children are already stepped one by one.
-        if (StepMode)
+        if (StepMode && !_traceMode)
         {
             InstructionType t = instruction.Type;
             // Forever and DefineFunction are not in this list, so step mode pauses after them as
@@ -1474,8 +1474,8 @@ public class SimulationEngine
             foreach (var instruction in instructions)
             {
                 if (snapshots.Count >= TraceCap) break;
-                // The trace runs synchronously. Delays do not wait while tracing, so the only
-                // awaits left are the ultrasonic trigger pulse and step-mode pauses.
+                // The trace runs synchronously. Delays do not wait and step mode does not pause
+                // while tracing, so the only await left is the ultrasonic trigger pulse.
                 ExecuteInstructionAsync(instruction, CancellationToken.None).GetAwaiter().GetResult();
             }
 
