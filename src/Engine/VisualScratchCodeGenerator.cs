@@ -90,21 +90,19 @@ public class ConditionTerm
 
     /// <summary>
     /// Returns the terms from <paramref name="extras"/> that are "active".
-    /// None are active when <paramref name="logicOp"/> is And or when <paramref name="pin2"/> or
-    /// <paramref name="extras"/> is null; otherwise a term is active if its own logic is not And
-    /// and its pin is not null.
+    /// None are active when <paramref name="pin2"/> or <paramref name="extras"/> is null;
+    /// otherwise a term is active if its pin is not null.
     /// </summary>
     public static IEnumerable<ConditionTerm> Active(LogicOperator logicOp,
         string? pin2, IEnumerable<ConditionTerm>? extras)
     {
-        // Returning an empty sequence here means an And chain never yields extra terms, whatever
-        // ExtraConditions holds, and a missing second condition blocks every extra term even when
-        // the logic is not And.
-        if (logicOp == LogicOperator.And || pin2 == null || extras == null)
+        // Returning an empty sequence here means a missing second condition blocks every extra
+        // term, whatever ExtraConditions holds.
+        if (pin2 == null || extras == null)
             return Enumerable.Empty<ConditionTerm>();
         // The filter is lazy, so it reads the extras list when enumerated, not when Active is
         // called; changes made to the list in between are seen.
-        return extras.Where(t => t.LogicOp != LogicOperator.And && t.Pin != null);
+        return extras.Where(t => t.Pin != null);
     }
 }
 
