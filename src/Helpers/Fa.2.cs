@@ -6,7 +6,7 @@ namespace CylaRex.Helpers;
 /// أيقونات الصفحة: الإيموجي اللي جوه الكود بيترجم لحرف في خط Font Awesome
 /// المحلي (الخط "FA"). أي إيموجي مش في الخريطة بيتعرض نجمة بدل المربعات.
 /// </summary>
-public static class Fa
+public static partial class Fa
 {
     /// <summary>
     /// Same glyph as the star entry in Map and Theme.Icon.Star.
