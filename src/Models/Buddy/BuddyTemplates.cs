@@ -19,6 +19,7 @@ public static class BuddyTemplates
         // than adding to it; unknown keys leave it empty.
         body.Parts.Clear();
         body.Components.Clear();
+        body.Kit = null;
         switch (key)
         {
             case Robot: BuildRobot(body); break;
