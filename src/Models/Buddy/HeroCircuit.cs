@@ -328,6 +328,12 @@ public static class HeroCircuit
                 MotorEnaPin = plan.Ena, MotorIn1Pin = plan.In1, MotorIn2Pin = plan.In2,
                 Comment = "البطل بيمشي لوحده"
             });
+        if (hasMotor && plan.Enb != null && !buddy.Brain.Any(r => r.Act is BrainAct.Move or BrainAct.Stop))
+            program.Add(new CodeBlock
+            {
+                BlockType = CodeBlockType.MotorControl, MotorDirection = "Forward", MotorSpeed = 180,
+                MotorEnaPin = plan.Enb, MotorIn1Pin = plan.In3, MotorIn2Pin = plan.In4
+            });
 
         // buttons use the built-in pull-up, so they read LOW when pressed
         foreach (var b in body.Components.Where(c => c.Type == MountType.Button))
@@ -349,10 +355,11 @@ public static class HeroCircuit
         var els = new List<CodeBlock>();
 
         CodeBlock Dw(string pin, PinState s) => new() { BlockType = CodeBlockType.DigitalWrite, SelectedPin = pin, SelectedState = s };
-        CodeBlock Motor(string dir, int speed) => new()
+        CodeBlock Motor(string dir, int speed, bool second = false) => new()
         {
             BlockType = CodeBlockType.MotorControl, MotorDirection = dir, MotorSpeed = speed,
-            MotorEnaPin = plan.Ena, MotorIn1Pin = plan.In1, MotorIn2Pin = plan.In2
+            MotorEnaPin = second ? plan.Enb! : plan.Ena, MotorIn1Pin = second ? plan.In3! : plan.In1,
+            MotorIn2Pin = second ? plan.In4! : plan.In2
         };
 
         // Amount is scaled from a 0–100 range to PWM and kept between 80 and 255. For example, 0
@@ -378,11 +385,13 @@ public static class HeroCircuit
                 break;
             case BrainAct.Move:
                 if (hasMotor) { then.Add(Motor("Forward", speed)); els.Add(Motor("Stop", 0)); }
+                if (hasMotor && plan.Enb != null) { then.Add(Motor("Forward", speed, true)); els.Add(Motor("Stop", 0, true)); }
                 break;
             default:
                 // Any other act is treated as stop. Its else branch resumes forward at 180, the
                 // same speed as the automatic start.
                 if (hasMotor) { then.Add(Motor("Stop", 0)); els.Add(Motor("Forward", 180)); }
+                if (hasMotor && plan.Enb != null) { then.Add(Motor("Stop", 0, true)); els.Add(Motor("Forward", 180, true)); }
                 break;
         }
         return (then, els);
