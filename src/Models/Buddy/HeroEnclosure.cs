@@ -132,7 +132,7 @@ public static class HeroEnclosure
                 var dv = hp == null ? 0.0 : (c.Z - (hp.Z + hp.H / 2)) * scale;
                 // داخل الجزء قدر الممكن: الموقع أساس الجزء، لكن الواجهة تبقى وجهاً — لا
                 // تلتصق القطعة بحافتها الجانبية إذا زاحت قليلاً.
-                double ru = (hb.Kind == "cylinder" ? hb.Dia : hb.W) / 2 - 22, rv = hb.H / 2 - 16;
+                double ru = Math.Max(0, (hb.Kind == "cylinder" ? hb.Dia : hb.W) / 2 - 22), rv = Math.Max(0, hb.H / 2 - 16);
                 ep.U = Math.Clamp(du, -ru, ru);
                 // On the top face V is forced to 0, so only the sideways offset applies.
                 ep.V = ep.Face == "top" ? 0 : Math.Clamp(dv, -rv, rv);
