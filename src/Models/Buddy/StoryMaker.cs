@@ -109,7 +109,7 @@ public static class StoryMaker
         // The tuple gives the trap phrase, the sensor emoji, the sentence where the sensor notices
         // the danger, the action emoji and the rescue sentence; only the trap phrase needs the
         // feminine switch because the hero is always written in the masculine.
-        var (trap, trapEmoji, hear, fix, fixEmoji) = p switch
+        var (trap, trapEmoji, hear, fixEmoji, fix) = p switch
         {
             StoryProblem.Blocked => ((f ? "محبوسة" : "محبوس") + " ورا صناديق كتير", "📡", "عينه الألتراسونيك شافت كل صندوق من بعيد", "🦘", "فنطّ فوقها واحد ورا التاني لحد ما وصل" + room + "!"),
             StoryProblem.Dark    => ((f ? "تايهة" : "تايه") + " والدنيا ضلمة", "🌞", "حسّاس الضوء بتاعه حسّ إن النور قلّ", "💡", "فلمبته نوّرت لوحدها ومشي في النور لحد ما وصل" + room + "!"),
