@@ -1892,7 +1892,7 @@ public static class LessonLibrary
             new() {
                 QuestionAr   = "كم مرة في الثانية يتبدّل اتجاه التيار في شبكة الكهرباء المصرية؟",
                 Options      = new() { "5 مرات", "25 مرة", "50 مرة", "100 مرة" },
-                CorrectIndex = 2,
+                CorrectIndex = 3,
                 ExplanationAr= "شبكة الكهرباء في مصر وأوروبا تعمل على تردد 50Hz أي 50 دورة كاملة (100 تبدّل) في الثانية.",
             },
             new() {
@@ -2615,7 +2615,7 @@ public static class LessonLibrary
                     Options = new() { "100 أوم", "133 أوم", "200 أوم", "333 أوم" }, CorrectIndex = 2,
                     ExplanationAr = "فرق الجهد = 5-2 = 3V. R = V÷I = 3÷0.015 = 200Ω. نختار أقرب قيمة قياسية وهي 220Ω." },
             new() { QuestionAr = "ما قيمة مقاومة ذات شرائط: أصفر-بنفسجي-أحمر؟",
-                    Options = new() { "472 أوم", "4700 أوم", "47 أوم", "4.7 كيلو أوم" }, CorrectIndex = 3,
+                    Options = new() { "472 أوم", "470 أوم", "47 أوم", "4.7 كيلو أوم" }, CorrectIndex = 3,
                     ExplanationAr = "أصفر=4، بنفسجي=7، أحمر=×100. القيمة: 47×100 = 4700Ω = 4.7kΩ." },
             new() { QuestionAr = "ما الطرف الأطول في LED وماذا يمثل؟",
                     Options = new() { "الكاثود (-)", "الأنود (+)", "طرف الأرضي", "طرف التحكم" }, CorrectIndex = 1,
