@@ -84,9 +84,9 @@ namespace CylaRex.Models.Robot
                 if (obs.IsCircle)
                 {
                     // Circular obstacles are tested as a true disc of diameter Width, centred
-                    // horizontally at X plus the radius and vertically at the middle of Height.
+                    // at X plus the radius and Y plus the radius.
                     float r = obs.Width / 2f;
-                    float cx = obs.X + r, cy = obs.Y + obs.Height / 2f;
+                    float cx = obs.X + r, cy = obs.Y + r;
                     bestT = RayCircle(ox, oy, dx, dy, cx, cy, r, bestT);
                     continue;
                 }
