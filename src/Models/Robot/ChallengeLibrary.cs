@@ -98,7 +98,7 @@ namespace CylaRex.Models.Robot
             Category = ChallengeCategory.BasicMovement,
             Difficulty = 2,
             ArenaId = "empty_large",
-            Goals = new() { new GoalCondition { Type = GoalType.ReachGoalZone } },
+            Goals = new() { new GoalCondition { Type = GoalType.ReachGoalZone }, new GoalCondition { Type = GoalType.DriveDistance, Value = 80 } },
             HintText = "Forward → Delay → Backward → Delay → Stop.",
             HintAr = "\u0623\u0645\u0627\u0645 → \u062A\u0623\u062E\u064A\u0631 → \u062E\u0644\u0641 → \u062A\u0623\u062E\u064A\u0631 → \u062A\u0648\u0642\u0641.",
             TimeLimitSeconds = 45,
