@@ -195,8 +195,12 @@ public static class EnclosureKit
     var kind = Kind(type);
     if (type == "battery9v" && p.Parts.Any(x => x.Type == type)) return "العلبة فيها بطارية بالفعل.";
     // Ground parts are capped at 8 because ToSpec has only 8 ground holes, four under each bus.
-    if (kind.NeedsGround && p.Parts.Count(x => Kind(x.Type).NeedsGround) >= MaxGrounds)
+    if ((kind.NeedsGround || (type == "motor" && p.Parts.All(x => x.Type != "l298n")))
+        && p.Parts.Count(x => Kind(x.Type).NeedsGround) >= MaxGrounds)
       return "البريدبورد الصغيرة ماتشيلش أكتر من " + Theme.Digits(MaxGrounds) + " أرضي.";
+    // The 5V bus at column 8 has only rows 6 to 9 under it, so four 5V parts at most.
+    if (type is "ultrasonic" or "servo" && p.Parts.Count(x => x.Type is "ultrasonic" or "servo") >= 4)
+      return "البريدبورد الصغيرة ماتشيلش أكتر من " + Theme.Digits(4) + " قطع على ٥ فولت.";
     // Each LED takes one of the 8 column pairs, so the LED limit must stay equal to
     // LedColumns.Length.
     if (type == "led" && p.Parts.Count(x => x.Type == "led") >= LedColumns.Length)
