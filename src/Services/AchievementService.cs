@@ -245,10 +245,14 @@ public class AchievementService
 
             var json = await File.ReadAllTextAsync(_filePath);
             var list = JsonSerializer.Deserialize<List<AchievementRecord>>(json, _json);
-            // Duplicate ids in the file make ToDictionary throw, which the catch swallows, leaving
-            // the set empty.
+            // Duplicate ids in the file keep the first record seen.
             if (list != null)
-                _unlocked = list.ToDictionary(r => r.Id);
+            {
+                var map = new Dictionary<string, AchievementRecord>();
+                foreach (var r in list)
+                    map.TryAdd(r.Id, r);
+                _unlocked = map;
+            }
         }
         catch
         {
