@@ -66,7 +66,8 @@ public static partial class ArduinoCodeParser
                         Expect("(", null);
                         Expr cond = ParseExpr();
                         Expect(")", null);
-                        return new WhileS(l, _t[_p - 1].Line, cond, ParseBody());
+                        List<Stmt> body = ParseBody();
+                        return new WhileS(l, _t[_p - 1].Line, cond, body);
                     }
                     case "for":
                     {
@@ -91,7 +92,8 @@ public static partial class ArduinoCodeParser
                         Expect(";", null);
                         Expr? step = Is(")") ? null : ParseExpr();
                         Expect(")", null);
-                        return new ForS(l, _t[_p - 1].Line, init, cond, step, ParseBody());
+                        List<Stmt> body = ParseBody();
+                        return new ForS(l, _t[_p - 1].Line, init, cond, step, body);
                     }
                     case "do":
                     {
