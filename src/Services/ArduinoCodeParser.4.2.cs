@@ -130,7 +130,9 @@ namespace CylaRex.Services
                         if (blk != null) outList.Add(blk);
                         // The pair spans from the setCursor line to the print's end line, so
                         // comments on either line attach to the single LcdPrintText block.
-                        var cmt = TakeComments(prevEnd, list[k + 1].EndLine, s.Line);
+                        var cmt = TakeComments(prevEnd, s.EndLine, s.Line);
+                        var cmtPrint = TakeComments(s.EndLine, list[k + 1].EndLine, s.EndLine);
+                        if (cmtPrint != null) cmt = cmt == null ? cmtPrint : cmt + " — " + cmtPrint;
                         // The comment goes on the first block this statement produced. If the
                         // statement produced no block, the comments are still consumed and
                         // dropped.
