@@ -414,7 +414,9 @@ public static partial class ArduinoCodeParser
                     // is added and the pair's comments are dropped.
                     var block = LcdPrint(print, cursor);
                     if (block != null) result.Add(block);
-                    var pairComment = TakeComments(prevEnd, list[i + 1].EndLine, s.Line);
+                    var pairComment = TakeComments(prevEnd, s.EndLine, s.Line);
+                    var printComment = TakeComments(s.EndLine, list[i + 1].EndLine, s.EndLine);
+                    if (printComment != null) pairComment = pairComment == null ? printComment : pairComment + " — " + printComment;
                     if (pairComment != null && result.Count > start) result[start].Comment = pairComment;
                     prevEnd = list[i + 1].EndLine;
                     i++;
