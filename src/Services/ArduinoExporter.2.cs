@@ -446,6 +446,8 @@ public static class ArduinoExporter
                 if (b.SerialPrintPin && b.SerialPin != null && IsGamepadPin(b.SerialPin))
                     ctx.NeedsGamepad = true;
                 if (b.SerialPrintPin && IsLinePin(b.SerialPin)) ctx.NeedsQtr = true;
+                if (b.SerialPrintPin && b.SerialPin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                if (b.SerialPrintPin) { NoteUs(b.SerialPin, ctx); AddPin(b.SerialPin, ctx); }
                 break;
 
             case CodeBlockType.BluetoothBegin:
@@ -466,6 +468,8 @@ public static class ArduinoExporter
                 if (b.SerialPrintPin && b.SerialPin != null && IsGamepadPin(b.SerialPin))
                     ctx.NeedsGamepad = true;
                 if (b.SerialPrintPin && IsLinePin(b.SerialPin)) ctx.NeedsQtr = true;
+                if (b.SerialPrintPin && b.SerialPin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                if (b.SerialPrintPin) { NoteUs(b.SerialPin, ctx); AddPin(b.SerialPin, ctx); }
                 break;
 
             case CodeBlockType.SetVariable:
@@ -477,6 +481,8 @@ public static class ArduinoExporter
                 {
                     if (IsLinePin(b.VariableSourcePin)) ctx.NeedsQtr = true;
                     if (b.VariableSourcePin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                    if (b.VariableSourcePin != null && IsGamepadPin(b.VariableSourcePin)) ctx.NeedsGamepad = true;
+                    if (b.VariableSourcePin == "SERIAL") ctx.NeedsSerial = true;
                     NoteUs(b.VariableSourcePin, ctx);
                     AddPin(b.VariableSourcePin, ctx);
                     AddPinMode(b.VariableSourcePin, "INPUT", ctx);
@@ -485,6 +491,9 @@ public static class ArduinoExporter
 
             case CodeBlockType.MapValue:
                 if (IsLinePin(b.MapSourcePin)) ctx.NeedsQtr = true;
+                if (b.MapSourcePin != null && IsGamepadPin(b.MapSourcePin)) ctx.NeedsGamepad = true;
+                if (b.MapSourcePin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                NoteUs(b.MapSourcePin, ctx);
                 AddPin(b.MapSourcePin, ctx);
                 AddPin(b.MapTargetPin, ctx);
                 AddPinMode(b.MapTargetPin, "OUTPUT", ctx);
@@ -519,6 +528,8 @@ public static class ArduinoExporter
         if (IsLinePin(b.ConditionPin) || IsLinePin(b.Condition2Pin)) ctx.NeedsQtr = true;
         if (b.ConditionPin == "ULTRASONIC" || b.Condition2Pin == "ULTRASONIC"
             || b.ExtraConditions.Any(t => t.Pin == "ULTRASONIC")) ctx.NeedsUltrasonic = true;
+        if (b.ConditionPin == "SERIAL" || b.Condition2Pin == "SERIAL"
+            || b.ExtraConditions.Any(t => t.Pin == "SERIAL")) ctx.NeedsSerial = true;
 
         // Two-pin ultrasonic references in any active condition term need the
         // helper and their pins.
@@ -1172,8 +1183,8 @@ public static class ArduinoExporter
         var sb = new StringBuilder();
         foreach (var c in name)
         {
-            if (char.IsLetterOrDigit(c) || c == '_') sb.Append(c);
-            else sb.Append('_');
+            if ((c < 128 && char.IsLetterOrDigit(c)) || c == '_') sb.Append(c);
+            else sb.Append(c < 128 ? "_" : $"u{(int)c:X4}");
         }
         var result = sb.ToString();
         // A C identifier cannot start with a digit. For example, "2 speed" becomes "_2_speed", and
