@@ -603,7 +603,7 @@ public static class ArduinoExporter
                 if (b.BlockType == CodeBlockType.BluetoothBegin)
                 {
                     ctx.BtBaud = b.BtBaud;
-                    // `??` keeps the defaults (TX D2, RX D3) when the block leaves a pin unset;
+                    // `??` keeps the board's defaults when the block leaves a pin unset;
                     // the last BluetoothBegin visited wins.
                     ctx.BtTxPin = b.BtTxPin ?? ctx.BtTxPin;
                     ctx.BtRxPin = b.BtRxPin ?? ctx.BtRxPin;
@@ -621,6 +621,7 @@ public static class ArduinoExporter
                 if (b.VariableFromPin)
                 {
                     if (IsLinePin(b.VariableSourcePin)) ctx.NeedsQtr = true;
+                    if (b.VariableSourcePin != null && IsGamepadPin(b.VariableSourcePin)) ctx.NeedsGamepad = true;
                     // A "ULTRASONIC" source reads the shared ultrasonicDistance global, so the
                     // reader helper and that global must be emitted.
                     if (b.VariableSourcePin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
@@ -633,6 +634,7 @@ public static class ArduinoExporter
                 break;
             case CodeBlockType.MapValue:
                 if (IsLinePin(b.MapSourcePin)) ctx.NeedsQtr = true;
+                if (b.MapSourcePin != null && IsGamepadPin(b.MapSourcePin)) ctx.NeedsGamepad = true;
                 AddPin(b.MapSourcePin, ctx);
                 AddPin(b.MapTargetPin, ctx);
                 // Only the target is an output; the source pin gets a constant but no pinMode, so
@@ -1372,7 +1374,7 @@ public static class ArduinoExporter
     {
         // The speed is the block's literal or a variable name; the direction string picks the pin
         // pattern.
-        var speed = b.UseVariableForValue ? SanitizeVar(b.ValueVariableName) : b.MotorSpeed.ToString();
+        var speed = ValueOrVar(b, b.MotorSpeed);
         // Only "Forward", "Backward" and "Stop" write anything; any other direction emits no lines
         // for this block.
         switch (b.MotorDirection)
@@ -1407,7 +1409,7 @@ public static class ArduinoExporter
     {
         // The same enable pin is mapped by RobotHardware.BtsPins to the pair CollectInfo
         // registered, so the constants used here were declared.
-        var speed = b.UseVariableForValue ? SanitizeVar(b.ValueVariableName) : b.MotorSpeed.ToString();
+        var speed = ValueOrVar(b, b.MotorSpeed);
         var (rpwm, lpwm) = RobotHardware.BtsPins(b.MotorEnaPin);
         switch (b.MotorDirection)
         {
@@ -1915,11 +1917,11 @@ public static class ArduinoExporter
         public int SerialBaud = 9600;
         public int BtBaud = 9600;
         /// <summary>
-        /// Default software serial pins: TX D2, RX D3. On the ESP32 UART, EmitSetup uses D16/D17
-        /// only when these are null.
+        /// Default software serial pins: TX D2, RX D3. On the ESP32 UART the defaults are RX D16
+        /// and TX D17.
         /// </summary>
-        public string BtTxPin = "D2";
-        public string BtRxPin = "D3";
+        public string BtTxPin = _esp ? "D17" : "D2";
+        public string BtRxPin = _esp ? "D16" : "D3";
         /// <summary>
         /// Every motor PWM pin. PwmPinsBrokenByServo filters it by board: D9/D10 on Uno and Nano,
         /// D44-D46 on a Mega, and none on an ESP32.
