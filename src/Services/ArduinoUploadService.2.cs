@@ -366,7 +366,7 @@ public static class ArduinoUploadService
             Directory.CreateDirectory(workDir);
             await File.WriteAllTextAsync(Path.Combine(workDir, sketchName + ".ino"), sketchCode, new UTF8Encoding(false));
 
-            bool detectedReal = target != null && !target.BoardName.Contains("مستنسخة");
+            bool detectedReal = boardName != null && !boardName.Contains("مستنسخة");
             var candidates = FqbnCandidates(port, boardFqbn ?? DefaultFqbn, detectedReal, nano);
             int idx = 0;
             boardFqbn = candidates[0];
