@@ -69,7 +69,7 @@ public static class ArduinoUploadService
     private static readonly (string Query, string Pkg, string Name)[] SetupLibraries =
     {
         ("Servo", "Servo", "السيرفو"),
-        ("LiquidCrystal", "LiquidCrystal I2C", "شاشة LCD"),
+        ("LiquidCrystal I2C", "LiquidCrystal I2C", "شاشة LCD"),
     };
 
     /// <summary>هيدر #include → مكتبة تتنزّل تلقائياً.</summary>
