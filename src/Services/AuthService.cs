@@ -71,7 +71,7 @@ public class AuthService
     /// </summary>
     public (bool success, string message) LoginOrCreate(string username, bool rememberMe)
     {
-        username = username.Trim();
+        username = (username ?? "").Trim();
         if (string.IsNullOrEmpty(username) || username.Length < 3)
             return (false, "الاسم يجب أن يكون 3 أحرف على الأقل");
         if (username.Length > 20)
