@@ -33,6 +33,7 @@ public class BlockBytecodeCompiler
     readonly List<(int at, string fn)> _callFixups = new(); // call-site placeholders to patch once all function bodies compiled
     readonly CompileResult _result = new();
     int _tempDepth = 0;
+    int _callDepth = 0;   // deepest for-nesting at which a function call was emitted
     HashSet<int> _outputPins = new();
 
     public class CompileResult
@@ -79,6 +80,7 @@ public class BlockBytecodeCompiler
                 // A repeated function name overwrites the address, so calls go to the last body
                 // compiled, while earlier bodies stay in the code unreachable.
                 _funcAddr[Sanitize(fn.FunctionName)] = _code.Count;
+                _tempDepth = _callDepth;
                 EmitList(fn.Children);
                 Emit(0x10); // Ret       (end of function body)
             }
@@ -135,7 +137,7 @@ public class BlockBytecodeCompiler
     };
 
     // ----- sources: port 0 = zero, 1 = variable, 2 = digital pin, 3 = analog pin, 4 = ultrasonic, 5 = gamepad button -----
-    int VarIdx(string name) { name = Sanitize(name); if (_varIndex.TryGetValue(name, out int i)) return i; int n = _varIndex.Count; if (n >= (MaxVars - 4)) n = MaxVars - 5; _varIndex[name] = n; return n; }
+    int VarIdx(string name) { name = Sanitize(name); if (_varIndex.TryGetValue(name, out int i)) return i; int n = _varIndex.Count; if (n >= (MaxVars - 4)) throw new InvalidOperationException($"عدد المتغيرات أكبر من خانات اللوحة ({MaxVars - 4})"); _varIndex[name] = n; return n; }
 
     (byte ext, int val) ValueOrVar(CodeBlock b, int literal) =>
         b.UseVariableForValue && !string.IsNullOrEmpty(b.ValueVariableName)
@@ -267,6 +269,7 @@ public class BlockBytecodeCompiler
                 break;
             case CodeBlockType.CallFunction:
                 Emit(0x0F); _callFixups.Add((Reserve16(), Sanitize(b.FunctionName))); // call record — patched to the body's address once every body has been compiled
+                _callDepth = Math.Max(_callDepth, _tempDepth);
                 break;
             case CodeBlockType.WhenRun:
             case CodeBlockType.SerialBegin:
@@ -371,8 +374,9 @@ public class BlockBytecodeCompiler
 
     void EmitFor(CodeBlock b)
     {
-        // Nested for loops take counters from slot 15 downwards (15, 14, 13, 12); from the fifth
-        // nesting level on, all share slot 12.
+        // Nested for loops take counters from slot 15 downwards (15, 14, 13, 12); a fifth
+        // nesting level is rejected.
+        if (_tempDepth >= MaxTemp) throw new InvalidOperationException("تداخل حلقات التكرار أعمق من المسموح على اللوحة");
         byte ctr = (byte)(15 - Math.Min(_tempDepth, MaxTemp - 1));
         _tempDepth++;
         var (ext, val) = ValueOrVar(b, b.RepeatCount);
