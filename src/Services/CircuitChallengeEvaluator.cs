@@ -53,15 +53,15 @@ public static class CircuitChallengeEvaluator
         GamepadLabelsAr.TryGetValue(pin, out var l) ? l : pin;
 
     // ===================== تجزئة الدرجة =====================
-    // النقاط المعيارية 0–10 للدائرة وللبرمجة تتحول كل منها لنصف النهائية بالميزان نفسه،
-    // فمجموع الاثنين هو النهائية (مثلاً 10 = 5+5).
+    // النقاط المعيارية 0–10 للدائرة وللبرمجة تتحول كل منها لنصف النهائية بالميزان نفسه
+    // (والدائرة تأخذ النقطة الزائدة لو النهائية فردية)، فمجموع الاثنين هو النهائية (مثلاً 10 = 5+5، 7 = 4+3).
 
     /// <summary>نصف النهائية — المرجع لكل تجزئة (نهائية = 6 ⇒ دائرة/برمجة = 3).</summary>
     public static int HalfMax(int maxGrade) => Math.Max(1, maxGrade) / 2;
 
-    /// <summary>درجة الدائرة (0–HalfMax) من النقاط المعيارية 0–10.</summary>
+    /// <summary>درجة الدائرة (0 حتى النهائية ناقص HalfMax) من النقاط المعيارية 0–10.</summary>
     public static int CircuitGrade(int circuitScore, int maxGrade) =>
-        (int)Math.Round(circuitScore / 10.0 * HalfMax(maxGrade));
+        (int)Math.Round(circuitScore / 10.0 * (Math.Max(0, maxGrade) - HalfMax(maxGrade)));
 
     /// <summary>درجة البرمجة (0–HalfMax) من النقاط المعيارية 0–10 بالتجزئة نفسها.</summary>
     public static int CodeGrade(int codeScore, int maxGrade) =>
