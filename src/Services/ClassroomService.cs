@@ -214,7 +214,8 @@ public class ClassroomService
             var deviceId = FirebaseService.GetOrCreateDeviceId();
             var mUrl = $"{BaseUrl}/classrooms/{code}/members/{deviceId}.json";
             var member = JsonSerializer.Serialize(new { name = studentName, joinedAt = DateTime.UtcNow.ToString("O") });
-            await _http.PutAsync(mUrl, new StringContent(member, Encoding.UTF8, "application/json"));
+            var mResp = await _http.PutAsync(mUrl, new StringContent(member, Encoding.UTF8, "application/json"));
+            if (!mResp.IsSuccessStatusCode) return (false, "تعذّر الانضمام للفصل. أعد المحاولة");
             // عضوية في فصل سابق؟ امسحها
             var oldCode = JoinedClassCode;
             if (!string.IsNullOrEmpty(oldCode) && oldCode != code)
@@ -259,9 +260,14 @@ public class ClassroomService
                 var esc = Uri.EscapeDataString(raw);
                 var body = new StringContent(JsonSerializer.Serialize(new { name = newName }),
                     Encoding.UTF8, "application/json");
-                var resp = await _http.PatchAsync(
-                    $"{BaseUrl}/classrooms/{esc}/members/{deviceId}.json", body);
-                if (resp.IsSuccessStatusCode) anyWritten = true; else anyFailed = true;
+                // العضوية في الفصل المنضم إليه فقط — فصول المعلم لا تُنشأ له فيها عضوية
+                if (string.Equals(raw, JoinedClassCode, StringComparison.OrdinalIgnoreCase)
+                    && await _http.GetStringAsync($"{BaseUrl}/classrooms/{esc}/members/{deviceId}.json") != "null")   // لا عضوية ⇒ لا كتابة
+                {
+                    var resp = await _http.PatchAsync(
+                        $"{BaseUrl}/classrooms/{esc}/members/{deviceId}.json", body);
+                    if (resp.IsSuccessStatusCode) anyWritten = true; else anyFailed = true;
+                }
                 await RestampResultNamesAsync(esc, deviceId, newName);
             }
             catch { anyFailed = true; }
@@ -307,6 +313,7 @@ public class ClassroomService
             var deviceId = FirebaseService.GetOrCreateDeviceId();
             var url = $"{BaseUrl}/classrooms/{esc}/members/{deviceId}.json";
             var raw = await _http.GetStringAsync(url);
+            if (raw == "null") return;   // لا عضوية ⇒ لا كتابة
             string? cloudName = null;
             if (raw != "null")
             {
@@ -1445,7 +1452,10 @@ public class ClassroomService
             var url = BaseUrl + "/classrooms/" + Uri.EscapeDataString(classCode) + "/assigned.json";
             var raw = await _http.GetStringAsync(url);
             if (raw == "null")
+            {
+                Preferences.Set("class_assigned_cache", "[]");
                 return new List<string>();
+            }
             var list = JsonSerializer.Deserialize<List<string>>(raw)?
                 .Where(s => !string.IsNullOrEmpty(s)).Select(s => s).ToList() ?? new List<string>();
             Preferences.Set("class_assigned_cache", JsonSerializer.Serialize(list));   // نسخة محلية للعمل بلا إنترنت
