@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
 
@@ -19,6 +20,8 @@ namespace CylaRex.Services
 
         private Dictionary<string, bool> _completed = new();
 
+        private readonly SemaphoreSlim _saveLock = new(1, 1);
+
         private LessonProgressService()
         {
             Load();
@@ -31,8 +34,16 @@ namespace CylaRex.Services
 
         public async Task MarkCompletedAsync(string lessonId)
         {
-            _completed[lessonId] = true;
-            await SaveAsync();
+            await _saveLock.WaitAsync();
+            try
+            {
+                _completed[lessonId] = true;
+                await SaveAsync();
+            }
+            finally
+            {
+                _saveLock.Release();
+            }
         }
 
         /// <summary>
