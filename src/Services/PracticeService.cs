@@ -144,9 +144,9 @@ public sealed class PracticeService
 
             // اقرا القديم: ملف المتسابق بيعدّ كل مرّة ناجحة
             JsonNode? old = null;
-            // A failed read leaves old null, which is treated as no earlier record, so the
-            // counters restart.
-            try { old = JsonNode.Parse(await Http.GetStringAsync(Url(path))); } catch { }
+            // A missing record leaves old null and the counters restart; a failed read stops the
+            // report without writing.
+            try { old = JsonNode.Parse(await Http.GetStringAsync(Url(path))); } catch { return "تعذّر تسجيل الزمن. تأكّد من الإنترنت."; }
 
             // ١ — زمنك المتوحّد: أقلّ زمن عبر كل مرّاتك (المتعثّرة مش بتدخل)
             var secs = Math.Round(seconds, 1);
