@@ -45,7 +45,7 @@ public static class ScreenshotGuard
 
     sealed class Restorer(bool restore) : IDisposable
     {
-        public void Dispose() { if (restore) Apply(secure: true); }
+        public void Dispose() { if (restore && _owner is not null) Apply(secure: true); }
     }
 
     static void Apply(bool secure)
