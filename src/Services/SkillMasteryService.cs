@@ -282,15 +282,21 @@ namespace CylaRex.Services
         {
             try
             {
-                // A missing or unreadable file leaves an empty model; errors are swallowed.
+                // A missing or unreadable file leaves an empty model; an unreadable one is copied aside.
                 if (!File.Exists(_filePath)) return;
                 var f = JsonSerializer.Deserialize<StoreFile>(await File.ReadAllTextAsync(_filePath), _json);
                 if (f?.Skills == null) return;
-                // Entries for ids no longer in the registry are dropped on load; duplicate ids
-                // make ToDictionary throw, and the catch leaves the state empty.
-                _skills = f.Skills.Where(s => SkillMap.Get(s.Id) != null).ToDictionary(s => s.Id, StringComparer.Ordinal);
+                // Entries for ids no longer in the registry are dropped on load; for duplicate ids
+                // the last entry is kept.
+                _skills = f.Skills.Where(s => SkillMap.Get(s.Id) != null)
+                    .GroupBy(s => s.Id, StringComparer.Ordinal)
+                    .ToDictionary(g => g.Key, g => g.Last(), StringComparer.Ordinal);
             }
-            catch { }
+            catch
+            {
+                // Keep a copy of the unreadable file so the next save does not erase it.
+                try { File.Copy(_filePath, _filePath + ".bak", true); } catch { }
+            }
         }
 
         private static readonly JsonSerializerOptions _json = new() { WriteIndented = true };
