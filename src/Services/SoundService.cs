@@ -163,7 +163,15 @@ public static class SoundService
     {
         // The WAV is built fresh on every call because it depends on the text. A null text throws
         // inside GenerateGibberishWav and is swallowed here, so nothing plays.
-        try { PlaySound(GenerateGibberishWav(text), 0, SND_MEMORY | SND_ASYNC); } catch { }
+        try
+        {
+            var wav = GenerateGibberishWav(text);
+            var pinned = GC.AllocateUninitializedArray<byte>(wav.Length, pinned: true);
+            Array.Copy(wav, pinned, wav.Length);
+            PlaySound(pinned, 0, SND_MEMORY | SND_ASYNC);
+            _gibberishWav = pinned;
+        }
+        catch { }
     }
 
     // Relay click when power turns back ON (a touch shorter than the
@@ -231,6 +239,7 @@ public static class SoundService
     private static readonly byte[] _celebrationWav = GenerateCelebrationWav(); // four-note chime arpeggio
     private static readonly byte[] _screamWav     = GenerateScreamWav();     // descending wail
     private static readonly byte[] _drumRollWav   = GenerateDrumRollWav();   // ~1.8 s drum roll
+    private static byte[]? _gibberishWav;                                    // last gibberish buffer, kept alive while playing
 
     // Short bloop: a fast falling sine (~700 -> 140 Hz) with a touch of
     // second harmonic and a tiny noise click at the start, ~0.11 s.
@@ -381,9 +390,9 @@ public static class SoundService
             // A 34 Hz tremolo whose phase is wobbled by an 11 Hz sine (depth 3 rad), so the rattle
             // speed drifts instead of pulsing evenly. The gain stays within 0.1..1.
             float rattle = 0.55f + 0.45f * MathF.Sin(2f * MathF.PI * 34f * t + 3f * MathF.Sin(2f * MathF.PI * 11f * t));
-            // A half-sine swell reaching its top at 70% of the length, multiplied by an overall
+            // A quarter-sine swell reaching its top at 70% of the length, multiplied by an overall
             // exponential sag (e^-2.2 ≈ 0.11 at the end).
-            float env = MathF.Sin(MathF.PI * MathF.Min(p / 0.7f, 1f)) * MathF.Exp(-p * 2.2f);
+            float env = MathF.Sin(0.5f * MathF.PI * MathF.Min(p / 0.7f, 1f)) * MathF.Exp(-p * 2.2f);
             float clatter = filtered * rattle * env * 0.8f;
             float clank = 0f;
             if (p >= clankAt)
