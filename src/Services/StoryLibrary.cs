@@ -89,7 +89,11 @@ public class StoryLibrary
             var list = JsonSerializer.Deserialize<List<SavedStory>>(json, _json);
             if (list != null) _stories = list;
         }
-        catch { }
+        catch
+        {
+            // Keep a copy of the unreadable file so the next save does not destroy its contents.
+            try { File.Copy(_filePath, _filePath + ".bak", true); } catch { }
+        }
     }
 
     private async Task PersistAsync()
