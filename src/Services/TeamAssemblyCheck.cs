@@ -325,7 +325,7 @@ public static class TeamAssemblyCheck
             F(TeamFinding.Note($"الكود بيحرّك الموتور {(anyEnaA ? "A" : "B")} بس — الروبوت هيلف حوالين نفسه."));
         // Skipped once any ultrasonic use was seen, either as a block or as a read, so a robot
         // that only uses its distance sensor gets no note.
-        if (!usedUltrasonic && pins.UsPins.Count > 0 && !reads.Any(r => r != null && inputs.Contains(r)))
+        if (!usedUltrasonic && pins.IrPins.Count + pins.UsPins.Count > 0 && !reads.Any(r => r != null && inputs.Contains(r)))
             F(TeamFinding.Note("في حساسات متوصّلة والكود مش بيقرا أي واحد منهم."));
 
         // The OK line is added only when nothing at error level came out of the checks above.
