@@ -183,6 +183,12 @@ public static class TeamWiringInspector
                 // speeds in between will not work.
                 if (ArdSignal(ena) is { } enPin)
                 {
+                    if (ArduinoUno.IsAnalogOnlyPin(enPin))
+                    {
+                        setEn(null);
+                        f.Add(TeamFinding.Err($"{enaName} على {enPin} — الطرف ده في النانو قراءة تناظرية بس، مايطلّعش أوامر."));
+                        return;
+                    }
                     Use(enPin, enaName);
                     setEn(enPin);
                     if (!Pwm.Contains(enPin))
