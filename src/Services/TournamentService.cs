@@ -590,7 +590,7 @@ public class TournamentService
                     hasClass = doc.RootElement.TryGetProperty("classCode", out var ec) && !string.IsNullOrEmpty(ec.GetString());
                 }
             }
-            catch { }
+            catch { return false; }
             if (points < existingPoints) return true;
             if (points == existingPoints)
             {
@@ -638,8 +638,8 @@ public class TournamentService
             var deviceId = FirebaseService.GetOrCreateDeviceId();
             var tid = Uri.EscapeDataString(tournamentId);
             var body = new StringContent(JsonSerializer.Serialize(new { name }), Encoding.UTF8, "application/json");
-            await _http.PatchAsync($"{BaseUrl}/tournaments/{tid}/scores/{deviceId}.json", body);
-            return true;
+            var r = await _http.PatchAsync($"{BaseUrl}/tournaments/{tid}/scores/{deviceId}.json", body);
+            return r.IsSuccessStatusCode;
         }
         catch { return false; }
     }
@@ -654,8 +654,8 @@ public class TournamentService
             var tid = Uri.EscapeDataString(tournamentId);
             var did = Uri.EscapeDataString(deviceId);
             var body = new StringContent(JsonSerializer.Serialize(new { name }), Encoding.UTF8, "application/json");
-            await _http.PatchAsync($"{BaseUrl}/tournaments/{tid}/scores/{did}.json", body);
-            return true;
+            var r = await _http.PatchAsync($"{BaseUrl}/tournaments/{tid}/scores/{did}.json", body);
+            return r.IsSuccessStatusCode;
         }
         catch { return false; }
     }
