@@ -218,7 +218,8 @@ public partial class BuddyAdventurePage
 		// A voice path whose file has gone missing is ignored, so replay never points at a deleted
 		// recording.
 		if (saved != null && !string.IsNullOrEmpty(saved.VoicePath)
-			&& File.Exists(saved.VoicePath))
+			&& File.Exists(saved.VoicePath)
+			&& _bookHero == hero && _bookChar == ch && _bookProblem == pr)
 		{
 			_bookVoicePath = saved.VoicePath;
 		}
@@ -267,6 +268,7 @@ public partial class BuddyAdventurePage
 
 	private void OnBookReplay(object sender, EventArgs e)
 	{
+		if (VoiceRecorderService.IsRecording) return;
 		// Prefer the story's recorded voice over text-to-speech whenever a path is known.
 		if (!string.IsNullOrEmpty(_bookVoicePath))
 		{
