@@ -193,7 +193,7 @@ public partial class BuddyBuilderPage
                 Content = new VerticalStackLayout { Spacing = 2,
                     Children = {
                         new Label { Text = (i + 1) + ". " + ch.Title + "  " + (chapterDone ? "— خلصته" : isNext ? "— دورك هنا" : ""),
-                                    TextColor = Color.FromArgb(chapterDone ? "#3FB950" : "White"), FontSize = 15,
+                                    TextColor = chapterDone ? Color.FromArgb("#3FB950") : Colors.White, FontSize = 15,
                                     FontAttributes = FontAttributes.Bold },
                         new Label { Text = ch.Hook, TextColor = Theme.SilkscreenDim, FontSize = 12 },
                         new Label { Text = steps, TextColor = Color.FromArgb("#FFD54F"), FontSize = 12.5 }
