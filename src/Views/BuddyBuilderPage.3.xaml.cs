@@ -104,7 +104,7 @@ public partial class BuddyBuilderPage
             // Components go through AddComponent so the body assigns the new one; it is offset 4
             // units on X so the copy does not sit exactly on the original.
             var nc = Body.AddComponent(c.Type);
-            nc.X = c.X + 4f; nc.Z = c.Z; nc.Rot = c.Rot; nc.Yaw = c.Yaw; nc.Pitch = c.Pitch; nc.Scale = c.Scale;
+            nc.X = c.X + 4f; nc.Y = c.Y; nc.Z = c.Z; nc.Rot = c.Rot; nc.Yaw = c.Yaw; nc.Pitch = c.Pitch; nc.Scale = c.Scale; nc.SclX = c.SclX; nc.SclY = c.SclY; nc.SclZ = c.SclZ;
             RoboView.SelectedId = nc.Id; OnSelectionChanged(nc.Id, false);
         }
         RefreshChrome();
@@ -231,11 +231,10 @@ public partial class BuddyBuilderPage
     {
         int pct = (int)_energy;
         BatteryLbl.Text = $"{pct}%";
-        // The icon and colour thresholds reuse UndoMax as a percentage, so changing the undo limit
-        // also moves where the battery turns orange.
-        BatteryIcon.Text = charging ? "\uF0E7" : pct <= UndoMax ? "\uF244" : "\uF240";
+        // The icon and colour thresholds compare against the 30% low warning level.
+        BatteryIcon.Text = charging ? "\uF0E7" : pct <= 30 ? "\uF244" : "\uF240";
         BatteryLbl.TextColor = Microsoft.Maui.Graphics.Color.FromArgb(
-            charging ? "#7CFC00" : pct <= 15 ? "#FF6B6B" : pct <= UndoMax ? "#FFB74D" : "#3FB950");
+            charging ? "#7CFC00" : pct <= 15 ? "#FF6B6B" : pct <= 30 ? "#FFB74D" : "#3FB950");
     }
 
     /// <summary>
