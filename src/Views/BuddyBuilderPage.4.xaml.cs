@@ -153,7 +153,7 @@ public partial class BuddyBuilderPage : ContentPage
                 Content = new VerticalStackLayout { Spacing = 2, Children =
                 {
                     new Label { Text = $"{i + 1}. {ch.Title}  {(complete ? "— خلصته" : isCurrent ? "— دورك هنا" : "")}",
-                        TextColor = Color.FromArgb(complete ? "#3FB950" : "White"), FontSize = 15, FontAttributes = FontAttributes.Bold },
+                        TextColor = Color.FromArgb(complete ? "#3FB950" : "#FFFFFF"), FontSize = 15, FontAttributes = FontAttributes.Bold },
                     new Label { Text = ch.Hook, TextColor = Theme.SilkscreenDim, FontSize = 12 },
                     new Label { Text = steps, TextColor = Color.FromArgb("#FFD54F"), FontSize = 12.5 },
                 } },
