@@ -113,10 +113,10 @@ public partial class BuddyBuilderPage : ContentPage
         }
         else if (SelComp is { } m)
         {
-            // AddComponent builds the component for the type. After that, only position X and Z,
-            // rotation, yaw, pitch and scale are copied over, and X is shifted by 4.
+            // AddComponent builds the component for the type. After that, position X, Y and Z,
+            // rotation, yaw, pitch and scales are copied over, and X is shifted by 4.
             var c = Body.AddComponent(m.Type);
-            c.X = m.X + 4; c.Z = m.Z; c.Rot = m.Rot; c.Yaw = m.Yaw; c.Pitch = m.Pitch; c.Scale = m.Scale;
+            c.X = m.X + 4; c.Y = m.Y; c.Z = m.Z; c.Rot = m.Rot; c.Yaw = m.Yaw; c.Pitch = m.Pitch; c.Scale = m.Scale; c.SclX = m.SclX; c.SclY = m.SclY; c.SclZ = m.SclZ;
             RoboView.SelectedId = c.Id;
             OnSelectionChanged(c.Id, false);
         }
@@ -263,10 +263,10 @@ public partial class BuddyBuilderPage : ContentPage
     {
         int v = (int)_energy;
         BatteryLbl.Text = $"{v}%";
-        // The icon and colour thresholds compare against UndoMax as written. Red applies only at
+        // The icon and colour thresholds compare against the 30% low warning level. Red applies only at
         // 15 or below, and the charging colour overrides all of them.
-        BatteryIcon.Text = charging ? "\uF0E7" : (v <= UndoMax ? "\uF244" : "\uF240");
-        BatteryLbl.TextColor = Color.FromArgb(charging ? "#7CFC00" : v <= 15 ? "#FF6B6B" : v <= UndoMax ? "#FFB74D" : "#3FB950");
+        BatteryIcon.Text = charging ? "\uF0E7" : (v <= 30 ? "\uF244" : "\uF240");
+        BatteryLbl.TextColor = Color.FromArgb(charging ? "#7CFC00" : v <= 15 ? "#FF6B6B" : v <= 30 ? "#FFB74D" : "#3FB950");
     }
     /// <summary>يقرأ الشحن من إيد الطفل ويعرض حالة البطارية — يرجع true لو البطل نام من الجوع.</summary>
     bool UpdateBattery(RoboBuilderDrawable a, float heroHalf)
