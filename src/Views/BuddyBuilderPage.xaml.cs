@@ -226,7 +226,7 @@ public partial class BuddyBuilderPage : ContentPage
     {
         JsonElement m;
         // Text that is not valid JSON is dropped without any effect.
-        try { m = JsonDocument.Parse(raw).RootElement; }
+        try { using var doc = JsonDocument.Parse(raw); m = doc.RootElement.Clone(); }
         catch { return; }
 
         switch (Str(m, "type"))
