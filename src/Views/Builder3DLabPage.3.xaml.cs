@@ -87,6 +87,8 @@ public partial class Builder3DLabPage : ContentPage
         if (_project == null) return;
         bool ok = await DisplayAlertAsync("مشروع جديد", "هتبدأ من الأول بصندوق فيه أردوينو وبريدبورد وبطارية. المشروع الحالي هيتمسح.", "ابدأ", "إلغاء");
         if (!ok) return;
+        // Stop any running demo or code run first, so no bridge or timer keeps driving the scene.
+        if (_demo) OnDemo();
         _project = EnclosureKit.NewProject();
         // Clear the selection, since the old ids do not exist in the new project.
         _selectedId = null; _selectedBodyId = null;
