@@ -20,6 +20,7 @@ public partial class Builder3DLabPage : ContentPage
     // للعرض هيرجع يغيّر المنزلقات ويدخل في حلقة.
     bool _suppressSliders;
     bool _landscape;
+    bool _spreadDone;
     string _selectedId;
     // الجسم اللي محدّد حالياً (والأجزاء اللي عليه).
     string _selectedBodyId;
@@ -131,6 +132,7 @@ public partial class Builder3DLabPage : ContentPage
         {
             SyncBodyControls();
             SendProject(resolve: _spreadOnLoad);
+            _spreadDone = _ready;
             RefreshCodeTool();
         });
     }
@@ -140,9 +142,14 @@ public partial class Builder3DLabPage : ContentPage
     {
         // Desktop is never treated as wide, so its panel always stays under the drawing.
         var wide = Width > Height && Width > 0 && DeviceInfo.Idiom != DeviceIdiom.Desktop;
-        // Rebuilding the layout on every size change is skipped unless the orientation flipped;
-        // the width check forces the first layout to run.
-        if (wide == _landscape && PanelScroll.Width > 0) return;
+        // Rebuilding the layout on every size change is skipped unless the orientation flipped,
+        // though the panel size still follows the window; the width check forces the first layout to run.
+        if (wide == _landscape && PanelScroll.Width > 0)
+        {
+            if (wide) PanelScroll.WidthRequest = Math.Clamp(Width * 0.36, 260, 340);
+            else PanelScroll.MaximumHeightRequest = Math.Max(150, Height * 0.34);
+            return;
+        }
         _landscape = wide;
 
         if (wide)
@@ -214,9 +221,10 @@ public partial class Builder3DLabPage : ContentPage
         {
             case "ready":
                 _ready = true;
-                // Sends without resolve, so part positions reach the view exactly as saved; only
-                // the constructor flag asks for spreading on the first load.
-                SendProject();   // refine=false: المواضع من الملف كما هي
+                // Sends without resolve once the first load has reached the view, so part positions
+                // arrive exactly as saved; only the constructor flag asks for spreading on the first load.
+                SendProject(resolve: _spreadOnLoad && !_spreadDone);   // refine=false: المواضع من الملف كما هي
+                _spreadDone = _project != null;
                 break;
 
             case "stats":
