@@ -292,6 +292,7 @@ public partial class CaldeLixPage
         foreach (var sl in new[] { NetLeftSlider, NetFrontSlider, NetRightSlider })
             sl.Value = Math.Round(sl.Value / 5.0) * 5.0;
         _engSync = false;
+        if (_busy) return;
         RefreshNet(null);
     }
     void OnNetAddGo(object s, TappedEventArgs e) => AddNetExample(0);
