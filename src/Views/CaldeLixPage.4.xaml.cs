@@ -307,6 +307,7 @@ public partial class CaldeLixPage : ContentPage
     private static async Task CopySketchAsync(string sketch, Label label)
     {
         await Clipboard.Default.SetTextAsync(sketch);
+        if (label.Text == "اتنسخ!") return;
         var original = label.Text;
         label.Text = "اتنسخ!";
         await Task.Delay(1500);
