@@ -26,6 +26,8 @@ public partial class CaldeLixPage : ContentPage
 			{
 				if (box.Parent == ThinkTreeDock)
 				{
+					box.Opacity = 1.0;
+					box.TranslationY = 0.0;
 					return;
 				}
 				(box.Parent as Layout)?.Children.Remove(box);
@@ -41,7 +43,11 @@ public partial class CaldeLixPage : ContentPage
 			{
 				return;
 			}
-			await Task.WhenAll(box.FadeTo(0.0, 200u), box.TranslateTo(0.0, -24.0, 200u, Easing.CubicIn));
+			bool[] cancelled = await Task.WhenAll(box.FadeTo(0.0, 200u), box.TranslateTo(0.0, -24.0, 200u, Easing.CubicIn));
+			if (cancelled[0] || cancelled[1])
+			{
+				return;
+			}
 			// The box is removed only after the fade-out, so the lift-out is seen in the dock.
 			ThinkTreeDock.Children.Remove(box);
 			ThinkTreeDock.IsVisible = false;
