@@ -95,6 +95,7 @@ public partial class CaldeLixPage
 
                 // A short pause between the five steps lets each one draw as a visible move.
                 await Task.Delay(40);
+                if (!_driving) return;
             }
 
             ThinkStatusLbl.Text = "كمّل سواقة…";
