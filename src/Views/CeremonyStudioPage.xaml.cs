@@ -129,10 +129,9 @@ public partial class CeremonyStudioPage : ContentPage
         {
             int sr = ranked[i].SharedRank;
             // A SharedRank above zero is taken as the rank itself, so tied entries repeat it; zero
-            // means "one after the previous entry". Example SharedRank 0,1,1,0 gives ranks
-            // 1,1,1,2, and 1,1,0,0 with the first tie already set gives 1,1,2,3, so a later untied
-            // entry follows the last rank, not the list position.
-            last = sr > 0 ? sr : last + 1;
+            // means the entry's list position. Example SharedRank 1,1,0,0 gives ranks 1,1,3,4, so
+            // a later untied entry follows the list position, not the last rank.
+            last = sr > 0 ? sr : i + 1;
             _ranks[i] = last;
         }
 
