@@ -29,10 +29,10 @@ public class CircleImageDrawable : Microsoft.Maui.Graphics.IDrawable
         if (Image is { Width: > 0, Height: > 0 } img)
         {
             // Fill covers the whole circle and crops the overflow, otherwise the whole image fits
-            // inside it; a 200x100 image in an 80px circle scales by 0.8 to 160x80 when filling,
-            // or by 0.4 to 80x40 when fitting.
+            // inside it with its diagonal on the circle; a 200x100 image in an 80px circle scales
+            // by 0.8 to 160x80 when filling, or by about 0.36 to about 72x36 when fitting.
             float scale = Fill ? System.MathF.Max(d / img.Width, d / img.Height)
-                               : System.MathF.Min(d / img.Width, d / img.Height);
+                               : d / System.MathF.Sqrt(img.Width * img.Width + img.Height * img.Height);
             float w = img.Width * scale, h = img.Height * scale;
             canvas.DrawImage(img, cx - w / 2f, cy - h / 2f, w, h);
         }
