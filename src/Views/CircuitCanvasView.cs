@@ -97,7 +97,7 @@ public class CircuitCanvasView : Microsoft.Maui.Controls.GraphicsView
             if (_multiTouch && !_isPanning) return; // a multi-touch gesture never turns into a TouchMove
 
             if (_mayPan && !_isPanning) // promote to a pan once the pointer clears the drag threshold
-            { float dx = x - _panAnchorSX, dy = y - _panAnchorSY; if (dx*dx + dy*dy >= PanDragThreshold*PanDragThreshold) _isPanning = true; }
+            { float dx = x - _panAnchorSX, dy = y - _panAnchorSY; if (dx*dx + dy*dy >= PanDragThreshold*PanDragThreshold) { _isPanning = true; _ctrl.CancelTouch(_downWorldX, _downWorldY); } }
 
             // Pans by the total movement from the anchor, not per-step deltas, so the content
             // stays under the finger with no drift from rounding.
