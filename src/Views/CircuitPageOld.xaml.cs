@@ -70,13 +70,15 @@ public partial class SimulationPage2 : ContentPage
             try
             {
                 // Read before Clear, because clearing the items drops the selection to -1. The
-                // selection is restored by position, not by name.
+                // selection is restored by name, not by position.
                 var savedIdx = pk.SelectedIndex;
+                var savedName = savedIdx >= 0 && savedIdx < values.Count ? values[savedIdx] : null;
                 pk.Items.Clear();
                 values.Clear();
                 foreach (var pin in pins) { var s = label?.Invoke(pin) ?? pin; pk.Items.Add(s); values.Add(pin); }
                 // Restore the user's selection if it's still in the list
-                if (savedIdx >= 0 && savedIdx < values.Count) { pk.SelectedIndex = savedIdx; return; }
+                var restoredIdx = savedName == null ? -1 : values.IndexOf(savedName);
+                if (restoredIdx >= 0 && savedName == current()) { pk.SelectedIndex = restoredIdx; return; }
                 // Otherwise sync to the block's bound value
                 var cur = current();
                 // If the bound name is missing, item 0 is shown, but onPick is not called because
