@@ -171,6 +171,7 @@ public partial class ClassroomDashboardPage : ContentPage
         // An empty StartUtc means open now; otherwise the opening moment is stored as a round-trip
         // UTC string, so a one-hour delay chosen at 14:00 UTC is saved as 15:00 UTC and shown in
         // the teacher's local time.
+        var prevStartUtc = cc.StartUtc;
         cc.StartUtc = delay == TimeSpan.Zero ? "" : DateTime.UtcNow.Add(delay).ToString("O");
         if (await _svc.UploadCircuitChallengeAsync(_class.Code, cc))
         {
@@ -184,7 +185,11 @@ public partial class ClassroomDashboardPage : ContentPage
             // lock line in its title depends on Start.
             RebuildCircuitChList(); // refresh status label
         }
-        else await DisplayAlertAsync("تعذّر الحفظ", "تحقق من الإنترنت وحاول تاني", "حسناً");
+        else
+        {
+            cc.StartUtc = prevStartUtc;
+            await DisplayAlertAsync("تعذّر الحفظ", "تحقق من الإنترنت وحاول تاني", "حسناً");
+        }
     }
 
     async Task EditCircuitChallengeAsync(CircuitChallenge cc)
