@@ -260,7 +260,7 @@ public partial class ClassroomPage : ContentPage
             // A warning with no timestamp counts as 0 ticks. It shows only while nothing is stored
             // yet, and the current time is stored in its place so it does not pop up again on the
             // next load.
-            if (ticks > seen)
+            if (ticks > seen || (ticks == 0 && !Preferences.ContainsKey(ackKey)))
             {
                 // The acknowledgement is saved before the alert is awaited, so closing the page
                 // mid-alert still marks the warning as seen.
