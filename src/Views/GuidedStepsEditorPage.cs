@@ -17,6 +17,7 @@ public sealed class GuidedStepsEditorPage : ContentPage
     private readonly List<GuidedStep> _steps;
     private VerticalStackLayout _list;
     private readonly TaskCompletionSource<List<GuidedStep>> _tcs = new();
+    private bool _closing;
     /// <summary>
     /// Index of the row a drag began on, or -1 when no drag is active. Each Drop resets it to -1,
     /// so a stale value can't move a row on a later drop.
@@ -248,7 +249,8 @@ public sealed class GuidedStepsEditorPage : ContentPage
     /// </summary>
     private async void Complete(List<GuidedStep> result)
     {
-        if (_tcs.Task.IsCompleted) return;
+        if (_closing || _tcs.Task.IsCompleted) return;
+        _closing = true;
         try { await Navigation.PopModalAsync(); } catch { }
         _tcs.TrySetResult(result);
     }
