@@ -155,9 +155,12 @@ public partial class JoystickPage : ContentPage
     {
         base.OnDisappearing();
         _sendTimer?.Stop();
-        // OS back gesture bypasses OnBackClicked — treat that as leaving the room too
-        if (_stadium != null && !Navigation.NavigationStack.Contains(this))
+        // OS back gesture bypasses OnBackClicked — treat that as disconnecting and leaving the room too
+        if (!Navigation.NavigationStack.Contains(this))
+        {
+            _link.Disconnect();
             LeaveStadium();
+        }
     }
 
     async void OnBackClicked(object? sender, EventArgs e)
