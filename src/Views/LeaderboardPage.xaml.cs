@@ -24,6 +24,7 @@ public partial class LeaderboardPage : ContentPage
     private ClassroomService.MyClass? _current;
     private RankMode _mode = RankMode.All;
     private bool _busy;
+    private int _loadGen;
     const int LegacyAttempts = 99;
     static readonly TimeSpan LegacyWorkTime = TimeSpan.FromDays(30);
 
@@ -111,6 +112,8 @@ public partial class LeaderboardPage : ContentPage
 
     async Task LoadSeasonAsync()
     {
+        int gen = ++_loadGen;
+        StatusLbl.IsVisible = true;
         StatusLbl.Text = "⏳ جارٍ التحميل...";
         bool teacher = ClassroomService.Instance.IsTeacher;
         SeasonLevelBtn.IsVisible = teacher;
@@ -122,6 +125,7 @@ public partial class LeaderboardPage : ContentPage
             return;
         }
         var season = await SeasonService.Instance.GetCurrentSeasonAsync(level);
+        if (gen != _loadGen) return;
         if (season == null)
         {
             StatusLbl.IsVisible = true;
@@ -129,6 +133,7 @@ public partial class LeaderboardPage : ContentPage
             return;
         }
         var standings = await SeasonService.Instance.GetStandingsAsync(level);
+        if (gen != _loadGen) return;
         if (standings == null)
         {
             StatusLbl.Text = "تعذّر تحميل جدول الموسم — تأكد من الاتصال وجرّب 🔄";
@@ -209,6 +214,7 @@ public partial class LeaderboardPage : ContentPage
 
     async Task LoadAsync()
     {
+        int gen = ++_loadGen;
         RankList.Children.Clear();
         RuleLbl.IsVisible = false;
         StatusLbl.IsVisible = true;
@@ -224,6 +230,7 @@ public partial class LeaderboardPage : ContentPage
 
         // إظهار/إخفاء الترتيب — فعل المعلم (وتُطبَّق قواعد Firebase عليه).
         bool hidden = await _svc.IsRankingHiddenAsync(_current.Code);
+        if (gen != _loadGen) return;
         HideRankBtn.IsVisible = _svc.IsTeacher;
         HideRankBtn.Text = hidden ? "👁 إظهار الترتيب للطلاب" : "🙈 إخفاء الترتيب عن الطلاب";
         // Teachers still see the full ranking while it is hidden; only students get the hidden
@@ -237,9 +244,11 @@ public partial class LeaderboardPage : ContentPage
         }
 
         var report = await _svc.GetClassReportAsync(_current.Code);
+        if (gen != _loadGen) return;
         if (report == null) { StatusLbl.Text = "⚠️ تعذّر التحميل — تحقق من الإنترنت واضغط 🔄"; return; }
 
         var circuitChallenges = await _svc.GetCircuitChallengesAsync(_current.Code);
+        if (gen != _loadGen) return;
         var maxGradeById = new Dictionary<string, int>();
         foreach (var ch in circuitChallenges)
             maxGradeById[ch.Id] = ch.MaxGrade;
