@@ -520,7 +520,7 @@ public partial class MazeLabPage : ContentPage
         // therefore gives the same result.
         _net = MazeLearning.NewNetwork(seed: 1);
         var result = MazeLearning.Train(_net, MazeLearning.ToExamples(_examples),
-                                        learningRate: 0.5, batchSize: StepMs, maxSteps: 60);
+                                        learningRate: 0.5, batchSize: _examples.Count, maxSteps: 60);
         _loss.Losses = result.LossHistory;
         LossView.IsVisible = true;
         LossView.Invalidate();
@@ -574,6 +574,7 @@ public partial class MazeLabPage : ContentPage
         _scene.LearnedRobot.Place(_maze.Start.X, _maze.Start.Y, _maze.StartHeading);
         StatusLbl.Text = "المبرمَج (أخضر) والمتعلّم (نحاسي) في نفس المتاهة، خطوة بخطوة.";
         _running = true;
+        UpdateRunButton();
         Advance();
     }
 }
