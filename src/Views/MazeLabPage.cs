@@ -556,6 +556,7 @@ public partial class MazeLabPage : ContentPage
         _scene.LearnedRobot.Place(_maze.Start.X, _maze.Start.Y, _maze.StartHeading);
         StatusLbl.Text = "المبرمَج (أخضر) والمتعلّم (نحاسي) في نفس المتاهة، خطوة بخطوة.";
         _running = true;
+        UpdateRunButton();
         // Advance goes to CompareStep from here, because a non-null _cmpRule comes before the
         // mode's own engine.
         Advance();
