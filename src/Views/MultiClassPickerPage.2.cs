@@ -18,6 +18,7 @@ public sealed class MultiClassPickerPage : ContentPage
     readonly List<ClassroomService.MyClass> _classes;
     readonly TaskCompletionSource<List<string>?> _tcs = new();
     Button _publishBtn = null!;
+    bool _closing;
     /// <summary>
     /// Each row keeps its code with its check label and card, so RefreshRows can restyle them
     /// without rebuilding the list.
@@ -210,7 +211,8 @@ public sealed class MultiClassPickerPage : ContentPage
     {
         // Tapping publish or cancel twice, or pressing back after a tap, calls this again; the
         // first call wins and later ones leave without popping a second page.
-        if (_tcs.Task.IsCompleted) return;
+        if (_tcs.Task.IsCompleted || _closing) return;
+        _closing = true;
         // The pop comes before the result is set, so the awaiting caller resumes only after the
         // modal has been removed. A failed pop is swallowed, so the caller still gets its result.
         try { await Navigation.PopModalAsync(); } catch { /* الصفحة مقفولة أصلاً */ }
