@@ -47,6 +47,7 @@ public sealed class MultiClassPickerPage : ContentPage
     /// before BuildUi.
     /// </summary>
     private Button _publishBtn = null!;
+    private bool _closing;
 
     /// <summary>
     /// Private so the page can only be used through PickAsync. ToDictionary throws if two classes
@@ -282,7 +283,8 @@ public sealed class MultiClassPickerPage : ContentPage
     private async void Complete(List<string>? result)
     {
         // Once a result has been delivered, later calls from publish, cancel or back do nothing.
-        if (_tcs.Task.IsCompleted) return;
+        if (_closing || _tcs.Task.IsCompleted) return;
+        _closing = true;
         // If the pop throws, the exception is swallowed so the awaiting caller still receives the
         // result below.
         try { await Navigation.PopModalAsync(); }
