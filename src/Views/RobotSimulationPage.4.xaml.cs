@@ -348,6 +348,7 @@ public partial class RobotSimulationPage : ContentPage
 
         if (draggedParent == null || targetParent == null) return;
         if (dragged == target) return;
+        if (AllBlocks(new List<CodeBlock> { dragged }).Contains(target)) return;
 
         // شيل من مكانه القديم
         draggedParent.Remove(dragged);
