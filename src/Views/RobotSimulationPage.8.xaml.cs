@@ -310,9 +310,9 @@ public partial class RobotSimulationPage : ContentPage
         };
 
         await _engine.ExecuteCodeAsync(instructions, thisCts.Token);
-        // Detach the step callback before the ownership check, so a cancelled run stops moving the
-        // robot even when a newer run owns the page.
-        _engine.OnVisualStep = null;
+        // Detach the step callback only while this run still owns _cts, so a cancelled run does not
+        // remove the callback that a newer run installed.
+        if (_cts == thisCts) _engine.OnVisualStep = null;
         SoundService.StopMotorLoop();
         _motorsWereRunning = false;
 
@@ -404,9 +404,12 @@ public partial class RobotSimulationPage : ContentPage
         await _engine.ExecuteCodeAsync(instructions, thisCts.Token);
         SoundService.StopMotorLoop();
         _motorsWereRunning = false;
-        _engine.OnVisualStep = null;
-        _engine.OnBlockStep = null;
-        _engine.StepMode = false;
+        if (_cts == thisCts)
+        {
+            _engine.OnVisualStep = null;
+            _engine.OnBlockStep = null;
+            _engine.StepMode = false;
+        }
 
         // Same ownership check as in OnRun: a run that Step, Run or Stop cancelled returns here
         // without touching the buttons or flags of the run that replaced it.
