@@ -348,6 +348,8 @@ public partial class RobotSimulationPage : ContentPage
     /// </summary>
     public async Task JoinCupRaceAsync(string room, string teamName, string squad)
     {
+        var codeToggleWas = CodeToggleBtn.IsVisible;
+        var stadiumWas = StadiumBtn.IsVisible;
         CodeToggleBtn.IsVisible = false;        // no block editing once the race is running
         if (_teamBar != null) _teamBar.IsVisible = false;
         StadiumBtn.IsVisible = true;            // the normal maze-mode entry affordance (guards double entry)
@@ -361,6 +363,9 @@ public partial class RobotSimulationPage : ContentPage
         {
             link?.LeaveAsync(); // fire-and-forget
             StadiumBtn.Text = "الاستاد";
+            CodeToggleBtn.IsVisible = codeToggleWas;
+            if (_teamBar != null) _teamBar.IsVisible = true;
+            StadiumBtn.IsVisible = stadiumWas;
             try { await DisplayAlertAsync("تعذّر دخول السباق", err ?? "الغرفة دي مش سباق متاهة.", "حسناً"); } catch { }
             return;
         }
