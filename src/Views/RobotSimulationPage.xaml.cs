@@ -413,7 +413,7 @@ public partial class RobotSimulationPage : ContentPage
                 }
                 // The arena is rebuilt only if the refetched seed differs from the one held
                 // before; a refetch that returns the same maze leaves the robot where it is.
-                if (live.MazeSeed != 0 && link.Maze.Seed != seedBefore)
+                if (link.Maze.Seed != seedBefore)
                     SwapArena(link.Maze.ToArena());
             }
             // Keeping the previous state lets the code below act only on transitions, such as
