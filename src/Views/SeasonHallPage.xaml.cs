@@ -19,8 +19,19 @@ public partial class SeasonHallPage : ContentPage
     {
         InitializeComponent();
         // The constructor cannot await, so loading starts here and the task is discarded; an
-        // exception thrown inside LoadAsync is not observed by any caller.
-        _ = LoadAsync();
+        // exception thrown inside LoadAsync is caught in LoadSafeAsync and shown in StatusLbl.
+        _ = LoadSafeAsync();
+    }
+
+    private async Task LoadSafeAsync()
+    {
+        try { await LoadAsync(); }
+        catch (Exception)
+        {
+            SeasonsStack.Children.Clear();
+            StatusLbl.Text = "تعذّر تحميل المواسم، حاول تاني.";
+            SeasonsStack.Children.Add(StatusLbl);
+        }
     }
 
     private async void OnBackClicked(object sender, EventArgs e)
