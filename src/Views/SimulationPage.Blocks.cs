@@ -390,6 +390,7 @@ namespace CylaRex.Views
 
             // نص البانر (سبب أول خطر).
             DangerBannerLbl.Text = dangers[0].Item2;
+            DangerBanner.AbortAnimation("DangerBannerOut");
             DangerBanner.IsVisible = true;
             DangerBanner.Opacity = 1;
             // فعّل الصوت/النبضة فقط عند بداية الخطر، لا كل تغيير في التوصيلات.
