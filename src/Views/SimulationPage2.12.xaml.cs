@@ -55,6 +55,7 @@ namespace CylaRex.Views
             // Paste into the first selected else-branch or container; otherwise append at top level
             foreach (var id in _selectedIds)
             {
+                if (IsTopLevelOnly(copy)) break;
                 if (id.EndsWith("_else"))
                 {
                     // The parent id is the selection id without its suffix, e.g. "abc_else" gives
@@ -242,6 +243,7 @@ namespace CylaRex.Views
             _controller.Drawable.DangerPhase = 0.5f;   // وسط ضربة النبض
             CircuitCanvas.Invalidate();           // الوهج شغال طول ما الوضع خطر
 
+            DangerBanner.AbortAnimation("DangerBannerOut");
             DangerBannerLbl.Text = dangers[0].Item2;
             DangerBanner.IsVisible = true; DangerBanner.Opacity = 1;
 
