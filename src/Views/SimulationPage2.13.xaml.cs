@@ -515,7 +515,7 @@ public partial class SimulationPage2 : ContentPage
 
                 if (result == "💾 حفظ وإغلاق")
                 {
-                    await SaveProjectAsync(showToast: false);
+                    if (!await SaveProjectAsync(showToast: false)) return;
                     _isDirty = false;
                     Microsoft.Maui.Controls.Application.Current?.Quit();
                 }
