@@ -157,6 +157,7 @@ public partial class SimulationPage2 : ContentPage
         var idx = Array.IndexOf(pins, block.SelectedPin);
         // idx could be -1 if board was switched after the block was placed
         pinPicker.SelectedIndex = idx >= 0 ? idx : 0;
+        if (idx < 0 && pins.Length > 0) block.SelectedPin = pins[0];
         pinPicker.SelectedIndexChanged += (_, _) =>
         {
             // The pattern check skips the event when SelectedItem is null, which happens if the
