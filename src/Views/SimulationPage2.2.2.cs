@@ -355,9 +355,10 @@ public partial class SimulationPage2 : ContentPage
 			string text = TournamentService.FirstPassTimeKey(_classChallenge.Id);
 			// The first pass time is written only once. Later stops after a resume keep the
 			// original first pass value.
+			double banked = BankWorkTime();
 			if (!Preferences.ContainsKey(text))
 			{
-				Preferences.Set(text, BankWorkTime());
+				Preferences.Set(text, banked);
 			}
 			Preferences.Set("cctimerstop_" + _classChallenge.Id, value: true);
 			_workSessionStart = DateTime.MinValue;
