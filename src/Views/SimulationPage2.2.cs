@@ -235,7 +235,10 @@ public partial class SimulationPage2 : ContentPage
         {
             JsonElement m;
             // Messages that are not valid JSON or have no type are ignored.
-            try { m = JsonDocument.Parse(raw).RootElement; } catch { return; }
+            JsonDocument doc;
+            try { doc = JsonDocument.Parse(raw); } catch { return; }
+            using var ownedDoc = doc;
+            m = doc.RootElement;
             if (!m.TryGetProperty("type", out var t)) return;
             switch (t.GetString())
             {
@@ -391,7 +394,7 @@ public partial class SimulationPage2 : ContentPage
                 ("pinMode", "pinMode(13, OUTPUT);", 20), ("digitalWrite", "digitalWrite(13, HIGH);", 23),
                 ("digitalRead", "digitalRead(2)", 14), ("analogRead", "analogRead(A0)", 14),
                 ("delay", "delay(1000);", 12), ("if", "if () {\n  \n}", 4),
-                ("else", "else {\n  \n}", 9), ("for", "for (int i = 0; i < 10; i++) {\n  \n}", 35),
+                ("else", "else {\n  \n}", 9), ("for", "for (int i = 0; i < 10; i++) {\n  \n}", 33),
                 ("Serial.println", "Serial.println();", 15)
             })
             {
