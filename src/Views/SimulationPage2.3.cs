@@ -549,8 +549,9 @@ public partial class SimulationPage2
             if (notice != null && Window != null)
                 await DisplayAlertAsync("فريقك", notice, "حسناً");
         }
-        catch
+        catch (Exception ex)
         {
+            CrashLogger.Write("OnStadiumTapped", ex);
         }
         finally
         {
