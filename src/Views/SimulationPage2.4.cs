@@ -421,8 +421,9 @@ namespace CylaRex.Views
             // The first-pass time is written only when its key is absent, so later passes after a
             // resume keep the first value. BankWorkTime folds the running session into the total
             // before it is stored.
+            var banked = BankWorkTime();
             if (!Microsoft.Maui.Storage.Preferences.ContainsKey(k))
-                Microsoft.Maui.Storage.Preferences.Set(k, BankWorkTime());
+                Microsoft.Maui.Storage.Preferences.Set(k, banked);
             Microsoft.Maui.Storage.Preferences.Set("cctimerstop_" + _classChallenge.Id, true);
             // Clearing the session start after banking stops UpdateTimerChip and later banking
             // from counting the same stretch twice.
