@@ -289,7 +289,7 @@ namespace CylaRex.Views
             var level = CylaRex.Models.SkillLevels.All[lvlIdx];
 
             // Each level has at most one tournament, so an existing one, draft or live, must be
-            // confirmed for replacement and is archived before the new one is set up.
+            // confirmed for replacement and is archived just before the new one is published.
             var existing = await svc.GetActiveTournamentAsync(true, level);
             if (existing != null)
             {
@@ -300,7 +300,6 @@ namespace CylaRex.Views
                         (existing.IsDraft ? "" : "\n(لو فيها نتائج هتتسجل في «بطولات سابقة» 🏅.)"),
                         "نعم، استبدل", "إلغاء"))
                     return;
-                await svc.ArchiveTournamentAsync(existing);
             }
             string? title = await DisplayPromptAsync("🏆 بطولة جديدة", "اسم البطولة (مثلاً: بطولة الإشارة الضوئية):", "التالي", "إلغاء", maxLength: 50);
             // A blank or cancelled title stops the publish. An empty description is allowed, but
@@ -381,6 +380,7 @@ namespace CylaRex.Views
                     TraceVersion = 6, TournamentId = id, LockBlocks = lockBlocks,
                 },
             };
+            if (existing != null) await svc.ArchiveTournamentAsync(existing);
             var outcome = await svc.PublishTournamentDetailedAsync(tournament, level);
             // Only an Ok outcome reports success. Saving the reference snapshot runs afterwards
             // and is only logged if it throws, so a snapshot failure does not undo a draft that
