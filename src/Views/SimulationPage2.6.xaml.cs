@@ -151,7 +151,7 @@ public partial class SimulationPage2
             return "دبابيس IN3/IN4 تتحكم في اتجاه دوران المحرك الثاني. " +
                    "بدون توصيلها، المحرك الثاني لن يستجيب للأوامر.";
 
-        if (label.Contains("OUT"))
+        if (label.Contains("OUT1") || label.Contains("OUT2") || label.Contains("OUT3") || label.Contains("OUT4"))
             return "دبابيس OUT هي خروج الطاقة من الدرايفر للمحرك. " +
                    "بدون توصيلها، التيار لن يصل للمحرك ولن يدور.";
 
