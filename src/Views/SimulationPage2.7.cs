@@ -48,7 +48,7 @@ public partial class SimulationPage2
         var sel = Array.IndexOf(pins, getter(block)); pk.SelectedIndex = sel >= 0 ? sel : 0;
         // The setter and notification run first, then afterChange lets the caller react to the new
         // pin.
-        pk.SelectedIndexChanged += (_, _) => { if (pk.SelectedItem is string v) setter(block, v); NotifyCodeModified(); afterChange?.Invoke(); };
+        pk.SelectedIndexChanged += (_, _) => { if (pk.SelectedIndex >= 0 && pk.SelectedIndex < pins.Length) setter(block, pins[pk.SelectedIndex]); NotifyCodeModified(); afterChange?.Invoke(); };
         border.Content = pk;
         return border;
     }
