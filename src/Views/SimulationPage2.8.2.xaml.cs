@@ -266,16 +266,19 @@ public partial class SimulationPage2 : ContentPage
 
         // ── A) Wiring — each unfinished wire-check item points at its component ──
         var localCounts = new Dictionary<string, int>(StringComparer.Ordinal);
-        foreach (var (Label, Done, Hint) in BuildWireCheckItems())
+        var wireItems = BuildWireCheckItems();
+        var typeTotals = wireItems.GroupBy(i => LabelToComponentType(i.Label) ?? "")
+                                  .ToDictionary(g => g.Key, g => g.Count());
+        foreach (var (Label, Done, Hint) in wireItems)
         {
-            if (Done) continue;                       // already wired — nothing to fix
             var typeName = LabelToComponentType(Label);
             if (typeName is null) continue;           // no matching component type
+            localCounts.TryGetValue(typeName, out var k);
+            localCounts[typeName] = k + 1;
+            if (Done) continue;                       // already wired — nothing to fix
             var targets = _controller.Components.Where(c => c.GetType().Name == typeName).ToList();
             if (targets.Count == 0) continue;
-            localCounts.TryGetValue(typeName, out var k);
-            var target = targets[Math.Min(k, targets.Count - 1)];
-            localCounts[typeName] = k + 1;
+            var target = targets[Math.Min(k * targets.Count / typeTotals[typeName], targets.Count - 1)];
             bool isError = Label.Contains("🚨") || Label.Contains("قطبية");
             var reason = GetCircuitExplanation(Label);
             // label → reason → action. Clean the pin from the label's "Part — Pin" form.
