@@ -350,11 +350,11 @@ public partial class SimulationPage2
         else
         {
             // Loads the challenge of every other active class in parallel. Only classes whose load
-            // returns a challenge are kept as copies.
+            // returns this same challenge (same Id) are kept as copies.
             var copiesAll = await Task.WhenAll(
                 svc.GetActiveClasses().Where(cl => cl.Code != classCode).ToList()
                    .Select(async cl => (cls: cl, chal: await svc.LoadChallengeAsync(cl.Code))));
-            copies = copiesAll.Where(f => f.chal != null).ToList();
+            copies = copiesAll.Where(f => f.chal != null && f.chal.Id == target.Id).ToList();
             if (copies.Count > 0)
             {
                 var changesMsg = $"تحدي «{target.Title}» هيتصحّح من دلوقتي على الحل ده:\n\n{changes}\n\n"
