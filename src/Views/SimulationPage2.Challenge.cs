@@ -100,7 +100,7 @@ public partial class SimulationPage2 : ContentPage
             behaviorFraction = Math.Min(behaviorFraction, 0.5);
         // السلوك بيغلط لما الحساس يتفعّل
         var sensorFails = gateScenarios ? (inputGrade!.Fail == null || !inputGrade.FailIsIdle)
-                                        : beh.Match;
+                                        : beh.Match && behAct is { Match: false };
 
         // `Math.Round` uses banker's rounding here. A fraction of 0.75 gives 7.5, which rounds to
         // 8. A fraction of 0.25 gives 2.5, which rounds to 2. A full match gives 10.
