@@ -32,7 +32,7 @@ public partial class SimulationPage2
             ("delay","delay(1000);",12),
             ("if","if () {\n  \n}",4),
             ("else","else {\n  \n}",9),
-            ("for","for (int i = 0; i < 10; i++) {\n  \n}",35),
+            ("for","for (int i = 0; i < 10; i++) {\n  \n}",33),
             ("Serial.println","Serial.println();",15),
         };
         foreach (var (label, ins, caret) in frags)
