@@ -49,11 +49,11 @@ public partial class SimulationPage2
             HorizontalOptions = LayoutOptions.Fill,
         };
         foreach (var n in names) picker.Items.Add(n);
-        // A block name that is not in the list gives −1, which falls back to index 0. The handler
+        // A block name that is not in the list gives −1, which leaves the picker empty. The handler
         // is attached only after this assignment, so that first selection does not write into
         // block.MotorName. The block keeps its old value until the user actually picks a name.
         var idx = Array.IndexOf(names, block.MotorName);
-        picker.SelectedIndex = idx >= 0 ? idx : 0;
+        picker.SelectedIndex = idx;
 
         // SelectedItem can be null, for example when the list is empty, and then the name is left
         // unchanged. Even so, NotifyCodeModified runs on every index change.
