@@ -254,6 +254,7 @@ public partial class SimulationPage2 : ContentPage
 
         // محرر الكود عليه الفوكس: الاختصارات تابعة للمحرر.
         if (_codeMode && _codeWebFocused) return;
+        if (NoteEditor.IsFocused) return;
 
         if (e.Key == Windows.System.VirtualKey.Escape)
         {
@@ -463,8 +464,8 @@ public partial class SimulationPage2 : ContentPage
     // ───────────────── Upload to board ─────────────────
     private async void OnUploadBoard(object? sender, EventArgs e)
     {
-        // The flag is set only after the action sheet, so two taps while the sheet is open can
-        // still both reach it.
+        // The flag is set before the action sheet, so a second tap while the sheet is open is
+        // ignored.
         if (_uploadInProgress) return;                      // منع الضغط المزدوج
         if (!CodeReadyToRun()) return;
         var code = _codeMode
@@ -473,6 +474,7 @@ public partial class SimulationPage2 : ContentPage
                 _engine.IsButtonOnGround, _engine.Arduino?.IsNano ?? false,
                 CircuitHardware());
 
+        _uploadInProgress = true;
         var choice = await DisplayActionSheetAsync(
             "رفع للوحة Arduino",
             "إلغاء",
@@ -482,7 +484,7 @@ public partial class SimulationPage2 : ContentPage
 
         // A dismissed sheet returns null, and the cancel button returns its own text; both end the
         // upload.
-        if (choice is null or "إلغاء") return;
+        if (choice is null or "إلغاء") { _uploadInProgress = false; return; }
         bool flashFirmware = choice.StartsWith("📲");
 
         _uploadInProgress = true;
