@@ -588,8 +588,8 @@ public partial class SimulationPage2
         PaintPill(ModeBlocksPill, ModeBlocksIcon, ModeBlocksLbl, !_codeMode);
         PaintPill(ModeCodePill, ModeCodeIcon, ModeCodeLbl, _codeMode);
         // Code mode widens a narrower drawer to MaxDrawerWidth. It never shrinks the drawer and
-        // leaves the expanded layout alone.
-        if (_codeMode && !_codeExpanded && CodeDrawer.WidthRequest < MaxDrawerWidth)
+        // leaves the expanded and phone layouts alone.
+        if (_codeMode && !_codeExpanded && !_blocklyPhone && CodeDrawer.WidthRequest < MaxDrawerWidth)
         {
             // الكود محتاج مساحة — نوسّع الدرج لأقصى عرض
             CodeDrawer.WidthRequest = MaxDrawerWidth;
