@@ -77,9 +77,10 @@ public partial class SimulationPage2
     void ShowJudging(string? cardTitle)
     {
         var on = cardTitle is not null;
-        // The four-minute limit counts from when the overlay last went from hidden to shown, not
-        // from the first judging call.
-        if (on && !JudgingOverlay.IsVisible) _judgingSince = Environment.TickCount64;
+        // The four-minute limit counts from the first judging call after a call without a card
+        // title.
+        if (!on) _judgingSince = 0;
+        else if (_judgingSince == 0) _judgingSince = Environment.TickCount64;
         // Example: shown at tick T, a call at T+240001 ms turns it off even though a card title is
         // still passed.
         if (on && Environment.TickCount64 - _judgingSince > 4 * 60_000) on = false;     // حارس: دائرة ما بتفضلش مقفولة
