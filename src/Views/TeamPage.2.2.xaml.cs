@@ -137,7 +137,11 @@ public partial class TeamPage : ContentPage
             // Leaving clears the view locally with no server refresh.
             Render(null);
         }
-        catch { }
+        catch (Exception ex)
+        {
+            ShowStatus("حصل خطأ: " + ex.Message);
+            System.Console.WriteLine("[Team] leave " + ex);
+        }
         finally
         {
             _busy = false;
@@ -180,8 +184,10 @@ public partial class TeamPage : ContentPage
             // The page refreshes even after an error so it shows the team's current server state.
             await RefreshAsync();
         }
-        catch
+        catch (Exception ex)
         {
+            ShowStatus("حصل خطأ: " + ex.Message);
+            System.Console.WriteLine("[Team] role " + ex);
         }
         finally
         {
@@ -214,8 +220,10 @@ public partial class TeamPage : ContentPage
 
             await RefreshAsync();
         }
-        catch
+        catch (Exception ex)
         {
+            ShowStatus("حصل خطأ: " + ex.Message);
+            System.Console.WriteLine("[Team] remove " + ex);
         }
         finally
         {
