@@ -306,7 +306,7 @@ public partial class TeamPage : ContentPage
             _cupFor = team.Cup;
             _cupAt = DateTime.UtcNow;
         }
-        catch { }
+        catch { return; }
         finally { _cupLoading = false; }
         // This renders from _team, not the parameter, because the team may have been replaced or
         // cleared while GetCupAsync was awaiting.
