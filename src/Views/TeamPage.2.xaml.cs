@@ -59,11 +59,11 @@ public partial class TeamPage : ContentPage
     /// </summary>
     static string Initials(string name)
     {
-        // Each word is reduced to its first code point, so a surrogate pair counts as one
-        // character before the initials are chosen.
-        var w = name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Length == 0 ? "" : char.ConvertFromUtf32(char.ConvertToUtf32(w, 0))).Where(w => w.Length > 0).ToArray();
+        // With two or more words, each contributes its first code point, so a surrogate pair
+        // counts as one character.
+        var w = name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (w.Length == 0) return "؟";
-        string r = w.Length > 1 ? $"{w[0][0]}{w[1][0]}" : w[0].Length > 1 ? w[0].Substring(0, 2) : w[0];
+        string r = w.Length > 1 ? char.ConvertFromUtf32(char.ConvertToUtf32(w[0], 0)) + char.ConvertFromUtf32(char.ConvertToUtf32(w[1], 0)) : w[0].Length > 1 ? w[0].Substring(0, 2) : w[0];
         return r.ToUpperInvariant();
     }
 
@@ -181,7 +181,7 @@ public partial class TeamPage : ContentPage
         // every row.
         grid.Add(new Label { Text = tag, Style = (Style?)Style("MonoData"), FontSize = 11, TextColor = Token("Amber"), VerticalOptions = LayoutOptions.Center }, 2, 0);
         // trace along the bottom, starting past the marker column
-        var trace = new BoxView { BackgroundColor = Token("TraceLine"), Margin = new Thickness(48, 8, 14, 0) };
+        var trace = new BoxView { BackgroundColor = Token("TraceLine"), Margin = new Thickness(48, 0, 14, 0) };
         // The one-pixel bottom row spans all three columns, and its 48-unit start margin skips the
         // marker column, so the trace starts after the glyph.
         grid.Add(trace, 0, 1); grid.SetColumnSpan(trace, 3);
