@@ -66,10 +66,15 @@ public partial class TeamPage : ContentPage
             var page = RobotSimulationPage.ForTeam(
                 session, TeamBuildService.Assemble(_parts), coderPart,
                 cup.Maze.ToArena());
-            // The page is pushed before joining the room; if the join throws, the catch below only
-            // shows a status line and the pushed page stays open.
+            // The page is pushed before joining the room; if the join throws, the pushed page is
+            // closed again and the catch below shows a status line here.
             await Navigation.PushAsync(page);
-            await page.JoinCupRaceAsync(m.Room, team.Name, team.Code);
+            try { await page.JoinCupRaceAsync(m.Room, team.Name, team.Code); }
+            catch
+            {
+                if (Navigation.NavigationStack.LastOrDefault() == page) await Navigation.PopAsync();
+                throw;
+            }
         }
         catch
         {
@@ -120,7 +125,7 @@ public partial class TeamPage : ContentPage
             ShowStatus(msg ?? "");
             await RefreshAsync();
         }
-        catch { }
+        catch (Exception ex) { ShowStatus("حصل خطأ: " + ex.Message); }
         finally { _busy = false; }
     }
 
