@@ -359,11 +359,13 @@ public partial class TeamPage
         // a race entry is under way.
         if (_entering || team == null || m?.Room == null || cup == null || !IsPageLive) return;
 
-        // The shootout path goes straight to EnterShootoutAsync, with no parts check and without
-        // setting _entering.
+        // The shootout path goes straight to EnterShootoutAsync, with no parts check, holding
+        // _entering while it runs.
         if (cup.IsShootout)
         {
-            await EnterShootoutAsync(team, m.Room, cup);
+            _entering = true;
+            try { await EnterShootoutAsync(team, m.Room, cup); }
+            finally { _entering = false; }
             return;
         }
 
@@ -474,7 +476,7 @@ public partial class TeamPage
             ShowStatus(error ?? "");
             await RefreshAsync();
         }
-        catch { }
+        catch { ShowStatus("تعذّر الاتصال. تأكّد من الإنترنت."); }
         finally { _busy = false; }
     }
 
