@@ -14,6 +14,7 @@ public partial class TournamentDashboardPage : ContentPage
     private List<TournamentService.OpenedSolution>? _solutions;
     // مشاركو البطولة.
     private List<TournamentService.TournamentParticipant> _people = new();
+    private int _loadVersion;
 
     public TournamentDashboardPage(string tournamentId, string tournamentTitle)
     {
@@ -40,11 +41,13 @@ public partial class TournamentDashboardPage : ContentPage
 
     private async Task LoadAsync()
     {
+        int version = ++_loadVersion;
         SummaryLbl.Text = "⏳ بنحمّل…";
         ListHost.Children.Clear();
         EmptyLbl.IsVisible = false;
 
         var people = await TournamentService.Instance.GetParticipantsAsync(_tournamentId);
+        if (version != _loadVersion) return;
         if (people == null)
         {
             // ListHost was already cleared above, so a failed load leaves the list empty rather
