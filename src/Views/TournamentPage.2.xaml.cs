@@ -18,17 +18,19 @@ namespace CylaRex.Views
         {
             if (_season == null) return;
             var s = _season;
+            var (oldStart, oldEnd, oldAnnounce) = (s.StartUtc, s.EndUtc, s.AnnounceUtc);
+            void Restore() { s.StartUtc = oldStart; s.EndUtc = oldEnd; s.AnnounceUtc = oldAnnounce; }
 
             var startChoice = await DisplayActionSheetAsync(
                 $"🗓 بداية الموسم (حالياً: {FmtDay(s.Start)})", "إلغاء", null,
                 "سيبها زي ما هي", "من دلوقتي", "✏️ تاريخ مخصص");
-            if (startChoice == null || startChoice == "إلغاء") return;
+            if (startChoice == null || startChoice == "إلغاء") { Restore(); return; }
             if (startChoice == "من دلوقتي") s.StartUtc = DateTime.UtcNow.ToString("o");
             else if (startChoice == "✏️ تاريخ مخصص")
             {
                 // Free date entry — the fixed options can't reach an arbitrary day.
                 var d1 = await PromptDateAsync("بداية الموسم", s.Start);
-                if (d1 is null) return;
+                if (d1 is null) { Restore(); return; }
                 // The start keeps local midnight, so the season opens at the beginning of the
                 // typed day.
                 s.StartUtc = d1.Value.Date.ToUniversalTime().ToString("o");
@@ -37,13 +39,13 @@ namespace CylaRex.Views
             var endChoice = await DisplayActionSheetAsync(
                 $"🏁 نهاية الموسم (حالياً: {FmtDay(s.End)})", "إلغاء", null,
                 "سيبها زي ما هي", "بعد شهر من اليوم", "بعد شهرين من اليوم", "✏️ تاريخ مخصص");
-            if (endChoice == null || endChoice == "إلغاء") return;
+            if (endChoice == null || endChoice == "إلغاء") { Restore(); return; }
             if (endChoice == "بعد شهر من اليوم") s.EndUtc = DateTime.UtcNow.AddMonths(1).ToString("o");
             else if (endChoice == "بعد شهرين من اليوم") s.EndUtc = DateTime.UtcNow.AddMonths(2).ToString("o");
             else if (endChoice == "✏️ تاريخ مخصص")
             {
                 var d2 = await PromptDateAsync("نهاية الموسم", s.End);
-                if (d2 is null) return;
+                if (d2 is null) { Restore(); return; }
                 // Date-only input means "on that day" — run to the end of it.
                 s.EndUtc = d2.Value.Date.AddHours(23).AddMinutes(59).ToUniversalTime().ToString("o");
             }
@@ -54,13 +56,14 @@ namespace CylaRex.Views
             {
                 await DisplayAlertAsync("مواعيد غير منطقية",
                     "نهاية الموسم لازم تكون بعد بدايته — مفيش حاجة اتحفظت.", "حسناً");
+                Restore();
                 return;
             }
 
             var announceChoice = await DisplayActionSheetAsync(
                 $"🏆 إعلان البطل (حالياً: {FmtDay(s.Announce)})", "إلغاء", null,
                 "سيبها زي ما هي", "يوم النهاية نفسه", "بعد النهاية بيوم", "✏️ تاريخ مخصص");
-            if (announceChoice == null || announceChoice == "إلغاء") return;
+            if (announceChoice == null || announceChoice == "إلغاء") { Restore(); return; }
             // This copies the stored end string exactly, so the announce time matches the end to
             // the minute.
             if (announceChoice == "يوم النهاية نفسه") s.AnnounceUtc = s.EndUtc;
@@ -70,17 +73,18 @@ namespace CylaRex.Views
             {
                 // Free date like the other two marks.
                 var d = await PromptDateAsync("إعلان البطل", s.Announce);
-                if (d is null) return;
+                if (d is null) { Restore(); return; }
                 s.AnnounceUtc = d.Value.Date.AddHours(23).AddMinutes(59).ToUniversalTime().ToString("o");
             }
 
             // All three marks are saved in a single call at the end. A cancel at any earlier
-            // prompt returns before this point, so nothing is written, although s has already been
-            // changed in memory.
+            // prompt returns before this point, so nothing is written, and the earlier values are
+            // put back on s.
             var ok = await SeasonService.Instance.UpdateSeasonMetaAsync(s, _level);
             if (!ok)
             {
                 await DisplayAlertAsync("تعذّر الحفظ", "تأكّد من الاتصال وحاول تاني.", "حسناً");
+                Restore();
                 return;
             }
             // Reload after a successful save so the page shows the stored season. The summary
