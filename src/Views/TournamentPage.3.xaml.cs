@@ -201,9 +201,10 @@ namespace CylaRex.Views
             t.Title = title.Trim(); t.Desc = desc.Trim(); t.Prize = prize.Trim();
             t.Challenge.Title = t.Title; t.Challenge.Desc = t.Desc;
             int? days = durPick switch { "ينتهي بعد يوم" => 1, "ينتهي بعد 3 أيام" => 3, "ينتهي بعد أسبوع" => 7, "ينتهي بعد أسبوعين" => 14, "ينتهي بعد شهر" => 30, _ => null };
-            // The new end is measured from this device's clock at the time of editing, not from
-            // the start; "keep as is" or cancel leaves EndUtc untouched.
-            if (days.HasValue) t.EndUtc = DateTime.UtcNow.AddDays(days.Value).ToString("O");
+            // The new end is measured from the start while it is still ahead, otherwise from this
+            // device's clock at the time of editing; "keep as is" or cancel leaves EndUtc untouched.
+            var endBase = t.Start is DateTime st && st > DateTime.UtcNow ? st : DateTime.UtcNow;
+            if (days.HasValue) { t.EndUtc = endBase.AddDays(days.Value).ToString("O"); t.DurationMinutes = days.Value * 24 * 60; }
 
             if (await global::CylaRex.Services.TournamentService.Instance.PublishTournamentDetailedAsync(t, _level) == global::CylaRex.Services.TournamentService.PublishOutcome.Ok)
                 await LoadAsync();
