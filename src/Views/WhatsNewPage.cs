@@ -67,6 +67,7 @@ public partial class WhatsNewPage : ContentPage
 
     private async void OnTryBlocks(object? s, EventArgs e)
     {
+        if (_closing) return;
         await CloseAsync();
         try { await _openBlocks(); }
         catch (Exception ex) { CrashLogger.Write("WhatsNew/blocks", ex); }
