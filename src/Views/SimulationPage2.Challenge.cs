@@ -413,7 +413,7 @@ public partial class SimulationPage2 : ContentPage
         // the final grade.
         if (!timingOk && codeGrade > 0) codeGrade--;
         string gradeLine = $"📊 درجتك النهائية: {grade} / {cc.MaxGrade}\n" +
-                           $"   🔧 التركيب: {circuitGrade} / {halfMax}   🧩 الكود: {codeGrade} / {halfMax}";
+                           $"   🔧 التركيب: {circuitGrade} / {cc.MaxGrade - halfMax}   🧩 الكود: {codeGrade} / {halfMax}";
 
         if (!passed)
         {

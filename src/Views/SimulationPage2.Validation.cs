@@ -164,7 +164,7 @@ public partial class SimulationPage2
         // sequence message.
         var normalModeOk = exActiveVsIdle
             ? scenarioGrade!.Fail == null || !scenarioGrade.FailIsIdle
-            : behaviorResult.Match;
+            : behaviorResult.Match && activeVsIdleResult is { Match: false };
         // An evaluated behaviour is scaled to a 0–10 code score with Math.Round's default to-even
         // rounding, so 0.75 becomes 8 and 0.25 becomes 2. Without a behaviour comparison, the
         // static required-block score is used instead.
@@ -523,14 +523,15 @@ public partial class SimulationPage2
             _tournamentSubmittedClean = true;
         }
 
-        // Each half is shown out of HalfMax. The code half loses one point for off timing to
-        // mirror the grade deduction; for example, 5 of 5 is shown as 4 of 5.
+        // The code half is shown out of HalfMax, the circuit half out of the rest. The code half
+        // loses one point for off timing to mirror the grade deduction; for example, 5 of 5 is
+        // shown as 4 of 5.
         int halfC = CircuitChallengeEvaluator.HalfMax(cc.MaxGrade);
         int circGrade = CircuitChallengeEvaluator.CircuitGrade(circuit.Score, cc.MaxGrade);
         int codeGrade = CircuitChallengeEvaluator.CodeGrade(codeScore, cc.MaxGrade);
         if (!timingOk && codeGrade > 0) codeGrade--;
         var gradeLine = $"📊 درجتك النهائية: {grade} / {cc.MaxGrade}"
-                        + $"\n   🔧 التركيب: {circGrade} / {halfC}   🧩 الكود: {codeGrade} / {halfC}";
+                        + $"\n   🔧 التركيب: {circGrade} / {cc.MaxGrade - halfC}   🧩 الكود: {codeGrade} / {halfC}";
 
         // ── لو مش مستوفي الإتقان، لازم يظهر تشخيص ──
         if (!mastery)
