@@ -594,6 +594,8 @@ public static class ArduinoExporter
                 if (b.SerialPrintPin && b.SerialPin != null && IsGamepadPin(b.SerialPin))
                     ctx.NeedsGamepad = true;
                 if (b.SerialPrintPin && IsLinePin(b.SerialPin)) ctx.NeedsQtr = true;
+                if (b.SerialPrintPin && b.SerialPin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                if (b.SerialPrintPin) { NoteUs(b.SerialPin, ctx); AddPin(b.SerialPin, ctx); }
                 break;
             case CodeBlockType.BluetoothBegin:
             case CodeBlockType.BluetoothPrint:
@@ -613,6 +615,8 @@ public static class ArduinoExporter
                 if (b.SerialPrintPin && b.SerialPin != null && IsGamepadPin(b.SerialPin))
                     ctx.NeedsGamepad = true;
                 if (b.SerialPrintPin && IsLinePin(b.SerialPin)) ctx.NeedsQtr = true;
+                if (b.SerialPrintPin && b.SerialPin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                if (b.SerialPrintPin) { NoteUs(b.SerialPin, ctx); AddPin(b.SerialPin, ctx); }
                 break;
             case CodeBlockType.SetVariable:
             case CodeBlockType.ChangeVariable:
@@ -625,6 +629,7 @@ public static class ArduinoExporter
                     // A "ULTRASONIC" source reads the shared ultrasonicDistance global, so the
                     // reader helper and that global must be emitted.
                     if (b.VariableSourcePin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                    if (b.VariableSourcePin == "SERIAL") ctx.NeedsSerial = true;
                     // AddPin and AddPinMode themselves drop virtual names, so sources such as
                     // "VAR:x" or "GP_X" pass through here harmlessly.
                     NoteUs(b.VariableSourcePin, ctx);
@@ -635,6 +640,8 @@ public static class ArduinoExporter
             case CodeBlockType.MapValue:
                 if (IsLinePin(b.MapSourcePin)) ctx.NeedsQtr = true;
                 if (b.MapSourcePin != null && IsGamepadPin(b.MapSourcePin)) ctx.NeedsGamepad = true;
+                if (b.MapSourcePin == "ULTRASONIC") ctx.NeedsUltrasonic = true;
+                NoteUs(b.MapSourcePin, ctx);
                 AddPin(b.MapSourcePin, ctx);
                 AddPin(b.MapTargetPin, ctx);
                 // Only the target is an output; the source pin gets a constant but no pinMode, so
@@ -791,6 +798,8 @@ public static class ArduinoExporter
         if (IsLinePin(b.ConditionPin) || IsLinePin(b.Condition2Pin)) ctx.NeedsQtr = true;
         if (b.ConditionPin == "ULTRASONIC" || b.Condition2Pin == "ULTRASONIC"
             || b.ExtraConditions.Any(t => t.Pin == "ULTRASONIC")) ctx.NeedsUltrasonic = true;
+        if (b.ConditionPin == "SERIAL" || b.Condition2Pin == "SERIAL"
+            || b.ExtraConditions.Any(t => t.Pin == "SERIAL")) ctx.NeedsSerial = true;
         NoteUs(b.ConditionPin, ctx);
         if (b.LogicOp != LogicOperator.None) NoteUs(b.Condition2Pin, ctx);
         foreach (var t in ConditionTerm.Active(b.LogicOp, b.Condition2Pin, b.ExtraConditions)) NoteUs(t.Pin, ctx);
@@ -1577,10 +1586,10 @@ public static class ArduinoExporter
     {
         // C++ variable names only allow letters, digits, underscore
         var sb = new StringBuilder();
-        // Every character that is not a letter, digit or underscore becomes an underscore: "my
-        // count" becomes my_count.
+        // Every other ASCII character becomes an underscore: "my count" becomes my_count. A
+        // non-ASCII letter, which the AVR compiler rejects, becomes its code: "ع" becomes u0639.
         foreach (char c in name)
-            sb.Append(char.IsLetterOrDigit(c) || c == '_' ? c : '_');
+            sb.Append(c < 128 && char.IsLetterOrDigit(c) || c == '_' ? c.ToString() : c < 128 ? "_" : $"u{(int)c:X4}");
         var result = sb.ToString();
         // A leading digit or an empty result gets an underscore in front: "2x" becomes _2x and an
         // empty name becomes a single underscore.
