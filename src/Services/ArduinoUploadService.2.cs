@@ -35,7 +35,7 @@ public static class ArduinoUploadService
     private static readonly (string Header, string Install, string NameAr)[] SetupLibraries =
     {
         ("Servo", "Servo", "السيرفو"),
-        ("LiquidCrystal", "LiquidCrystal I2C", "شاشة LCD"),
+        ("LiquidCrystal I2C", "LiquidCrystal I2C", "شاشة LCD"),
     };
 
     // لو الرفع فشل بسبب هري مش مثبت، نعرف نثبته لوحدنا

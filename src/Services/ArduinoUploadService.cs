@@ -454,7 +454,7 @@ public static class ArduinoUploadService
                 : $"اللوحة المتوصّلة أردوينو ميجا — لكن الدايرة فيها {(nano ? "نانو" : "أونو")}.\nبدّل لوحة الدايرة لميجا من قايمة الأردوينو." };
 
     // A null setting falls back to Uno before building the candidate list.
-    var candidates = FqbnCandidates(port, fqbn ?? DefaultFqbn, realUno, nano, mega, esp);
+    var candidates = FqbnCandidates(port, fqbn ?? DefaultFqbn, boardOnPort is not null && !boardOnPort.Contains("مستنسخة"), nano, mega, esp);
     var idx = 0;
     fqbn = candidates[0];
 
