@@ -1891,7 +1891,7 @@ public class SimulationEngine
         // Task.Yield makes the rest of this method continue asynchronously, so the caller is not
         // blocked synchronously; the instruction then waits until ContinueStep releases the gate
         // or the token is cancelled.
-        if (StepMode && !isContainer)
+        if (StepMode && !isContainer && !_traceMode)
         {
             OnVisualStep?.Invoke();
             await Task.Yield();
