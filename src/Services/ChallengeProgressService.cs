@@ -98,10 +98,9 @@ public class ChallengeProgressService
             if (!File.Exists(_filePath)) return;
             var json = await File.ReadAllTextAsync(_filePath);
             var list = JsonSerializer.Deserialize<List<ChallengeResult>>(json, _json);
-            // Duplicate ChallengeId values in the file make ToDictionary throw; the catch then
-            // leaves progress empty.
+            // Duplicate ChallengeId values in the file keep the first record seen.
             if (list is not null)
-                _results = list.ToDictionary(r => r.ChallengeId, r => r);
+                _results = list.GroupBy(r => r.ChallengeId).ToDictionary(g => g.Key, g => g.First());
         }
         catch { }
     }

@@ -370,7 +370,7 @@ public static class CodeAnalyzer
             {
                 issues.Add(new AnalysisIssue
                 {
-                    Icon = "❌",
+                    Icon = "⚠️",
                     TitleAr = "حلقة Forever بدون Delay",
                     ExplanationAr = "حلقة Forever تعمل بلا توقف. بدون بلوك Delay بداخلها، المعالج يدور بأقصى سرعة ولا يعطي فرصة لأي عملية أخرى، مما قد يبطئ المحاكاة.",
                     FixAr = "💡 أضف بلوك Delay (ولو 10ms) داخل حلقة Forever",

@@ -69,7 +69,7 @@ public static class ArenaSensorReader
             {
                 // Circles are centred in their bounding box, and Width is used as the diameter.
                 float cx = obs.X + obs.Width / 2f;
-                float cy = obs.Y + obs.Height / 2f;
+                float cy = obs.Y + obs.Width / 2f;
                 best = RayCircle(ox, oy, dx, dy, cx, cy, obs.Width / 2f, best);
             }
             else
