@@ -55,7 +55,7 @@ public partial class BuddyAdventurePage : ContentPage
         JsonElement j;
         // Unparseable messages are ignored rather than thrown, so a bad message from the scene
         // cannot crash the page.
-        try { j = JsonDocument.Parse(raw).RootElement; }
+        try { using var doc = JsonDocument.Parse(raw); j = doc.RootElement.Clone(); }
         catch { return; }
         switch (j.TryGetProperty("type", out var t) ? t.GetString() : null)
         {

@@ -225,7 +225,7 @@ public partial class BuddyBuilderPage
         JsonElement m;
         // Malformed JSON from the stage is dropped silently, so a bad message can never break the
         // builder.
-        try { m = JsonDocument.Parse(raw).RootElement; } catch { return; }
+        try { using var doc = JsonDocument.Parse(raw); m = doc.RootElement.Clone(); } catch { return; }
         // Str gives null for a missing or non-string "type", which matches no case and so ignores
         // the message.
         switch (Str(m, "type"))

@@ -216,7 +216,7 @@ public partial class Builder3DLabPage : ContentPage
         JsonElement m;
         // Unparseable messages are ignored. A parsed message with no "type" property still throws
         // from GetProperty.
-        try { m = JsonDocument.Parse(raw).RootElement; } catch { return; }
+        try { using var doc = JsonDocument.Parse(raw); m = doc.RootElement.Clone(); } catch { return; }
         switch (m.GetProperty("type").GetString())
         {
             case "ready":

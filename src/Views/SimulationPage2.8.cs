@@ -475,9 +475,11 @@ public partial class SimulationPage2
 
     private void HandleEditorMessage(string raw)
     {
-        JsonElement doc;
-        try { doc = JsonDocument.Parse(raw).RootElement; }
+        JsonDocument parsed;
+        try { parsed = JsonDocument.Parse(raw); }
         catch { return; }
+        using var ownedDoc = parsed;
+        JsonElement doc = parsed.RootElement;
 
         if (!doc.TryGetProperty("type", out var t)) return;
         switch (t.GetString())

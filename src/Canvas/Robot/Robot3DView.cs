@@ -153,7 +153,7 @@ public sealed class Robot3DView
     {
         JsonElement el;
         // Malformed JSON is ignored silently.
-        try { el = JsonDocument.Parse(raw).RootElement; }
+        try { using var doc = JsonDocument.Parse(raw); el = doc.RootElement.Clone(); }
         catch { return; }
         switch (Str(el, "type"))
         {
