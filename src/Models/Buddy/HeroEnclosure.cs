@@ -161,6 +161,8 @@ public static class HeroEnclosure
         if (driver != null)
         {
             plan.Ena = driver.Pins["ENA"]; plan.In1 = driver.Pins["IN1"]; plan.In2 = driver.Pins["IN2"];
+            if (p.Parts.Count(x => x.Type == "motor") > 1)
+            { plan.Enb = driver.Pins["ENB"]; plan.In3 = driver.Pins["IN3"]; plan.In4 = driver.Pins["IN4"]; }
         }
         p.CodeBlocks = HeroCircuit.Program(buddy, plan);
         p.ElseAdded = HeroCircuit.ElseIds(p.CodeBlocks);
