@@ -236,6 +236,8 @@ public partial class Builder3DLabPage : ContentPage
         if (_project == null) return;
         if (!await DisplayAlertAsync("قالب روبوت", "هيبدأ مشروع جديد: روبوت بعجلتين — جسم خشب على مواتير فيه الإلكترونيات والدرايفر، وراس مطبوعة 3D فوقه. المشروع الحالي هيتمسح.",
                 "ابدأ", "إلغاء")) return;
+        // Stop any running demo or code run first, so no bridge or timer keeps driving the scene.
+        if (_demo) OnDemo();
         // The template replaces the whole project, so both selections are cleared so they don't
         // point at ids from the old one.
         _project = EnclosureKit.RobotTemplate();

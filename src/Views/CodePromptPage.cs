@@ -7,6 +7,7 @@ public sealed class CodePromptPage : ContentPage
 {
     private readonly TaskCompletionSource<string?> _tcs = new();
     private readonly Entry _entry;
+    private bool _closing;
 
     private CodePromptPage(string title, string message, string initial)
     {
@@ -34,7 +35,8 @@ public sealed class CodePromptPage : ContentPage
 
     private async void Complete(string? code)
     {
-        if (_tcs.Task.IsCompleted) return;
+        if (_closing || _tcs.Task.IsCompleted) return;
+        _closing = true;
         try { await Navigation.PopModalAsync(); } catch { }
         // A blank entry counts as no code.
         _tcs.TrySetResult(string.IsNullOrWhiteSpace(code) ? null : code.Trim());
