@@ -230,8 +230,8 @@ public partial class RobotSimulationPage : ContentPage
                         await Navigation.PushAsync(new JoystickPage(link));
                     return;
                 }
-                // With a seed of 0 the maze shape is unknown, so no swap is made.
-                if (live.MazeSeed != 0 && link.Maze.Seed != seedBefore)
+                // Swapped only when the refetched maze differs from the one held before.
+                if (link.Maze.Seed != seedBefore)
                     SwapArena(link.Maze.ToArena());
             }
 

@@ -502,6 +502,8 @@ public partial class RobotSimulationPage : ContentPage
     /// <summary>دخول سباق متاهة مباشرة باسم الفريق — من غير زرار الكود ولا مسودة محلية.</summary>
     public async Task JoinCupRaceAsync(string room, string teamName, string squad)
     {
+        var codeToggleWas = CodeToggleBtn.IsVisible;
+        var stadiumWas = StadiumBtn.IsVisible;
         CodeToggleBtn.IsVisible = false;
         _noRoomDraft = true;
         if (_teamBar != null) _teamBar.IsVisible = false;
@@ -515,6 +517,9 @@ public partial class RobotSimulationPage : ContentPage
         {
             link?.LeaveAsync();
             StadiumBtn.Text = "الاستاد";
+            CodeToggleBtn.IsVisible = codeToggleWas;
+            if (_teamBar != null) _teamBar.IsVisible = true;
+            StadiumBtn.IsVisible = stadiumWas;
             try { await DisplayAlertAsync("تعذّر دخول السباق", err ?? "الغرفة دي مش سباق متاهة.", "حسناً"); }
             catch { }
             return;
