@@ -258,6 +258,7 @@ namespace CylaRex.Views
             // target. If none does, the paste goes at the end of the top-level list.
             foreach (var id in _selectedIds)
             {
+                if (copy.BlockType is CodeBlockType.WhenRun or CodeBlockType.Forever or CodeBlockType.DefineFunction) break;
                 if (id.EndsWith("_else"))
                 {
                     var parentId = id[..^"_else".Length];

@@ -547,6 +547,7 @@ public partial class SimulationPage2 : ContentPage
 
         // Likewise the block editor owns the keyboard while its WebView has focus.
         if (!_codeMode && _useBlockly && (_blockly?.HasFocus ?? false)) return;
+        if (NoteEditor.IsFocused) return;
 
         // Esc: stop annotating (first), or cancel placing the pending part.
         // (handled before the Ctrl check so it works while holding a part)

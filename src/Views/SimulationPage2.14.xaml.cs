@@ -35,20 +35,23 @@ namespace CylaRex.Views {
                 : ArduinoExporter.Export(_blocks,
                     _engine.IsButtonOnGround, false,
                     CircuitHardware(), CurrentBoard, HasBtModule, MatrixPins);
+            // The flag is set before the sheet, so a second tap while it is open is ignored.
+            _uploadInProgress = true;
             string choice = await DisplayActionSheetAsync("رفع للوحة Arduino",
                 "إلغاء", null,
                 new[] { "⬆️ رفع الكود الحالي",
                         "📲 تجهيز اللوحة للأندرويد (مرة واحدة)" });
-            // A dismissed sheet yields null; both null and the cancel label return before any busy
-            // state is set.
-            if (choice == null || choice == "إلغاء") return;
+            // A dismissed sheet yields null; both null and the cancel label clear the flag and
+            // return.
+            if (choice == null || choice == "إلغاء") { _uploadInProgress = false; return; }
             // The firmware path is chosen by the emoji prefix of the second option, so editing
             // that label's first characters changes which path runs.
             bool flashFirmware = choice.StartsWith("📲");
             // Mega and ESP32 are refused for firmware flashing before the button is disabled, so
-            // this return has nothing to restore.
+            // this return only clears the flag.
             if (flashFirmware
                 && CurrentBoard is BoardKind.Mega or BoardKind.Esp32) {
+                _uploadInProgress = false;
                 await DisplayAlertAsync(
                     $"{BoardNameAr} من الكمبيوتر بس",
                     "الرفع من الموبايل شغّال مع أونو ونانو بس لحد دلوقتي." +

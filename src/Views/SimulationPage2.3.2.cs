@@ -303,9 +303,6 @@ namespace CylaRex.Views
                     + (existing.IsDraft ? "" : "\n(لو فيها نتائج هتتسجل في «بطولات سابقة» 🏅.)"),
                     "نعم، استبدل", "إلغاء");
                 if (!replace) return;
-                // The existing tournament is archived before the new one is even named. Cancelling
-                // any later prompt leaves that level with no tournament.
-                await svc.ArchiveTournamentAsync(existing);
             }
 
             var title = await DisplayPromptAsync("🏆 بطولة جديدة", "اسم البطولة (مثلاً: بطولة الإشارة الضوئية):",
@@ -407,6 +404,8 @@ namespace CylaRex.Views
                 }
             };
 
+            // The existing tournament is archived only now, just before the new one is published.
+            if (existing is not null) await svc.ArchiveTournamentAsync(existing);
             var outcome = await svc.PublishTournamentDetailedAsync(tournament, level);
             if (outcome == TournamentService.PublishOutcome.Success)
             {

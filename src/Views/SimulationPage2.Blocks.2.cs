@@ -19,9 +19,10 @@ public partial class SimulationPage2
         var pinPicker = new Picker { TextColor = Colors.White, FontSize = BlkFont, BackgroundColor = Colors.Transparent, HorizontalOptions = LayoutOptions.Fill };
         foreach (var p in ReadableAnalogPins) pinPicker.Items.Add(p);
         // IndexOf returns -1 when the stored pin is not in ReadableAnalogPins. The picker then
-        // shows the first pin, but block.SelectedPin keeps its old value until the user picks one.
+        // shows the first pin, and block.SelectedPin is set to it so the block matches the picker.
         var pinIdx = Array.IndexOf(ReadableAnalogPins, block.SelectedPin);
         pinPicker.SelectedIndex = pinIdx >= 0 ? pinIdx : 0;
+        if (pinIdx < 0 && ReadableAnalogPins.Length > 0) block.SelectedPin = ReadableAnalogPins[0];
         // This handler is attached after SelectedIndex is set, so filling in the initial value
         // does not flag the code as modified.
         pinPicker.SelectedIndexChanged += (_, _) => { if (pinPicker.SelectedItem is string p) { block.SelectedPin = p; this.NotifyCodeModified(); } };

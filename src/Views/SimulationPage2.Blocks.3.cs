@@ -371,6 +371,8 @@ public partial class SimulationPage2 : ContentPage
                     targetList = targetBlock.Children;
             }
 
+            // Top-level-only blocks (WhenRun, Forever, DefineFunction) always go to the top level.
+            if (IsTopLevelOnly(copy)) targetList = _blocks;
             // Order is set to the current count, so with 3 existing items the copy gets Order 3
             // and sorts last.
             copy.Order = targetList.Count;

@@ -238,22 +238,24 @@ public partial class SimulationPage2
 
         // The checklist is rebuilt on each call, so issues reflect the wiring as it is when
         // debugging starts.
-        foreach (var (label, ok, hint) in BuildWireCheckItems())
+        var wireItems = BuildWireCheckItems();
+        var typeTotals = wireItems.GroupBy(i => LabelToComponentType(i.Label) ?? "")
+                                  .ToDictionary(g => g.Key, g => g.Count());
+        foreach (var (label, ok, hint) in wireItems)
         {
             // Passing items and labels with no mapped type are skipped, and so is any type with no
             // canvas instance.
-            if (ok) continue;
             var typeName = LabelToComponentType(label);
             if (typeName == null) continue;
+            // The counter advances once per item of the type, passing or not, and is scaled by the
+            // items per part. With two LEDs of two items each, items 0 and 1 target candidates[0]
+            // and items 2 and 3 target candidates[1].
+            typeCount.TryGetValue(typeName, out int idx);
+            typeCount[typeName] = idx + 1;
+            if (ok) continue;
             var candidates = _controller.Components.Where(c => c.GetType().Name == typeName).ToList();
             if (candidates.Count == 0) continue;
-            // The counter advances once per failing item, not per part. With two LEDs that each
-            // fail one item, the first item targets candidates[0] and the second targets
-            // candidates[1]; a third failure of that type stays on candidates[1] because of
-            // Math.Min.
-            typeCount.TryGetValue(typeName, out int idx);
-            var target = candidates[Math.Min(idx, candidates.Count - 1)];
-            typeCount[typeName] = idx + 1;
+            var target = candidates[Math.Min(idx * candidates.Count / typeTotals[typeName], candidates.Count - 1)];
             // Only failures marked with the alarm emoji or containing the polarity word count as
             // errors; every other wiring failure is a non-error issue.
             bool isError = label.Contains("🚨") || label.Contains("قطبية");
