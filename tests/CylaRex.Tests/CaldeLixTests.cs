@@ -81,6 +81,36 @@ public class CaldeLixTests
         Assert.True(SignLab.CountCorrect(await Main(() => TestEnv.Field<Mlp?>(page, "_signBrain")!), kids) > kids.Count / 2);
     }
 
+    // "Clear" while a drive tap is still stepping: the moments are gone and stay gone.
+    [Fact]
+    public async Task Think_ClearDuringDriveTap_KeepsNoMoments()
+    {
+        var page = await Page();
+        var drive = await Main(() => TestEnv.Field<List<CorridorExample>>(page, "_drive"));
+        await Main(() =>
+        {
+            TestEnv.Invoke(page, "OnThinkDriveForward", null, null);
+            TestEnv.Invoke(page, "OnThinkDriveClear", null, null);
+        });
+        await Until(() => !TestEnv.Field<bool>(page, "_driveAnimating"), "the drive tap");
+        Assert.Empty(await Main(() => drive.ToList()));
+        Assert.StartsWith("لسه ما سقتش", await Main(() => TestEnv.Field<Label>(page, "ThinkDriveStatusLbl").Text));
+    }
+
+    // Two quick taps on "copy the code": the label still returns to its own text.
+    [Fact]
+    public async Task CopySketch_TwoQuickTaps_LabelReturns()
+    {
+        var page = await Page();
+        var label = await Main(() => TestEnv.Field<Label>(page, "RealCopyLbl"));
+        var original = await Main(() => label.Text);
+        await Main(() => TestEnv.Invoke(page, "OnRealRobotCopy", null, null));
+        await Until(() => label.Text == "اتنسخ!", "copied shown");
+        await Main(() => TestEnv.Invoke(page, "OnRealRobotCopy", null, null));
+        await Task.Delay(2500);
+        Assert.Equal(original, await Main(() => label.Text));
+    }
+
     [Fact]
     public async Task PidLab_DefaultGains_LapTheLineTrack()
     {

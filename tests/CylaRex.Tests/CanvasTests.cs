@@ -30,6 +30,17 @@ public class CanvasTests
         }
     }
 
+    /// <summary>An ICanvas that keeps every path it draws.</summary>
+    public class PathRecorder : DispatchProxy
+    {
+        public List<PathF> Paths { get; } = new();
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            if (m!.Name == "DrawPath") Paths.Add((PathF)a![0]!);
+            return m.ReturnType.IsValueType && m.ReturnType != typeof(void) ? Activator.CreateInstance(m.ReturnType) : null;
+        }
+    }
+
     static (CanvasController ctl, SimulationEngine eng) NewBoard()
     {
         var eng = new SimulationEngine();
@@ -181,5 +192,62 @@ public class CanvasTests
         BuddyTemplates.Apply(body, BuddyTemplates.Robot);
         new RoboBuilderDrawable { Structure = body }.Draw(new PictureCanvas(0, 0, 600, 400), new RectF(0, 0, 600, 400));
         new LegoBuilderDrawable().Draw(new PictureCanvas(0, 0, 600, 400), new RectF(0, 0, 600, 400));
+    }
+
+    [Fact]
+    public void ScopeStepsWhenTheLevelChanges()
+    {
+        // D13 low at 0 s, high at 10 s, low at 20 s; 1000 px of plot after the 42 px labels.
+        var scope = new OscilloscopeDrawable();
+        scope.TogglePin("D13");
+        scope.AddSample("D13", false, 0);
+        scope.AddSample("D13", true, 10_000);
+        scope.AddSample("D13", false, 20_000);
+        var rec = DispatchProxy.Create<ICanvas, PathRecorder>();
+        scope.Draw(rec, new RectF(0, 0, 1048, 200));
+
+        var trace = ((PathRecorder)(object)rec).Paths.Single().Points.ToList();
+        var highY = trace.Min(p => p.Y);
+        var high = trace.Where(p => Math.Abs(p.Y - highY) < 0.01f).Select(p => p.X).ToList();
+        Assert.Equal(42 + 1000 / 3f, high.Min(), 1);
+        Assert.Equal(42 + 2000 / 3f, high.Max(), 1);
+    }
+
+    [Fact]
+    public void NewArenaAfterAGoalIsNotShownSolved()
+    {
+        var ctl = new ArenaController();
+        var arena = new CylaRex.Models.Robot.Arena { Id = "a", Width = 200, Height = 200, StartX = 40, StartY = 170 };
+        ctl.LoadArena(arena, new CylaRex.Models.Robot.RobotConfig());
+        ctl.MarkGoalReached();
+        Assert.True(ctl.Drawable.GoalReached);
+
+        ctl.LoadArena(new CylaRex.Models.Robot.Arena { Id = "b", Width = 200, Height = 200, StartX = 20, StartY = 20 }, ctl.Config);
+        Assert.False(ctl.Drawable.GoalReached);
+        Assert.Equal("", ctl.Drawable.StatusText);
+    }
+
+    [Fact]
+    public async Task RobotBuilderSelectsTiltedPartsAndKeepsWiringTicking()
+    {
+        // A 20-unit-high board tilted about X still answers a tap where it is painted (720x520: scale 10, ground at y 426.4).
+        var body = new ProjectStructure();
+        var part = new StructurePart { Type = PartType.Box, X = 0, Z = 0, W = 6, H = 20, TiltX = 1.4f };
+        body.Parts.Add(part);
+        var d = new RoboBuilderDrawable { Structure = body };
+        Assert.Equal(part.Id, d.HitPart(360, 426.4f - 180, 720, 520));
+
+        // Play toggled on and off while wiring: the wiring animation keeps its ticker.
+        var running = await TestEnv.Main(() =>
+        {
+            var view = new RoboBuilderView { Structure = body };
+            view.WiringMode = true;
+            view.Simulating = true;
+            view.Simulating = false;
+            var live = TestEnv.Field<Microsoft.Maui.Dispatching.IDispatcherTimer>(view, "_timer").IsRunning;
+            view.StopTimers();
+            return live;
+        });
+        Assert.True(running);
     }
 }

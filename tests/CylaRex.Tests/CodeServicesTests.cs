@@ -63,6 +63,37 @@ public class CodeServicesTests
         Assert.Empty(r.Blocks);
     }
 
+    // J16: a comment at the end of an lcd.setCursor line stays on the LCD block.
+    [Fact]
+    public void Parse_keeps_lcd_cursor_comment()
+    {
+        var lcd = Parse("#include <LiquidCrystal_I2C.h>\nLiquidCrystal_I2C lcd(0x27, 16, 2);\nvoid setup() {\n  lcd.init();\n}\nvoid loop() {\n  lcd.setCursor(0, 1); // bottom row\n  lcd.print(\"Hi\");\n}");
+        Assert.True(lcd.Ok, string.Join("\n", lcd.Errors));
+        Assert.Equal("bottom row", lcd.Blocks.Single(b => b.BlockType == CodeBlockType.Forever).Children.Single().Comment);
+    }
+
+    // J18/J24: the behaviour trace a challenge is graded by runs to its end while the simulator
+    // is in step mode; it does not wait for step taps.
+    [Fact]
+    public async Task Trace_runs_through_in_step_mode()
+    {
+        var engine = new SimulationEngine();
+        engine.AddArduino();
+        var blocks = Parse("void setup() {\n  pinMode(13, OUTPUT);\n}\nvoid loop() {\n  digitalWrite(13, HIGH);\n  delay(500);\n  digitalWrite(13, LOW);\n  delay(500);\n}").Blocks;
+        var code = blocks.OrderBy(b => b.Order).Select(b => b.ToInstruction()).Where(i => i != null).Cast<CodeInstruction>().ToList();
+        engine.StepMode = true;
+        try
+        {
+            var trace = await Task.Run(() => engine.Trace(code)).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Contains(trace, f => f.Contains("D13=1"));
+        }
+        finally
+        {
+            engine.StepMode = false;
+            for (int i = 0; i < 50; i++) engine.ContinueStep();
+        }
+    }
+
     // J19: the analyzer finds a known fault, by the board's rules.
     [Fact]
     public void Analyze_finds_faults_per_board()
@@ -96,6 +127,38 @@ public class CodeServicesTests
         Assert.Equal(Shape(blocks), Shape(back.Blocks));
         static string Shape(IEnumerable<CodeBlock> bs) => string.Join(",", bs.Select(b =>
             $"{b.BlockType}[{Shape(b.Children)}|{Shape(b.ElseChildren)}]"));
+    }
+
+    // J20: every name the sketch uses is declared: a printed pin, a serial or gamepad read, a
+    // speed with an empty variable name, an Arabic variable name; the ESP32's wired module
+    // defaults to UART2's pins 16/17.
+    [Fact]
+    public void Export_declares_what_the_blocks_read()
+    {
+        static List<CodeBlock> Loop(params CodeBlock[] inner)
+        {
+            var forever = new CodeBlock { BlockType = CodeBlockType.Forever, Order = 1 };
+            forever.Children.AddRange(inner);
+            return new() { new CodeBlock { BlockType = CodeBlockType.WhenRun }, forever };
+        }
+        var uno = ArduinoExporter.Export(Loop(
+            new CodeBlock { BlockType = CodeBlockType.SerialPrintln, SerialPrintPin = true, SerialPin = "D4" },
+            new CodeBlock { BlockType = CodeBlockType.SetVariable, VariableName = "عداد", VariableFromPin = true, VariableSourcePin = "GP_X" },
+            new CodeBlock { BlockType = CodeBlockType.SetVariable, VariableName = "سرعة", VariableValue = 2 },
+            new CodeBlock { BlockType = CodeBlockType.MotorControl, MotorDirection = "Forward", MotorSpeed = 200, UseVariableForValue = true, ValueVariableName = "" }),
+            null, false, null, BoardKind.Uno);
+        Assert.Contains("const int PIN_D4 = 4;", uno);
+        Assert.Contains("int gpX=0", uno);
+        Assert.Contains("analogWrite(PIN_D5, 200);", uno);
+        var names = System.Text.RegularExpressions.Regex.Matches(uno, @"^int (\w+) = 0;", System.Text.RegularExpressions.RegexOptions.Multiline).Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(2, names.Distinct().Count());
+        Assert.All(names, n => Assert.True(n.All(char.IsAscii), n));
+
+        Assert.Contains("Serial.begin(", ArduinoExporter.Export(Loop(new CodeBlock { BlockType = CodeBlockType.If, ConditionPin = "SERIAL", ConditionValue = 3 }),
+            null, false, null, BoardKind.Uno));
+        var esp = ArduinoExporter.Export(Loop(new CodeBlock { BlockType = CodeBlockType.SetVariable, VariableName = "x", VariableFromPin = true, VariableSourcePin = "GP_UP" }),
+            null, false, null, BoardKind.Esp32, externalBt: true);
+        Assert.Contains("SERIAL_8N1, 16, 17)", esp);
     }
 
     // J21: upload through the arduino-cli stand-in (one Uno on COM3).
@@ -221,5 +284,13 @@ public class CodeServicesTests
             _ => new() { "D8=1" }, Array.Empty<(List<string>, List<string>)>());
         Assert.False(alwaysOn.Match);
         Assert.True(alwaysOn.Fraction < 1);
+    }
+
+    // J24: full marks reach an odd maximum grade too (7 = 4 + 3, 1 = 1 + 0).
+    [Fact]
+    public void Grade_full_marks_for_odd_max()
+    {
+        Assert.Equal(7, CircuitChallengeEvaluator.FinalGrade(10, 10, 7));
+        Assert.Equal(1, CircuitChallengeEvaluator.FinalGrade(10, 10, 1));
     }
 }

@@ -90,6 +90,29 @@ public class HeroTests
         Assert.False(await Main(() => Named<View>(again, "GalleryOverlay").IsVisible));
     }
 
+    // "نسخة" on a selected part (component) gives a copy that sits as deep and is as big as the original.
+    [Fact]
+    public async Task HeroBuilder_DuplicateComponent_KeepsInsertAndScale()
+    {
+        FreshDevice(SubscriptionTier.None);
+        var page = await ShowAsync(() => new BuddyBuilderPage());
+        await Do(() => TapChild(page, "TemplateHost", 0));
+        await Mount(page, MountType.Led);
+        var led = await Main(() => Buddy(page).Body.Components.Last(c => c.Type == MountType.Led));
+        await Do(() =>
+        {
+            Named<CylaRex.Canvas.Buddy.RoboBuilderView>(page, "RoboView").SelectedId = led.Id;
+            TestEnv.Invoke(page, "OnSelectionChanged", led.Id, false);
+            Named<Slider>(page, "InsertSlider").Value = 5;
+            Named<Slider>(page, "DepthSlider").Value = 200;
+            Named<Slider>(page, "WidthSlider").Value = 150;
+            Tree(page).OfType<Button>().First(b => b.Text == "نسخة").SendClicked();
+        });
+        var copy = await Main(() => Buddy(page).Body.Components.Last());
+        Assert.NotEqual(led.Id, copy.Id);
+        Assert.Equal((5f, 2f, 1.5f), (copy.Y, copy.SclY, copy.SclX));
+    }
+
     // J34: the story maker's "dark" story, played with the light card, is won and lands in the album.
     [Fact]
     public async Task Adventure_StoryMission_Won_LandsInAlbum()

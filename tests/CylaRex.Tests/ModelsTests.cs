@@ -1,10 +1,14 @@
 using System.Text.Json;
 using CylaRex.Canvas.Components;
 using CylaRex.Engine;
+using CylaRex.Host;
 using CylaRex.Models;
 using CylaRex.Models.Components;
+using CylaRex.Models.Structures;
 using CylaRex.Services;
+using CylaRex.Views;
 using Xunit;
+using static CylaRex.Tests.TestEnv;
 
 namespace CylaRex.Tests;
 
@@ -166,5 +170,46 @@ public class ModelsTests
         Assert.False(cc.AssistantHelpsOn(1));
         cc.AssistantHelpLimit = -1;
         Assert.True(cc.AssistantHelpsOn(99));
+    }
+
+    // Quiz keys: the answer the lesson explains is the one graded right, and no second option
+    // states the keyed value.
+    [Fact]
+    public void LessonQuiz_KeyMatchesTheExplainedAnswer()
+    {
+        var quiz = LessonLibrary.GetAll().SelectMany(l => l.Quiz).ToList();
+        var ac = quiz.Single(q => q.QuestionAr.Contains("يتبدّل اتجاه التيار"));
+        Assert.Equal("100 مرة", ac.Options[ac.CorrectIndex]);
+        var bands = quiz.Single(q => q.QuestionAr.Contains("أصفر-بنفسجي-أحمر"));
+        Assert.Equal("4.7 كيلو أوم", bands.Options[bands.CorrectIndex]);
+        Assert.DoesNotContain("4700 أوم", bands.Options);
+    }
+
+    // 3D lab: the mini breadboard's 5V bus has four holes and its ground buses eight; a part past
+    // either is refused with a reason (a first motor brings the driver, which needs a ground).
+    [Fact]
+    public async Task Builder3DLab_BreadboardFull_RefusesFifth5VPartAndDriverGround()
+    {
+        FreshDevice(SubscriptionTier.Advanced);
+        var page = await ShowAsync(() => new Builder3DLabPage());
+        await Until(() => TestEnv.Field<EnclosureProject>(page, "_project") != null, "project loaded");
+        var proj = await Main(() => TestEnv.Field<EnclosureProject>(page, "_project"));
+        Task Add(string type) => Main(() => { TestEnv.Invoke(page, "OnAddPart", type); return 0; });
+        async Task<string> Refused(string type)
+        {
+            HostPlatform.Alerts.Clear();
+            await Add(type);
+            await Until(() => !HostPlatform.Alerts.IsEmpty, type + " refused");
+            return HostPlatform.Alerts.Last().Message;
+        }
+
+        for (int i = 0; i < 4; i++) await Add("servo");
+        Assert.Contains("٥ فولت", await Refused("ultrasonic"));
+        Assert.DoesNotContain(proj.Parts, p => p.Type == "ultrasonic");
+
+        for (int i = 0; i < 4; i++) await Add("led");
+        Assert.Contains("أرضي", await Refused("motor"));
+        Assert.DoesNotContain(proj.Parts, p => p.Type is "motor" or "l298n");
+        Assert.Equal(8, proj.Parts.Count(p => p.Type is "servo" or "led"));
     }
 }

@@ -202,4 +202,38 @@ public class RobotsTests
         for (int i = 0; i < 100 && await Input() != "100,100,1"; i++) await Task.Delay(50);
         Assert.Equal("100,100,1", await Input());
     }
+
+    // A team's race page (as TeamPage opens it): a room that is no race gives the team its code
+    // toggle and bar back; in a race room, a new maze the coach sets (the live node carries no
+    // seed) replaces the old one in the arena.
+    [Fact]
+    public async Task TeamRace_FailedJoinKeepsEditing_AndTheCoachsNewMazeIsLoaded()
+    {
+        Fresh();
+        HostPlatform.UseDataFolder(TestEnv.NewDataFolder());
+        FirebaseAuthService.Instance.ResetCachedToken();
+        await FirebaseAuthService.Instance.EnsureSignedInAsync();
+        var db = new HttpClient(new FirebaseAuthHandler());
+        string room = "RACE" + Random.Shared.Next(10, 100), url = FirebaseService.DbUrl + "stadium/" + room;
+        static string Maze(int cols, long seed) =>
+            $$"""{"cols":{{cols}},"rows":3,"cell":50,"wall":3,"seed":{{seed}},"cells":"{{new string('0', cols * 3)}}"}""";
+        var session = new TeamBuildSession { Team = "TEAM12", Role = "coder", CanEdit = false, OwnerName = "السباق" };
+        var page = await ShowAsync(() => RobotSimulationPage.ForTeam(session, new RobotConfig(), null, new Arena()));
+        (bool, bool, bool) Bars() => (page.FindByName<Button>("CodeToggleBtn").IsVisible,
+            TestEnv.Field<View>(page, "_teamBar").IsVisible, page.FindByName<Button>("StadiumBtn").IsVisible);
+        var before = await Main(Bars);
+
+        await HostPlatform.RunOnMain(async () => await page.JoinCupRaceAsync(room, "Falcons", "TEAM12"));
+        Assert.Contains(HostPlatform.Alerts, a => a.Title == "تعذّر دخول السباق" && a.Message.Contains("مفيش غرفة"));
+        Assert.Equal((true, true, false), before);
+        Assert.Equal(before, await Main(Bars));
+
+        (await db.PutAsync(url + "/meta.json", new StringContent($$"""{"state":"lobby","mode":"maze","maze":{{Maze(3, 77)}} }"""))).EnsureSuccessStatusCode();
+        (await db.PutAsync(url + "/live.json", new StringContent("""{"st":"lobby"}"""))).EnsureSuccessStatusCode();
+        await HostPlatform.RunOnMain(async () => await page.JoinCupRaceAsync(room, "Falcons", "TEAM12"));
+        await Until(() => TestEnv.Field<Arena>(page, "_arena").Id == "stadium_maze_77", "the race maze", 10000);
+        (await db.PutAsync(url + "/meta.json", new StringContent($$"""{"state":"lobby","mode":"maze","maze":{{Maze(4, 88)}} }"""))).EnsureSuccessStatusCode();
+        await Until(() => TestEnv.Field<Arena>(page, "_arena").Id == "stadium_maze_88", "the new maze in the arena", 10000);
+        Assert.Equal(200f, await Main(() => TestEnv.Field<Arena>(page, "_arena").Width));
+    }
 }

@@ -170,4 +170,111 @@ public partial class SimulationPageTests
         Assert.Contains(blocks, b => b.BlockType == CodeBlockType.DigitalWrite && b.SelectedPin == "D13" && b.SelectedState == PinState.High);
         Assert.Equal(name, await Main(() => TestEnv.Field<Label>(again, "ProjectNameLabel").Text));
     }
+    static async Task OpenBlockEditor(SimulationPage2 page) =>
+        await Main(() => { Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")); Tap(TestEnv.Field<Border>(page, "EditorSwitch")); });
+
+    static void TapBlock(SimulationPage2 page, CodeBlock b)
+    {
+        var shells = TestEnv.Field<Dictionary<string, Border>>(page, "_shellBorders");
+        Tap(shells.TryGetValue(b.Id, out var shell) ? shell : TestEnv.Field<Dictionary<string, Border>>(page, "_selectBorders")[b.Id]);
+    }
+
+    [Fact]
+    public async Task CopiedForeverLoop_PastesAtTheTopLevel_NotInsideTheSelectedLoop()
+    {
+        var page = await OpenSimulator();
+        await OpenBlockEditor(page);
+        var blocks = TestEnv.Field<List<CodeBlock>>(page, "_blocks");
+        var forever = await Main(() => blocks.Single(b => b.BlockType == CodeBlockType.Forever));
+
+        // Select the loop, copy it, and paste with the loop still selected.
+        await Main(() => { TapBlock(page, forever); Btn(page, "⧉").SendClicked(); });
+        await Main(() => { TapBlock(page, forever); Btn(page, "📋").SendClicked(); });
+
+        Assert.Equal(2, await Main(() => blocks.Count(b => b.BlockType == CodeBlockType.Forever)));
+        Assert.DoesNotContain(await Main(() => All(forever.Children).ToList()), b => b.BlockType == CodeBlockType.Forever);
+    }
+
+    [Fact]
+    public async Task MapSourcePicker_StoresThePinKey_NotItsDisplayLabel()
+    {
+        var page = await OpenSimulator();
+        await OpenBlockEditor(page);
+        await Main(() => Btn(TestEnv.Field<VerticalStackLayout>(page, "DynamicBlocks"), "+  Add inside").SendClicked());
+        await Main(() => Tap(Tree(TestEnv.Field<Grid>(page, "CodePanelGrid")).OfType<Border>()
+            .First(b => b.GestureRecognizers.Count > 0 && Tree(b).OfType<Label>().Any(l => l.Text == "Map Value"))));
+        var map = await Main(() => All(TestEnv.Field<List<CodeBlock>>(page, "_blocks")).Single(b => b.BlockType == CodeBlockType.MapValue));
+
+        // The source picker lists "ULTRASONIC" under a longer label; picking it stores the key.
+        await Main(() =>
+        {
+            var picker = Tree(TestEnv.Field<VerticalStackLayout>(page, "DynamicBlocks")).OfType<Picker>()
+                .First(p => p.Items.Any(i => i.StartsWith("ULTRASONIC ")));
+            picker.SelectedIndex = picker.Items.IndexOf(picker.Items.First(i => i.StartsWith("ULTRASONIC ")));
+        });
+        Assert.Equal("ULTRASONIC", await Main(() => map.MapSourcePin));
+    }
+
+    [Fact]
+    public async Task DebuggerIssues_OfTwoLeds_PointAtTheirOwnLed()
+    {
+        var page = await OpenSimulator();
+        var ctl = Ctl(page);
+        await Main(() => { Btn(page, "LED").SendClicked(); Btn(page, "LED").SendClicked(); });
+        var leds = await Main(() => ctl.Components.OfType<LedComponent>().ToList());
+        Assert.Equal(2, leds.Count);
+
+        // Both LEDs unwired: anode and cathode of the first, then of the second.
+        var issues = await Main(() => ((System.Collections.IList)TestEnv.Invoke(page, "GetDebuggerIssues")!).Cast<DebugIssue>()
+            .Where(i => i.Target is LedComponent).Select(i => i.Target).ToList());
+        Assert.Equal(new CanvasComponent[] { leds[0], leds[0], leds[1], leds[1] }, issues);
+    }
+
+    [Fact]
+    public async Task JudgingOverlay_OnceTheFourMinuteGuardLiftsIt_StaysOffWhileJudgingGoesOn()
+    {
+        var page = await OpenSimulator();
+        var overlay = TestEnv.Field<Grid>(page, "JudgingOverlay");
+        await Main(() => TestEnv.Invoke(page, "ShowJudging", "كارت 1"));
+        Assert.True(await Main(() => overlay.IsVisible));
+
+        // Judging began more than four minutes ago: the guard lifts the overlay, and later polls
+        // with the same card keep it lifted.
+        var since = typeof(SimulationPage2).GetField("_judgingSince", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        await Main(() => since.SetValue(page, Environment.TickCount64 - 5 * 60_000));
+        await Main(() => TestEnv.Invoke(page, "ShowJudging", "كارت 1"));
+        Assert.False(await Main(() => overlay.IsVisible));
+        await Main(() => TestEnv.Invoke(page, "ShowJudging", "كارت 1"));
+        Assert.False(await Main(() => overlay.IsVisible));
+    }
+    [Fact]
+    public async Task PublishTournament_CancelledAtTheTitle_LeavesTheRunningTournamentUnarchived()
+    {
+        var page = await OpenSimulator(teacher: true);
+        await BuildBlinkCircuit(page);
+        var level = SkillLevel.Beginner;
+        var id = "t_" + Guid.NewGuid().ToString("N")[..8];
+        var running = new Services.TournamentService.Tournament
+        {
+            Id = id, Title = "Running Cup", StartUtc = DateTime.UtcNow.AddHours(-1).ToString("O"),
+            EndUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Challenge = new CircuitChallenge { Id = "tc_" + id, Title = "Blink" },
+        };
+        Assert.Equal(Services.TournamentService.PublishOutcome.Ok, await Services.TournamentService.Instance.PublishTournamentDetailedAsync(running, level));
+        using var http = new HttpClient(new Services.FirebaseAuthHandler());
+        try
+        {
+            (await http.PutAsync($"{Services.FirebaseService.DbUrl}tournaments/{id}/scores/dev_a.json",
+                new StringContent("""{"name":"Amr","points":90,"timeSec":12}"""))).EnsureSuccessStatusCode();
+
+            // Public tournament, its level, "replace the running one", then cancel at the title.
+            foreach (var a in new[] { "🏆 بطولة عامة", SkillLevels.NameAr(level), "accept", "cancel" }) HostPlatform.Answers.Enqueue(a);
+            await Main(() => TestEnv.Field<Button>(page, "TeacherChallengeBtn").SendClicked());
+            await Until(() => HostPlatform.Alerts.Any(a => a.Title == "🏆 بطولة جديدة"), "title asked");
+            await Task.Delay(300);
+
+            Assert.Equal("null", await http.GetStringAsync($"{Services.FirebaseService.DbUrl}tournaments/archive/{id}.json"));
+            Assert.Equal(id, (await Services.TournamentService.Instance.GetActiveTournamentAsync(true, level))?.Id);
+        }
+        finally { await Services.TournamentService.Instance.ClearTournamentAsync(level); }
+    }
 }
