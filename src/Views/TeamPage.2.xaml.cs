@@ -276,7 +276,7 @@ public partial class TeamPage : ContentPage
             // Render(null) switches the page straight to its no-team state without a refresh.
             ShowStatus(""); Render(null);
         }
-        catch { return; }
+        catch (Exception ex) { ShowStatus("حصل خطأ: " + ex.Message); Console.WriteLine("[Team] leave " + ex); }
         finally { _busy = false; }
     }
 
@@ -305,7 +305,7 @@ public partial class TeamPage : ContentPage
                 // either way.
                 await RefreshAsync();
             }
-            catch { return; }      // the dialog dies with its page — never let that take the app down
+            catch (Exception ex) { ShowStatus("حصل خطأ: " + ex.Message); Console.WriteLine("[Team] role " + ex); }      // the dialog dies with its page — never let that take the app down
         }
         finally { _busy = false; }
     }
@@ -323,7 +323,7 @@ public partial class TeamPage : ContentPage
             // As with role assignment, the team is reloaded even when removal fails.
             await RefreshAsync();
         }
-        catch { return; }              // same as the role tap: never let the dialog's early exit take the app down
+        catch (Exception ex) { ShowStatus("حصل خطأ: " + ex.Message); Console.WriteLine("[Team] remove " + ex); }              // same as the role tap: never let the dialog's early exit take the app down
         finally { _busy = false; }
     }
 

@@ -410,7 +410,7 @@ public partial class TeamPage : ContentPage
         var divider = new BoxView
         {
             BackgroundColor = Token("TraceLine"),
-            Margin = new Thickness(48, 8, 14, 0),
+            Margin = new Thickness(48, 0, 14, 0),
         };
         // The divider sits in the 1-pixel second row and spans all three columns. Its left margin
         // of 48 matches the badge column, so it starts under the text.

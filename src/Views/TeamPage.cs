@@ -414,7 +414,7 @@ public partial class TeamPage : ContentPage
             _cupFor = team.Cup;
             _cupAt  = System.DateTime.UtcNow;
         }
-        catch { /* نعرض آخر بيانات — بدل ما الصفحة تبقى فاضية */ }
+        catch { if (_cupFor != team.Cup) return; /* نعرض آخر بيانات — بدل ما الصفحة تبقى فاضية */ }
         finally { _cupLoading = false; }
 
         // بنرسم بآخر حالة للفريق، لأنها ممكن تكون اتغيّرت أثناء الجلب.

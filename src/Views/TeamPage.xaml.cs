@@ -409,12 +409,17 @@ public partial class TeamPage
             };
             var page = RobotSimulationPage.ForTeam(session,
                 TeamBuildService.Assemble(_parts), coder, cup.Maze.ToArena());
-            // If JoinCupRaceAsync throws, the simulation page is already pushed, and the status
-            // message lands on this page beneath it.
+            // If JoinCupRaceAsync throws, the pushed simulation page is closed again and the
+            // status message shows on this page.
             await Navigation.PushAsync(page);
 
             // Pushed before the connection starts.
-            await page.JoinCupRaceAsync(m.Room, team.Name, team.Code);
+            try { await page.JoinCupRaceAsync(m.Room, team.Name, team.Code); }
+            catch
+            {
+                if (Navigation.NavigationStack.LastOrDefault() == page) await Navigation.PopAsync();
+                throw;
+            }
         }
         catch { ShowStatus("تعذّر دخول السباق. تأكّد من الإنترنت."); }
         finally { _entering = false; EnterRaceBtn.IsEnabled = true; }
