@@ -323,16 +323,16 @@ public partial class TournamentPage : ContentPage
     {
         // This array is parallel to _board. Index i in it is the rank of _board[i].
         int[] r = new int[_board.Count];
-        int rank = 0;
+        int pos = 0;
         for (int i = 0; i < _board.Count; i++)
         {
             if (_board[i].IsViolator) continue;
+            pos++;
             int srv = _board[i].SharedRank;
             // A positive server rank is reused as is, so ties share a rank. Otherwise the rank is
-            // one more than the last one given. Example: server ranks 1, 1, 0 show as 1, 1, 2.
+            // the entry's position. Example: server ranks 1, 1, 0 show as 1, 1, 3.
             // Violators are skipped, so they keep 0 and don't use up a rank.
-            rank = srv > 0 ? srv : rank + 1;
-            r[i] = rank;
+            r[i] = srv > 0 ? srv : pos;
         }
         return r;
     }
