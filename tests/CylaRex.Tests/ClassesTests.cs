@@ -286,4 +286,156 @@ public class ClassesTests
         Assert.Contains(Theme.Digits(SeasonService.PointsForRank(2)) + " نقطة", text);
         Assert.Contains(Theme.Digits(1) + " بطولة", text);
     }
+    // A student the teacher removed stays off the roster: the name sync on the class page and a
+    // rename from the profile do not write the membership back.
+    [Fact]
+    public async Task RemovedStudent_NameSyncAndRename_DoNotRejoinRoster()
+    {
+        var teacherDir = await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Roster class", SkillLevel.Beginner);
+        var studentDir = await Device();
+        Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, "Hady")).ok);
+        var dev = FirebaseService.GetOrCreateDeviceId();
+        var url = $"{FirebaseService.DbUrl}classrooms/{cls.Code}/members/{dev}.json";
+
+        await Device(teacher: true, dir: teacherDir);
+        Assert.True(await ClassroomService.Instance.RemoveStudentAsync(cls.Code, dev));
+        await Device(dir: studentDir);
+        await ClassroomService.Instance.EnsureNameSyncedAsync();
+        Assert.Equal("null", await Http.GetStringAsync(url));
+        await ClassroomService.Instance.UpdateStudentNameAsync("Hady Ali");
+        Assert.Equal("null", await Http.GetStringAsync(url));
+    }
+
+    // J44: once the teacher clears the assigned list, the student's offline copy is cleared too,
+    // so offline every challenge is open again.
+    [Fact]
+    public async Task AssignedChallenges_ClearedByTeacher_OfflineCopyCleared()
+    {
+        var teacherDir = await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Assign class", SkillLevel.Beginner);
+        Assert.True(await ClassroomService.Instance.SetAssignedChallengesAsync(cls.Code, new List<string> { "ch_led" }));
+        var studentDir = await Device();
+        Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, "Mai")).ok);
+        Assert.Equal(new[] { "ch_led" }, await ClassroomService.Instance.GetAssignedChallengesAsync(cls.Code));
+
+        await Device(teacher: true, dir: teacherDir);
+        Assert.True(await ClassroomService.Instance.SetAssignedChallengesAsync(cls.Code, new List<string>()));
+        await Device(dir: studentDir);
+        Assert.Empty(await ClassroomService.Instance.GetAssignedChallengesAsync(cls.Code));
+        var online = Environment.GetEnvironmentVariable("CYLAREX_DATABASE_URL");
+        Environment.SetEnvironmentVariable("CYLAREX_DATABASE_URL", "http://127.0.0.1:1");
+        try { Assert.Empty(await ClassroomService.Instance.GetAssignedChallengesAsync(cls.Code)); }
+        finally { Environment.SetEnvironmentVariable("CYLAREX_DATABASE_URL", online); }
+    }
+
+    // Two loads of the class leaderboard at once (appearing, then a tab or refresh) list each
+    // student once.
+    [Fact]
+    public async Task Leaderboard_TwoLoadsAtOnce_ListEachStudentOnce()
+    {
+        var teacherDir = await Device(teacher: true);
+        var cls = await TeacherCreatesClass("Board class", SkillLevel.Beginner);
+        foreach (var (name, score) in new[] { ("Ali", 50), ("Mona", 70) })
+        {
+            await Device();
+            Assert.True((await ClassroomService.Instance.JoinClassAsync(cls.Code, name)).ok);
+            await ClassroomService.Instance.SubmitResultAsync("cc_twice", score, 20, 2, 30f);
+        }
+        await Device(teacher: true, dir: teacherDir);
+        var board = await Main(() => new LeaderboardPage());
+        Task a = null!, b = null!;
+        await Main(() => { a = (Task)TestEnv.Invoke(board, "LoadAsync")!; b = (Task)TestEnv.Invoke(board, "LoadAsync")!; });
+        await Task.WhenAll(a, b);
+        var rows = await Main(() => F<VerticalStackLayout>(board, "RankList").Children.Select(r => Texts((Element)r)).ToList());
+        Assert.Equal(2, rows.Count);
+        Assert.Contains("Mona", rows[0]);
+        Assert.Contains("Ali", rows[1]);
+    }
+
+    // J41: teacher-marked shared places: 1, 1, then the next entrants keep their places 3 and 4,
+    // on the board and in the results ceremony.
+    [Fact]
+    public async Task Tournament_SharedFirstPlace_NextEntrantsKeepPlacesThreeAndFour()
+    {
+        var level = SkillLevel.Beginner;
+        await Device(teacher: true);
+        await TeacherCreatesClass("Tie class", level);
+        var id = "t_" + Guid.NewGuid().ToString("N")[..8];
+        var t = new TournamentService.Tournament
+        {
+            Id = id, Title = "Tie Cup", StartUtc = DateTime.UtcNow.AddHours(-1).ToString("O"),
+            EndUtc = DateTime.UtcNow.AddDays(1).ToString("O"), Challenge = new CircuitChallenge { Id = "tc_" + id, Title = "Blink" },
+        };
+        Assert.Equal(TournamentService.PublishOutcome.Ok, await TournamentService.Instance.PublishTournamentDetailedAsync(t, level));
+        try
+        {
+            foreach (var (dev, name, pts) in new[] { ("dev_a", "Amr", 90), ("dev_b", "Badr", 90), ("dev_c", "Cyra", 80), ("dev_d", "Dina", 70) })
+            {
+                var body = $$"""{"name":"{{name}}","points":{{pts}},"timeSec":{{100 - pts}}}""";
+                (await Http.PutAsync($"{FirebaseService.DbUrl}tournaments/{id}/scores/{dev}.json", new StringContent(body))).EnsureSuccessStatusCode();
+            }
+            foreach (var dev in new[] { "dev_a", "dev_b" })
+                Assert.True(await TournamentService.Instance.SetAwardAsync(id, dev, TournamentService.TournamentScore.SharedRankAward(1)));
+
+            var tp = await Show(() => new TournamentPage());
+            await Call(tp, "LoadAsync");
+            Assert.Equal(new[] { 1, 1, 3, 4 }, await Main(() => (int[])TestEnv.Invoke(tp, "DisplayRanks")!));
+            await Raise(tp, "OnCeremonyStudioClicked");
+            await Until(() => HostPlatform.CurrentPage is CeremonyStudioPage, "ceremony opened");
+            var ceremony = await Main(() => HostPlatform.CurrentPage!);
+            Assert.Equal(new[] { 1, 1, 3, 4 }, await Main(() => F<int[]>(ceremony, "_ranks")));
+        }
+        finally { await TournamentService.Instance.ClearTournamentAsync(level); }
+    }
+
+    // J41: editing the end of a tournament that starts next week counts the new length from its
+    // start, so it still runs for the chosen day.
+    [Fact]
+    public async Task Tournament_EditEndOfScheduledTournament_EndsAfterItsStart()
+    {
+        var level = SkillLevel.Beginner;
+        await Device(teacher: true);
+        await TeacherCreatesClass("Edit class", level);
+        var id = "t_" + Guid.NewGuid().ToString("N")[..8];
+        var start = DateTime.UtcNow.AddDays(7);
+        var t = new TournamentService.Tournament
+        {
+            Id = id, Title = "Later Cup", StartUtc = start.ToString("O"), EndUtc = start.AddDays(3).ToString("O"),
+            DurationMinutes = 3 * 24 * 60, Challenge = new CircuitChallenge { Id = "tc_" + id, Title = "Blink" },
+        };
+        Assert.Equal(TournamentService.PublishOutcome.Ok, await TournamentService.Instance.PublishTournamentDetailedAsync(t, level));
+        try
+        {
+            var tp = await Show(() => new TournamentPage());
+            await Call(tp, "LoadAsync");
+            var loaded = await Main(() => F<TournamentService.Tournament?>(tp, "_tournament"));
+            Assert.Equal(id, loaded?.Id);
+            foreach (var a in new[] { "Later Cup", "Blink it", "", "ينتهي بعد يوم" }) HostPlatform.Answers.Enqueue(a);
+            await Call(tp, "EditTournamentDetailsAsync", loaded);
+            var saved = (await TournamentService.Instance.GetActiveTournamentAsync(true, level))!;
+            Assert.Equal(id, saved.Id);
+            Assert.True(saved.End > saved.Start);
+            Assert.Equal(1440, saved.DurationMinutes);
+
+            // A draft made days ago, edited to run one day, runs one day once published.
+            var draft = new TournamentService.Tournament
+            {
+                Id = id + "d", Title = "Draft Cup", IsDraft = true, StartUtc = DateTime.UtcNow.AddDays(-3).ToString("O"),
+                EndUtc = DateTime.UtcNow.AddDays(4).ToString("O"), DurationMinutes = 7 * 24 * 60,
+                Challenge = new CircuitChallenge { Id = "tc_" + id + "d", Title = "Blink" },
+            };
+            Assert.Equal(TournamentService.PublishOutcome.Ok, await TournamentService.Instance.PublishTournamentDetailedAsync(draft, level));
+            await Call(tp, "LoadAsync");
+            loaded = await Main(() => F<TournamentService.Tournament?>(tp, "_tournament"));
+            Assert.Equal(draft.Id, loaded?.Id);
+            foreach (var a in new[] { "Draft Cup", "Blink it", "", "ينتهي بعد يوم" }) HostPlatform.Answers.Enqueue(a);
+            await Call(tp, "EditTournamentDetailsAsync", loaded);
+            await Call(tp, "PublishDraftAsync");
+            saved = (await TournamentService.Instance.GetActiveTournamentAsync(false, level))!;
+            Assert.Equal(draft.Id, saved.Id);
+            Assert.Equal(1440, Math.Round((saved.End!.Value - saved.Start!.Value).TotalMinutes));
+        }
+        finally { await TournamentService.Instance.ClearTournamentAsync(level); }
+    }
 }

@@ -140,4 +140,24 @@ public class CloudTests
         Assert.Equal("InvalidOperationException", report.GetProperty("type").GetString());
         Assert.True(report.GetProperty("at").GetInt64() > 0);
     }
+    // The what's-new sheet: a double tap on "try the blocks" opens the blocks screen once.
+    [Fact]
+    public async Task WhatsNew_DoubleTapTryBlocks_OpensBlocksOnce()
+    {
+        TestEnv.Init();
+        int opened = 0;
+        var host = await TestEnv.ShowAsync(() => new ContentPage());
+        var sheet = await TestEnv.Main(() => new WhatsNewPage(() => { opened++; return Task.CompletedTask; }));
+        await TestEnv.Main(() => host.Navigation.PushModalAsync(sheet));
+        await TestEnv.Until(() => HostPlatform.CurrentPage == sheet, "sheet shown");
+        await TestEnv.Main(() =>
+        {
+            var tryBlocks = TestEnv.Tree(sheet).OfType<Button>().First(b => b.Text == "جرّب البلوكات");
+            tryBlocks.SendClicked();
+            tryBlocks.SendClicked();
+        });
+        await TestEnv.Until(() => HostPlatform.CurrentPage == host, "sheet closed");
+        await Task.Delay(300);
+        Assert.Equal(1, await TestEnv.Main(() => opened));
+    }
 }

@@ -410,4 +410,39 @@ public class TeamsTests
         Assert.NotNull(mate.TakeDriverNotice());
         Assert.NotEqual(99.0, (double?)(await DbGet("stadium/CUPRM1/pose/b"))?["x"]);
     }
+    // The crest of a one-word team shows its first two letters.
+    [Fact]
+    public async Task TeamCrest_OneWordName_ShowsTwoLetters()
+    {
+        await Device();
+        var page = await OpenTeamPage("Nour", teamName: "Falcons");
+        Assert.Equal("FA", await HostPlatform.RunOnMain(() => Task.FromResult(F<TeamCrestView>(page, "Crest").Initials)));
+    }
+
+    // J30 shootout cup: a double tap on "enter the race" shows the instructions once and opens
+    // one simulator.
+    [Fact]
+    public async Task Shootout_DoubleTapEnterRace_OpensOneSimulator()
+    {
+        await Device();
+        var page = await OpenTeamPage("Nour", teamName: "Kites");
+        var code = F<Label>(page, "TeamCodeLbl").Text;
+        await DbPut("cups/CUPSH1/meta", $$"""{"name":"ضربات","trainFrom":{{Now - 3600_000}},"trainTo":{{Now + 3600_000}},"execAt":{{Now + 7200_000}},"mode":"signal"}""");
+        await DbPut("cups/CUPSH1/teams/RIVAL3", """{"name":"Tigers"}""");
+        await DbPut("cups/CUPSH1/bracket", $$"""{"size":2,"rounds":{"r1":{"m1":{"a":"{{code}}","b":"RIVAL3","room":"ROOMS1"} } } }""");
+        await HostPlatform.RunOnMain(async () =>
+        {
+            HostPlatform.Show(page);
+            F<Entry>(page, "CupCodeEntry").Text = "cupsh1";
+            F<Button>(page, "CupRegisterBtn").SendClicked();
+            await Until(() => F<Button>(page, "EnterRaceBtn").IsVisible);
+            HostPlatform.Alerts.Clear();
+            F<Button>(page, "EnterRaceBtn").SendClicked();
+            F<Button>(page, "EnterRaceBtn").SendClicked();
+            await Until(() => HostPlatform.CurrentPage is SimulationPage2);
+            await Task.Delay(500);
+            Assert.Single(HostPlatform.Alerts, a => a.Title == "ادخل الضربات");
+            Assert.Single(page.Navigation.NavigationStack, p => p is SimulationPage2);
+        });
+    }
 }
