@@ -1,4 +1,4 @@
-// Machine licence, promo code page and account transfer page (J12, J7, J9), driven as a user
+// Machine licence, promo code page and account transfer page, driven as a user
 // would, through the host stand-in. The checks stay in force: no key is made, no code exists.
 using CylaRex.Host;
 using CylaRex.Models;
@@ -22,7 +22,7 @@ public class AccountTests
         return (T)(await Main(() => HostPlatform.CurrentPage))!;
     }
 
-    // J12: no licence on this machine; the page shows the machine code and refuses a licence
+    // No licence on this machine; the page shows the machine code and refuses a licence
     // that is empty, or not signed by the vendor's key.
     [Fact]
     public async Task Licence_NotInstalled_AndActivationRefusesUnsignedLicence()
@@ -50,7 +50,7 @@ public class AccountTests
         Assert.Same(page, await Main(() => HostPlatform.CurrentPage));
     }
 
-    // J7: the paywall's "I have a code" opens the promo page; the stand-in holds no codes.
+    // The paywall's "I have a code" opens the promo page; the stand-in holds no codes.
     [Fact]
     public async Task PromoPage_FromPaywall_RefusesUnknownCode()
     {
@@ -68,7 +68,7 @@ public class AccountTests
         Assert.Same(promo, await Main(() => HostPlatform.CurrentPage));
     }
 
-    // J9: Profile opens the send side, which shows a code; the receive side refuses a code
+    // Profile opens the send side, which shows a code; the receive side refuses a code
     // that is not on the server.
     [Fact]
     public async Task TransferPage_FromProfile_SendShowsCode_ReceiveRefusesWrongCode()

@@ -1,4 +1,4 @@
-// CaldeLix AI lab and the maze lab (issue 10): the Explorer's stop/go perceptron and toy
+// CaldeLix AI lab and the maze lab: the Explorer's stop/go perceptron and toy
 // sorter, the sign network, the PID line lab, flood fill and the wall follower.
 using CylaRex.CaldeLix;
 using CylaRex.CaldeLix.Engine;

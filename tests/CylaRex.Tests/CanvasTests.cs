@@ -1,4 +1,4 @@
-// Canvas (issue 4): the circuit board as SimulationPage2 drives it — parts placed from the
+// Canvas: the circuit board as SimulationPage2 drives it — parts placed from the
 // palette, wires dragged pin to pin, the sketch run through CanvasController — and the
 // robot/hero drawables painted onto a canvas.
 using System.Reflection;
@@ -187,7 +187,7 @@ public class CanvasTests
         ctl.SetDisplayMode(DisplayMode.Schematic);
         ctl.Drawable.Draw(new PictureCanvas(0, 0, 1000, 700), rect);
 
-        // J33 hero and J27 robot builder pictures.
+        // Hero and robot builder pictures.
         var body = new ProjectStructure();
         BuddyTemplates.Apply(body, BuddyTemplates.Robot);
         new RoboBuilderDrawable { Structure = body }.Draw(new PictureCanvas(0, 0, 600, 400), new RectF(0, 0, 600, 400));

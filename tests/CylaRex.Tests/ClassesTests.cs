@@ -44,7 +44,7 @@ public class ClassesTests
         return ClassroomService.Instance.GetActiveClasses().Single(c => c.Code == code);
     }
 
-    // J39/J40/J42: a teacher creates a class on the classroom page, publishes a circuit challenge,
+    // A teacher creates a class on the classroom page, publishes a circuit challenge,
     // two students join from their own devices and send graded results; the teacher's dashboard
     // lists both and the class leaderboard ranks the better grade first.
     [Fact]
@@ -98,7 +98,7 @@ public class ClassesTests
         Assert.Contains("Sara", rows[1]);
     }
 
-    // J39 rule: teacher mode stays behind its code; the database holds none, so a made-up code
+    // Teacher mode stays behind its code; the database holds none, so a made-up code
     // is refused and a student cannot create classes.
     [Fact]
     public async Task Classroom_TeacherCodeIsChecked_UnknownCodeRefused()
@@ -111,7 +111,7 @@ public class ClassesTests
         Assert.False((await ClassroomService.Instance.CreateClassAsync("Sneaky", SkillLevel.Beginner)).ok);
     }
 
-    // J44: a result graded while offline stays queued and is sent when the app next starts.
+    // A result graded while offline stays queued and is sent when the app next starts.
     [Fact]
     public async Task OfflineResult_IsQueued_AndFlushedAtNextStart()
     {
@@ -139,7 +139,7 @@ public class ClassesTests
         Assert.DoesNotContain("cc_off", Preferences.Default.Get("class_pending_results", "[]"));
     }
 
-    // J25: the multi-class picker starts with every class on; select-all toggles them off, an
+    // The multi-class picker starts with every class on; select-all toggles them off, an
     // empty choice cannot be published, and publish hands back exactly the chosen codes.
     [Fact]
     public async Task MultiClassPicker_ReturnsChosenCodes_RefusesEmptyChoice()
@@ -168,7 +168,7 @@ public class ClassesTests
         await Until(() => HostPlatform.CurrentPage == host, "picker closed");
     }
 
-    // J37: a student opens the review centre, picks the class challenge and Braralin walks
+    // A student opens the review centre, picks the class challenge and Braralin walks
     // through the teacher's lesson points one by one.
     [Fact]
     public async Task SmartReview_BraralinWalksThroughLessonPoints()
@@ -194,7 +194,7 @@ public class ClassesTests
         Assert.Equal("خلّصنا المراجعة  ✅", await Main(() => F<Button>(bra, "NextBtn").Text));
     }
 
-    // J41: the teacher opens a season and publishes a drafted tournament from the tournament
+    // The teacher opens a season and publishes a drafted tournament from the tournament
     // page; two students' graded results are submitted when they open it and the board ranks
     // them; deleting it archives the tournament and credits the season table in rank order.
     [Fact]
@@ -255,7 +255,7 @@ public class ClassesTests
         Assert.Contains("LED Cup", await Main(() => Texts(F<VerticalStackLayout>(tp, "ArchiveList"))));
     }
 
-    // J42: ending a season from the tournament page archives its champions; the season hall
+    // Ending a season from the tournament page archives its champions; the season hall
     // shows them with their points and tournament count.
     [Fact]
     public async Task SeasonHall_ShowsEndedSeasonChampionsWithPoints()
@@ -307,7 +307,7 @@ public class ClassesTests
         Assert.Equal("null", await Http.GetStringAsync(url));
     }
 
-    // J44: once the teacher clears the assigned list, the student's offline copy is cleared too,
+    // Once the teacher clears the assigned list, the student's offline copy is cleared too,
     // so offline every challenge is open again.
     [Fact]
     public async Task AssignedChallenges_ClearedByTeacher_OfflineCopyCleared()
@@ -353,7 +353,7 @@ public class ClassesTests
         Assert.Contains("Ali", rows[1]);
     }
 
-    // J41: teacher-marked shared places: 1, 1, then the next entrants keep their places 3 and 4,
+    // Teacher-marked shared places: 1, 1, then the next entrants keep their places 3 and 4,
     // on the board and in the results ceremony.
     [Fact]
     public async Task Tournament_SharedFirstPlace_NextEntrantsKeepPlacesThreeAndFour()
@@ -389,7 +389,7 @@ public class ClassesTests
         finally { await TournamentService.Instance.ClearTournamentAsync(level); }
     }
 
-    // J41: editing the end of a tournament that starts next week counts the new length from its
+    // Editing the end of a tournament that starts next week counts the new length from its
     // start, so it still runs for the chosen day.
     [Fact]
     public async Task Tournament_EditEndOfScheduledTournament_EndsAfterItsStart()

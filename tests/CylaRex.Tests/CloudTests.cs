@@ -22,7 +22,7 @@ public class CloudTests
         for (int i = 0; i < 100 && !await done(); i++) await Task.Delay(50);
     }
 
-    // J3: the stand-in holds no codes, so the activation page refuses any code with its message.
+    // The stand-in holds no codes, so the activation page refuses any code with its message.
     [Fact]
     public async Task PromoCodeRefused_LeavesSubscriptionInactive()
     {
@@ -47,7 +47,7 @@ public class CloudTests
         Assert.Equal("", Preferences.Get("sub_promo", ""));
     }
 
-    // J11: a clock more than the guard's margin behind the last server time blocks a promo
+    // A clock more than the guard's margin behind the last server time blocks a promo
     // subscription while the server cannot vouch for it; once the server answers, it recovers.
     [Fact]
     public async Task ClockSetBack_BlocksWithClockTampered()
@@ -77,7 +77,7 @@ public class CloudTests
         Assert.NotEqual(SubscriptionBlockReason.ClockTampered, sub.LastBlockReason);
     }
 
-    // J9: send on one device's data, receive on another's; the sender retires once it is done.
+    // Send on one device's data, receive on another's; the sender retires once it is done.
     [Fact]
     public async Task AccountTransfer_RoundTrip()
     {
@@ -118,7 +118,7 @@ public class CloudTests
         Assert.Equal("null", await DbGet("transfers"));
     }
 
-    // J10: a crash is kept for the next start, shown once, and uploaded under the device.
+    // A crash is kept for the next start, shown once, and uploaded under the device.
     [Fact]
     public async Task CrashLogger_ReadBackOnceAndUploaded()
     {

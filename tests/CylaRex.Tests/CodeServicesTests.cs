@@ -1,5 +1,5 @@
-// Code services (issue 5): Arduino parser, analyzer, exporter, upload (arduino-cli stand-in),
-// projects, circuit score and challenge grading — jobs J16, J19–J24.
+// Code services: Arduino parser, analyzer, exporter, upload (arduino-cli stand-in),
+// projects, circuit score and challenge grading.
 using CylaRex.Canvas;
 using CylaRex.Engine;
 using CylaRex.Models;
@@ -33,7 +33,7 @@ public class CodeServicesTests
     static CodeParseResult Parse(string code, BoardKind board = BoardKind.Uno)
         => ArduinoCodeParser.Parse(code.Replace("\r\n", "\n"), null, board);
 
-    // J16: the code pane's text becomes blocks.
+    // The code pane's text becomes blocks.
     [Fact]
     public void Parse_sketch_to_blocks()
     {
@@ -49,7 +49,7 @@ public class CodeServicesTests
         Assert.Equal(100, loop[1].DelayMs);
     }
 
-    // J16: errors carry the line they belong to, and an error leaves no blocks.
+    // Errors carry the line they belong to, and an error leaves no blocks.
     [Theory]
     [InlineData("void setup() {\n  pinMode(13, OUTPUT)\n}\nvoid loop() {}", 2)]      // missing ; → its own line
     [InlineData("void setup() {}\nvoid loop() {\n  delay(10\n}", 4)]                  // unclosed (
@@ -63,7 +63,7 @@ public class CodeServicesTests
         Assert.Empty(r.Blocks);
     }
 
-    // J16: a comment at the end of an lcd.setCursor line stays on the LCD block.
+    // A comment at the end of an lcd.setCursor line stays on the LCD block.
     [Fact]
     public void Parse_keeps_lcd_cursor_comment()
     {
@@ -72,7 +72,7 @@ public class CodeServicesTests
         Assert.Equal("bottom row", lcd.Blocks.Single(b => b.BlockType == CodeBlockType.Forever).Children.Single().Comment);
     }
 
-    // J18/J24: the behaviour trace a challenge is graded by runs to its end while the simulator
+    // The behaviour trace a challenge is graded by runs to its end while the simulator
     // is in step mode; it does not wait for step taps.
     [Fact]
     public async Task Trace_runs_through_in_step_mode()
@@ -94,7 +94,7 @@ public class CodeServicesTests
         }
     }
 
-    // J19: the analyzer finds a known fault, by the board's rules.
+    // The analyzer finds a known fault, by the board's rules.
     [Fact]
     public void Analyze_finds_faults_per_board()
     {
@@ -109,7 +109,7 @@ public class CodeServicesTests
         Assert.Single(CodeAnalyzer.AnalyzeCode(new List<CodeBlock>()));   // empty code: one error only
     }
 
-    // J20: blocks export to an .ino for Uno and for ESP32; the Uno sketch reads back as the same blocks.
+    // Blocks export to an .ino for Uno and for ESP32; the Uno sketch reads back as the same blocks.
     [Fact]
     public void Export_ino_for_uno_and_esp32()
     {
@@ -129,7 +129,7 @@ public class CodeServicesTests
             $"{b.BlockType}[{Shape(b.Children)}|{Shape(b.ElseChildren)}]"));
     }
 
-    // J20: every name the sketch uses is declared: a printed pin, a serial or gamepad read, a
+    // Every name the sketch uses is declared: a printed pin, a serial or gamepad read, a
     // speed with an empty variable name, an Arabic variable name; the ESP32's wired module
     // defaults to UART2's pins 16/17.
     [Fact]
@@ -161,7 +161,7 @@ public class CodeServicesTests
         Assert.Contains("SERIAL_8N1, 16, 17)", esp);
     }
 
-    // J21: upload through the arduino-cli stand-in (one Uno on COM3).
+    // Upload through the arduino-cli stand-in (one Uno on COM3).
     [Fact]
     public async Task Upload_through_cli_stand_in()
     {
@@ -188,7 +188,7 @@ public class CodeServicesTests
         Assert.Equal("arduino:avr:uno", Preferences.Default.Get("upload_fqbn_COM3", ""));
     }
 
-    // J22: save, list, reopen, delete — and the Basic plan's project limit.
+    // Save, list, reopen, delete — and the Basic plan's project limit.
     [Fact]
     public async Task Projects_save_list_open_delete()
     {
@@ -233,7 +233,7 @@ public class CodeServicesTests
         }
     }
 
-    // J23: a built-in robot challenge's circuit step, scored as the simulator scores it.
+    // A built-in robot challenge's circuit step, scored as the simulator scores it.
     [Fact]
     public void Circuit_score_for_robot_challenge()
     {
@@ -260,7 +260,7 @@ public class CodeServicesTests
         Assert.True(full.Passed);
     }
 
-    // J24: a student's behaviour trace graded against the teacher's.
+    // A student's behaviour trace graded against the teacher's.
     [Fact]
     public void Grade_behaviour_trace()
     {
@@ -286,7 +286,7 @@ public class CodeServicesTests
         Assert.True(alwaysOn.Fraction < 1);
     }
 
-    // J24: full marks reach an odd maximum grade too (7 = 4 + 3, 1 = 1 + 0).
+    // Full marks reach an odd maximum grade too (7 = 4 + 3, 1 = 1 + 0).
     [Fact]
     public void Grade_full_marks_for_odd_max()
     {

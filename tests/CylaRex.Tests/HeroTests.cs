@@ -1,4 +1,4 @@
-// Hero builder and adventure, 3D builder lab, lessons, projects, dialogue studio (issue 11),
+// Hero builder and adventure, 3D builder lab, lessons, projects, dialogue studio,
 // driven as a user would through the host stand-in.
 using System.Reflection;
 using CylaRex.Host;
@@ -32,7 +32,7 @@ public class HeroTests
         await Do(() => Click(p, "OnLessonDismiss"));
     }
 
-    // J33: template, block, part, undo, brain rule (refused while its sensor is missing),
+    // Template, block, part, undo, brain rule (refused while its sensor is missing),
     // Arduino code, save, and load back from the gallery on a new builder.
     [Fact]
     public async Task HeroBuilder_BuildTeachCodeSave_AndLoadFromGallery()
@@ -113,7 +113,7 @@ public class HeroTests
         Assert.Equal((5f, 2f, 1.5f), (copy.Y, copy.SclY, copy.SclX));
     }
 
-    // J34: the story maker's "dark" story, played with the light card, is won and lands in the album.
+    // The story maker's "dark" story, played with the light card, is won and lands in the album.
     [Fact]
     public async Task Adventure_StoryMission_Won_LandsInAlbum()
     {
@@ -147,7 +147,7 @@ public class HeroTests
         Assert.Equal(StoryProblem.Dark, StoryLibrary.Instance.GetAll().First(s => s.HeroName == hero.Name).ProblemKind);
     }
 
-    // J35: a second box and an LED, then "write code" hands the generated circuit to the simulator.
+    // A second box and an LED, then "write code" hands the generated circuit to the simulator.
     [Fact]
     public async Task Builder3DLab_AddBoxAndPart_WriteCodeOpensCircuit()
     {
@@ -182,7 +182,7 @@ public class HeroTests
         await Until(() => !home.Navigation.NavigationStack.Contains(lab), "lab closed");
     }
 
-    // J36: from Home, the lessons tile, then a lesson card: the lesson opens in its own window on
+    // From Home, the lessons tile, then a lesson card: the lesson opens in its own window on
     // top; page through it, answer one question wrong and the rest right, pass: progress is saved
     // and the lesson's window closes, leaving the list on top.
     [Fact]
@@ -221,7 +221,7 @@ public class HeroTests
         await Until(() => HostPlatform.CurrentPage == list, "lesson window closed");
     }
 
-    // J22: the projects list renames and deletes a saved project.
+    // The projects list renames and deletes a saved project.
     [Fact]
     public async Task Projects_List_Rename_Delete()
     {
@@ -242,7 +242,7 @@ public class HeroTests
         Assert.DoesNotContain((await ProjectService.Instance.LoadAllAsync()), p => p.Name == name + " ٢");
     }
 
-    // J38: add a custom question (an empty one is refused), then remove it from the studio.
+    // Add a custom question (an empty one is refused), then remove it from the studio.
     [Fact]
     public async Task DialogueStudio_AddAndRemoveCustomQuestion()
     {

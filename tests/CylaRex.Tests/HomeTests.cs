@@ -1,4 +1,4 @@
-// Account and home screens (issue 8): activation, onboarding, login, Home tiles, paywall,
+// Account and home screens: activation, onboarding, login, Home tiles, paywall,
 // profile rename, theme switch — driven as a user would, through the host stand-in.
 using CylaRex.Helpers;
 using CylaRex.Host;

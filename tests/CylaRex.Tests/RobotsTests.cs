@@ -1,4 +1,4 @@
-// Robots (issue 9): challenge list and sandbox, robot builder, arena run, joystick —
+// Robots: challenge list and sandbox, robot builder, arena run, joystick —
 // driven as a user would, through the host stand-in.
 using System.Text.Json.Nodes;
 using CylaRex.Engine;

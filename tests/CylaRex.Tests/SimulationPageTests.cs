@@ -1,4 +1,4 @@
-// The circuit simulator page (issue 6): SimulationPage2 driven as a user drives it — parts from
+// The circuit simulator page: SimulationPage2 driven as a user drives it — parts from
 // the palette, wires dragged pin to pin, blocks from the add-block panel, run, code mode, export,
 // save and reopen from ProjectsPage.
 using System.Reflection;

@@ -1,5 +1,5 @@
-// The simulator's tools (J18 instruments, J21 board setup on the upload path, J25 teacher
-// authoring), driven on SimulationPage2 with the helpers in SimulationPageTests.cs.
+// The simulator's tools (instruments, board setup on the upload path, teacher authoring),
+// driven on SimulationPage2 with the helpers in SimulationPageTests.cs.
 using CylaRex.Canvas;
 using CylaRex.Engine;
 using CylaRex.Host;
@@ -13,7 +13,7 @@ namespace CylaRex.Tests;
 
 public partial class SimulationPageTests
 {
-    // J18: D13 picked on the scope and a Serial Println block in the loop; while running, the
+    // D13 picked on the scope and a Serial Println block in the loop; while running, the
     // serial monitor shows the line and the scope holds samples of D13.
     [Fact]
     public async Task Instruments_SerialMonitorShowsPrintln_ScopeSamplesPin()
@@ -41,7 +41,7 @@ public partial class SimulationPageTests
         await Main(() => TestEnv.Field<Button>(page, "StopBtn").SendClicked());
     }
 
-    // J21: the upload button, with the arduino-cli stand-in where the service looks, passes the
+    // The upload button, with the arduino-cli stand-in where the service looks, passes the
     // board-setup gate and flashes the exported sketch; the setup page itself, run by hand,
     // reports the device ready and closes with "ready".
     [Fact]
@@ -65,7 +65,7 @@ public partial class SimulationPageTests
         Assert.True(await TestEnv.Field<TaskCompletionSource<bool>>(setup, "_done").Task.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 
-    // J25: a teacher publishes the blink circuit as a class challenge from the 🎓 button, keeps
+    // A teacher publishes the blink circuit as a class challenge from the 🎓 button, keeps
     // the guided steps the editor suggests, and the challenge lands in the class in the database.
     [Fact]
     public async Task Teacher_PublishesCircuitAsClassChallenge_WithGuidedSteps()

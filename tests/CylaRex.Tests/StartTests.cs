@@ -6,7 +6,7 @@ namespace CylaRex.Tests;
 
 public class StartTests
 {
-    [Fact] // J1: the host starts the app; without a subscription the first page is the activation page.
+    [Fact] // The host starts the app; without a subscription the first page is the activation page.
     public async Task Start_ShowsActivationPage_AndStartTasksSignIn()
     {
         TestEnv.Init();
@@ -28,7 +28,7 @@ public class StartTests
         Assert.Empty(HostPlatform.Errors);
     }
 
-    [Fact] // J2: the launcher starts app/CylaRex.exe beside itself: 1 when it is missing, 0 when it is there.
+    [Fact] // The launcher starts app/CylaRex.exe beside itself: 1 when it is missing, 0 when it is there.
     public void Launcher_ExitCodeTellsWhetherTheAppIsThere()
     {
         var dir = TestEnv.NewDataFolder();

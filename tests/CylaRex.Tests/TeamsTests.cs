@@ -66,7 +66,7 @@ public class TeamsTests
     static Task<bool> Push(string team, string role, object part) => HostPlatform.RunOnMain(() =>
         new TeamBuildBar(new TeamBuildSession { Team = team, Role = role, CanEdit = true, OwnerName = "" }, () => part).SendAsync(false));
 
-    // J43: a captain creates a team, two others join by code, the captain hands out the roles,
+    // A captain creates a team, two others join by code, the captain hands out the roles,
     // each owner sends their part from the team bar, and the parts assemble into a robot the
     // check accepts.
     [Fact]
@@ -172,7 +172,7 @@ public class TeamsTests
         Assert.Equal("", TeamService.Instance.CurrentCode);
     }
 
-    // J43/J30: the captain registers the team for a cup and reads its bracket: the live match
+    // The captain registers the team for a cup and reads its bracket: the live match
     // against the other team, with the race button; a cup in its execution phase refuses.
     [Fact]
     public async Task Cup_RegisterAndReadBracket_ExecutionPhaseRefuses()
@@ -223,7 +223,7 @@ public class TeamsTests
         Assert.Equal(CupService.MatchState.Champion, (await CupService.Instance.GetMatchAsync("CUPBR1", "T3"))!.State);
     }
 
-    // J45: the app, as it starts, watches the captain's cup: the draw, then a win, each shown
+    // The app, as it starts, watches the captain's cup: the draw, then a win, each shown
     // once as an alert; a check with nothing new shows nothing.
     [Fact]
     public async Task CupWatcher_FromStart_ShowsEachNewEventOnce()
@@ -280,7 +280,7 @@ public class TeamsTests
         Assert.True(done);
     }
 
-    // J30 practice: the team joins a practice field by code; runs' times land on the practice
+    // Practice: the team joins a practice field by code; runs' times land on the practice
     // board: the team's best over today's maze, the member's own best and arrivals; a time from
     // another day's maze does not count.
     [Fact]
@@ -323,7 +323,7 @@ public class TeamsTests
         Assert.Equal("Hawks", (string?)await DbGet($"practice/PRAC12/board/{code}/name"));
     }
 
-    // J30/J29 stadium: a room receives the robot's pose and the joystick input through
+    // Stadium: a room receives the robot's pose and the joystick input through
     // StadiumLink, over the socket once it is ready and over REST without it.
     [Fact]
     public async Task Stadium_PoseAndInput_OverSocketAndRest()
@@ -354,7 +354,7 @@ public class TeamsTests
         a.Close();
     }
 
-    // J30 maze race from the arena: the stadium button joins a maze room and the maze loads in
+    // Maze race from the arena: the stadium button joins a maze room and the maze loads in
     // the arena; going back from the arena saves the room's code draft and leaves the room.
     [Fact]
     public async Task Stadium_MazeRoomFromArena_BackSavesDraftAndLeaves()
@@ -419,7 +419,7 @@ public class TeamsTests
         Assert.Equal("FA", await HostPlatform.RunOnMain(() => Task.FromResult(F<TeamCrestView>(page, "Crest").Initials)));
     }
 
-    // J30 shootout cup: a double tap on "enter the race" shows the instructions once and opens
+    // Shootout cup: a double tap on "enter the race" shows the instructions once and opens
     // one simulator.
     [Fact]
     public async Task Shootout_DoubleTapEnterRace_OpensOneSimulator()
