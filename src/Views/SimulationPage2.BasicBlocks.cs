@@ -1,4 +1,3 @@
-// SimulationPage2.xaml.cs
 // Block code palette: procedural UI construction
 
 using CylaRex.Engine;
