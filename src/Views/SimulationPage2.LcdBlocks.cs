@@ -106,7 +106,7 @@ public partial class SimulationPage2 : ContentPage
         {
             ColumnDefinitions = new ColumnDefinitionCollection
             {
-                new ColumnDefinition(new GridLength((double)4)),
+                new ColumnDefinition(new GridLength(4)),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(new GridLength(68)),
                 new ColumnDefinition(GridLength.Auto),
@@ -115,7 +115,7 @@ public partial class SimulationPage2 : ContentPage
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(new GridLength((double)30))
+                new ColumnDefinition(new GridLength(30))
             },
             ColumnSpacing = 3
         };
@@ -135,9 +135,9 @@ public partial class SimulationPage2 : ContentPage
         {
             ColumnDefinitions = new ColumnDefinitionCollection
             {
-                new ColumnDefinition(new GridLength((double)8)),
+                new ColumnDefinition(new GridLength(8)),
                 new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(new GridLength((double)6))
+                new ColumnDefinition(new GridLength(6))
             },
             Padding = new Thickness(0,0,0,4)
         };
@@ -165,10 +165,10 @@ public partial class SimulationPage2 : ContentPage
         {
             ColumnDefinitions = new ColumnDefinitionCollection
             {
-                new ColumnDefinition(new GridLength((double)4)),
+                new ColumnDefinition(new GridLength(4)),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(new GridLength((double)30))
+                new ColumnDefinition(new GridLength(30))
             },
             ColumnSpacing = 6
         };
@@ -211,12 +211,12 @@ public partial class SimulationPage2 : ContentPage
         {
             ColumnDefinitions = new ColumnDefinitionCollection
             {
-                new ColumnDefinition(new GridLength((double)4)),
+                new ColumnDefinition(new GridLength(4)),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Auto),
                 new ColumnDefinition(GridLength.Star),
-                new ColumnDefinition(new GridLength((double)30))
+                new ColumnDefinition(new GridLength(30))
             },
             ColumnSpacing = 6
         };
@@ -318,15 +318,15 @@ public partial class SimulationPage2 : ContentPage
         {
             ColumnDefinitions = new ColumnDefinitionCollection
             {
-                new ColumnDefinition(new GridLength((double)4)),  // 0 accent
+                new ColumnDefinition(new GridLength(4)),  // 0 accent
                 new ColumnDefinition(GridLength.Auto),             // 1 "🖥 font"
                 new ColumnDefinition(GridLength.Auto),             // 2 "A−"
                 new ColumnDefinition(GridLength.Auto),             // 3 size label
                 new ColumnDefinition(GridLength.Auto),             // 4 "A+"
-                new ColumnDefinition(new GridLength((double)8)),  // 5 gap
+                new ColumnDefinition(new GridLength(8)),  // 5 gap
                 new ColumnDefinition(GridLength.Auto),             // 6 colors
                 new ColumnDefinition(GridLength.Star),             // 7 spacer
-                new ColumnDefinition(new GridLength((double)30))  // 8 delete
+                new ColumnDefinition(new GridLength(30))  // 8 delete
             },
             ColumnSpacing = 4
         };
