@@ -38,7 +38,7 @@ public partial class SimulationPage2 : ContentPage
         var rowPicker = new Picker
         {
             TextColor = Colors.White, BackgroundColor = Color.FromArgb("#0D2A18"),
-            FontSize = 12, WidthRequest = 68, HeightRequest = 32
+            FontSize = BlkFont, WidthRequest = 68, HeightRequest = BlkBtn
         };
         // Four rows, R0 to R3, so each picker index equals its row number.
         for (int r = 0; r < 4; r++) rowPicker.Items.Add($"R{r}");
@@ -54,7 +54,7 @@ public partial class SimulationPage2 : ContentPage
         var colPicker = new Picker
         {
             TextColor = Colors.White, BackgroundColor = Color.FromArgb("#0D2A18"),
-            FontSize = 12, WidthRequest = 72, HeightRequest = 32
+            FontSize = BlkFont, WidthRequest = 72, HeightRequest = BlkBtn
         };
         // Twenty columns, C0 to C19, so each index equals its column number.
         for (int c = 0; c < 20; c++) colPicker.Items.Add($"C{c}");
