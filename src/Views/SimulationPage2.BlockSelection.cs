@@ -41,10 +41,10 @@ public partial class SimulationPage2 : ContentPage
             FontSize = BlkFont, WidthRequest = 68, HeightRequest = BlkBtn
         };
         // Four rows, R0 to R3, so each picker index equals its row number.
-        for (int r = 0; r < 4; r++) rowPicker.Items.Add($"R{r}");
+        for (int r = 0; r < Models.Components.LcdDisplay.Rows; r++) rowPicker.Items.Add($"R{r}");
         // The clamp keeps a stored row outside 0..3 from giving an invalid index. For example,
         // LcdRow 7 shows R3, but the model keeps 7 until the user picks a row.
-        rowPicker.SelectedIndex = Math.Clamp(block.LcdRow, 0, 3);
+        rowPicker.SelectedIndex = Math.Clamp(block.LcdRow, 0, Models.Components.LcdDisplay.Rows - 1);
         // The >= 0 guard ignores the change event raised when the selection is cleared to -1, so
         // the model never gets a negative row.
         rowPicker.SelectedIndexChanged += (_, _) =>
@@ -57,9 +57,9 @@ public partial class SimulationPage2 : ContentPage
             FontSize = BlkFont, WidthRequest = 72, HeightRequest = BlkBtn
         };
         // Twenty columns, C0 to C19, so each index equals its column number.
-        for (int c = 0; c < 20; c++) colPicker.Items.Add($"C{c}");
+        for (int c = 0; c < Models.Components.LcdDisplay.Cols; c++) colPicker.Items.Add($"C{c}");
         // Same clamp as the row picker: for example, LcdCol -2 shows C0.
-        colPicker.SelectedIndex = Math.Clamp(block.LcdCol, 0, 19);
+        colPicker.SelectedIndex = Math.Clamp(block.LcdCol, 0, Models.Components.LcdDisplay.Cols - 1);
         colPicker.SelectedIndexChanged += (_, _) =>
         { if (colPicker.SelectedIndex >= 0) { block.LcdCol = colPicker.SelectedIndex; NotifyCodeModified(); } };
 

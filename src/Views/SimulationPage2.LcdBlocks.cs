@@ -35,10 +35,10 @@ public partial class SimulationPage2 : ContentPage
         };
         // The row picker offers four entries, R0 to R3, so an item's index equals the stored row
         // number.
-        for (int i = 0; i < 4; i++) rowPicker.Items.Add($"R{i}");
+        for (int i = 0; i < Models.Components.LcdDisplay.Rows; i++) rowPicker.Items.Add($"R{i}");
         // The clamp covers only the display: a stored LcdRow of 7 shows as R3, but the block keeps
         // 7 until the user picks a row.
-        rowPicker.SelectedIndex = Math.Clamp(block.LcdRow, 0, 3);
+        rowPicker.SelectedIndex = Math.Clamp(block.LcdRow, 0, Models.Components.LcdDisplay.Rows - 1);
         // SelectedIndex can be -1 when nothing is selected, so the guard keeps that value from
         // ever reaching LcdRow.
         rowPicker.SelectedIndexChanged += (_, _) =>
@@ -50,10 +50,10 @@ public partial class SimulationPage2 : ContentPage
             FontSize = BlkFont, WidthRequest = 72, HeightRequest = BlkBtn
         };
         // Columns run from C0 to C19, and the index again equals the stored column.
-        for (int i = 0; i < 20; i++) colPicker.Items.Add($"C{i}");
+        for (int i = 0; i < Models.Components.LcdDisplay.Cols; i++) colPicker.Items.Add($"C{i}");
         // A stored LcdCol of -2 shows as C0 and one of 25 shows as C19, without changing the
         // block.
-        colPicker.SelectedIndex = Math.Clamp(block.LcdCol, 0, 19);
+        colPicker.SelectedIndex = Math.Clamp(block.LcdCol, 0, Models.Components.LcdDisplay.Cols - 1);
         colPicker.SelectedIndexChanged += (_, _) =>
         { if (colPicker.SelectedIndex >= 0) { block.LcdCol = colPicker.SelectedIndex; NotifyCodeModified(); } };
 
