@@ -221,43 +221,43 @@ public partial class SimulationPage2 : ContentPage
         if (beh.Evaluated && !behaviorMatch && !analogRes.Off)
         {
             int firstStepFail = stepResults.FindIndex(r => !r.Result.Match);
-            var WORSE = inputGrade?.Fail;
+            var inputFail = inputGrade?.Fail;
             bool outputsSwapped = inputGrade is { OutputsSwapped: true };
             // This sets which failing result is explained. The order is: the failing input
             // scenario, then the base trace, then the active trace, then the first failing gamepad
             // run, and finally the base trace again as a fallback.
-            var WORSET = WORSE ?? (!gateScenarios && !beh.Match
+            var failResult = inputFail ?? (!gateScenarios && !beh.Match
                 ? beh
                 : behAct is { Match: false } ? behAct
                 : firstStepFail >= 0 ? stepResults[firstStepFail].Result
                 : beh);
             // These reference checks find out which result was picked above, so the summary can
             // name the right situation.
-            bool WORSEA = behAct != null && ReferenceEquals(WORSET, behAct);
-            bool WORSEI = WORSE != null && ReferenceEquals(WORSET, WORSE);
-            string failPad = firstStepFail >= 0 && ReferenceEquals(WORSET, stepResults[firstStepFail].Result)
+            bool failIsActive = behAct != null && ReferenceEquals(failResult, behAct);
+            bool failIsInput = inputFail != null && ReferenceEquals(failResult, inputFail);
+            string failPad = firstStepFail >= 0 && ReferenceEquals(failResult, stepResults[firstStepFail].Result)
                 ? stepResults[firstStepFail].Gamepad : "";
             // The issue is pinned to the Arduino component by type name. If there is none, it
             // falls back to the first component, which is null on an empty circuit.
             var failComp = _controller.Components.FirstOrDefault(c => c.GetType().Name == "ArduinoComponent");
-            string pinTxt = WORSET.FirstDiffIndex >= 0 ? $" (الخطوة {WORSET.FirstDiffIndex + 1})" : "";
-            int fwantC = CircuitChallengeEvaluator.FrameCount(WORSET.ExpectedFrame),
-                flitC = CircuitChallengeEvaluator.FrameCount(WORSET.ActualFrame);
-            string fliteralAr = CircuitChallengeEvaluator.FramePinsAr(WORSET.ActualFrameRaw);
-            string flitD = flitC > 0 && fliteralAr.Length > 0 ? DescribeLitLeds(flitC) + " (" + fliteralAr + ")" : DescribeLitLeds(flitC);
+            string pinTxt = failResult.FirstDiffIndex >= 0 ? $" (الخطوة {failResult.FirstDiffIndex + 1})" : "";
+            int wantLitCount = CircuitChallengeEvaluator.FrameCount(failResult.ExpectedFrame),
+                litCount = CircuitChallengeEvaluator.FrameCount(failResult.ActualFrame);
+            string litPinsAr = CircuitChallengeEvaluator.FramePinsAr(failResult.ActualFrameRaw);
+            string litDesc = litCount > 0 && litPinsAr.Length > 0 ? DescribeLitLeds(litCount) + " (" + litPinsAr + ")" : DescribeLitLeds(litCount);
             // حالة الموتور الكاملة (مشي أو لف) في المطلوب وفي اللي حصل
-            var wantMotorD = CircuitChallengeEvaluator.MotorMotionAr(WORSET.ExpectedFrame);
-            var flitCtrlD = CircuitChallengeEvaluator.MotorMotionAr(WORSET.ActualFrame);
+            var wantMotorD = CircuitChallengeEvaluator.MotorMotionAr(failResult.ExpectedFrame);
+            var actualMotorD = CircuitChallengeEvaluator.MotorMotionAr(failResult.ActualFrame);
             // A motor mismatch counts only when the two descriptions differ and at least one is
             // not empty. Two stopped motors never count.
-            bool motorD = wantMotorD != flitCtrlD && (wantMotorD.Length > 0 || flitCtrlD.Length > 0);
+            bool motorD = wantMotorD != actualMotorD && (wantMotorD.Length > 0 || actualMotorD.Length > 0);
             // الحركة نفسها صح بس السرعة أو اتجاه اللف مختلف
-            string speedSignD = motorD ? "" : CircuitChallengeEvaluator.MotorSpeedMismatchAr(WORSET.ExpectedFrame, WORSET.ActualFrame);
+            string speedSignD = motorD ? "" : CircuitChallengeEvaluator.MotorSpeedMismatchAr(failResult.ExpectedFrame, failResult.ActualFrame);
             // A direction flip is checked only when the motion and speed already agree, so each
             // case gets a single diagnosis.
             bool dirFlipD = !motorD && speedSignD.Length == 0
-                && CircuitChallengeEvaluator.MotorDirectionFlipped(WORSET.ExpectedFrame, WORSET.ActualFrame);
-            bool moorOrTurnMismatch = motorD || dirFlipD || speedSignD.Length > 0;
+                && CircuitChallengeEvaluator.MotorDirectionFlipped(failResult.ExpectedFrame, failResult.ActualFrame);
+            bool motorOrTurnMismatch = motorD || dirFlipD || speedSignD.Length > 0;
 
             string behaviorDiagnosis;
             if (outputsSwapped)
@@ -282,7 +282,7 @@ public partial class SimulationPage2 : ContentPage
             else if (motorD)
             {
                 behaviorDiagnosis = $"المطلوب: {(wantMotorD.Length > 0 ? wantMotorD : "المحركات واقفة")}\n"
-                    + $"اللي بيحصل فعليًا عندك: {(flitCtrlD.Length > 0 ? flitCtrlD : "المحركات واقفة")}\n"
+                    + $"اللي بيحصل فعليًا عندك: {(actualMotorD.Length > 0 ? actualMotorD : "المحركات واقفة")}\n"
                     + "💡 الكود بيبعت الأمر الصح، لكن اتجاه اللف الحقيقي طلع مختلف — يعني أطراف المحرك "
                     + "متبدّلة في التوصيل مش في الكود.\n"
                     + "راجع ترتيب IN1/IN2 في بلوك المحرك مقابل الأسلاك على الـ L298، وكذلك سلكي OUT مع "
@@ -290,29 +290,29 @@ public partial class SimulationPage2 : ContentPage
             }
             else
             {
-                string diagAr = WORSET.DiffKind == CircuitChallengeEvaluator.BehaviorDiffKind.ExtraFrame
+                string diagAr = failResult.DiffKind == CircuitChallengeEvaluator.BehaviorDiffKind.ExtraFrame
                     ? "عندك خطوة زيادة في التسلسل مش مطلوبة"
-                      + (flitC > 0 ? "\n💡 المنوّر فيها: " + fliteralAr + " — شيل الخطوة دي (الأمر والـ Delay بتاعه) وجرّب." : "\n💡 غالبًا Delay زيادة بيضيف خطوة كله فيها مطفأ — شيله وجرّب.")
-                    : WORSET.DiffKind == CircuitChallengeEvaluator.BehaviorDiffKind.MissingFrame
-                        ? "ناقصك خطوة في التسلسل\n💡 المطلوب في الخطوة دي: " + DescribeLitLeds(fwantC) + " — ضيف الأمر والـ Delay بتوعها."
-                        : (fwantC != flitC
-                            ? "المطلوب: " + DescribeLitLeds(fwantC) + "\n💡 عندك: " + flitD
+                      + (litCount > 0 ? "\n💡 المنوّر فيها: " + litPinsAr + " — شيل الخطوة دي (الأمر والـ Delay بتاعه) وجرّب." : "\n💡 غالبًا Delay زيادة بيضيف خطوة كله فيها مطفأ — شيله وجرّب.")
+                    : failResult.DiffKind == CircuitChallengeEvaluator.BehaviorDiffKind.MissingFrame
+                        ? "ناقصك خطوة في التسلسل\n💡 المطلوب في الخطوة دي: " + DescribeLitLeds(wantLitCount) + " — ضيف الأمر والـ Delay بتوعها."
+                        : (wantLitCount != litCount
+                            ? "المطلوب: " + DescribeLitLeds(wantLitCount) + "\n💡 عندك: " + litDesc
                             : "المفروض تنوّر لمبة غير اللي نوّرتها في التسلسل ده."
-                              + (fliteralAr.Length > 0 ? "\n💡 المنوّر عندك دلوقتي: " + fliteralAr + "." : ""));
+                              + (litPinsAr.Length > 0 ? "\n💡 المنوّر عندك دلوقتي: " + litPinsAr + "." : ""));
                 behaviorDiagnosis = diagAr;
             }
 
             // The extra-output hint is left out for motor faults, so it does not blur the wiring
             // advice given there.
-            if (WORSET.ExtraOutputs && !moorOrTurnMismatch)
+            if (failResult.ExtraOutputs && !motorOrTurnMismatch)
                 behaviorDiagnosis += "\n⚠️ وكمان فيه مخرج شغال في دايرتك زيادة عن المطلوب في التحدي.";
             string summaryAr = outputsSwapped
                 ? "🐞 كل حالة لوحدها شكلها صح، بس المخارج متبدّلة بين الحالات"
                 : failPad.Length > 0
                     ? "🐞 السلوك مش مظبوط لما تضغط " + CircuitChallengeEvaluator.GamepadLabelAr(failPad) + pinTxt
-                    : WORSEI
+                    : failIsInput
                         ? "🐞 السلوك مش مظبوط لما يكون: " + inputGrade!.FailScenarioAr + pinTxt
-                        : WORSEA
+                        : failIsActive
                             ? "🐞 السلوك مش مظبوط لما الحساس يتفعّل (زرار مضغوط / فيه عائق / قراءة عالية)" + pinTxt
                             : "🐞 ترتيب تشغيل اللمبات مش مظبوط" + pinTxt;
             // The behaviour fault goes first in the list. Timing and analog issues are inserted at
