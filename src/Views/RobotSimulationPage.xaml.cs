@@ -1,562 +1,650 @@
 /*
- * Adds practice reporting, live stadium races, per-room code drafts and team code sharing to the
- * robot simulator page. A finished practice run is reported once through PracticeService, and
- * completed-run counts are batched so that only one upload runs at a time. The stadium button
- * joins a room through StadiumLink. A maze room loads into this page's own arena, and a 125 ms
- * timer then sends the robot pose on every tick, polls the race state every fourth tick and checks
- * room membership every 24th tick. Changes in the race state stop, reset or start the robot.
- * Leaving the page saves the maze draft and sends the team code, and it leaves the room only when
- * the page is removed from the navigation stack.
+ * Runs learner block programs on a virtual robot and keeps the page in step with the run. The
+ * constructor wires a SimulationEngine to a RobotBridge and an ArenaController. It swaps the XAML
+ * arena canvas for a 2D ArenaCanvasView, stacks a 3D web view in the same grid cell, and seeds the
+ * block list. OnRun turns the ordered blocks into instructions and awaits the engine, while the
+ * engine's OnVisualStep callback steps physics and batches HUD and goal checks onto the main
+ * thread through pending flags. RUN, STEP and STOP share _running, _stepRunning and the engine's
+ * pause state, and a 120 ms timer keeps the toolbar and executing-block highlight matched to that
+ * state.
  */
-using CylaRex.Canvas;
-using CylaRex.Canvas.Robot;
-using CylaRex.Engine;
-using CylaRex.Services;
 using CylaRex.Models.Robot;
-using System.IO;
-using System.Linq;
-using System.Text.Json;
-
-
+using CylaRex.Engine;
+using CylaRex.Helpers;
+using CylaRex.Services;
+using CylaRex.Canvas.Robot;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 namespace CylaRex.Views;
-
 public partial class RobotSimulationPage : ContentPage
 {
     /// <summary>
-    /// Reports one goal time with the tries counted since the last report. Tries is read and zeroed
-    /// before the await, so tries made during the upload count toward the next report; non-positive
-    /// times are ignored.
+    /// Chooses the highlight path: true sends highlights to the Blockly view, false tints the
+    /// native block borders.
     /// </summary>
-    private async void PracticeOnGoal(float seconds)
-    {
-        var p = _practice; if (p == null || seconds <= 0f) return;
-        int tr = p.Tries; p.Tries = 0;
-        var err = await PracticeService.Instance.ReportAsync(p.Code, p.Squad, p.TeamName, p.MyName, seconds, tr, p.Seed);
-        // The page may have closed during the upload or the 2.6 s wait, so Window is checked on
-        // both sides of the delay before a toast is shown.
-        if (Window == null) return;
-        await Task.Delay(2600);
-        if (Window == null) return;
-        // A null error means success, which shows the seconds in Arabic-Indic digits; otherwise
-        // the error text is shown in amber.
-        ShowToastAsync(err == null ? "📋" : "⚠️",
-            err ?? $"اتسجّل {Ar(seconds.ToString("0.0"))} ث على لوحة «{p.RoomName}»",
-            err == null ? "#3FB950" : "#F0BB5C", 4000);
-    }
-    // ⚡ تقرير نشاط فوري: المحاولات اللي لسه ما اتبعتتش بتروح في دفعة واحدة.
-    private async Task PracticeActAsync(int addRuns = 0)
-    {
-        // The run is captured so that the loop ends if _practice is replaced or cleared during any
-        // await (ReferenceEquals check).
-        var p = _practice;
-        if (p == null) return;
-        p.PendingRuns += addRuns;
-        // If another call already holds the lock, the runs just added are left for that caller's
-        // loop to send.
-        if (!await p.ActLock.WaitAsync(0)) return;
-        try
-        {
-            while (ReferenceEquals(_practice, p))
-            {
-                // The stored count is loaded once so that totals add to what the cloud already
-                // has; on a network failure the pending runs stay queued for a later call.
-                if (!p.ActLoaded)
-                {
-                    var cur = await PracticeService.Instance.GetActivityAsync(p.Code, p.Squad);
-                    if (cur == null) return;                 // الشبكة واقعة …
-                    p.Runs = cur.Value.Runs; p.First = cur.Value.First; p.ActLoaded = true;
-                }
-                // Takes the whole batch. For example, with Runs 5 and 2 pending, 7 is put, and
-                // Runs becomes 7 only after the put succeeds.
-                var add = p.PendingRuns; p.PendingRuns = 0;
-                long first = p.First > 0 ? p.First : DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                var ok = await PracticeService.Instance.PutActivityAsync(
-                    p.Code, p.Squad, p.TeamName, p.MyName, p.Runs + add, first);
-                // On failure the batch is added back to PendingRuns, so nothing is lost and the
-                // next call retries it along with any newer runs.
-                if (!ok) { p.PendingRuns += add; return; }
-                p.Runs += add; p.First = first;
-                // Runs that arrived during the await trigger another upload; otherwise the loop
-                // exits and the lock is released.
-                if (p.PendingRuns == 0) return;
-            }
-        }
-        finally { p.ActLock.Release(); }
-    }
+    bool _useBlockly = Microsoft.Maui.Storage.Preferences.Default.Get("blockly_editor", true);
+    /// <summary>
+    /// LocalGoalJudging treats only "countdown" and "playing" as maze-judged; every other value
+    /// keeps goal judging on this page.
+    /// </summary>
+    string _mazeState = "";
+    readonly SimulationEngine _engine = new();
+    readonly List<CodeBlock> _blocks = new();
+    /// <summary>
+    /// Filled from the constructor's elseAdded only when the import holds at least one non-WhenRun
+    /// block.
+    /// </summary>
+    readonly HashSet<string> _elseAdded = new();
+    /// <summary>
+    /// HighlightBlock and ClearHighlight use this set when restoring a border: a selected block
+    /// gets its 2-wide stroke back instead of none.
+    /// </summary>
+    readonly HashSet<string> _selectedIds = new(); // العناصر المحدَّدة (بالضغط)
+    /// <summary>
+    /// Block id to its shell border; highlight code silently skips ids that have no entry here.
+    /// </summary>
+    readonly Dictionary<string, Border> _shellBorders = new();
+    readonly Dictionary<string, Border> _selectBorders = new(); // مربع التلوين لكل كتلة
+    int _addBlockIndex = -1; // كتلة الزائد اللي مفتوحة
+    /// <summary>
+    /// Keyed by the List instance itself; List does not override Equals, so lookups need the same
+    /// list object, not an equal copy.
+    /// </summary>
+    readonly Dictionary<List<CodeBlock>, VerticalStackLayout> _childContainerViews = new();
+    /// <summary>
+    /// Block id to the view HighlightBlock scrolls into the centre of BlocksScroll.
+    /// </summary>
+    readonly Dictionary<string, View> _wrapperViews = new();
+    string _serialOutputText = "";
+    readonly List<Action> _varPickerRefills = new(); // قوائم منسدلة تتجدّد مع المتغيّرات (5.8.0)
+    string _exportedCode = "";
 
     /// <summary>
-    /// Maps ASCII digits to Arabic-Indic digits and '.' to the Arabic decimal separator, so "12.5"
-    /// becomes "١٢٫٥"; all other characters pass through unchanged.
+    /// Order matters here: the bridge and its virtual circuit come first, then the arena, then the
+    /// views and blocks.
     /// </summary>
-    private static string Ar(string s) => string.Concat(s.Select(ch => ch >= '0' && ch <= '9' ? (char)('٠' + (ch - '0')) : ch == '.' ? '٫' : ch));
-
-    public void OpenStadium() => OnStadiumClicked(this, EventArgs.Empty);
-
-    private async void OnStadiumClicked(object? sender, EventArgs e)
+    public RobotSimulationPage(RobotConfig config, Challenge? challenge = null,
+        List<CodeBlock>? importedBlocks = null, List<string>? elseAdded = null, string? circuitScreenshotPath = null, string? builderScreenshotPath = null, int circuitScore = 0, int builderScore = 0, Arena? sandboxArena = null)
     {
-        // Guards against re-entry while dialogs or the join are pending; the flag is cleared in
-        // finally on every path.
-        if (_stadiumBusy) return;
-        _stadiumBusy = true;
-        try
-        {
-            // Already in a maze race: the button becomes a leave menu, and the second option also
-            // forgets the remembered room so the next tap asks for a new code.
-            if (_mazeLink != null)
-            {
-                const string leave = "خروج", leaveOther = "خروج ودخول غرفة تانية";
-                var choice = await DisplayActionSheetAsync("الخروج من السباق؟", "إلغاء", null, leave, leaveOther);
-                if (choice != leave && choice != leaveOther) return;
-                if (choice == leaveOther) StadiumLink.ForgetRoom();
-                ExitMazeMode(true);
-                return;
-            }
-            // A running simulation is stopped before joining so the arena swap starts from rest.
-            if (StopBtn.IsEnabled) OnStop(this, EventArgs.Empty);
-            string? remembered = StadiumLink.RememberedRoom;
-            // Set when the user picks another room, so the prompt opens empty instead of prefilled
-            // with the last code.
-            var freshCode = false;        // غرفة تانية = خانة الكود تبدأ فاضية
-            if (remembered != null)
-            {
-                string back = "ارجع لغرفة " + remembered, other = "ادخل غرفة تانية";
-                var pick = await DisplayActionSheetAsync("الاستاد", "إلغاء", null, back, other);
-                if (pick == other) { StadiumLink.ForgetRoom(); remembered = null; freshCode = true; }
-                else if (pick != back) return;
-            }
-            StadiumLink? link = null;
-            // The first attempt uses the remembered room without a prompt. If that join fails, the
-            // room is forgotten and the loop prompts for a code; a failure on a typed code
-            // returns.
-            for (var attempt = 0; link == null; attempt++)
-            {
-                var code = (attempt == 0 ? remembered : null)
-                    ?? await CodePromptPage.AskAsync(Navigation, "الاستاد", "اكتب كود الغرفة اللي ظاهر على شاشة الاستاد", freshCode ? "" : Preferences.Get("stadium_code", ""));
-                if (string.IsNullOrWhiteSpace(code) || Window == null) return;
-                StadiumBtn.Text = "جارِ الدخول…";
-                // The squad comes from the account first, then from the saved stadium_team, but
-                // only when rejoining the remembered room on the first attempt. Otherwise the user
-                // is prompted for it.
-                var acct = await StadiumLink.MySquadAsync();
-                var squad = acct?.Name;
-                if (Window == null) return;
-                if (squad == null && remembered != null && attempt == 0)
-                {
-                    var r = Preferences.Get("stadium_team", "");
-                    squad = r.Length > 0 ? r : null;
-                }
-                if (squad == null)
-                {
-                    StadiumBtn.Text = "الاستاد";
-                    squad = await DisplayPromptAsync("اسم الفريق", "الاسم ده هيظهر على لوحة النتيجة",
-                        accept: "ادخل", cancel: "إلغاء", placeholder: "مثلاً: صقور الأكاديمية",
-                        maxLength: 22, initialValue: Preferences.Get("stadium_team", ""));
-                    if (string.IsNullOrWhiteSpace(squad) || Window == null) return;
-                }
-                StadiumBtn.Text = "جارِ الدخول…";
-                var (joined, err) = await StadiumLink.JoinAsync(code, squad, _config);
-                // If the page closed during the join, the new membership is left at once so the
-                // room does not keep a team with no page.
-                if (Window == null) { joined?.LeaveAsync(); return; }
-                if (joined == null)
-                {
-                    StadiumBtn.Text = "الاستاد";
-                    if (attempt == 0 && remembered != null)
-                    {
-                        StadiumLink.ForgetRoom();
-                        await DisplayAlertAsync("الغرفة اللي كنت فيها", (err ?? "تعذّر الدخول.") + "\nاكتب كود الغرفة الجديدة.", "حسناً");
-                    }
-                    else { await DisplayAlertAsync("تعذّر الدخول", err ?? "حاول تاني.", "حسناً"); return; }
-                }
-                else link = joined;
-            }
-            // Rooms in "signal" mode are played from the circuit simulator, so the link is left
-            // and forgotten here.
-            if (link.Mode == "signal")
-            {
-                // غرفة ضربات جزاء: بتتلعب بدايرة زرار + لمبة، مش هنا.
-                link.LeaveAsync(); StadiumLink.ForgetRoom();
-                await DisplayAlertAsync("ضربات الجزاء", "الغرفة دي «ضربات جزاء»: بتتلعب بدايرة زرار + لمبة.\nافتحوا المحاكي من الرئيسية، ابنوا الدايرة، واضغطوا زرار «الاستاد» هناك.", "حسناً");
-                return;
-            }
-            // The room and team are remembered before dispatch, so both the maze path and the
-            // joystick path can resume it later.
-            StadiumLink.RememberRoom(link.Code, link.TeamName);
-            if (link.Mode == "maze" && link.Maze != null)
-            {
-                // التحدّي مش دخول غرفة منفصلة: المتاهة بتتحمّل في نفس الساحة بتاعة الصفحة دي،
-                // ويقدروا يجرّبوا الكود قبل ما السباق يبدأ.
-                EnterMazeMode(link);
-                // The draft is restored only after EnterMazeMode, because restoring or saving a
-                // draft needs _mazeLink to be set.
-                var restored = await RestoreRoomDraftAsync(link.Code);
-                if (Window == null) return;
-                if (restored) ShowToastAsync("💾", "رجّعنا الكود اللي كنتم شغّالين بيه في الغرفة دي", "#3FB950", 4000);
-                await DisplayAlertAsync("دخلتم سباق المتاهة",
-                    "المتاهة اتحمّلت في الساحة: جرّبوا الكود فيها براحتكم.\n" +
-                    "لما المدرّب يبدأ السباق، الروبوت هيرجع للبداية والكود هيشتغل لوحده.\n" +
-                    "لو اتزنقتم، اضغطوا RUN تاني: الروبوت يرجع للبداية والوقت شغّال.",
-                    "يلا بينا");
-                // رسالة توزيع الأدوار لو دخلتم فريقكم (🤝)
-                if (link.TakeDriverNotice() is { } notice && Window != null)
-                    await DisplayAlertAsync("فريقك", notice, "حسناً");
-            }
-            else // غير المتاهة: افتح وضع الستيك
-                await Navigation.PushAsync(new JoystickPage(link));
-        }
-        catch { /* مستخدم أغلق/سحب */ }
-        finally
-        {
-            // During a race the poll loop owns the button text, so it is reset only when no maze
-            // link remains.
-            if (_mazeLink == null) StadiumBtn.Text = "الاستاد"; // أثناء السباق الزرار بيعرض حالة الجولة
-            _stadiumBusy = false;
-        }
-    }
+        InitializeComponent();
+        _config = config;
+        _challenge = challenge;
 
-    // ── وضع متاهة الاستاد في نفس الصفحة (الكود فيه يتظبط بالتجربة) ──
-    private void EnterMazeMode(StadiumLink link)
-    {
-        _mazeLink = link;
-        // ??= keeps the arena from before the first stadium entry, so later maze swaps never
-        // overwrite the arena that ExitMazeMode puts back.
-        _arenaBeforeStadium ??= _arena;
-        // Per-round flags are cleared so that the end alert and the finish stop can fire again in
-        // this room.
-        _mazeState = ""; _mazeEndShown = _mazeFinished = false;
-        SwapArena(link.Maze!.ToArena());
-        StadiumBtn.Text = "متاهة · تدريب";
-        SaveRoomBtn.IsVisible = !_noRoomDraft;
-        _mazeTimer ??= Dispatcher.CreateTimer();
-        _mazeTimer.Interval = TimeSpan.FromMilliseconds(125);
-        // The handler is removed before it is added, so a reused timer never fires OnMazeTick
-        // twice per tick.
-        _mazeTimer.Tick -= OnMazeTick; _mazeTimer.Tick += OnMazeTick;
-        _mazeTimer.Start();
-    }
+        ZoomHelper.Attach(CircuitRefPanel, CircuitRefImg);
+        ZoomHelper.Attach(ScreenshotPanel, ScreenshotImg);
 
-    // ── مسودة كود سباق المتاهة — كل غرفة (كود) ليها كودها اللي بيتفتح لما نرجع لنفس الغرفة ──
-    private static string RoomDraftDir => Path.Combine(FileSystem.AppDataDirectory, "stadium_drafts");
-    /// <summary>
-    /// Keeps only letters and digits and uppercases them, so "ab-12" maps to AB12.json and an
-    /// all-symbol code maps to room.json. Codes that differ only in punctuation share one file.
-    /// </summary>
-    private static string RoomDraftPath(string room)
-    {
-        var key = new string(room.Where(char.IsLetterOrDigit).ToArray()).ToUpperInvariant();
-        return Path.Combine(RoomDraftDir, (key.Length > 0 ? key : "room") + ".json");
-    }
+        // Bridge must exist before arena setup — hardware loaded here
+        _bridge = new RobotBridge(_engine, config);
+        _bridge.SetupVirtualCircuit();
 
-    /// <summary>يحفظ كود سباق المتاهة اللي شغّال عليه دلوقتي باسم الغرفة —
-    /// وبنسيب مسودات أحدث ست غرف بس.</summary>
-    private void SaveRoomDraft()
-    {
-        // Does nothing outside a maze race or when drafts are disabled. The block lists are copied
-        // into the draft, and I/O errors are ignored.
-        var link = _mazeLink;
-        if (link == null || _noRoomDraft) return;
-        try
-        {
-            Directory.CreateDirectory(RoomDraftDir);
-            var draft = new RoomDraft { Blocks = _blocks.ToList(), ElseAdded = _elseAdded.ToList() };
-            File.WriteAllText(RoomDraftPath(link.Code), JsonSerializer.Serialize(draft));
-            // نسيب أحدث ست غرف بس.
-            foreach (var old in new DirectoryInfo(RoomDraftDir).GetFiles("*.json")
-                         .OrderByDescending(f => f.LastWriteTimeUtc).Skip(6))
-                old.Delete();
-        }
-        catch { /* حفظ اختياري */ }
-    }
+        // A sandboxArena wins over the challenge's arena; with neither, the "empty_small" arena is
+        // loaded.
+        _arena = sandboxArena ?? (challenge != null
+            ? ChallengeLibrary.GetArena(challenge.ArenaId)
+            : ChallengeLibrary.GetArena("empty_small"));
+        _arenaCtrl = new ArenaController();
+        _arenaCtrl.LoadArena(_arena, config);
 
-    /// <summary>لو ظهرت غرفة فيها كود محفوظ اتعدّل عن اللي قدامنا بنسأل: حمّل/ابدأ جديد — يرجع true لو اتبدّل</summary>
-    private async Task<bool> RestoreRoomDraftAsync(string room)
-    {
-        // Returns false without changing the editor when the file is missing or unreadable, the
-        // draft has no real code, or its signature matches the current code.
-        if (_noRoomDraft) return false;
-        RoomDraft? draft;
-        try
-        {
-            var path = RoomDraftPath(room);
-            if (!File.Exists(path)) return false;
-            draft = JsonSerializer.Deserialize<RoomDraft>(File.ReadAllText(path));
-        }
-        catch { return false; }
-        if (draft == null || !HasMeaningfulBlocks(draft.Blocks)) return false;
-        if (DraftSignature(draft.Blocks, draft.ElseAdded) == DraftSignature(_blocks, _elseAdded)) return false;
-        // The user is asked only when the current editor holds real code. Declining saves the
-        // current code over the stored draft, so the room keeps what is on screen.
-        if (HasMeaningfulBlocks(_blocks))
-        {
-            var pick = await DisplayActionSheetAsync("فيه كود محفوظ من تدريبكم في الغرفة دي",
-                null, null, "حمّل كود الغرفة", "خلّي الكود الحالي");
-            if (pick != "حمّل كود الغرفة" || Window == null) { SaveRoomDraft(); return false; }
-        }
-        _blocks.Clear();
-        // Blocks are ordered by their stored Order, a WhenRun block is put first if missing, and
-        // Orders are renumbered 0..n-1 so the editor sees a contiguous sequence.
-        _blocks.AddRange(draft.Blocks.OrderBy(b => b.Order));
-        if (_blocks.Count == 0 || _blocks[0].BlockType != CodeBlockType.WhenRun)
-            _blocks.Insert(0, new CodeBlock { BlockType = CodeBlockType.WhenRun, Order = 0 });
-        for (var i = 0; i < _blocks.Count; i++) _blocks[i].Order = i;
-        _elseAdded.Clear();
-        foreach (var t in draft.ElseAdded) _elseAdded.Add(t);
-        RebuildCodeUI();
-        return true;
-    }
+        // الحلبة الجديدة — صنف الرسم الثابت (مفصول عن ArenaController). 2D أولًا؛
+        // تظهر بدل ArenaCanvas في الخلية نفسها ويتحدّث العرضان من نفس الحالة.
+        var arenaView = new CylaRex.Canvas.Robot.ArenaCanvasView
+            { BackgroundColor = Microsoft.Maui.Graphics.Colors.Transparent };
+        _arenaView = arenaView;
+        var host = MainArea;
+        // ArenaCanvas must already be a child of MainArea; removing and inserting at the same
+        // index puts the new view in its exact slot.
+        int at = host.Children.IndexOf(ArenaCanvas);
+        host.Children.RemoveAt(at);
+        host.Children.Insert(at, arenaView);
+        Grid.SetColumn(arenaView, 1);
+        arenaView.Attach(_arenaCtrl);
+        // The 3D view and its chips are inserted right after arenaView, so they draw above the 2D
+        // arena in the shared cell.
+        Setup3D(host, host.Children.IndexOf(arenaView));
 
-    private void OnSaveRoomClicked(object? sender, EventArgs e)
-    {
-        var link = _mazeLink;
-        if (link == null || _noRoomDraft) return;
-        SaveRoomDraft();
-        // SaveRoomDraft swallows its own errors, so the toast is chosen by checking whether the
-        // draft file exists afterwards.
-        var ok = File.Exists(RoomDraftPath(link.Code));
-        ShowToastAsync(ok ? "💾" : "⚠️",
-            ok ? $"اتحفظت البلوكات لغرفة {link.Code} — لما ترجعوا لنفس الغرفة هتلاقوها" : "تعذّر الحفظ على الجهاز",
-            ok ? "#3FB950" : "#E5534B", 3500);
-    }
-
-    private void ExitMazeMode(bool leaveRoom)
-    {
-        // The draft is saved before _mazeLink is cleared, because SaveRoomDraft returns early
-        // without a link.
-        SaveRoomDraft();
-        var link = _mazeLink; _mazeLink = null;
-        SaveRoomBtn.IsVisible = false;
-        _mazeTimer?.Stop();
-        if (_arenaBeforeStadium != null) { SwapArena(_arenaBeforeStadium); _arenaBeforeStadium = null; }
-        StadiumBtn.Text = "الاستاد";
-        // leaveRoom is false when the server has already dropped the team, so no leave request is
-        // sent then.
-        if (leaveRoom) link?.LeaveAsync();
-    }
-
-    private void SwapArena(Arena arena)
-    {
-        // The simulation is stopped first so no run keeps using the old arena. The bridge is then
-        // pointed at the new robot state, and the view is auto-fitted only once it has a real
-        // size.
-        OnStop(null, EventArgs.Empty);
-        _arena = arena;
-        _arenaCtrl.LoadArena(arena, _config);
+        // The bridge is handed the controller's robot state and arena, which exist only after
+        // LoadArena, so this must follow it.
         _bridge.RobotState = _arenaCtrl.RobotState;
-        _bridge.Arena = arena;
-        _view3d?.SetArena(arena);
-        if (_arenaView is { Width: > 0, Height: > 0 })
-            _arenaCtrl.AutoFit((float)_arenaView.Width, (float)_arenaView.Height);
-        GoalOverlay.IsVisible = false;
-        _hasLeftStart = false;
-        UpdateHUD();
+        _bridge.Arena = _arenaCtrl.Arena;
+        _engine.SerialDataSent += OnSerialDataReceived;
+        // Posting through MainThread keeps the toast on the UI thread whichever thread raises the
+        // event.
+        _engine.ArrayProblem += msg =>
+            MainThread.BeginInvokeOnMainThread(() => ShowToastAsync("⚠️", msg, "#E3B341", 9000));
+
+        // WhenRun always sits at order 0. Imported WhenRun blocks are dropped, and the rest are
+        // renumbered from 1 by their old Order, so orders 3, 7, 5 become 1, 3, 2. The caller's
+        // block objects are changed in place. An empty or WhenRun-only import gets the same
+        // default Forever block as no import.
+        _blocks.Add(new CodeBlock { BlockType = CodeBlockType.WhenRun, Order = 0 });
+        if (importedBlocks != null)
+        {
+            if (importedBlocks.Any(b => b.BlockType != CodeBlockType.WhenRun))
+            {
+                int order = 1;
+                foreach (var block in importedBlocks.Where(b => b.BlockType != CodeBlockType.WhenRun).OrderBy(b => b.Order))
+                {
+                    block.Order = order++;
+                    _blocks.Add(block);
+                }
+                if (elseAdded != null)
+                    foreach (var id in elseAdded) _elseAdded.Add(id);
+            }
+            else
+                _blocks.Add(new CodeBlock { BlockType = CodeBlockType.Forever, Order = 1 });
+        }
+        else
+            _blocks.Add(new CodeBlock { BlockType = CodeBlockType.Forever, Order = 1 });
+        RebuildCodeUI();
+
+        // SizeChanged can fire before layout with a zero size; fitting only on positive sizes
+        // avoids scaling the arena to nothing.
+        arenaView.SizeChanged += (_, _) =>
+        {
+            if (arenaView.Width > 0 && arenaView.Height > 0)
+                _arenaCtrl.AutoFit((float)arenaView.Width, (float)arenaView.Height);
+        };
+
+        DynamicBlocks.SizeChanged += OnDynamicBlocksSizeChanged;
+
+        // شعار مستشعرات العتاد — من الإعداد صراحة، لا من الاسم العربي
+        IrLeftBadge.IsVisible   = config.HasSensor(SlotPosition.FrontLeft,  "IR")
+                                || config.HasSensor(SlotPosition.FrontFarLeft, "IR");
+        IrCenterBadge.IsVisible = config.HasSensor(SlotPosition.FrontCenter, "IR");
+        IrRightBadge.IsVisible  = config.HasSensor(SlotPosition.FrontRight,  "IR")
+                                || config.HasSensor(SlotPosition.FrontFarRight, "IR");
+        // Fixed slots are not counted, so only an ultrasonic placed in a free slot shows the
+        // reading.
+        UltrasonicLbl.IsVisible = config.Slots.Any(s => !s.IsFixed && s.ComponentType == "Ultrasonic");
+        QtrLbl.IsVisible        = config.HasQtr;
+        // The AI PID button shares the QTR condition, so it appears only when a QTR line sensor is
+        // fitted.
+        AiPidBtn.IsVisible      = config.HasQtr;
+
+        // زر الملعب يظهر في المعمل الحرّ فقط (بلا تحدٍّ)
+        StadiumBtn.IsVisible = challenge == null;
+
+        // حفظ درجات التحدّي/الخطة
+        _circuitScore = circuitScore;
+        _builderScore = builderScore;
+
+        // صور التصميم والخطة، إن أُرسلت من المختبر/الخطة بالكود
+        if (circuitScreenshotPath != null && File.Exists(circuitScreenshotPath))
+            ShowCircuitRefPanel(circuitScreenshotPath);
+        // A missing or null screenshot path is ignored. A builder image also becomes
+        // _latestScreenshotPath and retitles the panel.
+        if (builderScreenshotPath != null && File.Exists(builderScreenshotPath))
+        {
+            ScreenshotHeaderLbl.Text = "🤖 تصميم الروبوت";
+            _latestScreenshotPath = builderScreenshotPath;
+            ShowScreenshotPanel(builderScreenshotPath);
+        }
+    }
+
+    // ── 2D/3D arena (WebGL viewer) ───────────────────────────────────
+
+    void Setup3D(Grid host, int arenaIndex)
+    {
+        // The 3D view shares the arena's cell; one WebGL scene, reused per run.
+        _view3d = new Canvas.Robot.Robot3DView("arena");
+        Grid.SetColumn(_view3d.Web, 1);
+        host.Children.Insert(arenaIndex + 1, _view3d.Web);
+        _view3d.SetRobot(_config, false);
+        _view3d.SetArena(_arena);
+        // The handler does nothing in 2D. _posePending allows at most one queued pose push, and it
+        // is cleared before the state is read, so an invalidation during the push queues a fresh
+        // one.
+        _arenaCtrl.Invalidated += () =>
+        {
+            // Coalesce pose pushes into one main-thread tick while in 3D
+            if (!_is3D || _posePending) return;
+            _posePending = true;
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                _posePending = false;
+                var st = _arenaCtrl.RobotState;
+                if (st != null) _view3d?.SendPose(st, false);
+            });
+        };
+
+        // Each toggle carries an instant tooltip so a first-time reader doesn't
+        // have to guess what "2D" or the follow button will do.
+        _viewModeBtn = ViewChip("2D", OnToggleArena3D);
+        // The initial "2D" text is replaced by ApplyArena3D at the end of setup.
+        _followBtn = ViewChip("تتبّع", OnToggleFollow3D);
+        ToolTipProperties.SetText(_viewModeBtn, "التبديل بين العرض ثلاثي الأبعاد والعرض المسطّح");
+        ToolTipProperties.SetText(_followBtn, "الكاميرا تمشي ورا الروبوت");
+        // Twin corner chips over the arena's lower-left corner — one row, never two.
+        var row = new HorizontalStackLayout
+        {
+            Spacing = 6,
+            Margin = new Thickness(10),
+            HorizontalOptions = LayoutOptions.Start,
+            VerticalOptions = LayoutOptions.End,
+            Children = { _viewModeBtn, _followBtn }
+        };
+        Grid.SetColumn(row, 1);
+        // Inserted after the web view so the chips stay visible above both arena views.
+        host.Children.Insert(arenaIndex + 2, row);
         ApplyArena3D();
     }
 
-    private void OnMazeTick(object? sender, EventArgs e)
+    /// <summary>
+    /// BlkFont sets both the font size and the horizontal padding, so the chips scale with the
+    /// block font.
+    /// </summary>
+    static Button ViewChip(string text, EventHandler onClick)
     {
-        // At 125 ms per tick, the pose goes out eight times a second, the state poll runs every
-        // 500 ms (every 4th tick) and the membership check every 3 s (every 24th tick).
-        var link = _mazeLink; if (link == null) return;
-        _mazeTicks++;
-        // موضع الروبوت للاستاد، وكل نص ثانية نسأل عن حالة السباق
-        var rs = _arenaCtrl.RobotState;
-        if (rs != null)
-            link.SendPose(rs.X, rs.Y, rs.HeadingRad, rs.CollisionCount, rs.ElapsedSeconds);
-        // The poll is not awaited; _mazePolling skips a tick's poll while the previous one is
-        // still running.
-        if (_mazeTicks % 4 == 0) _ = PollMazeAsync(link, _mazeTicks % 24 == 0);
-    }
-
-    private async Task PollMazeAsync(StadiumLink link, bool checkMembership)
-    {
-        if (_mazePolling) return;
-        _mazePolling = true;
-        try
+        var b = new Button
         {
-            // false بس لما السيرفر قال صراحة إننا مش في الغرفة — لو مردّش نفضل.
-            if (checkMembership && await link.StillInRoomAsync() == false)
-            {
-                // The link may have changed during the await; a stale poll must not tear down a
-                // newer race.
-                if (_mazeLink != link) return;
-                ExitMazeMode(false);
-                link.Close(); StadiumLink.ForgetRoom();
-                if (Window != null)
-                    await DisplayAlertAsync("خرجتم من السباق", "المدرّب طلّع فريقكم أو قفل الغرفة.", "حسناً");
-                return;
-            }
-            // رسالة توزيع الأدوار اللي وصلت والصفحة فاتحة
-            if (link.TakeDriverNotice() is { } notice && _mazeLink == link)
-                ShowToastAsync("🤝", notice, "#3FB950", 6000);
-            var live = await link.GetLiveAsync();
-            if (_mazeLink != link || live == null) return;
-            // المتاهة مش اللي عندنا (أو مش معروفة): نقرا بيانات الغرفة من جديد
-            if (live.MazeSeed == 0 || live.MazeSeed != link.Maze?.Seed)
-            {
-                var seedBefore = link.Maze?.Seed ?? 0L;
-                if (!await link.RefreshMetaAsync() || _mazeLink != link) return;
-                if (link.Mode == "signal")
-                {
-                    ExitMazeMode(true);
-                    if (Window != null)
-                        await DisplayAlertAsync("ضربات الجزاء", "المدرّب غيّر التحدي لـ«ضربات جزاء» — ادخلوه من المحاكي بدايرة زرار + لمبة.", "حسناً");
-                    return;
-                }
-                // The coach switched the room to a mode other than maze: the membership is kept
-                // (no leave) and the joystick page is opened on the same link.
-                if (link.Mode != "maze" || link.Maze == null)
-                {
-                    ExitMazeMode(false);
-                    if (Window != null)
-                        await Navigation.PushAsync(new JoystickPage(link));
-                    return;
-                }
-                // The arena is rebuilt only if the refetched seed differs from the one held
-                // before; a refetch that returns the same maze leaves the robot where it is.
-                if (link.Maze.Seed != seedBefore)
-                    SwapArena(link.Maze.ToArena());
-            }
-            // Keeping the previous state lets the code below act only on transitions, such as
-            // lobby to countdown, rather than on every poll.
-            var prevState = _mazeState;
-            _mazeState = live.State;
-            // On entering countdown, the robot is reset to the start and the finish and end flags
-            // are cleared, so each new round can finish and end again.
-            if (live.State == "countdown" && prevState != "countdown")
-            {
-                OnStop(null, EventArgs.Empty);
-                _arenaCtrl.ResetRobot();
-                GoalOverlay.IsVisible = false;
-                _mazeEndShown = _mazeFinished = false;
-            }
-            else if (live.State == "playing" && prevState != "playing" && !_running)
-                OnRun(null, EventArgs.Empty);
-            // وصل: الروبوت يقف عند الهدف
-            if (live.State == "playing" && live.FinishSec >= 0 && !_mazeFinished)
-            {
-                _mazeFinished = true;
-                OnStop(null, EventArgs.Empty);
-                _arenaCtrl.MarkGoalReached();
-            }
-            StadiumBtn.Text = live.State switch
-            {
-                "lobby" => "متاهة · تدريب",
-                "countdown" => "استعداد…",
-                "playing" => live.FinishSec >= 0 ? "وصلتم! " + Ar(live.FinishSec.ToString("0.0")) + " ث"
-                    : live.CellsLeft >= 0 ? "باقي " + Ar(live.CellsLeft.ToString()) + " خانة"
-                    : "السباق شغّال",
-                "ended" => "انتهى السباق",
-                _ => "متاهة",
-            };
-            // The end alert shows once per round, and only if this page saw countdown or playing,
-            // so joining a room that has already ended shows no alert.
-            if (live.State == "ended" && !_mazeEndShown && prevState is ("countdown" or "playing"))
-            {
-                _mazeEndShown = true;
-                OnStop(null, EventArgs.Empty);
-                if (Window != null)
-                    await DisplayAlertAsync("نهاية السباق", live.Message, "حسناً");
-            }
-        }
-        catch { }
-        finally { _mazePolling = false; }
+            Text = text, FontSize = BlkFont, FontAttributes = FontAttributes.Bold,
+            TextColor = Theme.Teal, BackgroundColor = Theme.BoardRaised,
+            BorderColor = Theme.TraceLine, BorderWidth = 1, CornerRadius = 8,
+            HeightRequest = 34, Padding = new Thickness(BlkFont, 0)
+        };
+        b.Clicked += onClick;
+        return b;
     }
 
     /// <summary>
-    /// This also fires when another page is pushed on top; the NavigationStack check tells a
-    /// covered page apart from one that was removed.
+    /// Only one of the two views is visible at a time. The follow chip is hidden in 2D and its
+    /// colours show the follow state. Entering 3D pushes the current pose at once instead of
+    /// waiting for the next Invalidated. The null checks cover calls made before Setup3D has
+    /// created these fields.
     /// </summary>
-    protected override void OnNavigatedFrom(NavigatedFromEventArgs args)
+    void ApplyArena3D()
     {
-        base.OnNavigatedFrom(args);
-        SendTeamCodeOnLeave();   // آخر كود للفريق لو الصفحة اتقفلت
-        SaveRoomDraft();         // كود سباق المتاهة بيفضل متسجّل في مجلد المسودات
-        // الصفحة اتقفلت (مش مجرد صفحة فوقها) = نسيب الغرفة
-        if (_mazeLink != null && !Navigation.NavigationStack.Contains(this))
+        if (_arenaView != null) _arenaView.IsVisible = !_is3D;
+        if (_view3d != null) _view3d.Web.IsVisible = _is3D;
+        // The button always names the OTHER mode, not the current one.
+        if (_viewModeBtn != null) _viewModeBtn.Text = _is3D ? "2D" : "3D";
+        if (_followBtn != null)
         {
-            // The link is cleared before LeaveAsync so a poll still in flight sees _mazeLink !=
-            // link and stops.
-            var l = _mazeLink; _mazeLink = null; _mazeTimer?.Stop();
-            l.LeaveAsync();
+            _followBtn.IsVisible = _is3D;
+            _followBtn.BackgroundColor = _follow3D ? Theme.Teal : Theme.BoardRaised;
+            _followBtn.TextColor = _follow3D ? Theme.BoardDeep : Theme.Teal;
+        }
+        if (_is3D && _arenaCtrl.RobotState != null)
+            _view3d?.SendPose(_arenaCtrl.RobotState, true);
+    }
+    /// <summary>
+    /// Both toggles only flip a flag and reapply; follow also informs the 3D view.
+    /// </summary>
+    void OnToggleArena3D(object s, EventArgs e) { _is3D = !_is3D; ApplyArena3D(); }
+    void OnToggleFollow3D(object s, EventArgs e)
+    { _follow3D = !_follow3D; _view3d?.SetFollow(_follow3D); ApplyArena3D(); }
+
+    // ── Toolbar ──────────────────────────────────────────────────────
+
+    /// <summary>
+    /// RunBtn.Text also serves as state: OnLiveTick looks for "CONTINUE", so renaming that label
+    /// breaks the pause sync.
+    /// </summary>
+    void SetRunVisual(RunVisual v)
+    {
+        RunBtn.IsEnabled = true;
+        switch (v)
+        {
+            case RunVisual.Running:
+                RunBtn.Text = "● RUNNING";
+                RunBtn.BackgroundColor = Theme.LedSoft;
+                RunBtn.TextColor = Theme.Led;
+                break;
+            case RunVisual.Continue:
+                RunBtn.Text = "▶ CONTINUE";
+                RunBtn.BackgroundColor = Theme.Teal;
+                RunBtn.TextColor = Theme.BoardDeep;
+                break;
+            default:
+                RunBtn.Text = "▶ RUN";
+                RunBtn.BackgroundColor = Theme.Led;
+                RunBtn.TextColor = Theme.BoardDeep;
+                break;
         }
     }
 
-    // ── بناء الكود مع الفريق ──
-    public static RobotSimulationPage ForTeam(TeamBuildSession session, RobotConfig robot, TeamBuildService.CoderPart? code, Arena maze)
+    void SetCodeBtnOpen(bool open)
     {
-        // Builds the page with this coder's blocks and the team maze; the bar is given
-        // CaptureTeamCode so it can read the current code whenever it sends.
-        var page = new RobotSimulationPage(robot, null, code?.Blocks, code?.ElseAdded, null, null, 0, 0, maze);
-        page._teamBar = new TeamBuildBar(session, page.CaptureTeamCode)
-        {
-            VerticalOptions = LayoutOptions.Start,
-            HorizontalOptions = LayoutOptions.Start,
-            Margin = new Thickness(10, 10, 0, 0),
-        };
-        Grid.SetColumn(page._teamBar, 1);
-        page.MainArea.Children.Add(page._teamBar);
-        page.StadiumBtn.IsVisible = false;
-        return page;
+        CodeToggleBtn.BackgroundColor = open ? Theme.Teal : Theme.BoardRaised;
+        CodeToggleBtn.TextColor = open ? Theme.BoardDeep : Theme.Teal;
     }
 
-    /// <summary>دخول سباق متاهة مباشرة باسم الفريق — من غير زرار الكود ولا مسودة محلية.</summary>
-    public async Task JoinCupRaceAsync(string room, string teamName, string squad)
+    /// <summary>
+    /// The checks run in order. A paused run resumes. A RunBtn press during a free run is ignored,
+    /// while calls from OnStep pass a null sender and get through. A held STEP mode is turned off
+    /// and continued. Only then does a fresh run start.
+    /// </summary>
+    async void OnRun(object? s, EventArgs e)
     {
-        var codeToggleWas = CodeToggleBtn.IsVisible;
-        var stadiumWas = StadiumBtn.IsVisible;
-        CodeToggleBtn.IsVisible = false;
-        _noRoomDraft = true;
-        if (_teamBar != null) _teamBar.IsVisible = false;
-        StadiumBtn.IsVisible = true;
-        StadiumBtn.Text = "جارِ دخول السباق…";
-        var (link, err) = await StadiumLink.JoinAsync(room, teamName, _config, squad);
-        // The page may have closed during the join; the new membership is then left rather than
-        // kept.
-        if (Window == null) { link?.LeaveAsync(); return; }
-        if (link == null || link.Mode != "maze" || link.Maze == null)
+        // RUN on a frozen (STEP-paused) run CONTINUES it — falling through would
+        // re-run from blocks[0] while physics kept stepping (5.8.4).
+        if (_running && _engine.Paused) { _engine.Resume(); SetRunVisual(RunVisual.Running); UpdateStepBtn(); return; }
+        // Re-entrancy guard: pressing RUN again while a run is in flight does nothing.
+        if (s == RunBtn && _running && !_stepRunning) return;
+        // Clear the per-run goal guard so a retry can still report reaching the goal.
+        _freeGoalShown = false;
+        // STEP was held → flip it off and CONTINUE in place
+        if (_stepRunning)
         {
-            link?.LeaveAsync();
-            StadiumBtn.Text = "الاستاد";
-            CodeToggleBtn.IsVisible = codeToggleWas;
-            if (_teamBar != null) _teamBar.IsVisible = true;
-            StadiumBtn.IsVisible = stadiumWas;
-            try { await DisplayAlertAsync("تعذّر دخول السباق", err ?? "الغرفة دي مش سباق متاهة.", "حسناً"); }
-            catch { }
+            _engine.StepMode = false;
+            _stepRunning = false;
+            ClearHighlight();
+            SetRunVisual(RunVisual.Running);
+            _engine.ContinueStep();
             return;
         }
-        EnterMazeMode(link);
-        try
+
+        // Fresh start: interrupt any prior run and reset the robot
+        _cts?.Cancel();
+        var cts = new CancellationTokenSource();
+        _cts = cts;
+        PracticeOnRunStart();
+        _arenaCtrl.ResetRobot();
+        _bridge.ResetTimer();
+        _hasLeftStart = false;
+        _prevCollided = false;
+        _motorsWereRunning = false;
+
+        _engine.StepMode = false;
+        _stepRunning = false;
+        // _startPaused is consumed once. OnStep sets it so a STEP before any run starts the engine
+        // paused and shows CONTINUE.
+        var start = _startPaused;
+        _startPaused = false;
+        if (start) _engine.Pause(); else _engine.Resume();
+        ClearHighlight();
+        StartLiveHighlight();
+        // Instructions follow block Order with WhenRun excluded; blocks whose ToInstruction gives
+        // null are skipped.
+        var instructions = _blocks.Where(b => b.BlockType != CodeBlockType.WhenRun)
+            .OrderBy(b => b.Order).Select(b => b.ToInstruction())
+            .Where(i => i != null).Cast<CodeInstruction>().ToList();
+
+        _running = true;
+        StopBtn.IsEnabled = true;
+        SetRunVisual(start ? RunVisual.Continue : RunVisual.Running);
+        UpdateStepBtn();
+
+        // HUD/goal work is batched: several physics steps coalesce into a single
+        // main-thread tick instead of queueing one per step.
+        _hudPending = false;
+        _goalCheckPending = false;
+        _freeGoalShown = false;
+        // Each visual step advances bridge physics by a fixed 0.03 regardless of wall time, then
+        // moves the robot and checks sounds.
+        _engine.OnVisualStep = () =>
         {
-            await DisplayAlertAsync("دخلتم السباق",
-                "لما المدرّب يبدأ، الروبوت هيرجع لخانة البداية والكود اللي اتبعت للفريق هيشتغل لوحده.\n" +
-                "خلّوا الصفحة دي مفتوحة لحد آخر السباق.",
-                "تمام");
-            if (link.TakeDriverNotice() is { } notice && Window != null)
-                await DisplayAlertAsync("فريقك", notice, "حسناً");
+            _bridge.PhysicsStep(0.03f);
+            _arenaCtrl.UpdateRobotPosition();
+            CheckSoundEffects();
+
+            // While one HUD update is queued, later steps skip queuing; the flag clears only after
+            // UpdateHUD has run.
+            if (!_hudPending)
+            {
+                _hudPending = true;
+                MainThread.BeginInvokeOnMainThread(() => { UpdateHUD(); _hudPending = false; });
+            }
+            // A challenge always uses CheckGoals. Free play uses CheckFreeGoal only with local
+            // judging and a goal zone.
+            if (!_goalCheckPending && (_challenge != null || (LocalGoalJudging && _arena.GoalZone != null)))
+            {
+                _goalCheckPending = true;
+                MainThread.BeginInvokeOnMainThread(() =>
+                {
+                    if (_challenge != null) CheckGoals(); else CheckFreeGoal();
+                    _goalCheckPending = false;
+                });
+            }
+        };
+
+        // Returns when the program ends or the token is cancelled by STOP or a newer RUN.
+        await _engine.ExecuteCodeAsync(instructions, cts.Token);
+
+        // Only tear down if THIS run wasn't superseded (OnRun above cancels + restarts)
+        if (ReferenceEquals(_cts, cts)) _engine.OnVisualStep = null;
+        // The timer and run state belong to the newest run; the motor loop is stopped either way.
+        if (ReferenceEquals(_cts, cts)) StopLiveHighlight();
+        SoundService.StopMotorLoop();
+        _motorsWereRunning = false;
+        // A superseded run leaves _running and the toolbar to the run that replaced it.
+        if (!ReferenceEquals(_cts, cts)) return;
+        _running = false;
+        _stepRunning = false;
+        StopBtn.IsEnabled = false;
+        SetRunVisual(RunVisual.Idle);
+        ClearHighlight();
+    }
+
+    /// <summary>
+    /// Resuming before leaving keeps a paused run from staying frozen. The toolbar resets at once
+    /// without waiting for OnRun's tail, which repeats the reset when that run was current.
+    /// </summary>
+    void OnStop(object? s, EventArgs e)
+    {
+        _hrDebounce?.Cancel();
+        _cts?.Cancel();
+        _engine.Resume(); // غسيل الكتل المتروكة مجمدة عند الإيقاف (5.8.4)
+        StopLiveHighlight();
+        SoundService.StopMotorLoop();
+        _motorsWereRunning = false;
+        _running = false;
+        _stepRunning = false;
+        StopBtn.IsEnabled = false;
+        SetRunVisual(RunVisual.Idle);
+        ClearHighlight();
+        // Cut the wheels to idle — an in-flight move would otherwise keep the
+        // robot moving after STOP.
+        var st = _arenaCtrl.RobotState;
+        if (st != null)
+        {
+            st.LeftWheelSpeed = 0f;
+            st.RightWheelSpeed = 0f;
+            if (_is3D) _view3d?.SendPose(st, true);
         }
-        catch { }
     }
 
-    /// <summary>كود الطالب (من غير بلوك البداية) كـ CoderPart للفريق</summary>
-    private object CaptureTeamCode()
+    /// <summary>
+    /// STEP has three roles. When idle it starts a paused run with the code panel open. When paused
+    /// it executes one step. When running freely it pauses, silences the motors and scrolls to the
+    /// current block.
+    /// </summary>
+    void OnStep(object? s, EventArgs e)
     {
-        // The round trip through JSON makes a deep copy, so later edits to _blocks do not change
-        // the captured part. WhenRun is excluded, and ElseAdded is copied as a new list.
-        var clone = JsonSerializer.Deserialize<List<CodeBlock>>(
-            JsonSerializer.Serialize(_blocks.Where(b => b.BlockType != CodeBlockType.WhenRun).ToList()))
-            ?? new List<CodeBlock>();
-        return new TeamBuildService.CoderPart { Blocks = clone, ElseAdded = _elseAdded.ToList() };
+        // Not running yet: load the code, open the panel, park on the first step.
+        if (!_running)
+        {
+            _startPaused = true;
+            if (!_codePanelOpen) OnToggleCodePanel(null, EventArgs.Empty);
+            OnRun(null, EventArgs.Empty);
+            return;
+        }
+        // Watching the loop free-run and tap STEP → freeze it.
+        if (_engine.Paused) { _engine.StepOnce(); return; }
+        _engine.Pause();
+        SilenceWhilePaused();
+        SetRunVisual(RunVisual.Continue);
+        UpdateStepBtn();
+        PushLiveHighlight(true);
     }
 
-    /// <summary>لما يخرج من الصفحة نبعت آخر تعديلاته في الخلفية</summary>
-    private void SendTeamCodeOnLeave()
+    /// Pausing stops the motor sound loop if it is running (5.8.4a).
+    void SilenceWhilePaused()
     {
-        // Sends only when the page has been removed, not when it is merely covered; the send is
-        // fire-and-forget so navigation is not delayed.
-        if (_teamBar != null && !Navigation.NavigationStack.Contains(this))
-            _ = _teamBar.SendAsync(false);
+        // The flag keeps each timer tick during a pause from calling StopMotorLoop again.
+        if (!_motorsWereRunning) return; // nothing playing — stay silent
+        SoundService.StopMotorLoop();
+        _motorsWereRunning = false;
     }
 
-    // ---- Code drawer ----
-    private double DrawerWidth => CodeDrawer.WidthRequest;
+    void UpdateStepBtn()
+    {
+        // Idle shows "STEP", paused "⏭ STEP", free-running "⏸ PAUSE".
+        StepBtn.Text = !_running ? "STEP" : _engine.Paused ? "⏭ STEP" : "⏸ PAUSE";
+    }
+
+    // ── Block execution highlight ────────────────────────────────────
+    // Single Timer loop while a run is active: visibility sync + current block push (5.7.1).
+
+    void StartLiveHighlight()
+    {
+        // The engine callback only records the latest id. The UI reads it on the timer, so several
+        // steps within 120 ms show only the last block.
+        _liveBlockId = _liveShown = null;
+        _engine.OnBlockStep = id => _liveBlockId = id;
+        _liveTimer ??= Dispatcher.CreateTimer();
+        _liveTimer.Interval = TimeSpan.FromMilliseconds(120);
+        // Removing before adding keeps exactly one handler on the reused timer across runs.
+        _liveTimer.Tick -= OnLiveTick;
+        _liveTimer.Tick += OnLiveTick;
+        _liveTimer.Start();
+    }
+
+    void StopLiveHighlight()
+    {
+        _liveTimer?.Stop();
+        _engine.OnBlockStep = null;
+        // Clearing _liveShown lets the next run highlight its first block even if it has the same
+        // id.
+        _liveBlockId = _liveShown = null;
+        UpdateStepBtn();
+    }
+
+    void OnLiveTick(object? sender, EventArgs e)
+    {
+        bool paused = _engine.Paused;
+        if (paused) SilenceWhilePaused();
+        // Toolbar buttons follow the pause state within ~120 ms
+        if (!paused && RunBtn.Text.Contains("CONTINUE")) SetRunVisual(RunVisual.Running);
+        else if (paused && !RunBtn.Text.Contains("CONTINUE")) SetRunVisual(RunVisual.Continue);
+        UpdateStepBtn();
+        PushLiveHighlight(paused);
+    }
+
+    void PushLiveHighlight(bool scroll)
+    {
+        var id = _liveBlockId;
+        // _liveShown is not updated while the panel is closed, so opening it shows the current
+        // block on the next tick.
+        if (id == _liveShown || !_codePanelOpen) return;
+        _liveShown = id;
+        HighlightBlock(id, scroll: scroll);
+    }
+
+    void HighlightBlock(string? blockId, bool scroll = true)
+    {
+        // In Blockly mode the native borders are never touched.
+        if (_useBlockly) { _blockly?.Highlight(blockId, scroll); return; }
+        // restore previous
+        if (_highlightedBlockId != null && _shellBorders.TryGetValue(_highlightedBlockId, out var prev))
+        {
+            var sel = _selectedIds.Contains(_highlightedBlockId);
+            prev.StrokeThickness = sel ? 2 : 0;
+            prev.Stroke = sel ? Color.FromArgb("#58A6FF") : Colors.Transparent;
+            if (_highlightedOrigBg != null) prev.BackgroundColor = _highlightedOrigBg;
+        }
+
+        // A null id just restores the previous block and leaves nothing highlighted.
+        _highlightedBlockId = blockId;
+        _highlightedOrigBg = null;
+
+        if (blockId != null && _shellBorders.TryGetValue(blockId, out var cur))
+        {
+            // The background is saved before tinting so the restore step can put it back exactly.
+            _highlightedOrigBg = cur.BackgroundColor;
+            cur.StrokeThickness = 2.5;
+            cur.Stroke = Color.FromArgb("#FF8F00");
+            cur.BackgroundColor = Color.FromArgb("#2A1800");
+
+            if (_wrapperViews.TryGetValue(blockId, out var wrap) && scroll)
+                _ = BlocksScroll.ScrollToAsync(wrap, ScrollToPosition.Center, animated: true);
+        }
+    }
+
+    void ClearHighlight()
+    {
+        if (_useBlockly) { _blockly?.Highlight(null); return; }
+        // Same restore steps as in HighlightBlock; keep the two identical so selection strokes
+        // survive.
+        if (_highlightedBlockId != null && _shellBorders.TryGetValue(_highlightedBlockId, out var prev))
+        {
+            var sel = _selectedIds.Contains(_highlightedBlockId);
+            prev.StrokeThickness = sel ? 2 : 0;
+            prev.Stroke = sel ? Color.FromArgb("#58A6FF") : Colors.Transparent;
+            if (_highlightedOrigBg != null) prev.BackgroundColor = _highlightedOrigBg;
+        }
+        _highlightedBlockId = null;
+        _highlightedOrigBg = null;
+    }
+
+    void OnResetClicked(object? s, EventArgs e)
+    {
+        // OnStop does not move the robot, so the reset, overlay hide and HUD refresh happen here
+        // while no run is updating them.
+        OnStop(s, e);
+        _arenaCtrl.ResetRobot();
+        GoalOverlay.IsVisible = false;
+        _hasLeftStart = false;
+        UpdateHUD();
+    }
+
+    void UpdateHUD()
+    {
+        var state = _arenaCtrl.RobotState;
+        if (state == null) return;
+        // For example, 12.345 s shows "12.3s" and 57.6 cm shows "58cm".
+        TimerLbl.Text = $"{state.ElapsedSeconds:F1}s";
+        DistanceLbl.Text = $"{state.TotalDistanceCm:F0}cm";
+        if (IrLeftBadge.IsVisible)
+            IrLeftBadge.BackgroundColor = state.IrLeftDetecting ? Color.FromArgb("#00E676") : Theme.SilkscreenFaint;
+        if (IrCenterBadge.IsVisible)
+        {
+            // A slot missing from IrReadings counts as not detecting.
+            bool c = state.IrReadings.TryGetValue(SlotPosition.FrontCenter, out bool v) && v;
+            IrCenterBadge.BackgroundColor = c ? Color.FromArgb("#00E676") : Theme.SilkscreenFaint;
+        }
+        if (IrRightBadge.IsVisible)
+            IrRightBadge.BackgroundColor = state.IrRightDetecting ? Color.FromArgb("#00E676") : Theme.SilkscreenFaint;
+
+        if (UltrasonicLbl.IsVisible)
+            UltrasonicLbl.Text = $"US: {state.UltrasonicDistanceCm}cm";
+
+        if (QtrLbl.IsVisible && state.LineReadings != null)
+        {
+            var r = state.LineReadings;
+            // Each reading above 500 gives ●, above 100 gives ◐, and otherwise ○, so readings 800,
+            // 300, 50 give "●◐○". The line position follows, right-aligned in 4 characters.
+            QtrLbl.Text = string.Concat(r.Select(v => v > 500 ? '●' : v > 100 ? '◐' : '○')) + $"  {state.LinePosition,4}";
+        }
+    }
+
+    // true ⇒ الهدف يُقيَّم محليًا (لا متاهة مرتبطة أو ليست في العدّ/اللعب).
+    bool LocalGoalJudging => _mazeLink == null || _mazeState is not ("countdown" or "playing");
+
+    // Goal check for free/sandbox path.
+    void CheckFreeGoal()
+    {
+        var state = _arenaCtrl.RobotState;
+        if (state == null || _freeGoalShown || !_running || _arena.GoalZone is not RectF goal) return;
+
+        // The goal counts only after 5 cm of travel, so a robot starting inside the zone does not
+        // win at once; at 3 cm inside the zone nothing happens.
+        if (!_hasLeftStart && state.TotalDistanceCm >= 5f)
+            _hasLeftStart = true;
+
+        if (!_hasLeftStart || !goal.Contains(new PointF(state.X, state.Y)))
+            return;
+
+        // Set first so goal checks already queued return early; OnStop also clears _running for
+        // later ones.
+        _freeGoalShown = true;
+        // Time and collisions are read before OnStop and MarkGoalReached run, so the toast and
+        // PracticeOnGoal report the values at arrival.
+        var secs = state.ElapsedSeconds;
+        var collisions = state.CollisionCount;
+        OnStop(null, EventArgs.Empty);
+        _arenaCtrl.MarkGoalReached();
+        _ = ShowToastAsync("🏁", "وصلت للهدف في " + Ar(secs.ToString("0.0")) + " ثانية · اصطدام " + Ar(collisions.ToString()), "#3FB950", 5000);
+        PracticeOnGoal(secs);
+    }
 }
