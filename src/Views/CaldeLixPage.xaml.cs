@@ -1,583 +1,423 @@
+using System.Collections.ObjectModel;
+using Microsoft.Maui.Graphics;
+using CylaRex.CaldeLix;
 using CylaRex.CaldeLix.Engine;
 using CylaRex.CaldeLix.Scenes;
-using CylaRex.Helpers;
 using CylaRex.Services;
-using ArduinoExporter = CylaRex.CaldeLix.Engine.ArduinoExporter;
 
 namespace CylaRex.Views;
 
-/// <summary>
-/// "اصنع روبوتك الخاص": the student builds the robot instead of only watching it.
-/// Part 1: the student fills a decision table and two perceptrons, one per motor, learn it.
-/// Part 2: the student sets PID gains and watches how the robot follows the line.
-/// </summary>
 public partial class CaldeLixPage : ContentPage
 {
-    // ---------------- PART 1: the line follower, learned by two perceptrons -----------------
-    string? LineBlockedReason()
-    {
-        // Returns null only when there is at least one filled case and each motor's targets can be
-        // split by a single neuron. Otherwise it names the left motor, the right motor or both.
-        if (FilledCases().Length == 0)
-        {
-            return "اختار للروبوت قرار في حالة واحدة على الأقل من جدول القرارات.";
-        }
-        bool lOk = Perceptron.CanSeparate(MotorData(true));
-        bool rOk = Perceptron.CanSeparate(MotorData(false));
-        if (lOk && rOk)
-        {
-            return null;
-        }
-        string who = !lOk && !rOk ? "الموتورين"
-                   : !lOk ? "موتور الشمال" : "موتور اليمين";
-        string body = "مفيش خط واحد يفصل اختياراتك للموتور ده (يدور في حالتين متعاكستين ويقف في الحالتين التانيين)، فالخلية الواحدة مش هتقدر تتعلّمها. غيّر اختيار حالة واحدة.";
-        return $"{who}: {body}";
-    }
+    private readonly QtrCalibration _calib = new();
+    private readonly QtrCalibDrawable _calibScene = new();
+    private readonly Label[] _calibRawLbls = new Label[8];
+    private readonly Label[] _calibCalLbls = new Label[8];
+    private TraditionalRule _rule = new(null, null, 20, RuleAction.Stop, RuleAction.Go, false, CylaRex.Engine.ConditionOperator.Less, 0);
+    private readonly Perceptron _aiP = new(1);
+    private readonly Dictionary<int, bool> _aiEx = new();
+    private readonly List<int> _aiOrder = new();
+    private readonly WallSceneDrawable _ruleLane = new() { DigitScale = 10 };
+    private readonly WallSceneDrawable _aiLane = new() { DigitScale = 10 };
+    private readonly NeuronLesson _lesson = new();
+    private double _target = 1;
+    private readonly List<double> _wTrail = new();
+    private readonly LossCurveDrawable _lossCurve = new();
+    private readonly ComputationGraphDrawable _graph = new();
+    private readonly Dataset _ds = new(3, NetActions, 200);
+    private Mlp _net = new(new[] { 3, 4, 3 }, 1);
+    private int _netSeed = 1;
+    private readonly NetworkDrawable _netView = new();
+    private readonly TrainTestChartDrawable _trainTest = new();
+    private readonly DecisionMapDrawable _decisionMap = new();
+    private readonly List<(double, double)> _lossHistory = new();
+    private int _thinkHomeIndex = -1;
+    private int _signHomeIndex = -1;
+    private double ColW = 124;
+    private double BoxW = 112;
+    private readonly TreeChartDrawable _treeEdges = new();
+    private readonly Dictionary<int, Border> _treeBoxes = new();
+    private IReadOnlyList<FlowNode> _treeFlow = Array.Empty<FlowNode>();
+    private IReadOnlyList<int> _treeLit = Array.Empty<int>();
+    private readonly Perceptron _ep = new(1);
+    private readonly WallSceneDrawable _exScene = new() { ShowDigits = false };
+    private readonly Dictionary<int, bool> _exExamples = new();
+    private readonly List<int> _exQueue = new();
+    private readonly List<Border> _exDots = new();
+    private readonly FreePadDrawable _exPad = new();
+    private readonly ExplorerTurnDrawable _exTurn = new();
+    private readonly List<List<List<PointF>>> _exDrawStrokes = new();
+    private int _exTreeLit = -1;
+    private readonly List<Drawing> _exDrawExamples = new();
+    private readonly List<Border> _exDrawDots = new();
+    private List<List<PointF>> _exLastStrokes = new();
+    private readonly RewardLab _rl = new(Random.Shared.Next());
+    private readonly RewardSceneDrawable _rlScene = new();
+    private readonly RewardTriesDrawable _rlTries = new();
+    private readonly SortSceneDrawable _sortScene = new();
+    private readonly List<(Thing, bool)> _sortExamples = new();
+    private readonly List<Thing> _sortTeachQueue = new();
+    private readonly List<Thing> _sortTryQueue = new();
+    private readonly List<Border> _sortDots = new();
+    private readonly Perceptron _leftMotor = new(2);
+    private readonly Perceptron _rightMotor = new(2);
+    private readonly LineAction?[] _table = new LineAction?[4];
+    private readonly LineTrack _track = LineTrack.Default();
+    private readonly LineTrackDrawable _lineScene = new();
+    private readonly MistakesChartDrawable _lineChart = new();
+    private readonly List<int> _lineRounds = new();
+    private readonly List<(Border, Label, Border[])> _caseUi = new();
+    private readonly PidTrackDrawable _pidScene = new();
+    private readonly ErrorChartDrawable _errorChart = new();
+    private PidHardware _pidHw = PidHardware.Lab;
+    private readonly Dictionary<string, Label> _stageMarks = new();
+    private readonly AiIntroView _endIntro = new();
+    private readonly SignPadDrawable _signPad = new();
+    private readonly SignGalleryDrawable _signRuleGallery = new();
+    private readonly SignGalleryDrawable _signAiGallery = new();
+    private readonly SignGalleryDrawable _signExamplesGallery = new();
+    private readonly SignWeightsDrawable[] _signWeights = { new(), new(), new() };
+    private readonly HashSet<int> _signPicked = new();
+    private readonly List<Drawing> _signExamples = new();
+    private readonly ProgressBar[] _signBarViews = new ProgressBar[3];
+    private readonly Label[] _signBarPct = new Label[3];
+    private int _signRuleRights = -1;
+    private readonly AiIntroView _stageIntro = new();
+    private readonly List<(View, bool)> _stageHidden = new();
+    private readonly ThinkTrackDrawable _thinkScene = new();
+    private readonly List<StudentLine> _myLines = new();
+    private readonly List<Border> _thinkTabs = new();
+    private DriveAction _myOtherwise = DriveAction.Forward;
 
-    /// <summary>
-    /// This shares the `_busy` guard with the other buttons, so a step cannot overlap a training
-    /// run or a lap.
-    /// </summary>
-    async void OnLineLearnStep(object? s, TappedEventArgs e)
+    private readonly Perceptron _p = new(1);
+
+    // عيّنات المدرّب
+    public ObservableCollection<AiExampleRow> Examples { get; } = new();
+    private readonly WallSceneDrawable _scene = new();
+    private readonly BalanceDrawable _balance = new();
+    private readonly MistakesChartDrawable _chart = new();
+    private readonly List<int> _rounds = new();
+
+    public ObservableCollection<AiLessonRow> Lessons { get; } = new();
+    private int _openLesson = -1;
+
+    private int _robotD = 5;
+    public CaldeLixPage()
     {
-        if (_busy)
-        {
-            return;
-        }
-        if (FilledCases().Length == 0)
-        {
-            // The table is empty here, so `LineBlockedReason` always returns its first message and
-            // never null. That is what makes the `!` hold.
-            await ShowLineBlockedAsync(LineBlockedReason()!);
-            return;
-        }
-        SetBusy(true);
+      
+
+        InitializeComponent();
+PidPinsView.PinLayout = RobotPinLayout.Pid;
+ObstaclePinsView.PinLayout = RobotPinLayout.Obstacle;
+LinePinsView.PinLayout = RobotPinLayout.Line;
+NetPinsView.PinLayout = RobotPinLayout.Network;
+ThinkPinsView.PinLayout = RobotPinLayout.Corridor;
+RemoveExampleCommand = new Command<AiExampleRow>(RemoveExample);
+OpenLessonCommand = new Command<AiLessonRow>(r => { if (r != null) OpenLesson(r.Index); });
+
+        BindingContext = this;
+        SceneView.Drawable = _scene;
+        BalanceView.Drawable = _balance;
+        ChartView.Drawable = _chart;
+        
+
+
+        _tiltTimer = Dispatcher.CreateTimer();
+        _tiltTimer.Interval = TimeSpan.FromMilliseconds(16);
+        _tiltTimer.Tick += OnTiltTick;
+		
+        StatusLbl.Text = "حرّك الروبوت، وعلّمه فين يقف وفين يمشي.";
+        Refresh();
+InitLineStage();
+        InitPidStage();
+        InitCalib();
+        InitEngineer();
+        InitExplorer();
+        InitExplorerDraw();
+        InitExplorerSort();
+        InitExplorerReward();
+        InitExplorerVoice();
+        InitCompare();
+        InitThink();
+        InitSign();InitFlows();
+InitProgress(); IntroView.Completed += OnIntroCompleted;
+        
+    }
+    
+    protected override async void OnAppearing()
+    {
+        base.OnAppearing();
+        // Any level already set means the page was shown before; returning keeps the current panel
+        // and stage when the page reappears after navigation.
+        if (_level != null) return;
+        // A pending bridge rule wins over the saved choice and the class level, so arriving from
+        // the robot-from-scratch flow always lands on the Trainer level.
+        if (_bridgeRule != null) { ShowLevel(CaldeLixLevel.Trainer); return; }
+        if (_pidBridge) { ShowLevel(CaldeLixLevel.Engineer); return; }
         try
         {
-            await ScrollToAsync(LineSceneCard);
-            LearnOneLine();
-            await AnimateCaseAsync(_lineFocus, 900, CancellationToken.None);
+            // The class level, if present, outranks the student's own saved choice; only when both
+            // are null does the picker appear.
+            var fromClass = await CaldeLixLevels.FromClassAsync();
+            var lvl = fromClass ?? CaldeLixLevels.SavedChoice;
+            if (lvl == null) ShowPicker();
+            else ShowLevel(lvl.Value);
         }
-        finally
+        catch (Exception ex)
         {
-            // The finally block always clears the highlight and releases busy, even if the scroll
-            // or animation throws.
-            HighlightCase(-1);
-            SetBusy(false);
+            CrashLogger.Write("CaldeLixPage.OnAppearing", ex);
+            ShowPicker();
         }
     }
-
-    // one case, the left motor and the right motor both. Returns the mistakes left after a full round, otherwise null.
-    int? LearnOneLine()
+    protected override void OnDisappearing()
     {
-        int[] filled = FilledCases();
-        // The cursor is wrapped before indexing because the table may have had cases cleared since
-        // the last step, which shrinks `filled`.
-        if (_lineCursor >= filled.Length)
-        {
-            _lineCursor = 0;
-        }
-        int ci = filled[_lineCursor];
-        _lineFocus = ci;
-        LineAction decided = _table[ci]!.Value;
-        (bool leftWheel, bool rightWheel) = LineActions.Motors(decided);
-        PerceptronStep l = _leftMotor.Learn(new BinaryExample(Cases[ci], leftWheel));
-        PerceptronStep r = _rightMotor.Learn(new BinaryExample(Cases[ci], rightWheel));
-        LineStatusLbl.Text = $"{CaseTitles[ci]}: المطلوب {ActionText(decided)}.\n" +
-                             $"موتور الشمال: {MotorStepText(l)}  ·  موتور اليمين: {MotorStepText(r)}";
-
-        // The result stays null in the middle of a round. It becomes the mistake count only when
-        // the cursor wraps, and each such count is added to the chart.
-        int? finishedAll = null;
-        _lineCursor++;
-        if (_lineCursor >= filled.Length)
-        {
-            _lineCursor = 0;
-            int m = LineMistakes();
-            _lineRounds.Add(m);
-            finishedAll = m;
-            if (m == 0)
-            {
-                LineStatusLbl.Text = "الموتورين اتعلّموا جدولك كله! جرّبه على الخط.";
-                SoundService.PlayGentle();
-            }
-        }
-        RefreshLine();
-        return finishedAll;
+        base.OnDisappearing();
+        // Cancelling the run first stops any running animation before the timer and narration are
+        // stopped and the work is saved.
+        _runCts?.Cancel();
+        _tiltTimer.Stop();
+		NarrationService.Stop();
+        SaveWork();
     }
 
-    static string MotorStepText(PerceptronStep st)
+    private void ShowPicker()
     {
-        if (st.WasCorrect)
-        {
-            return "صح";
-        }
-        return st.Target ? "كان واقف والمفروض يدور، اتزقّ ناحية «يدور»" : "كان بيدور والمفروض يقف، اتزقّ ناحية «يقف»";
+        PickLevelCard.IsVisible = true;
+        UnderDevCard.IsVisible = false;
+        TrainerPanel.IsVisible = false;
     }
-
-    async void OnLineTrainAll(object? s, TappedEventArgs e)
+    private void ShowLevel(CaldeLixLevel level)
     {
-        if (_busy)
-        {
-            return;
-        }
-        if (FilledCases().Length == 0)
-        {
-            await ShowLineBlockedAsync(LineBlockedReason()!);
-            return;
-        }
-        string? blocked = LineBlockedReason();
-        SetBusy(true);
-        await ScrollToAsync(LineSceneCard);
-        _runCts = new CancellationTokenSource();
-        CancellationToken ct = _runCts.Token;
-        try
-        {
-            _lineCursor = 0;
-            // If a motor's choices cannot be separated, it can never reach zero mistakes. Only 4
-            // rounds are run so the student still sees it try, then gets the reason.
-            int rounds = blocked is null ? 30 : 4;
-            // The baseline is the error count before any training, so the restore below never
-            // leaves the motors worse than they started.
-            int best = LineMistakes();
-            (int[] weights, int bias) bestL = (([.. _leftMotor.Weights]), _leftMotor.Bias);
-            (int[] weights, int bias) bestR = (([.. _rightMotor.Weights]), _rightMotor.Bias);
+        _level = level;
+        PickLevelCard.IsVisible = false;
 
-            for (int round = 0; round < rounds; round++)
-            {
-                int? left = null;
-                // `LearnOneLine` returns null until the last filled case of a round is learned, so
-                // this loop runs exactly one full round.
-                while (left is null)
-                {
-                    left = LearnOneLine();
-                    // The first 5 rounds are animated slowly and later rounds fast. For example,
-                    // 30 rounds of 4 cases take 5×4×0.7 s plus 25×4×0.24 s, about 38 s.
-                    await AnimateCaseAsync(_lineFocus, round < 5 ? 700 : 240, ct);
-                }
-                if (left.Value < best)
-                {
-                    best = left.Value;
-                    // The spread copies the array, so later learning steps cannot change the saved
-                    // best weights.
-                    bestL = (([.. _leftMotor.Weights]), _leftMotor.Bias);
-                    bestR = (([.. _rightMotor.Weights]), _rightMotor.Bias);
-                }
-                if (left.Value == 0)
-                {
-                    // Returning here still runs the finally block, which clears the highlight and
-                    // the busy flag.
-                    return;
-                }
-            }
-            // could not finish: go back to the best weights seen during training.
-            Array.Copy(bestL.weights, _leftMotor.Weights, 2);
-            _leftMotor.Bias = bestL.bias;
-            Array.Copy(bestR.weights, _rightMotor.Weights, 2);
-            _rightMotor.Bias = bestR.bias;
-            RefreshLine();
-            // Reaching this text means training did not finish. When `blocked` is null, `rounds`
-            // was 30, so the literal 30 matches the rounds actually run. When `blocked` is set,
-            // its reason is shown instead.
-            LineStatusLbl.Text = blocked ?? $"بعد {30} جولة لسه فيه أخطاء. جرّب «درّب» تاني.";
-        }
-        catch (OperationCanceledException)
+        LevelNameLbl.Text = CaldeLixLevels.NameAr(level);
+        LevelCodeLbl.Text = CaldeLixLevels.Code(level);
+        LoadLessons(level);
+        // زرار الديبج نفسه بيعرض الحالي؛ التنبيه خاص بالكلاسيك
+        MarkTab(DbgExplorerBtn, level == CaldeLixLevel.Explorer);
+        MarkTab(DbgTrainerBtn, level == CaldeLixLevel.Trainer);
+        MarkTab(DbgEngineerBtn, level == CaldeLixLevel.Engineer);
+
+        bool implemented = true;      // الثلاثة كلها مفعّلة دلوقتي
+        string introKey = CaldeLixIntro.KeyOf(level);
+        // The PID bridge counts as a finished intro, so a student arriving from the
+        // train-on-the-line flow goes straight to the Engineer panel.
+        bool introDone = CaldeLixIntro.IsDone(introKey) || _pidBridge;
+
+        // التمهيد بيظهر أول زيارة بس — بعدها بيتبنى اللوحة علطول
+        IntroView.IsVisible = !introDone;
+        IntroAgainBtn.IsVisible = introDone;
+        if (!introDone)
+            IntroView.Load(CaldeLixIntro.For(introKey),
+                big: level == CaldeLixLevel.Explorer,
+                canSkip: ClassroomService.Instance.IsTeacher,
+                finishText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
+
+        // اللوحة الصحيحة بس، وبنفس الترتيب اللي كانت قبل التمهيد
+        ExplorerPanel.IsVisible = introDone && level == CaldeLixLevel.Explorer;
+        TrainerPanel.IsVisible = introDone && level == CaldeLixLevel.Trainer;
+        EngineerPanel.IsVisible = introDone && level == CaldeLixLevel.Engineer;
+        // ماز 3D كمهمة استكشاف اختيارية — في لوحة الكلاسيك بس
+        MazeCardBtn.IsVisible = introDone;
+        PlaceEndCard(level, introDone);
+        // The jump to a stage happens only once the panel is visible; with the intro still
+        // showing, the stage is chosen later when OnIntroCompleted calls ShowLevel again.
+        if (introDone && _bridgeRule != null && level == CaldeLixLevel.Trainer)
+            ShowStage(2);   // جاي من «الروبوت من الصفر»: القلب هو خلقة الفرع
+        if (introDone && _pidBridge && level == CaldeLixLevel.Engineer)
+            ShowEngStage(3);   // جاي من «القطار على الخط»: يبدأ من تمام الكنترلر
+
+        // With implemented fixed to true, the under-development card stays hidden for all three
+        // levels.
+        UnderDevCard.IsVisible = !implemented;
+        if (!implemented)
         {
-        }
-        finally
-        {
-            HighlightCase(-1);
-            SetBusy(false);
+            UnderDevTitleLbl.Text = CaldeLixLevels.NameAr(level);
+            UnderDevCodeLbl.Text = CaldeLixLevels.Code(level);
         }
     }
-
-    async Task ShowLineBlockedAsync(string why)
-    {
-        LineStatusLbl.Text = why;
-        await ScrollToAsync(LineSceneCard);
-    }
-
     /// <summary>
-    /// The sketch is built from the motors' current weights, so exporting before training gives the
-    /// untrained behaviour.
+    /// Only the picker saves the choice; the debug buttons below switch level for this visit
+    /// without changing what is remembered.
     /// </summary>
-    string LineRobotSketch() => ArduinoExporter.GenerateLineFollowerRobot(_leftMotor, _rightMotor, LinePinsView.Pins);
-    async void OnLineRealUpload(object? s, TappedEventArgs e) => await UploadOrShareAsync(LineRobotSketch(), LineRealUploadBtn, LineRealUploadLbl);
-    async void OnLineRealCopy(object? s, TappedEventArgs e) => await CopySketchAsync(LineRobotSketch(), LineRealCopyLbl);
+    private void Pick(CaldeLixLevel l) { CaldeLixLevels.SaveChoice(l); ShowLevel(l); }
+    private void OnPickExplorer(object s, TappedEventArgs e) => Pick(CaldeLixLevel.Explorer);
+    private void OnPickTrainer(object s, TappedEventArgs e) => Pick(CaldeLixLevel.Trainer);
+    private void OnPickEngineer(object s, TappedEventArgs e) => Pick(CaldeLixLevel.Engineer);
 
-    // the robot goes round the track with what the motors have learned
-    async void OnLineRun(object? s, TappedEventArgs e)
+    private void OnDebugExplorer(object s, TappedEventArgs e) => ShowLevel(CaldeLixLevel.Explorer);
+    private void OnDebugTrainer(object s, TappedEventArgs e) => ShowLevel(CaldeLixLevel.Trainer);
+    private void OnDebugEngineer(object s, TappedEventArgs e) => ShowLevel(CaldeLixLevel.Engineer);
+
+    // «اللي قرأته» بيفضل محفوظ إعدادك — الطالب بيرجع يلاقيه محسوب
+    private static HashSet<string> ReadIds() =>
+        Preferences.Get(ReadLessonsKey, "")
+                   .Split(',', StringSplitOptions.RemoveEmptyEntries)
+                   .ToHashSet();
+
+    private void LoadLessons(CaldeLixLevel level)
     {
-        if (_busy)
+        var done = ReadIds();
+        Lessons.Clear();
+        var all = CaldeLixLessons.For(level);
+        // The row keeps its position in the list so the next and previous buttons can move by
+        // index.
+        for (int i = 0; i < all.Count; i++)
+            Lessons.Add(new AiLessonRow(i, all[i], done.Contains(all[i].Id)));
+        UpdateLessonsProgress();
+        UpdateLessonsVisibility();
+    }
+    private void UpdateLessonsVisibility()
+    {
+        // The card needs both lessons for this level and a teacher session; a student never sees
+        // it even when lessons exist.
+        LessonsCard.IsVisible = Lessons.Count > 0 && ClassroomService.Instance.IsTeacher;
+    }
+    private void OnLessonsToggle(object s, TappedEventArgs e)
+    {
+        LessonsBody.IsVisible = !LessonsBody.IsVisible;
+        LessonsChevron.Text = LessonsBody.IsVisible ? "\uF077" : "\uF078";
+    }
+
+    private void UpdateLessonsProgress()
+    {
+        int read = Lessons.Count(l => l.Read);
+        // An empty list shows no text instead of a count of zero out of zero.
+        LessonsProgressLbl.Text = Lessons.Count == 0 ? "" : $"{read} من {Lessons.Count}";
+    }
+
+    private void OpenLesson(int index)
+    {
+        // An index out of range is ignored, which also keeps a bad command parameter from opening
+        // the overlay.
+        if (index < 0 || index >= Lessons.Count) return;
+        _openLesson = index;
+        var row = Lessons[index];
+        var lesson = row.Lesson;
+
+        LessonStepLbl.Text = $"LESSON {index + 1} / {Lessons.Count} · {lesson.Code}";
+        LessonTitleLbl.Text = lesson.Title;
+
+        LessonBodyStack.Children.Clear();
+        foreach (var para in lesson.Paragraphs)
         {
-            return;
-        }
-        SetBusy(true);
-        await ScrollToAsync(LineSceneCard);
-        _runCts = new CancellationTokenSource();
-        CancellationToken ct = _runCts.Token;
-        var run = new LineFollowerRun(_track);
-        try
-        {
-            LineStatusLbl.Text = "الروبوت ماشي على الخط…";
-            while (run.State == LineRunState.Running)
+            LessonBodyStack.Children.Add(new Label
             {
-                // Two 1/30 s steps run per roughly 33 ms frame, so the robot moves at about twice
-                // real time.
-                run.Step(Decide, 1f / 30f);
-                // two steps per drawn frame
-                run.Step(Decide, 1f / 30f);
-                _lineScene.RobotX = run.Robot.X;
-                _lineScene.RobotY = run.Robot.Y;
-                _lineScene.Heading = run.Robot.Heading;
-                _lineScene.Reading = run.LastReading;
-                HighlightCase(Array.FindIndex(Cases,
-                    c => c[0] == run.LastReading[0] && c[1] == run.LastReading[1]));
-                LineView.Invalidate();
-                await Task.Delay(33, ct);
-            }
-            int caseWhereItStopped = Array.FindIndex(Cases,
-                                                     c => c[0] == run.LastReading[0] && c[1] == run.LastReading[1]);
-            LineStatusLbl.Text = run.State switch
-            {
-                LineRunState.Lap        => "لف لفة كاملة على الخط!",
-                LineRunState.LeftTrack  => $"خرج من الخط. آخر حالة: {CaseTitles[caseWhereItStopped]}، وكان {ActionText(run.LastAction)}.",
-                LineRunState.Stuck      => $"وقف ومش بيتحرك: لما {CaseTitles[caseWhereItStopped]} اتعلّم إنه يقف.",
-                _                       => "الوقت خلص قبل ما يكمّل اللفة.",
-            };
-            if (run.State == LineRunState.Lap)
-            {
-                SoundService.PlayGentle();
-                CompleteStage("t.line");
-            }
-        }
-        catch (OperationCanceledException) { }
-        finally
-        {
-            HighlightCase(-1);
-            SetBusy(false);
-        }
-    }
-
-    // Erase what both motors learned and put the robot back at the start.
-    // The decision table is NOT erased: that is the student's own work.
-    void OnLineReset(object? s, TappedEventArgs e)
-    {
-        if (_busy)
-        {
-            return;
-        }
-        // Only the learned state is cleared. `_table` is left unchanged.
-        _leftMotor.Reset();
-        _rightMotor.Reset();
-        _lineRounds.Clear();
-        _lineCursor = 0;
-        _lineFocus = 0;
-        PlaceRobotAtStart();
-        LineStatusLbl.Text = FilledCases().Length == 0
-            ? "رجعنا من الأول. املا جدول القرارات."
-            : "الموتورين نسيوا كل اللي اتعلّموه، وجدولك لسه موجود. درّبهم تاني وشوفهم بيتعلّموا من الأول.";
-        RefreshLine();
-    }
-
-    // the case being learned is the one that lights up
-    void HighlightCase(int ci)
-    {
-        for (int i = 0; i < _caseUi.Count; i++)
-        {
-            _caseUi[i].Item1.Stroke = Token(i == ci ? "TraceLive" : "TraceLine");
-            _caseUi[i].Item1.BackgroundColor = Token(i == ci ? "BoardRaised" : "BoardSurface");
-        }
-    }
-
-    void RefreshLine()
-    {
-        for (int i = 0; i < _caseUi.Count; i++)
-        {
-            (Border card, Label sayWhat, Border[] btns) = _caseUi[i];
-            for (int b = 0; b < btns.Length; b++)
-            {
-                bool on = _table[i] == ActionChoices[b].Item1;
-                btns[b].Stroke = Token(on ? "Copper" : "TraceLine");
-                btns[b].StrokeThickness = on ? 2 : 1;
-                btns[b].BackgroundColor = Token(on ? "CopperSoft" : "BoardSurface");
-            }
-            LineAction robotNow = Decide(Cases[i]);
-            // A case is marked wrong only when the student filled it and the robot's current
-            // choice differs. Empty cases are never marked.
-            bool wrongNow = _table[i] is LineAction wanted && wanted != robotNow;
-            sayWhat.Text = "الروبوت دلوقتي: " + ActionText(robotNow) + (wrongNow ? " · غلط" : "");
-            sayWhat.TextColor = Token(wrongNow ? "Copper" : "SilkscreenDim");
+                Text = para,
+                Style = (Style)Application.Current.Resources["BodyText"],
+                TextColor = (Color)Application.Current.Resources["Silkscreen"],
+                FontSize = 15
+            });
         }
 
-        int[] m = Cases[_lineFocus];
-        LineFocusLbl.Text = $"الحسبة للحالة: {CaseTitles[_lineFocus]} (شمال = {m[0]}، يمين = {m[1]})";
-        (string sum, string muscle) = Equation(_leftMotor, m);
-        LeftEqLbl.Text = sum;
-        LeftEqNoteLbl.Text = muscle;
-        (sum, muscle) = Equation(_rightMotor, m);
-        RightEqLbl.Text = sum;
-        RightEqNoteLbl.Text = muscle;
-        _lineChart.Rounds = [.. _lineRounds];
-        // Each filled case gives one example to each motor, so 3 filled cases mean 6 examples on
-        // the chart.
-        _lineChart.ExampleCount = FilledCases().Length * 2;
-        LineChartView.Invalidate();
-        LineView.Invalidate();
-    }
+        bool hasFormula = lesson.Formula != null;
+        LessonFormulaBox.IsVisible = hasFormula;
+        LessonFormulaLbl.Text = lesson.Formula ?? "";
 
-    // the weighted sum, the way a school equation is written, and what it makes the motor do
-    static (string sum, string muscle) Equation(Perceptron p, int[] x)
-    {
-        static string D(int n) => MistakesChartDrawable.Digits(n);
-        // Negative numbers are put in parentheses so "+ (-3)" does not read as a sign clash, for
-        // example "2 × 1 + (-3) × 0 + (1) = 0".
-        static string S(int n) => n >= 0 ? D(n) : $"({D(n)})";
-        int z = p.Sum(x);
-        // The LRI/PDI marks keep the equation left-to-right inside the right-to-left Arabic label.
-        string sum = $"\u2066{S(p.Weights[0])} × {x[0]} + {S(p.Weights[1])} × {x[1]} + {S(p.Bias)} = {D(z)}\u2069";
-        // A sum of exactly zero counts as "stop", matching the strict z > 0 rule for spinning.
-        string muscle = z > 0 ? "المجموع موجب ← الموتور بيدور" : "المجموع صفر أو سالب ← الموتور واقف";
-        return (sum, muscle);
-    }
+        LessonPrevBtn.IsEnabled = index > 0;
+        // On the last lesson the next button closes the overlay instead, matching OnLessonNext.
+        LessonNextLbl.Text = index < Lessons.Count - 1 ? "الدرس الجاي" : "يلا نجرّب";
 
-    // ---------------- PART 2: drive well with PID -----------------
-
-    // opened from the simulator: this is the robot the student built there
-    public CaldeLixPage(PidHardware hw) : this()
-    {
-        _pidBridge = true;
-        _pidHw = hw;
-        PidPinsView.PinLayout = RobotPinLayout.PidFor(hw);
-        PidHwLbl.Text = $"{hw.BarName} · {hw.DriverName} · {hw.BoardName}";
-        PidStatusLbl.Text = "ده نفس الروبوت اللي بنيته في المحاكي. غيّر أرقام PID تحت وجرّبه على الخط، وبعدين خد الكود لروبوتك.";
-    }
-
-    PidGains CurrentGains => new(KpSlider.Value, KiSlider.Value, KdSlider.Value);
-    float CurrentSpeed => (float)SpeedSlider.Value;
-
-    // keeps numbers and formulas left-to-right inside the Arabic text
-    static string Ltr(string t) => "\u2066" + t + "\u2069"; // LRI..PDI
-
-    void InitPidStage()
-    {
-        PidView.Drawable = _pidScene;
-        ErrorChartView.Drawable = _errorChart;
-        PidFormulaLbl.Text = Ltr("correction = Kp·e + Ki·∫e·dt + Kd·de/dt");
-        SetSliders(DefaultGains, DefaultSpeed);
-        PlacePidRobotAtStart();
-        PidStatusLbl.Text = "غيّر أرقام PID تحت، وجرّب الروبوت على الخط.";
-        TwiddleLbl.Text = "";
-        PidResultLbl.Text = "";
-    }
-
-    void SetSliders(PidGains g, float speed)
-    {
-        // The flag stops `OnPidSliderChanged` from re-rounding values that are set here in code.
-        _syncingSliders = true;
-        KpSlider.Value = g.Kp;
-        KiSlider.Value = g.Ki;
-        KdSlider.Value = g.Kd;
-        SpeedSlider.Value = speed;
-        _syncingSliders = false;
-        UpdatePidLabels();
-    }
-
-    void OnPidSliderChanged(object? sender, ValueChangedEventArgs e)
-    {
-        if (_syncingSliders)
+        // The id is saved only on the first opening; the set is read again from preferences so ids
+        // from other levels are kept, and the set drops duplicates.
+        if (!row.Read)
         {
-            return;
+            row.Read = true;
+            var all = ReadIds(); all.Add(lesson.Id);
+            Preferences.Set(ReadLessonsKey, string.Join(",", all));
+            UpdateLessonsProgress();
         }
-        // Writing the rounded values raises ValueChanged again. The flag makes those nested calls
-        // return at once instead of recursing.
-        _syncingSliders = true;
-        KpSlider.Value = Math.Round(KpSlider.Value, 1);
-        KiSlider.Value = Math.Round(KiSlider.Value, 1);
-        KdSlider.Value = Math.Round(KdSlider.Value, 2);
-        // Speed snaps to multiples of 10. `Math.Round` uses round-half-to-even by default, so 44
-        // becomes 40, 46 becomes 50, and 45 gives 4.5, which becomes 40.
-        SpeedSlider.Value = Math.Round(SpeedSlider.Value / 10) * 10;
-        _syncingSliders = false;
-        UpdatePidLabels();
+        LessonOverlay.IsVisible = true;
     }
 
-    void UpdatePidLabels()
+    private void OnLessonNext(object s, TappedEventArgs e)
     {
-        KpLbl.Text = Ltr(G1(KpSlider.Value));
-        KiLbl.Text = Ltr(G1(KiSlider.Value));
-        KdLbl.Text = Ltr(G2(KdSlider.Value));
-        SpeedLbl.Text = Ltr(G0(SpeedSlider.Value));
+        if (_openLesson < Lessons.Count - 1) OpenLesson(_openLesson + 1);
+        else CloseLesson();
     }
-
-    void PlacePidRobotAtStart()
+    private void OnLessonPrev(object s, TappedEventArgs e)
     {
-        var run = new PidRun(_track, CurrentGains, CurrentSpeed);
-        ShowPid(run);
-        _pidScene.Trail.Clear();
-        _errorChart.Points = [];
-        ErrorChartView.Invalidate();
-        PidView.Invalidate();
+        if (_openLesson > 0) OpenLesson(_openLesson - 1);
     }
-
-    void ShowPid(PidRun run)
+    private void OnLessonClose(object s, TappedEventArgs e) => CloseLesson();
+    private void CloseLesson()
     {
-        _pidScene.RobotX = run.Robot.X;
-        _pidScene.RobotY = run.Robot.Y;
-        _pidScene.Heading = run.Robot.Heading;
-        _pidScene.Sensors = run.Sensors;
+        LessonOverlay.IsVisible = false;
+        _openLesson = -1;
     }
-
-    async void OnPidRun(object? s, TappedEventArgs e)
+    protected override bool OnBackButtonPressed()
     {
-        if (_busy)
-        {
-            return;
-        }
-        SetBusy(true);
-        await ScrollToAsync(PidSceneCard);
-        _runCts = new CancellationTokenSource();
-        try
-        {
-            await RunPidAnimatedAsync(CurrentGains, CurrentSpeed, _runCts.Token);
-        }
-        catch (OperationCanceledException) { }
-        finally
-        {
-            SetBusy(false);
-        }
+        // While a lesson is open, the hardware back button only closes the overlay and the page
+        // stays.
+        if (LessonOverlay.IsVisible) { CloseLesson(); return true; }
+        return base.OnBackButtonPressed();
     }
 
-    // One animated run with the given gains and speed.
-    async Task RunPidAnimatedAsync(PidGains gains, float speed, CancellationToken ct)
+    private async void OnOpenMaze(object sender, TappedEventArgs e)
     {
-        var run = new PidRun(_track, gains, speed);
-        _pidScene.Trail.Clear();
-        PidStatusLbl.Text = "الروبوت ماشي على الخط…";
-        PidResultLbl.Text = "";
-        int frame = 0;
-        while (run.State == LineRunState.Running)
-        {
-            // four small steps per drawn frame
-            for (int i = 0; i < 4 && run.State == LineRunState.Running; i++)
-            {
-                run.Step(1f / 60f);
-            }
-            ShowPid(run);
-            _pidScene.Trail.Add((run.Robot.X, run.Robot.Y));
-            PidView.Invalidate();
-            // The error chart is redrawn only every third frame to keep redraws down. The update
-            // after the loop then shows the full trace.
-            if (++frame % 3 == 0)
-            {
-                _errorChart.Points = [.. run.ErrorTrace];
-                ErrorChartView.Invalidate();
-            }
-            await Task.Delay(33, ct);
-        }
-        _errorChart.Points = [.. run.ErrorTrace];
-        ErrorChartView.Invalidate();
-        string time = Ltr(G1(run.Time));
-        string wobble = Ltr(G2(run.MeanAbsError));
-        PidResultLbl.Text = run.State == LineRunState.Lap ? Ltr("lap " + G1(run.Time) + " s · wobble " + G2(run.MeanAbsError)) : "";
-
-        PidStatusLbl.Text = run.State switch
-        {
-            LineRunState.Lap        => run.MeanAbsError > 0.2
-                                       ? $"لف لفة كاملة في {time} ثانية، بس بيتهز كتير (الاهتزاز {wobble}). جرّب تزوّد Kd أو تقلّل Kp."
-                                       : run.MeanAbsError < 0.06
-                                       ? $"لف لفة كاملة في {time} ثانية وهو ثابت جدًا على الخط (الاهتزاز {wobble})."
-                                       : $"لف لفة كاملة في {time} ثانية (الاهتزاز {wobble}). تقدر تخلّيه أثبت أو أسرع؟",
-            LineRunState.LeftTrack  => "خرج من الخط بعد " + Ltr(G0(run.LapProgress * 100) + "%") + " من اللفة. لو خرج في دوران زوّد Kp، ولو كان بيتهز قبلها زوّد Kd.",
-            _                       => "اتهز كتير ومالحقش يكمّل اللفة في 40 ثانية. قلّل Kp أو زوّد Kd.",
-        };
-        if (run.State == LineRunState.Lap)
-        {
-            SoundService.PlayGentle();
-            CompleteStage("e.pid");
-        }
+        // Opening the maze is blocked while the robot is moving.
+        if (_busy) return;
+        await Navigation.PushAsync(new MazeLabPage(_level));
     }
 
-    // back to the starting numbers, with the robot back at the start
-    void OnPidReset(object? s, TappedEventArgs e)
+    private void OnIntroCompleted(object sender, EventArgs e)
     {
-        if (_busy)
-        {
-            return;
-        }
-        SetSliders(DefaultGains, DefaultSpeed);
-        PlacePidRobotAtStart();
-        TwiddleLbl.Text = "";
-        PidResultLbl.Text = "";
-        PidStatusLbl.Text = "رجعنا للأرقام الأولانية. جرّب وغيّر واحد واحد.";
+        // With no level set, the completed intro has nothing to mark, so it is ignored.
+        if (_level is not CaldeLixLevel level) return;   // الأولى بتحدّد المستوى
+        // The level is marked done before ShowLevel, so ShowLevel sees the intro as done and shows
+        // the panel.
+        CaldeLixIntro.MarkDone(CaldeLixIntro.KeyOf(level));
+        ShowLevel(level);
+        ScrollToAsync(IntroAgainBtn);
     }
 
-    /// <summary>
-    /// Invariant culture always prints a dot as the decimal mark, whatever the device locale.
-    /// </summary>
-    static string G2(double v) => v.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-    static string G1(double v) => v.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
-    static string G0(double v) => v.ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-
-    PidRun RunRecorded(PidGains g, float speed, List<(float x, float y)> path)
+    private void OnIntroAgain(object s, TappedEventArgs e)
     {
-        var r = new PidRun(_track, g, speed);
-        int f = 0;
-        // `Step` returns the new state, so the loop ends on the step that finishes the run.
-        while (r.Step(1f / 60f) == LineRunState.Running)
-        {
-            // Only every third position is kept, to keep the recorded path short.
-            if (++f % 3 == 0)
-            {
-                path.Add((r.Robot.X, r.Robot.Y));
-            }
-        }
-        // The final position is always added, so the path ends exactly where the robot stopped,
-        // even when the step count is not a multiple of 3.
-        path.Add((r.Robot.X, r.Robot.Y));
-        return r;
+        if (_busy || _level is not CaldeLixLevel level) return;
+        IntroView.Load(CaldeLixIntro.For(CaldeLixIntro.KeyOf(level)),
+            big: level == CaldeLixLevel.Explorer,
+            canSkip: true,
+            finishText: "يلا للمعمل", skipText: "تخطّي التمهيد (للمعلم)");
+        IntroView.IsVisible = true;
+        IntroAgainBtn.IsVisible = false;
+        // Hiding every panel at once is simpler than finding which one is showing;
+        // OnIntroCompleted brings back the right one through ShowLevel.
+        EngineerPanel.IsVisible = MazeCardBtn.IsVisible =
+            TrainerPanel.IsVisible = ExplorerPanel.IsVisible = false;
+        ScrollToAsync(IntroView);
     }
 
-    static string ScoreAr(PidRun run) => run.State == LineRunState.Lap
-        ? "لف لفة كاملة في " + Ltr(G1(run.Time)) + " ثانية والاهتزاز " + Ltr(G2(run.MeanAbsError))
-        : "خرج من الخط بعد " + Ltr(G0(run.LapProgress * 100) + "%") + " من اللفة";
-
-    /// <summary>
-    /// `cost` comes from the caller and is only printed here.
-    /// </summary>
-    static string ScoreEn(PidRun run, double cost) => run.State == LineRunState.Lap
-        ? $"{G1(run.Time)}s ±{G2(run.MeanAbsError)} = {G1(cost)}"
-        : "off " + G0(run.LapProgress * 100) + "% = " + G1(cost);
-
-    // replay a recorded attempt's path in twelve steps
-    async Task DrawTrialAsync(List<(float x, float y)> path, CancellationToken ct)
+    private async void OnBackClicked(object sender, TappedEventArgs e)
     {
-        _pidScene.Trail.Clear();
-        for (int frames = 1; frames <= 12; frames++)
-        {
-            // Integer division spreads the points across 12 frames. With 100 points the frames
-            // reach 8, 16, … and the last one reaches 100, so the full path is always drawn.
-            int until = path.Count * frames / 12;
-            while (_pidScene.Trail.Count < until)
-            {
-                _pidScene.Trail.Add(path[_pidScene.Trail.Count]);
-            }
-            // With an empty path, the trail stays empty and the robot is left where it was.
-            if (_pidScene.Trail.Count > 0)
-            {
-                (float x, float y) last = _pidScene.Trail[^1];
-                _pidScene.RobotX = last.x;
-                _pidScene.RobotY = last.y;
-            }
-            PidView.Invalidate();
-            await Task.Delay(30, ct);
-        }
+        if (LessonOverlay.IsVisible) { CloseLesson(); return; }
+        _runCts?.Cancel();
+        // Popping only when another page is under this one means a page opened as the root is not
+        // popped.
+        if (Navigation.NavigationStack.Count > 1)
+            await Navigation.PopAsync();
     }
 
-    Label AddTwiddleRow(string text, bool good)
+    /// <summary>الروبوت بيتحرّك هو — زرار أو لمسة على القضبان.</summary>
+    private void MoveRobotTo(int d)
     {
-        var lbl = new Label { Text = text, FontFamily = "Mono", FontSize = 11, TextColor = good ? Theme.Led : Theme.SilkscreenDim };
-        TwiddleLog.Children.Add(lbl);
-        return lbl;
+        if (_busy) return;             // في حركة في النص
+        // The robot has six positions, 0 to 5; the closer and farther buttons can ask for -1 or 6,
+        // and clamping holds them at the ends.
+        _robotD = Math.Clamp(d, 0, 5);
+        Refresh();
     }
+    private void OnCloserClicked(object s, TappedEventArgs e) => MoveRobotTo(_robotD - 1);
+    private void OnFartherClicked(object s, TappedEventArgs e) => MoveRobotTo(_robotD + 1);
+
+    private void OnSceneTapped(object s, TappedEventArgs e)
+    {
+        // A tap with no position on the scene view is ignored; otherwise the x coordinate is
+        // turned into the nearest distance step.
+        if (e.GetPosition(SceneView) is { } p)
+            MoveRobotTo(_scene.DistanceAt((float)p.X));
+    }
+
+    private void OnTeachStop(object s, TappedEventArgs e) => Teach(stop: true);
+    private void OnTeachGo(object s, TappedEventArgs e) => Teach(stop: false);
 }
