@@ -14,7 +14,7 @@ namespace CylaRex.Services;
 
 public static partial class ArduinoCodeParser
 {
-    private enum K
+    private enum TokenKind
     {
         Ident,
         Num,

@@ -79,9 +79,9 @@ public static partial class ArduinoCodeParser
         /// </summary>
         private Tok PeekAt(int k) => _t[Math.Min(_p + k, _t.Count - 1)];
 
-        private bool Is(string punct) => Cur.Kind == K.Punct && Cur.Text == punct;
+        private bool Is(string punct) => Cur.Kind == TokenKind.Punct && Cur.Text == punct;
 
-        private bool IsId(string id) => Cur.Kind == K.Ident && Cur.Text == id;
+        private bool IsId(string id) => Cur.Kind == TokenKind.Ident && Cur.Text == id;
 
         private Tok Next() => _t[_p++];
 
@@ -111,21 +111,21 @@ public static partial class ArduinoCodeParser
             "(" => "ناقص قوس (",
             "{" => "ناقص قوس { يفتح",
             "}" => "ناقص قوس } يقفل",
-            _ => "متوقع «" + punct + "» هنا" + (Cur.Kind == K.End ? "" : " بدل «" + Cur.Text + "»"),
+            _ => "متوقع «" + punct + "» هنا" + (Cur.Kind == TokenKind.End ? "" : " بدل «" + Cur.Text + "»"),
         };
 
         private string IdentOrFail(string what = "اسم")
         {
-            if (Cur.Kind == K.Ident) return Next().Text;
-            throw new ParseError(Cur.Line, "متوقع " + what + " هنا" + (Cur.Kind == K.End ? "" : " بدل «" + Cur.Text + "»"));
+            if (Cur.Kind == TokenKind.Ident) return Next().Text;
+            throw new ParseError(Cur.Line, "متوقع " + what + " هنا" + (Cur.Kind == TokenKind.End ? "" : " بدل «" + Cur.Text + "»"));
         }
 
         public Program ParseProgram()
         {
             var prog = new Program();
-            while (Cur.Kind != K.End)
+            while (Cur.Kind != TokenKind.End)
             {
-                if (Cur.Kind == K.Pre) { ParsePre(prog, Next()); continue; }
+                if (Cur.Kind == TokenKind.Pre) { ParsePre(prog, Next()); continue; }
                 if (Is(";")) { Next(); continue; } // فاضية برا دالة = مشرطة مهملة بس
                 ParseTopDecl(prog);
             }
@@ -174,7 +174,7 @@ public static partial class ArduinoCodeParser
                     // The value must be consumed completely. With "#define X 5 6" a token is left
                     // over, and the empty-message ParseError is caught below and replaced with the
                     // readable message.
-                    if (sub.Cur.Kind != K.End)
+                    if (sub.Cur.Kind != TokenKind.End)
                         throw new ParseError(t.Line, "");
                     // A later #define with the same name overwrites the earlier value.
                     prog.Defines[name] = e;
@@ -196,7 +196,7 @@ public static partial class ArduinoCodeParser
             bool hasConstVar = false;
             // Reset on every call, so the flag reflects only the most recent type.
             _lastStatic = false;
-            while (Cur.Kind == K.Ident && Qualifiers.Contains(Cur.Text))
+            while (Cur.Kind == TokenKind.Ident && Qualifiers.Contains(Cur.Text))
             {
                 if (Cur.Text is "const" or "constexpr")
                     hasConstVar = true;
@@ -204,16 +204,16 @@ public static partial class ArduinoCodeParser
                     _lastStatic = true;
                 Next(); // تجاهل: const, static, volatile, ...
             }
-            if (Cur.Kind != K.Ident)
+            if (Cur.Kind != TokenKind.Ident)
                 throw new ParseError(Cur.Line, "«" + Cur.Text + "» مش مفهوم هنا");
             string t = Next().Text;
             // For example, "unsigned long long" builds "unsigned", then "unsigned long", then
             // "unsigned long long", and stops there because that text is not in the list.
-            while (Cur.Kind == K.Ident && (Cur.Text is "int" or "long" or "short" or "char")
+            while (Cur.Kind == TokenKind.Ident && (Cur.Text is "int" or "long" or "short" or "char")
                    && (t is "unsigned" or "signed" or "long" or "short" or "unsigned long" or "signed long" or "long long"))
                 // unsigned/long/short تتحط وراء بعض زي "unsigned long" و "long long"
                 t += " " + Next().Text;
-            while (Cur.Kind == K.Ident && Qualifiers.Contains(Cur.Text))
+            while (Cur.Kind == TokenKind.Ident && Qualifiers.Contains(Cur.Text))
             {
                 if (Cur.Text == "const")
                     hasConstVar = true; // int const x؛
@@ -237,11 +237,11 @@ public static partial class ArduinoCodeParser
         /// </summary>
         private bool LooksLikeType()
         {
-            return Cur.Kind == K.Ident && (
+            return Cur.Kind == TokenKind.Ident && (
                 Qualifiers.Contains(Cur.Text) ||
                 TypeWords.Contains(Cur.Text) ||
                 // هوية بتبدأ بحرف كبير ووراها اسم، زي String من مكتبات أردوينو
-                (PeekAt(1).Kind == K.Ident && Cur.Text.Length > 0 && char.IsUpper(Cur.Text[0])));
+                (PeekAt(1).Kind == TokenKind.Ident && Cur.Text.Length > 0 && char.IsUpper(Cur.Text[0])));
         }
     }
     #endregion

@@ -33,7 +33,7 @@ public static partial class ArduinoCodeParser
             // generic misplaced message.
             if (!LooksLikeType())
             {
-                throw new ParseError(line, Cur.Kind == K.Ident
+                throw new ParseError(line, Cur.Kind == TokenKind.Ident
                     ? "الأوامر لازم تكون جوّه دالة زي setup أو loop — «" + Cur.Text + "» برّاهم"
                     : "«" + Cur.Text + "» مش في مكانه");
             }
@@ -50,7 +50,7 @@ public static partial class ArduinoCodeParser
                 {
                     // "(void)" counts as no parameters: void is consumed, and the loop below sees
                     // ")" at once and stops.
-                    if (IsId("void") && PeekAt(1).Kind == K.Punct && PeekAt(1).Text == ")")
+                    if (IsId("void") && PeekAt(1).Kind == TokenKind.Punct && PeekAt(1).Text == ")")
                     {
                         Next();
                     }
@@ -62,7 +62,7 @@ public static partial class ArduinoCodeParser
                     int depth = 1;
                     while (depth > 0)
                     {
-                        if (Cur.Kind == K.End)
+                        if (Cur.Kind == TokenKind.End)
                         {
                             throw new ParseError(line, "ناقص قوس ) يقفل");
                         }
@@ -213,7 +213,7 @@ public static partial class ArduinoCodeParser
             int depth = 1;
             while (depth > 0)
             {
-                if (Cur.Kind == K.End)
+                if (Cur.Kind == TokenKind.End)
                 {
                     throw new ParseError(at, "القوس { ده مفتوح ومتقفلش بـ }");
                 }
@@ -243,7 +243,7 @@ public static partial class ArduinoCodeParser
             var stmts = new List<Stmt>();
             while (!Is("}"))
             {
-                if (Cur.Kind == K.End)
+                if (Cur.Kind == TokenKind.End)
                 {
                     throw new ParseError(line, "القوس { ده مفتوح ومتقفلش بـ }");
                 }
@@ -277,7 +277,7 @@ public static partial class ArduinoCodeParser
         {
             int line = Cur.Line;
             // Preprocessor tokens inside a function are rejected rather than skipped.
-            if (Cur.Kind == K.Pre)
+            if (Cur.Kind == TokenKind.Pre)
             {
                 throw new ParseError(line, "أوامر # (زي #include و #define) مكانها أول الملف مش جوّه دالة");
             }
@@ -296,7 +296,7 @@ public static partial class ArduinoCodeParser
 
             // Keywords are matched first. Any other identifier may start a declaration or an
             // expression, and the token after it decides which.
-            if (Cur.Kind == K.Ident)
+            if (Cur.Kind == TokenKind.Ident)
             {
                 string w = Cur.Text;
                 switch (w)
@@ -391,7 +391,7 @@ public static partial class ArduinoCodeParser
                     {
                         string word = Next().Text;
                         int depth = 0;
-                        while (Cur.Kind != K.End)
+                        while (Cur.Kind != TokenKind.End)
                         {
                             if (Is("{"))
                             {
@@ -433,7 +433,7 @@ public static partial class ArduinoCodeParser
                 }
 
                 // a local declaration (int seconds = 30, i;)
-                if (LooksLikeType() && !(PeekAt(1).Kind == K.Punct && PeekAt(1).Text is "++" or "--" or "+=" or "-=" or "(" or "." or "="))
+                if (LooksLikeType() && !(PeekAt(1).Kind == TokenKind.Punct && PeekAt(1).Text is "++" or "--" or "+=" or "-=" or "(" or "." or "="))
                 {
                     (string dt, bool dc) = ParseType();
                     // Each name after a comma becomes its own DeclS sharing the type. Several are
@@ -481,7 +481,7 @@ public static partial class ArduinoCodeParser
         private Expr ParseAssign()
         {
             Expr left = ParseTernary();
-            if (Cur.Kind == K.Punct && Cur.Text is
+            if (Cur.Kind == TokenKind.Punct && Cur.Text is
                 "=" or "+=" or "-=" or "*=" or "/=" or "%=" or "<<=" or ">>=")
             {
                 Tok op = Next();
@@ -539,7 +539,7 @@ public static partial class ArduinoCodeParser
             }
 
             Expr left = ParseBin(level + 1);
-            while (Cur.Kind == K.Punct && Levels[level].Contains(Cur.Text))
+            while (Cur.Kind == TokenKind.Punct && Levels[level].Contains(Cur.Text))
             {
                 Tok op = Next();
                 Expr right = ParseBin(level + 1);
@@ -556,7 +556,7 @@ public static partial class ArduinoCodeParser
         /// </summary>
         private Expr ParseUnary()
         {
-            if (Cur.Kind == K.Punct && Cur.Text is "!" or "-" or "+" or "~" or "++" or "--")
+            if (Cur.Kind == TokenKind.Punct && Cur.Text is "!" or "-" or "+" or "~" or "++" or "--")
             {
                 Tok op = Next();
                 Expr e = ParseUnary();
@@ -574,8 +574,8 @@ public static partial class ArduinoCodeParser
             }
 
             // a cast: (int)x or (unsigned int)(a * b)
-            if (Is("(") && PeekAt(1).Kind == K.Ident && ArduinoCodeParser.TypeWords.Contains(PeekAt(1).Text) &&
-                PeekAt(2).Kind == K.Punct && PeekAt(2).Text == ")")
+            if (Is("(") && PeekAt(1).Kind == TokenKind.Ident && ArduinoCodeParser.TypeWords.Contains(PeekAt(1).Text) &&
+                PeekAt(2).Kind == TokenKind.Punct && PeekAt(2).Text == ")")
             {
                 // The "(", the type word and the ")" are dropped, so the cast leaves no node and
                 // only its operand is returned. This check matches only one word between the
@@ -630,16 +630,16 @@ public static partial class ArduinoCodeParser
             Tok t = Cur;
             switch (t.Kind)
             {
-                case K.Num:
+                case TokenKind.Num:
                     Next();
                     return new NumE(t.Line, t.Value);
-                case K.Str:
+                case TokenKind.Str:
                     Next();
                     return new StrE(t.Line, t.Text);
                 // Float tokens end parsing with an error, since only integers are supported.
-                case K.Float:
+                case TokenKind.Float:
                     throw new ParseError(t.Line, "الأرقام العشرية (" + t.Text + ") مش مدعومة — الأعداد الصحيحة بس");
-                case K.Ident:
+                case TokenKind.Ident:
                     Next();
                     string? recv = null;
                     string name = t.Text;
@@ -679,14 +679,14 @@ public static partial class ArduinoCodeParser
                     return new NameE(t.Line, name);
                 // Grouping parentheses produce no node, so "(a + b) * c" yields BinE("*",
                 // BinE("+", a, b), c).
-                case K.Punct when t.Text == "(":
+                case TokenKind.Punct when t.Text == "(":
                 {
                     Next();
                     Expr e = ParseExpr();
                     Expect(")");
                     return e;
                 }
-                case K.End:
+                case TokenKind.End:
                     throw new ParseError(t.Line, "الكود خلص فجأة — غالبًا ناقص قوس } أو ;");
                 default:
                     throw new ParseError(t.Line, "«" + t.Text + "» مش في مكانه");

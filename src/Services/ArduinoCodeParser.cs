@@ -44,7 +44,7 @@ public static partial class ArduinoCodeParser
 	}
 
 	// ==================================================================== lexer
-	sealed record Tok(K Kind, string Text, int Line, long Value = 0);
+	sealed record Tok(TokenKind Kind, string Text, int Line, long Value = 0);
 	/// <summary>
 	/// OwnLine is true when no token came earlier on the comment's first line: "// note" alone is
 	/// own-line, but "x=1; // note" is not.
@@ -101,7 +101,7 @@ public static partial class ArduinoCodeParser
 					// A trailing // comment is cut off here and is never recorded as a Comment.
 					int cut=text.IndexOf("//",StringComparison.Ordinal);
 					if(cut>=0) text=text.Substring(0,cut);
-					toks.Add(new Tok(K.Pre,text.Trim(),line));
+					toks.Add(new Tok(TokenKind.Pre,text.Trim(),line));
 					lastTokLine=line;
 				}
 				else if(char.IsLetter(c) || c=='_')
@@ -114,7 +114,7 @@ public static partial class ArduinoCodeParser
 					// word.
 					if(!word.All(ch=>ch<128))
 						throw new ParseError(line,"الاسم «"+word+"» فيه حروف مش إنجليزي — الأسماء في الكود بالإنجليزي بس");
-					toks.Add(new Tok(K.Ident,word,line));
+					toks.Add(new Tok(TokenKind.Ident,word,line));
 					lastTokLine=line;
 				}
 				else if(char.IsDigit(c))
@@ -156,7 +156,7 @@ public static partial class ArduinoCodeParser
 								while(i<s.Length && char.IsDigit(s[i])) i++;
 							}
 							if(i<s.Length && (s[i]=='f' || s[i]=='F')) i++;
-							toks.Add(new Tok(K.Float,s.Substring(start,i-start),line));
+							toks.Add(new Tok(TokenKind.Float,s.Substring(start,i-start),line));
 							lastTokLine=line;
 							continue;
 						}
@@ -170,7 +170,7 @@ public static partial class ArduinoCodeParser
 					// After the L/U suffixes, a following letter such as in "2abc" is an error;
 					// the Text keeps the suffixes, so "10UL" has Value 10.
 					if(i<s.Length && (char.IsLetter(s[i]) || s[i]=='_')) throw new ParseError(line,"اسم مينفعش يبدأ برقم");
-					toks.Add(new Tok(K.Num,s.Substring(start,i-start),line,value));
+					toks.Add(new Tok(TokenKind.Num,s.Substring(start,i-start),line,value));
 					lastTokLine=line;
 				}
 				else if(c=='"')
@@ -193,7 +193,7 @@ public static partial class ArduinoCodeParser
 						}
 						else { sb.Append(s[i]); i++; }
 					}
-					toks.Add(new Tok(K.Str,sb.ToString(),line));
+					toks.Add(new Tok(TokenKind.Str,sb.ToString(),line));
 					lastTokLine=line;
 				}
 				else if(c=='\'')
@@ -209,7 +209,7 @@ public static partial class ArduinoCodeParser
 					else throw new ParseError(line,"الحرف بين ' ' لازم يكون حرف واحد");
 					// A character literal becomes a Num token whose Value is the character code,
 					// so 'A' gives 65; the Text keeps the quotes.
-					toks.Add(new Tok(K.Num,s.Substring(i,end+1-i),line,ch));
+					toks.Add(new Tok(TokenKind.Num,s.Substring(i,end+1-i),line,ch));
 					i=end+1;
 					lastTokLine=line;
 				}
@@ -217,8 +217,8 @@ public static partial class ArduinoCodeParser
 				{
 					// Multi is searched in order, so "<<=" matches before "<<" or "<=".
 					string? op=Multi.FirstOrDefault(p=>string.CompareOrdinal(s,i,p,0,p.Length)==0);
-					if(op!=null) { toks.Add(new Tok(K.Punct,op,line)); i+=op.Length; lastTokLine=line; }
-					else if("{}()[];,=<>!+-*/%&|^~?:.".IndexOf(c)>=0) { toks.Add(new Tok(K.Punct,c.ToString(),line)); i++; lastTokLine=line; }
+					if(op!=null) { toks.Add(new Tok(TokenKind.Punct,op,line)); i+=op.Length; lastTokLine=line; }
+					else if("{}()[];,=<>!+-*/%&|^~?:.".IndexOf(c)>=0) { toks.Add(new Tok(TokenKind.Punct,c.ToString(),line)); i++; lastTokLine=line; }
 					else if(c=='\u060C' || c=='\u061B')
 						throw new ParseError(line,$"العلامة «{c}» عربي — استخدم الإنجليزي ({(c=='\u061B'?";":",")})");
 					else throw new ParseError(line,$"الرمز «{c}» مش مفهوم هنا");
@@ -226,7 +226,7 @@ public static partial class ArduinoCodeParser
 			}
 			// The End token carries the final line, so errors at end of input point to the last
 			// line.
-			toks.Add(new Tok(K.End,"",line));
+			toks.Add(new Tok(TokenKind.End,"",line));
 			return (toks,comments);
 		}
 
