@@ -148,7 +148,7 @@ public partial class RobotSimulationPage : ContentPage
     }
 
     // ── Number Entry ──────────────────────────────────────
-    // v5.14.0: دوال مساعدة لحقل الرقم + مفتاح متغير — تتكرر في ~15 موضع
+    // دوال مساعدة لحقل الرقم + مفتاح متغير — تتكرر في ~15 موضع
     private View NumberEntry(int initialValue,
                              Action<int> onChanged,
                              string bgColor)
@@ -410,7 +410,7 @@ public partial class RobotSimulationPage : ContentPage
         }
     }
 
-    /// <summary>v6.7.0 (E2): تتحقق من الإنجازات (تحدي كامل/مصمم/تجاوز) بعد عرض النتيجة.</summary>
+    /// <summary>تتحقق من الإنجازات (تحدي كامل/مصمم/تجاوز) بعد عرض النتيجة.</summary>
     private async Task CheckAndShowAchievementsAsync(float timeSec, int timeLimitSec,
         int circuitScore, int builderScore)
     {
@@ -433,7 +433,7 @@ public partial class RobotSimulationPage : ContentPage
         catch { }
     }
 
-    /// <summary>v6.7.0 (E2): نافذة منبثقة جميلة للإنجاز.</summary>
+    /// <summary>نافذة منبثقة جميلة للإنجاز.</summary>
     private async Task ShowAchievementPopupAsync(AchievementDef ach)
     {
         AchievementIcon.Text   = ach.Icon;
@@ -469,7 +469,7 @@ public partial class RobotSimulationPage : ContentPage
         AchievementPopup.IsVisible = false;
     }
 
-    /// <summary>v6.5.0 (C3): نافذة منبثقة سريعة تظهر من الأعلى وتختفي تلقائياً.</summary>
+    /// <summary>نافذة منبثقة سريعة تظهر من الأعلى وتختفي تلقائياً.</summary>
     private async Task ShowToastAsync(string icon, string message,
         string accentHex = "#3FB950", int durationMs = 2200)
     {
