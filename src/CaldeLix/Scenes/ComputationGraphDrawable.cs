@@ -17,10 +17,10 @@ public sealed class ComputationGraphDrawable : IDrawable
     public void Draw(ICanvas cv, RectF r)
     {
         NeuronGraph? g = Graph; if (g is null) return;
-        var board = Tok.T("BoardRaised"); var line = Tok.T("TraceLine");
-        var live = Tok.T("TraceLive"); var teal = Tok.T("Teal");
-        var white = Tok.T(""); var text = Tok.T("CopperText");
-        var key = Tok.T("Copper");
+        var board = ThemeTokens.ColorOf("BoardRaised"); var line = ThemeTokens.ColorOf("TraceLine");
+        var live = ThemeTokens.ColorOf("TraceLive"); var teal = ThemeTokens.ColorOf("Teal");
+        var white = ThemeTokens.ColorOf(""); var text = ThemeTokens.ColorOf("CopperText");
+        var key = ThemeTokens.ColorOf("Copper");
 
         float colW = r.Width / 6;
         float Cx(int c) => colW * c + colW / 2;
@@ -55,9 +55,9 @@ public sealed class ComputationGraphDrawable : IDrawable
             cv.DrawString(op + (node.Op.Length > 0 && node.Label != node.Op ? "  " + node.Op : ""),
                           p.X - boxW / 2, p.Y - boxH / 2 + 2, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
             cv.FontColor = white;
-            cv.DrawString(Tok.N(node.Data), p.X - boxW / 2, p.Y - 6, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
+            cv.DrawString(ThemeTokens.Number(node.Data), p.X - boxW / 2, p.Y - 6, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
             cv.FontColor = key;
-            cv.DrawString(GradDone.Contains(node) ? "∂ " + Tok.N(node.Grad) : "∂ ?",
+            cv.DrawString(GradDone.Contains(node) ? "∂ " + ThemeTokens.Number(node.Grad) : "∂ ?",
                           p.X - boxW / 2, p.Y + 8, boxW, 14, HorizontalAlignment.Center, VerticalAlignment.Center);
         }
         cv.FillColor = board;
@@ -65,7 +65,7 @@ public sealed class ComputationGraphDrawable : IDrawable
         cv.StrokeColor = line; cv.StrokeSize = 1;
         cv.DrawRoundedRectangle(diffY.X - boxW / 2, diffY.Y - 16, boxW, 32, 8);
         cv.FontColor = white;
-        cv.DrawString("y = " + Tok.N(g.Diff.Children.Count > 1 ? g.Diff.Children[1].Data : 0, "0"),
+        cv.DrawString("y = " + ThemeTokens.Number(g.Diff.Children.Count > 1 ? g.Diff.Children[1].Data : 0, "0"),
                       diffY.X - boxW / 2, diffY.Y - 8, boxW, 16, HorizontalAlignment.Center, VerticalAlignment.Center);
     }
 }

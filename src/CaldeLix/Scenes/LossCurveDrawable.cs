@@ -19,12 +19,12 @@ public sealed class LossCurveDrawable : IDrawable
 
     public void Draw(ICanvas cv, RectF r)
     {
-        var line  = Tok.T("TraceLine");
-        var live  = Tok.T("TraceLive");
-        var ink   = Tok.T("");
-        var dim   = Tok.T("");
-        var copper = Tok.T("Copper");
-        var ann   = Tok.T("AnnIndigo");
+        var line  = ThemeTokens.ColorOf("TraceLine");
+        var live  = ThemeTokens.ColorOf("TraceLive");
+        var ink   = ThemeTokens.ColorOf("");
+        var dim   = ThemeTokens.ColorOf("");
+        var copper = ThemeTokens.ColorOf("Copper");
+        var ann   = ThemeTokens.ColorOf("AnnIndigo");
         float l = 30, rr = r.Width - 10, t = 10, bot = r.Height - 22;
         float Px(double w) => l + (float)((w - WMin) / (WMax - WMin)) * (rr - l);
         float Py(double loss) => bot - (float)System.Math.Clamp(loss, 0, 1) * (bot - t);

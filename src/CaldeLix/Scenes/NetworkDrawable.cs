@@ -14,8 +14,8 @@ public sealed class NetworkDrawable : IDrawable
     public void Draw(ICanvas cv, RectF r)
     {
         Mlp? net = Net; if (net is null) return;
-        var board = Tok.T("BoardRaised"); var live = Tok.T("TraceLive");
-        var ring = Tok.T(""); var fill = Tok.T("Copper");
+        var board = ThemeTokens.ColorOf("BoardRaised"); var live = ThemeTokens.ColorOf("TraceLive");
+        var ring = ThemeTokens.ColorOf(""); var fill = ThemeTokens.ColorOf("Copper");
         double[][] acts = net.ForwardAll(Input);
         int layers = net.Sizes.Count;
         float x0 = 30, x1 = r.Width - 30;
@@ -57,9 +57,9 @@ public sealed class DecisionMapDrawable : IDrawable
 
     public void Draw(ICanvas cv, RectF r)
     {
-        var ground = new[] { Tok.T("BoardRaised"), Tok.T("TraceLive"), Tok.T("") };
+        var ground = new[] { ThemeTokens.ColorOf("BoardRaised"), ThemeTokens.ColorOf("TraceLive"), ThemeTokens.ColorOf("") };
         var wash = new[] { 1f, 1f, 0.55f }; // the third ground is pale; wash harder
-        var contrast = Tok.T("BoardPastel");
+        var contrast = ThemeTokens.ColorOf("BoardPastel");
         Mlp? net = Net; if (net is null) return;
         float w = r.Width / 32, h = r.Height / 20;
         for (int gx = 0; gx < 32; gx++)
@@ -70,7 +70,7 @@ public sealed class DecisionMapDrawable : IDrawable
                 cv.FillColor = ground[sign]; cv.Alpha = wash[sign];
                 cv.FillRectangle(gx * w, gy * h, w + 0.5f, h + 0.5f); cv.Alpha = 1;
             }
-        cv.StrokeColor = Tok.T("TraceLine"); cv.StrokeSize = 1; cv.DrawRectangle(0.5f, 0.5f, r.Width - 1, r.Height - 1);
+        cv.StrokeColor = ThemeTokens.ColorOf("TraceLine"); cv.StrokeSize = 1; cv.DrawRectangle(0.5f, 0.5f, r.Width - 1, r.Height - 1);
         cv.FontSize = 10;
         foreach (var e in Examples)
         {

@@ -124,14 +124,14 @@ internal sealed class NoseShape
     private readonly PathF _unit = Unit();
 }
 
-internal static class Tok
+internal static class ThemeTokens
 {
     /// <summary>Looks up a colour resource by key; grey if it is missing.</summary>
-    public static Color T(string key) =>
+    public static Color ColorOf(string key) =>
         Microsoft.Maui.Controls.Application.Current?.Resources
             .TryGetValue(key, out var v) == true ? v as Color ?? Colors.Gray : Colors.Gray;
 
     /// <summary>Invariant-culture number.</summary>
-    public static string N(double v, string fmt = "0.00") =>
+    public static string Number(double v, string fmt = "0.00") =>
         v.ToString(fmt, System.Globalization.CultureInfo.InvariantCulture);
 }

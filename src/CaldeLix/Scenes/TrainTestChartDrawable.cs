@@ -11,7 +11,7 @@ public sealed class TrainTestChartDrawable : IDrawable
 
     public void Draw(ICanvas cv, RectF r)
     {
-        var line = Tok.T("TraceLine"); var copper = Tok.T("Copper"); var white = Tok.T("");
+        var line = ThemeTokens.ColorOf("TraceLine"); var copper = ThemeTokens.ColorOf("Copper"); var white = ThemeTokens.ColorOf("");
         float l = 6, rr = r.Width - 6, t = 8, bot = r.Height - 6;
         cv.StrokeColor = line; cv.StrokeSize = 1f;
         cv.DrawLine(l, bot, rr, bot);
