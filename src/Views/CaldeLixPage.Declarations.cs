@@ -113,7 +113,7 @@ public partial class CaldeLixPage
     private VerticalStackLayout _endList;
 
     /// <summary>One label in the calibration table.</summary>
-    private void buy(string text, int column, int row, Color color, bool center) =>
+    private void AddCalibLabel(string text, int column, int row, Color color, bool center) =>
         CalibNumbers.Add(new Label
         {
             Text = text, FontFamily = "Mono", FontSize = 11, TextColor = color,

@@ -84,7 +84,7 @@ public partial class CaldeLixPage
         var dim = Theme.SilkscreenDim;
         for (var i = 0; i < 8; i++)
         {
-            buy($"S{i + 1}", i, 0, dim, true);
+            AddCalibLabel($"S{i + 1}", i, 0, dim, true);
             _calibRawLbls[i] = new Label { FontFamily = "Mono", FontSize = 11, HorizontalTextAlignment = TextAlignment.Center,
                 TextColor = Theme.Copper };
             _calibCalLbls[i] = new Label { FontFamily = "Mono", FontSize = 11, HorizontalTextAlignment = TextAlignment.Center,
