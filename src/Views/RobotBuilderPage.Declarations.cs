@@ -2,7 +2,7 @@ using CylaRex.Canvas.Robot;
 
 namespace CylaRex.Views;
 
-// Named elements that RobotBuilderPage.xaml.g.cs builds and registers.
+// Named elements that RobotBuilderPage.Layout.cs builds and registers.
 public partial class RobotBuilderPage
 {
     private Button View3DBtn, HintBtn, LeftToolsToggle, RightToolsToggle, ValidateBtn, StartBtn;
