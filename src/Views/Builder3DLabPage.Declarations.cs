@@ -1,6 +1,6 @@
 namespace CylaRex.Views;
 
-// The elements Builder3DLabPage builds in code (.4.xaml.cs BuildUi) and keeps for later use.
+// The elements Builder3DLabPage builds in code (Builder3DLabPage.Layout.cs InitializeComponent) and keeps for later use.
 public partial class Builder3DLabPage
 {
     Grid RootGrid, SketchOverlay, WRow, DRow, HRow;
