@@ -59,8 +59,7 @@ public partial class BuddyBuilderPage
         // Wraps any angle into whole degrees from -180 to 179; the extra +360 before the second
         // modulo keeps negative input from staying negative. Example: 3π/2 rad is 270°,
         // (270+180)%360 = 90, minus 180 gives -90.
-        int d = (int)MathF.Round(((rad * 180f / MathF.PI + 180f) % 360f + 360f) % 360f - 180f);
-        return d;
+        return (int)MathF.Round(((rad * 180f / MathF.PI + 180f) % 360f + 360f) % 360f - 180f);
     }
 
     private void OnTiltChanged(object? sender, ValueChangedEventArgs e)
