@@ -17,7 +17,7 @@ using Microsoft.Maui.Storage;
 namespace CylaRex.Services;
 
 /// <summary>
-/// v15 — الفريق. ٣ طلاب على تحدٍّ واحد. هنا يتكوّن الفريق.
+/// الفريق. ٣ طلاب على تحدٍّ واحد. هنا يتكوّن الفريق.
 ///
 /// المخطط تحت `/squads/{CODE}` برغم التسمية.
 ///

@@ -3,7 +3,7 @@ using CylaRex.CaldeLix.Engine;
 
 namespace CylaRex.CaldeLix.Scenes;
 
-/// <summary>The §2 graph: inputs X(t), w → Xw → B,+Z→ŷ→ℓ — fixed schematic
+/// <summary>The computation graph: inputs X(t), w → Xw → B,+Z→ŷ→ℓ — fixed schematic
 /// positions, with three lines in each node: label and op symbol, data, ∂.
 /// Nodes already differentiated this step carry their own ∂ in
 /// <see cref="GradDone"/>; the rest read "?". The current-value node is ringed

@@ -3,7 +3,7 @@ using CylaRex.CaldeLix.Engine;
 
 namespace CylaRex.CaldeLix.Scenes;
 
-/// <summary>§5's lab bench: a real <see cref="Mlp"/> drawn as live ink — nodes
+/// <summary>The network lab bench: a real <see cref="Mlp"/> drawn as live ink — nodes
 /// filled to their activation, wires weighted by |weight| and dashed where
 /// negative. The forward pass is the engine's own <see cref="Mlp.ForwardAll"/>.</summary>
 public sealed class NetworkDrawable : IDrawable
@@ -45,7 +45,7 @@ public sealed class NetworkDrawable : IDrawable
     }
 }
 
-/// <summary>§5 #1: labelled examples as letters on the left|right field, shaded
+/// <summary>Labelled examples as letters on the left|right field, shaded
 /// by the trained net's own class — the decision surface read as a picture.</summary>
 public sealed class DecisionMapDrawable : IDrawable
 {

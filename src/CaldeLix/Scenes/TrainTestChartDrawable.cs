@@ -3,7 +3,7 @@ using Microsoft.Maui.Graphics;
 namespace CylaRex.CaldeLix.Scenes;
 
 /// <summary>Train (copper, solid) vs test (dashed) loss over epochs —
-/// §4's "split the loss by generation": a gap only shows if the held-out
+/// "split the loss by generation": a gap only shows if the held-out
 /// curve is on the same axis.</summary>
 public sealed class TrainTestChartDrawable : IDrawable
 {
