@@ -361,8 +361,7 @@ public static class EnclosureKit
     string Sig()
     {
       // Signal colours cycle through the list, so a ninth signal wire repeats the first colour.
-      string c = SignalColors[color++ % SignalColors.Length];
-      return c;
+      return SignalColors[color++ % SignalColors.Length];
     }
     void Wire(string from, string to, string c, string? label = null)
       => wires.Add(new JsonObject { ["from"] = from, ["to"] = to, ["color"] = c, ["label"] = label });
