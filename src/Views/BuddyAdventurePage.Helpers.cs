@@ -23,7 +23,7 @@ public partial class BuddyAdventurePage : ContentPage
 {
     private static readonly bool IsPhone = Microsoft.Maui.Devices.DeviceInfo.Platform == Microsoft.Maui.Devices.DevicePlatform.Android;
 
-    internal static JsonNode? bws(float? v)
+    internal static JsonNode? RoundedJson(float? v)
     {
         if (!v.HasValue)
             return null;
