@@ -28,6 +28,6 @@ public partial class BuddyAdventurePage : ContentPage
         if (!v.HasValue)
             return null;
 
-        return JsonValue.Create(Math.Round((double)v.Value, 2));
+        return JsonValue.Create(Math.Round(v.Value, 2));
     }
 }
