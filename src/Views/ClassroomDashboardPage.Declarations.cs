@@ -1,6 +1,6 @@
 namespace CylaRex.Views;
 
-// The controls InitializeComponent (.5.xaml.cs) builds in code.
+// The controls InitializeComponent (ClassroomDashboardPage.Layout.cs) builds in code.
 public partial class ClassroomDashboardPage
 {
     private Label TitleLbl = null!;

@@ -1,332 +1,294 @@
-using Microsoft.Maui.Controls.Shapes;
 using CylaRex.Helpers;
+using CylaRex.Models;
 using CylaRex.Models.Robot;
 using CylaRex.Services;
+using static CylaRex.Services.ClassroomService;
+
 
 namespace CylaRex.Views;
 
-public partial class ClassroomDashboardPage
-{
-    async Task ShareWarningOnWhatsAppAsync(string studentName, string message)
-    {
-        var sb = new System.Text.StringBuilder();
-        sb.AppendLine("⚠️ تحذير من المعلم");
-        sb.AppendLine($"🎓 فصل: {_class.Name}");
-        sb.AppendLine($"👨‍🎓 الطالب: {studentName}");
-        sb.AppendLine();
-        sb.AppendLine(message);
-        sb.AppendLine();
-        sb.Append("🤖 ArdSim — محاكي الأردوينو والروبوتات");
-        var text = sb.ToString();
 
-        try
-        {
-            // WhatsApp is tried first through its URI scheme. The system share sheet is used when
-            // the app can't be opened or the launch throws.
-            var waUri = "whatsapp://send?text=" + Uri.EscapeDataString(text);
-            // A successful launch returns here, so the share sheet doesn't open as well.
-            if (await Launcher.Default.TryOpenAsync(waUri)) return;
-        }
-        catch { }
-        try
-        {
-            // An alert is shown only when the share sheet itself fails.
-            await Share.Default.RequestAsync(new ShareTextRequest { Title = "تحذير الطالب", Text = text });
-        }
-        catch { await DisplayAlertAsync("تعذّرت المشاركة", "أعد المحاولة", "حسناً"); }
+
+/// <summary>
+/// Teacher view of one of their classrooms: the challenge-assignment picker
+/// with per-challenge deadlines, the teacher-designed circuit tasks, and one
+/// report card per student.
+/// </summary>
+public partial class ClassroomDashboardPage : ContentPage
+{
+    private readonly ClassroomService _svc = ClassroomService.Instance;
+    private readonly MyClass _class;
+    private readonly List<Challenge> _allChallenges = ChallengeLibrary.GetAll();
+    private readonly Dictionary<string, CheckBox> _checkBoxes = new();
+    private readonly Dictionary<string, Label> _deadlineLabels = new(); // id → "MM/dd · status" label
+    /// <summary>
+    /// Replaced wholesale by LoadAsync, so edits made before a reload finishes can be overwritten
+    /// by the fetched map.
+    /// </summary>
+    private Dictionary<string, DateTime> _deadlines = new();             // id → deadline (UTC)
+    private bool _busy;
+    private List<string> _assigned = new();
+
+    private List<CircuitChallenge> _circuitChs = new(); // teacher-designed circuit tasks
+
+    /// <summary>Last loaded class report.</summary>
+    private List<StudentReport> _report = new();
+    private bool _rehearsing; // set while a rehearsal is open
+    private bool _editingSolution; // while the teacher edits/tests their own key
+    private bool _keyWarned;
+
+
+
+    public ClassroomDashboardPage(MyClass cls)
+    {
+        InitializeComponent();
+        _class = cls;
+
+        TitleLbl.Text = $"📊 {cls.Name} · {cls.Code}";
+        BuildAssignList();
+        // Fire-and-forget so the constructor returns immediately; the status label shows progress.
+        _ = LoadAsync();
     }
 
-    View MakeStudentCard(ClassroomService.StudentReport student)
+    protected override async void OnAppearing()
     {
-        var panel = new VerticalStackLayout { Spacing = 6 };
-        var total = student.Results.Values.Sum(r => r.Stars);
+        base.OnAppearing();
 
-        var shareBtn = new Button { Text = "📤", BackgroundColor = Theme.BoardRaised, TextColor = Colors.White, FontSize = 13, CornerRadius = 8, WidthRequest = 40, HeightRequest = 36 };
-        // The captured copy is shared by both header buttons' handlers.
-        var capturedStudent = student;
-        shareBtn.Clicked += (_, _) => ShowReport(capturedStudent);
-        ToolTipProperties.SetText(shareBtn, "تقرير لولي الأمر");
-
-        var gearBtn = new Button { Text = "⚙️", BackgroundColor = Theme.BoardRaised, TextColor = Colors.White, FontSize = 13, CornerRadius = 8, WidthRequest = 40, HeightRequest = 36 };
-        gearBtn.Clicked += async (_, _) => await OnManageStudentAsync(capturedStudent);
-        ToolTipProperties.SetText(gearBtn, "إدارة الطالب");
-
-        var solved = student.Results.Values.Count(r => r.Solved);
-        var headLabel = new Label
+        // Returning from editing/testing the teacher's own solution key →
+        // reload, because the class key just changed.
+        if (_editingSolution)
         {
-            Text = student.IsBlocked
-                ? $"⛔ {student.Name}   ·   محظور: {student.BlockReason}"
-                : $"{student.Name}   ·   ⭐ {total}   ·   أنجز {solved} تحدٍ",
-            TextColor = student.IsBlocked ? Theme.Copper : Theme.Teal,
-            FontSize = 15, FontAttributes = FontAttributes.Bold,
-            VerticalOptions = LayoutOptions.Center, HorizontalTextAlignment = TextAlignment.End
-        };
-
-        var headerGrid = new Grid
-        {
-            ColumnDefinitions = { new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Auto), new ColumnDefinition(GridLength.Star) },
-            ColumnSpacing = 8
-        };
-        Grid.SetColumn(shareBtn, 0);
-        Grid.SetColumn(gearBtn, 1);
-        Grid.SetColumn(headLabel, 2);
-        headerGrid.Children.Add(shareBtn);
-        headerGrid.Children.Add(gearBtn);
-        headerGrid.Children.Add(headLabel);
-        panel.Children.Add(headerGrid);
-
-        var circuitIds = _circuitChs.Select(c => c.Id).ToHashSet();
-        // Assigned challenge ids come first, then circuit ids, and Distinct drops an id present in
-        // both, so each challenge gets one line in assignment order.
-        var orderedIds = _assigned.Concat(circuitIds).Distinct().ToList();
-        if (orderedIds.Count == 0)
-            orderedIds = student.Results.Keys.ToList();
-
-        foreach (var chId in orderedIds)
-        {
-            var isCircuit = circuitIds.Contains(chId);
-            var title = isCircuit
-                ? "⚡ " + _circuitChs.First(c => c.Id == chId).Title
-                : _allChallenges.FirstOrDefault(c => c.Id == chId)?.TitleAr ?? chId;
-
-            string text; Color color;
-            student.Results.TryGetValue(chId, out var r);
-            if (r != null && r.Solved)
-            {
-                // Stars are padded with hollow stars up to three. Math.Max keeps the count from
-                // going negative when Stars is above 3, and then no hollow stars are added.
-                var stars = new string('★', r.Stars) + new string('☆', Math.Max(0, 3 - r.Stars));
-                text = isCircuit
-                    ? $"{title}:  {stars}  ·  دائرة {r.CircuitScore}/10  ·  كود {r.BuilderScore}/10"
-                    : $"{title}:  {stars}  ·  دائرة {r.CircuitScore}/10  ·  روبوت {r.BuilderScore}/10";
-                // ميزة 19: الدرجة النهائية على النهاية العظمى المحفوظة
-                if (isCircuit)
-                {
-                    // A final grade is only shown when the circuit challenge has a stored maximum
-                    // grade; without one, the line keeps just the circuit and code scores.
-                    var max = CircuitMaxGrade(chId);
-                    if (max is int mg)
-                    {
-                        // The final grade is clamped at zero after bonus and compensation are
-                        // added and the deduction is taken away, so a deduction larger than the
-                        // earned grade shows 0 rather than a negative number. For example,
-                        // FinalGrade 4 with bonus 1 and deduction 7 shows 0/max.
-                        int final = Math.Max(0, CylaRex.Services.CircuitChallengeEvaluator
-                                                   .FinalGrade(r.CircuitScore, r.BuilderScore, mg) + r.Bonus + r.Compensation - r.Deduction);
-                        text += $"  ·  📊 {final}/{mg}" + (r.Bonus > 0 ? $"  🎁+{r.Bonus}" : "");
-                    }
-                }
-                if (r.Attempts > 1) text += $"  🔁{r.Attempts}";
-                color = Theme.Led;
-                // ميزة 7: مقارنة وقت الإنجاز بالموعد النهائي
-                if (_deadlines.TryGetValue(chId, out var dlS) && r.CompletedAt is DateTime compAt && compAt > dlS)
-                { text += "  🕒 متأخر"; color = Theme.Amber; }
-            }
-            else if (r != null && r.Attempts > 0)
-            {
-                text = $"{title}:  🔄 يحاول ({r.Attempts})"; color = Theme.Amber;
-            }
-            else
-            {
-                text = $"{title}:  لم يُحل بعد"; color = Theme.SilkscreenDim;
-                // An unsolved challenge becomes overdue only once its deadline has passed,
-                // compared against UTC now.
-                if (_deadlines.TryGetValue(chId, out var dl) && dl < DateTime.UtcNow)
-                { text = $"{title}:  ⏳ فات الموعد ولم يُحل"; color = Theme.Copper; }
-            }
-
-            // Deduction and compensation run after the solved, trying and unsolved branches, so
-            // their colour replaces the status colour. Compensation is checked last, so it wins
-            // when both apply.
-            if (r != null && r.IsDeducted)
-            { text += $"  🔻-{r.Deduction}: {r.DeductionReason}"; color = Theme.Copper; }
-            if (r != null && r.IsCompensated)
-            { text += $"  ➕{r.Compensation}: {r.CompensationReason}"; color = Theme.Led; }
-            if (r != null && r.FromHistory) text += "  📜 من سجل المحاولات";
-
-            var label = new Label
-            {
-                Text = text, TextColor = color, FontSize = 13, HorizontalTextAlignment = TextAlignment.End
-            };
-            panel.Children.Add(label);
-
-            // ميزة 22: اضغط النتيجة لتعديلها (خصم/تعويض)
-            if (r != null)
-            {
-                var tap = new TapGestureRecognizer();
-                // Each tap handler gets its own copies of the loop values, so every label adjusts
-                // its own student, challenge and result.
-                var capturedStudentForDed = student;
-                var capturedChId = chId;
-                var capturedTitle = title;
-                var capturedR = r;
-                tap.Tapped += async (_, _) => await ApplyAdjustmentAsync(capturedStudentForDed, capturedChId, capturedTitle, capturedR);
-                label.GestureRecognizers.Add(tap);
-            }
-
-            // ميزة 1: آخر تقرير مطوّر للمعلم
-            if (r != null)
-            {
-                var debug = LatestDebug(r);
-                // A debug line is added only when some history entry has non-blank debug text.
-                // LatestDebug returns the newest one and an empty string otherwise.
-                if (debug is not null && debug.Length > 0)
-                    panel.Children.Add(new Label
-                    {
-                        Text = "🛠 " + debug, TextColor = Theme.Amber, FontSize = 11,
-                        HorizontalTextAlignment = TextAlignment.End, Margin = new Thickness(0, 0, 12, 4)
-                    });
-            }
+            _editingSolution = false;
+            await LoadAsync();
+            return;
         }
 
-        return new Border
-        {
-            BackgroundColor = Theme.BoardDeep,
-            Stroke = Theme.TraceLine,
-            StrokeThickness = 1,
-            StrokeShape = new RoundRectangle { CornerRadius = 10 },
-            Padding = new Thickness(14, 10),
-            Content = panel
-        };
+        // The flag is cleared before the report is built so it is shown once per rehearsal.
+        if (!_rehearsing) return;
+        _rehearsing = false;
+
+        // Back from the rehearsal — show its report.
+        var report = TournamentService.Instance.BuildRehearsalReport();
+        if (report != null)
+            await DisplayAlertAsync("🧪 سجل البروفة", report, "تمام");
     }
 
     /// <summary>
-    /// The key includes the class code and the local date, so each class keeps one lesson note per
-    /// day and a new day starts empty.
+    /// Rebuilds the picker from scratch; must run before LoadAsync fills checkbox states and
+    /// deadline labels, which look controls up by challenge id.
     /// </summary>
-    string DailyNoteKey => $"daily_note_{_class.Code}_{DateTime.Now:yyyyMMdd}";
-
-    void OnDailySummaryClicked(object sender, EventArgs e)
+    private void BuildAssignList()
     {
-        LessonNoteEditor.Text = Preferences.Get(DailyNoteKey, "");
-        BuildDailyCard();
-        DailyOverlay.IsVisible = true;
+        AssignList.Children.Clear();
+        _checkBoxes.Clear();
+
+        foreach (var ch in _allChallenges)
+        {
+            var check = new CheckBox
+            {
+                Color = Theme.Amber,
+                VerticalOptions = LayoutOptions.Center
+            };
+            _checkBoxes[ch.Id] = check;
+
+            var title = new Label
+            {
+                Text = ch.TitleAr ?? "",
+                TextColor = Colors.White,
+                FontSize = 14,
+                VerticalOptions = LayoutOptions.Center,
+                HorizontalOptions = LayoutOptions.End,
+                HorizontalTextAlignment = TextAlignment.End
+            };
+
+            // Columns run checkbox, deadline button, deadline label, then the title in the
+            // remaining space.
+            var row = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Auto),
+                    new ColumnDefinition(GridLength.Star)
+                },
+                ColumnSpacing = 6
+            };
+
+            Grid.SetColumn(check, 0);
+            var (deadlineBtn, deadlineLbl) = MakeDeadlineControls(ch.Id);
+            Grid.SetColumn(deadlineBtn, 1);
+            Grid.SetColumn(deadlineLbl, 2);
+            Grid.SetColumn(title, 3);
+
+            row.Children.Add(check);
+            row.Children.Add(deadlineBtn);
+            row.Children.Add(deadlineLbl);
+            row.Children.Add(title);
+
+            // Tapping the title toggles the checkbox.
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += (_, _) => check.IsChecked = !check.IsChecked;
+            title.GestureRecognizers.Add(tap);
+
+            AssignList.Children.Add(row);
+        }
     }
-    void OnRebuildDailyClicked(object sender, EventArgs e) => BuildDailyCard();
-    void OnCloseDailyClicked(object sender, EventArgs e)
+
+    private (Button, Label) MakeDeadlineControls(string challengeId)
     {
-        // The note is saved when the overlay closes so it survives leaving the page.
-        Preferences.Set(DailyNoteKey, LessonNoteEditor.Text ?? "");
-        DailyOverlay.IsVisible = false;
+        var lbl = new Label
+        {
+            Text = "",
+            TextColor = Theme.Amber,
+            FontSize = 11,
+            VerticalOptions = LayoutOptions.Center
+        };
+        _deadlineLabels[challengeId] = lbl;
+
+        var btn = new Button
+        {
+            Text = "⏰",
+            BackgroundColor = Theme.BoardRaised,
+            TextColor = Colors.White,
+            FontSize = 12,
+            CornerRadius = 8,
+            WidthRequest = 36,
+            HeightRequest = 32,
+            Padding = new Thickness(0)
+        };
+
+        // The id is copied into a local so each button's handler keeps its own challenge id.
+        var cap = challengeId;
+        btn.Clicked += (_, _) => PickDeadlineAsync(cap);
+
+        return (btn, lbl);
     }
 
-    string ChallengeTitleOf(string chId)
+    private void RefreshDeadlineLabel(string challengeId)
     {
-        var ch = _circuitChs.FirstOrDefault(c => c.Id == chId);
-        if (ch is not null) return "⚡ " + ch.Title;
-        return _allChallenges.FirstOrDefault(c => c.Id == chId)?.TitleAr ?? chId;
+        // Ids without a row in the picker have no label and are skipped.
+        if (!_deadlineLabels.TryGetValue(challengeId, out var lbl)) return;
+
+        if (_deadlines.TryGetValue(challengeId, out var due))
+        {
+            var (text, color) = ClassroomService.DeadlineLabel(due);
+            // Deadlines are kept in UTC and converted to local time only for display; the status
+            // text and colour come from the service.
+            lbl.Text = $"{due.ToLocalTime():MM/dd} · {text}";
+            lbl.TextColor = Color.FromArgb(color);
+            return;
+        }
+
+        lbl.Text = "";
     }
 
-    void BuildDailyCard()
+    private async Task<TimeSpan> AskHoursMinutesAsync()
     {
-        // The note is saved before rebuilding so a rebuild or share never loses edits still in the
-        // editor.
-        Preferences.Set(DailyNoteKey, LessonNoteEditor.Text ?? "");
-        DailyContent.Children.Clear();
+        var hStr = await DisplayPromptAsync("⏱ عدد الساعات", "كام ساعة؟ (حط 0 لو عايز دقائق بس)",
+            "التالي", "إلغاء", null, 4, Keyboard.Numeric, "0");
+        // Cancelling either prompt aborts the whole custom duration.
+        if (hStr == null) return TimeSpan.Zero;
 
-        DailyContent.Children.Add(CenterLabel("📅 ملخص حصة اليوم", "#4BE6EC", 17, true, TextAlignment.Center));
-        DailyContent.Children.Add(CenterLabel($"فصل «{_class.Name}»  ·  {DateTime.Now:yyyy/MM/dd}", "#A9B8D6", 12, false, TextAlignment.Center));
-        DailyContent.Children.Add(Sep());
+        var mStr = await DisplayPromptAsync("⏱ عدد الدقائق", "كام دقيقة؟",
+            "تمام", "إلغاء", null, 3, Keyboard.Numeric, "30");
+        if (mStr == null) return TimeSpan.Zero;
 
-        var note = (LessonNoteEditor.Text ?? "").Trim();
-        DailyContent.Children.Add(CenterLabel("📖 درس اليوم:", "#F0BB5C", 14, true, TextAlignment.End));
-        DailyContent.Children.Add(CenterLabel(string.IsNullOrEmpty(note) ? "حصة تدريب عملي على المحاكي" : note, "#EAF0FA", 14, false, TextAlignment.End));
-        DailyContent.Children.Add(Sep());
+        int hours = int.TryParse(hStr.Trim(), out var h) ? Math.Max(0, h) : 0;
+        int minutes = int.TryParse(mStr.Trim(), out var m) ? Math.Max(0, m) : 0;
 
-        var today = DateTime.UtcNow.Date;
-        // Only results completed on today's UTC date are counted, listed per student in name
-        // order.
-        var donePairs = _report
-            .SelectMany(s => s.Results.Where(r => r.Value.CompletedAt is DateTime c && c.Date == today)
-                                      .Select(r => (Student: s.Name, Title: ChallengeTitleOf(r.Key), r.Value.Stars)))
-            .OrderBy(x => x.Student).ToList();
+        var span = new TimeSpan(hours, minutes, 0);
+        // A zero span (blank, non-numeric or negative entries all clamp to 0) falls back to 30
+        // minutes rather than setting a deadline that is already due; only cancelling returns
+        // TimeSpan.Zero, which the caller treats as "keep the old deadline".
+        return span < TimeSpan.FromMinutes(1) ? TimeSpan.FromMinutes(30) : span;
+    }
 
-        DailyContent.Children.Add(CenterLabel("🏆 إنجازات النهارده:", "#5FE3A6", 14, true, TextAlignment.End));
-        if (donePairs.Count == 0)
-            DailyContent.Children.Add(CenterLabel("حصة شرح وتدريب — التسليمات في الحصص الجاية", "#A9B8D6", 12, false, TextAlignment.End));
+    private async void PickDeadlineAsync(string challengeId)
+    {
+        var choice = await DisplayActionSheetAsync("⏰ الموعد النهائي للتسليم", "إلغاء", null,
+            "بدون موعد", "⏱ مدة مخصّصة (ساعات/دقائق)", "غداً", "بعد 3 أيام", "بعد أسبوع", "بعد أسبوعين");
+        if (choice == null || choice == "إلغاء") return;
+
+        DateTime? deadline;
+        if (choice.StartsWith("⏱"))
+        {
+            var span = await AskHoursMinutesAsync();
+            if (span <= TimeSpan.Zero) return;
+            deadline = DateTime.UtcNow.Add(span);
+        }
         else
         {
-            // At most 15 achievements are listed, to keep the shared image short. The rest are
-            // summed up in one line, and the total still counts every pair.
-            foreach (var d in donePairs.Take(15))
+            // "بدون موعد" falls through to null, which the service is asked to store as "no
+            // deadline" and which removes the entry locally below.
+            deadline = choice switch
             {
-                var stars = new string('★', d.Stars) + new string('☆', Math.Max(0, 3 - d.Stars));
-                DailyContent.Children.Add(CenterLabel($"✅ {d.Student} — {d.Title}  {stars}", "#EAF0FA", 12, false, TextAlignment.End));
-            }
-            if (donePairs.Count > 15)
-                DailyContent.Children.Add(CenterLabel($"و{donePairs.Count - 15} إنجازات أخرى 👏", "#A9B8D6", 11, false, TextAlignment.End));
-            // Students are counted by name, so each student counts once however many challenges
-            // they finished.
-            DailyContent.Children.Add(CenterLabel($"إجمالي اليوم: {donePairs.Count} تحدٍ مكتمل من {donePairs.Select(d => d.Student).Distinct().Count()} طالب 👏", "#5FE3A6", 12, true, TextAlignment.Center));
+                "غداً" => DateTime.UtcNow.AddDays(1),
+                "بعد 3 أيام" => DateTime.UtcNow.AddDays(3),
+                "بعد أسبوع" => DateTime.UtcNow.AddDays(7),
+                "بعد أسبوعين" => DateTime.UtcNow.AddDays(14),
+                _ => null
+            };
         }
 
-        // Only future deadlines are listed, the nearest four first.
-        var upcoming = _deadlines.Where(kv => kv.Value > DateTime.UtcNow).OrderBy(kv => kv.Value).Take(4).ToList();
-        if (upcoming.Count > 0)
+        // Local state and the label change only after the service confirms the save, so a failed
+        // save leaves the previous deadline showing.
+        if (!await _svc.SetDeadlineAsync(_class.Code, challengeId, deadline))
         {
-            DailyContent.Children.Add(Sep());
-            DailyContent.Children.Add(CenterLabel("📝 الواجب القادم:", "#F0BB5C", 14, true, TextAlignment.End));
-            foreach (var (chId, due) in upcoming)
-            {
-                var txt = ClassroomService.DeadlineLabel(due).Item1;
-                DailyContent.Children.Add(CenterLabel($"• {ChallengeTitleOf(chId)} — قبل {due.ToLocalTime():MM/dd} ({txt})", "#EAF0FA", 12, false, TextAlignment.End));
-            }
+            await DisplayAlertAsync("تعذّر الحفظ", "تحقق من الإنترنت وأعد المحاولة", "حسناً");
+            return;
         }
 
-        DailyContent.Children.Add(Sep());
-        DailyContent.Children.Add(CenterLabel("🤖 ArdSim — محاكي الأردوينو والروبوتات", "#8A9CC2", 10, false, TextAlignment.Center));
+        if (deadline == null)
+            _deadlines.Remove(challengeId);
+        else
+            _deadlines[challengeId] = deadline.Value;
+
+        RefreshDeadlineLabel(challengeId);
     }
 
-    BoxView Sep() => new BoxView { HeightRequest = 1, BackgroundColor = Theme.TraceLine, Margin = new Thickness(0, 6) };
-
-    async void OnShareDailyClicked(object sender, EventArgs e)
+    private async Task LoadAsync()
     {
-        try
+        StatusLbl.Text = "⏳ جارٍ التحميل...";
+        StatusLbl.IsVisible = true;
+
+        // Not awaited: the key is published alongside the rest of the load rather than delaying
+        // it.
+        PublishSolutionKeyAsync();
+
+        _assigned = await _svc.GetAssignedChallengesAsync(_class.Code);
+        // Runs after BuildAssignList has created the checkboxes; ids with no checkbox are ignored.
+        foreach (var (id, box) in _checkBoxes)
+            box.IsChecked = _assigned.Contains(id);
+
+        _circuitChs = await _svc.GetCircuitChallengesAsync(_class.Code);
+        RebuildCircuitChList();
+
+        _deadlines = await _svc.GetDeadlinesAsync(_class.Code);
+        foreach (var id in _deadlineLabels.Keys)
+            RefreshDeadlineLabel(id);
+
+        var report = await _svc.GetClassReportAsync(_class.Code);
+        StudentsList.Children.Clear();
+
+        // A null report means the fetch failed, unlike an empty list, which means the class has no
+        // students yet; the old report stays in _report on failure.
+        if (report == null)
         {
-            // The card is rebuilt just before capture so the image matches the current note and
-            // results.
-            BuildDailyCard();
-            var shot = await CaptureCardAsync(DailyCard);
-            if (shot is null) { await DisplayAlertAsync("تعذّر إنشاء الصورة", "أعد المحاولة", "حسناً"); return; }
-            // The file name carries the time down to the minute, so a share made in the same
-            // minute overwrites the earlier file in the cache.
-            var path = System.IO.Path.Combine(FileSystem.CacheDirectory, $"ArdSim_daily_{DateTime.Now:yyyyMMdd_HHmm}.png");
-            // Both streams are disposed before sharing, so the PNG is fully written when the share
-            // request reads it.
-            await using (var stream = await shot.OpenReadAsync()) await using (var fs = File.Create(path)) await stream.CopyToAsync(fs);
-            await Share.Default.RequestAsync(new ShareFileRequest { Title = "ملخص حصة اليوم", File = new ShareFile(path) });
+            StatusLbl.Text = "⚠\uFE0F تعذّر التحميل — تحقق من الإنترنت واضغط 🔄";
+            return;
         }
-        catch { await DisplayAlertAsync("تعذّرت المشاركة", "أعد المحاولة", "حسناً"); }
-    }
 
-    static string? JourneyLine(ClassroomService.ResultEntry r)
-    {
-        // When there is no history, there is no journey line at all.
-        if (r.History.Count == 0) return null;
-        var bits = new List<string> { $"🔁 {r.Attempts} محاولة" };
-        if (r.FailedTries > 0) bits.Add($"✗ {r.FailedTries} متعثّرة");
-        var first = r.FirstTry;
-        if (first is not null)
+        _report = report;
+
+        if (report.Count == 0)
         {
-            // Both totals are out of 20, circuit plus builder score. Improvement is shown only
-            // when it went up; for example, 5 on the first try and 14 now shows 📈 5→14/20.
-            int f = first.Circuit + first.Builder, l = r.CircuitScore + r.BuilderScore;
-            if (l > f) bits.Add($"📈 {f}→{l}/20");
+            StatusLbl.Text = "لسه مفيش طلاب — أعطِ طلابك كود الانضمام: " + _class.Code;
+            return;
         }
-        return "     " + string.Join("  ·  ", bits);
+
+        StatusLbl.IsVisible = false;
+        foreach (var student in report)
+            StudentsList.Children.Add(MakeStudentCard(student));
     }
-
-    int? CircuitMaxGrade(string chId) =>
-        _circuitChs.FirstOrDefault(c => c.Id == chId)?.MaxGrade;
-
-    static string LatestDebug(ClassroomService.ResultEntry r)
-    {
-        // History is walked from the end, so the most recent non-blank debug text wins.
-        for (int i = r.History.Count - 1; i >= 0; i--)
-            if (!string.IsNullOrWhiteSpace(r.History[i].Debug)) return r.History[i].Debug.Trim();
-        return "";
-    }
-
-    static bool IsStruggling(ClassroomService.ResultEntry r) =>
-        r.FailedTries >= 2 || r.Attempts >= 4 || (!r.Solved && r.Attempts > 0);
 }
