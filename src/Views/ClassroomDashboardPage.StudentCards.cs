@@ -99,7 +99,7 @@ public partial class ClassroomDashboardPage
                 text = isCircuit
                     ? $"{title}:  {stars}  ·  دائرة {r.CircuitScore}/10  ·  كود {r.BuilderScore}/10"
                     : $"{title}:  {stars}  ·  دائرة {r.CircuitScore}/10  ·  روبوت {r.BuilderScore}/10";
-                // ميزة 19: الدرجة النهائية على النهاية العظمى المحفوظة
+                // الدرجة النهائية على النهاية العظمى المحفوظة
                 if (isCircuit)
                 {
                     // A final grade is only shown when the circuit challenge has a stored maximum
@@ -118,7 +118,7 @@ public partial class ClassroomDashboardPage
                 }
                 if (r.Attempts > 1) text += $"  🔁{r.Attempts}";
                 color = Theme.Led;
-                // ميزة 7: مقارنة وقت الإنجاز بالموعد النهائي
+                // مقارنة وقت الإنجاز بالموعد النهائي
                 if (_deadlines.TryGetValue(chId, out var dlS) && r.CompletedAt is DateTime compAt && compAt > dlS)
                 { text += "  🕒 متأخر"; color = Theme.Amber; }
             }
@@ -150,7 +150,7 @@ public partial class ClassroomDashboardPage
             };
             panel.Children.Add(label);
 
-            // ميزة 22: اضغط النتيجة لتعديلها (خصم/تعويض)
+            // اضغط النتيجة لتعديلها (خصم/تعويض)
             if (r != null)
             {
                 var tap = new TapGestureRecognizer();
@@ -164,7 +164,7 @@ public partial class ClassroomDashboardPage
                 label.GestureRecognizers.Add(tap);
             }
 
-            // ميزة 1: آخر تقرير مطوّر للمعلم
+            // آخر تقرير مطوّر للمعلم
             if (r != null)
             {
                 var debug = LatestDebug(r);

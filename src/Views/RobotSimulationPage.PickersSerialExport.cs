@@ -241,7 +241,7 @@ public partial class RobotSimulationPage : ContentPage
     }
 
     // ════════════════════════════════════════════════════════
-    // H1: toolbar pill button that opens / closes the Serial
+    // Toolbar pill button that opens / closes the Serial
     // Monitor panel with a slide animation.
     // ════════════════════════════════════════════════════════
     private async void OnToggleSerialMonitor(object? s, EventArgs e)

@@ -56,7 +56,7 @@ public partial class RobotSimulationPage : ContentPage
     /// </summary>
     readonly Dictionary<string, View> _wrapperViews = new();
     string _serialOutputText = "";
-    readonly List<Action> _varPickerRefills = new(); // قوائم منسدلة تتجدّد مع المتغيّرات (5.8.0)
+    readonly List<Action> _varPickerRefills = new(); // قوائم منسدلة تتجدّد مع المتغيّرات
     string _exportedCode = "";
 
     /// <summary>
@@ -317,7 +317,7 @@ public partial class RobotSimulationPage : ContentPage
     async void OnRun(object? s, EventArgs e)
     {
         // RUN on a frozen (STEP-paused) run CONTINUES it — falling through would
-        // re-run from blocks[0] while physics kept stepping (5.8.4).
+        // re-run from blocks[0] while physics kept stepping.
         if (_running && _engine.Paused) { _engine.Resume(); SetRunVisual(RunVisual.Running); UpdateStepBtn(); return; }
         // Re-entrancy guard: pressing RUN again while a run is in flight does nothing.
         if (s == RunBtn && _running && !_stepRunning) return;
@@ -424,7 +424,7 @@ public partial class RobotSimulationPage : ContentPage
     {
         _hrDebounce?.Cancel();
         _cts?.Cancel();
-        _engine.Resume(); // غسيل الكتل المتروكة مجمدة عند الإيقاف (5.8.4)
+        _engine.Resume(); // غسيل الكتل المتروكة مجمدة عند الإيقاف
         StopLiveHighlight();
         SoundService.StopMotorLoop();
         _motorsWereRunning = false;
@@ -468,7 +468,7 @@ public partial class RobotSimulationPage : ContentPage
         PushLiveHighlight(true);
     }
 
-    /// Pausing stops the motor sound loop if it is running (5.8.4a).
+    /// Pausing stops the motor sound loop if it is running.
     void SilenceWhilePaused()
     {
         // The flag keeps each timer tick during a pause from calling StopMotorLoop again.
@@ -484,7 +484,7 @@ public partial class RobotSimulationPage : ContentPage
     }
 
     // ── Block execution highlight ────────────────────────────────────
-    // Single Timer loop while a run is active: visibility sync + current block push (5.7.1).
+    // Single Timer loop while a run is active: visibility sync + current block push.
 
     void StartLiveHighlight()
     {

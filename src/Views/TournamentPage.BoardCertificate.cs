@@ -10,7 +10,7 @@ public partial class TournamentPage : ContentPage
     void RenderBoard()
     {
         BoardList.Children.Clear();
-        // 🌟 فريقي في المسابقة أولاً قبل قائمة المتسابقين (طلب المستخدم W7-32)
+        // 🌟 فريقي في المسابقة أولاً قبل قائمة المتسابقين
         RenderTeams();
         // Students are told the board is hidden and get nothing else; teachers always see it.
         bool hidden = _tournament is {ShowLeaderboard: false} && !ClassroomService.Instance.IsTeacher;
@@ -122,7 +122,7 @@ public partial class TournamentPage : ContentPage
             // 🕐 تاريخ إكمال اللعبة
             if (!shared && s.CompletedAt is { } ca)
                 mid.Add(new Label { Text = "🕐 " + ca.ToLocalTime().ToString("dd/MM/yyyy - HH:mm:ss"), TextColor = Theme.SilkscreenDim, FontSize = 10, LineBreakMode = LineBreakMode.TailTruncation });
-            // زمن الحل تحت الاسم (طلب المستخدم) — يُكشف فقط لو أرسله الطالب
+            // زمن الحل تحت الاسم — يُكشف فقط لو أرسله الطالب
             if (!shared && s.TimeSec >= 1)
                 mid.Add(new Label
                 {
