@@ -63,7 +63,7 @@ public partial class MazeLabPage : ContentPage
     }
 
     /// <summary>Engine move letters as the page shows them, one character each: L F R B.</summary>
-    internal static string Ui(string moves) => new(moves.Select(m => m switch
+    internal static string ArabicMoves(string moves) => new(moves.Select(m => m switch
     {
         'L' => 'ش', 'F' => 'ق', 'R' => 'ي', 'B' => 'ر', _ => m,
     }).ToArray());

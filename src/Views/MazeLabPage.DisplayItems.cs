@@ -50,7 +50,7 @@ public sealed class MazeOrderChip : INotifyPropertyChanged
     public MazeOrderChip(string order) { EngineOrder = order; Guaranteed = WallFollower.IsGuaranteed(order); }
     public string EngineOrder { get; }
     public bool Guaranteed { get; }
-    public string Order => MazeLabPage.Ui(EngineOrder);
+    public string Order => MazeLabPage.ArabicMoves(EngineOrder);
 
     /// <summary>
     /// Non-guaranteed orders get the first label. A guaranteed order starting with 'L' is labelled
@@ -90,7 +90,7 @@ public sealed class MazeSituationRow : INotifyPropertyChanged
         // Lists left, front and right walls as 1 or 0. For example, a wall only on the left gives
         // "1 0 0".
         Pattern = $"{(s.Left ? 1 : 0)} {(s.Front ? 1 : 0)} {(s.Right ? 1 : 0)}";
-        RuleText = MazeLabPage.Ui(Moves.Letter(rule).ToString());
+        RuleText = MazeLabPage.ArabicMoves(Moves.Letter(rule).ToString());
         Rule = rule;
     }
     public int Index { get; }

@@ -77,7 +77,7 @@ public partial class MazeLabPage : ContentPage
                     : "عند كل خانة الروبوت بياخد أول اتجاه مفتوح في ترتيبك. ترتيب LSRB = اليد الشمال.";
                 PathLbl.Text = "—";
                 StatusLbl.Text = _level == CaldeLixLevel.Explorer ? "اضغط «شغّل» وتفرّج."
-                    : "الترتيب: " + Ltr(Ui(_order)) + ". اضغط «خطوة» أو «شغّل».";
+                    : "الترتيب: " + Ltr(ArabicMoves(_order)) + ". اضغط «خطوة» أو «شغّل».";
                 break;
 
             case Mode.Net:
@@ -253,7 +253,7 @@ public partial class MazeLabPage : ContentPage
                 _scene.Robot.Decision = st.Chosen;
                 LightFollow(st.Chosen);
                 StatusLbl.Text = explorer ? ExplorerReason(st) : Reason(st);
-                PathLbl.Text = _wf.Path.Count == 0 ? "—" : Ltr(Ui(Moves.Text(_wf.Path)));
+                PathLbl.Text = _wf.Path.Count == 0 ? "—" : Ltr(ArabicMoves(Moves.Text(_wf.Path)));
                 Animate(_scene.Robot, st.X, st.Y, st.Heading, st.ToX, st.ToY, st.ToHeading);
                 return true;
             case FollowOutcome.ReachedGoal:
@@ -333,12 +333,12 @@ public partial class MazeLabPage : ContentPage
             for (var i = 0; i < steps.Count; i++)
             {
                 var st = steps[i];
-                var cur = Ui(st.Before);
+                var cur = ArabicMoves(st.Before);
                 // The three characters at st.Index are bracketed; for a string abcdef with Index 1
                 // the label reads a[bcd]ef.
                 PathLbl.Text = Ltr(cur.Substring(0, st.Index) + "[" + cur.Substring(st.Index, 3) + "]"
                              + cur.Substring(st.Index + 3));
-                StatusLbl.Text = Ltr(Ui(st.Pattern)) + " ← " + Ltr(Ui(Moves.Letter(st.Result).ToString()))
+                StatusLbl.Text = Ltr(ArabicMoves(st.Pattern)) + " ← " + Ltr(ArabicMoves(Moves.Letter(st.Result).ToString()))
                                + ": دخل فرع مسدود ورجع، فاللفّة الحقيقية واحدة بس.";
                 // Dead-end markers appear one more with each reduction step, as long as there are
                 // markers left to show.
@@ -349,8 +349,8 @@ public partial class MazeLabPage : ContentPage
             // steps.
             _scene.DeadEnds = dead;
             _shortPath = PathShortener.Reduce(raw);
-            PathLbl.Text = Ltr(Ui(_shortPath));
-            StatusLbl.Text = $"المسار بعد حذف الطرق المسدودة: {Ltr(Ui(_shortPath))}. اضغط «امشي تاني».";
+            PathLbl.Text = Ltr(ArabicMoves(_shortPath));
+            StatusLbl.Text = $"المسار بعد حذف الطرق المسدودة: {Ltr(ArabicMoves(_shortPath))}. اضغط «امشي تاني».";
             ReplayBtn.IsEnabled = true;
             MazeView.Invalidate();
         }
@@ -471,7 +471,7 @@ public partial class MazeLabPage : ContentPage
             // The confidence is shown as a whole percent using the invariant culture; for example,
             // 0.874 becomes "87".
             var conf = (MazeLearning.Confidence(_net, sensors) * 100).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
-            row.NetText = $"{Ui(Moves.Letter(move).ToString())} {conf}%";
+            row.NetText = $"{ArabicMoves(Moves.Letter(move).ToString())} {conf}%";
             // The mark compares the network's choice with the rule's move for that situation.
             row.MarkGlyph = move == row.Rule ? "\uf00c" : "\uf00d";
         }
@@ -494,7 +494,7 @@ public partial class MazeLabPage : ContentPage
         {
             var c = fights[0];
             var code = $"{(c.Sensors.Left ? 1 : 0)} {(c.Sensors.Front ? 1 : 0)} {(c.Sensors.Right ? 1 : 0)}";
-            TrainLbl.Text = $"نفس القراءات {Ltr(code)} اتعلّمت بحركتين مختلفتين ({Ltr(Ui(Moves.Text(c.Moves)))}). "
+            TrainLbl.Text = $"نفس القراءات {Ltr(code)} اتعلّمت بحركتين مختلفتين ({Ltr(ArabicMoves(Moves.Text(c.Moves)))}). "
                           + "الشبكة مش هتقدر ترضي الاتنين — امسح وسوق تاني بنفس القاعدة.";
             return;
         }
