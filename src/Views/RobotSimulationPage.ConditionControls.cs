@@ -27,7 +27,7 @@ public partial class RobotSimulationPage
         // The root stacks three children in order: the main row, the second-condition grid, then
         // the host for extra conditions.
         var root = new VerticalStackLayout { Spacing = 3 };
-        var sjLbl = Lbl(block.LogicOp == LogicOperator.And ? "AND" : "OR", accentColor, true);
+        var logicLbl = Lbl(block.LogicOp == LogicOperator.And ? "AND" : "OR", accentColor, true);
         // The slot wraps the second condition's value control so its pin and operator pickers can
         // swap in a new control later without rebuilding the grid.
         var valSlot = new ContentView { Content = ConditionValueControl(block, b => b.Condition2Pin, b => b.Condition2Op,
@@ -39,7 +39,7 @@ public partial class RobotSimulationPage
         {
             ColumnDefinitions = {
                 new ColumnDefinition(4),            // accent stripe (breathing room, not a border)
-                new ColumnDefinition(GridLength.Auto), // sj connector
+                new ColumnDefinition(GridLength.Auto), // AND/OR connector
                 new ColumnDefinition(76),           // pin select
                 new ColumnDefinition(50),           // operator picker
                 new ColumnDefinition(GridLength.Star), // value control
@@ -51,7 +51,7 @@ public partial class RobotSimulationPage
         };
         extrasGrid.Add(new BoxView { Color = Color.FromArgb(accentColor), WidthRequest = 2, CornerRadius = 1,
             HorizontalOptions = LayoutOptions.Center }, 0, 0);
-        extrasGrid.Add(sjLbl, 1, 0);
+        extrasGrid.Add(logicLbl, 1, 0);
         extrasGrid.Add(ConditionPinPicker(block, b => b.Condition2Pin, (b, v) => b.Condition2Pin = v, valSlot,
             b => b.Condition2Op, b => b.Condition2State, (b, v) => b.Condition2State = v,
             b => b.Condition2Value, (b, v) => b.Condition2Value = v), 2, 0);
@@ -164,7 +164,7 @@ public partial class RobotSimulationPage
         inner.Add(mainValSlot, 4, 0);
         // The toggle sits in the main row but is handed the second-condition grid and connector
         // label.
-        inner.Add(LogicToggleBtn(block, accentColor, extrasGrid, sjLbl), 5, 0);
+        inner.Add(LogicToggleBtn(block, accentColor, extrasGrid, logicLbl), 5, 0);
         // Headers built with withDelete false leave the last column empty.
         if (withDelete)
             inner.Add(DeleteBtn(block), 6, 0);
