@@ -182,7 +182,7 @@ public partial class MazeLabPage : ContentPage
         for (int i = _tweens.Count - 1; i >= 0; i--)
         {
             var tw = _tweens[i];
-            double t = Math.Clamp((now - tw.Start) / 600.0, 0, 1);
+            double t = Math.Clamp((now - tw.Start) / (double)StepMs, 0, 1);
             // الدوران في أول 40% من الوقت، وبعده الحركة.
             bool turns = Math.Abs(tw.ToA - tw.FromA) > 0.1;
             // For a tween with a turn, rotation fills the first 40% of the 600 ms and movement the
