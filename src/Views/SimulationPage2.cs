@@ -29,7 +29,7 @@ namespace CylaRex.Views;
 
 public partial class SimulationPage2
 {
-    #region Extracted code (moved from SimulationPage2.xaml.cs)
+    #region Extracted code (moved from SimulationPage2.Stadium.cs)
 
     /// <summary>
     /// Evaluated on each Loaded event, so the AI bridge and stadium buttons follow the page's mode
