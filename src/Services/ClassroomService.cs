@@ -315,12 +315,9 @@ public class ClassroomService
             var raw = await _http.GetStringAsync(url);
             if (raw == "null") return;   // لا عضوية ⇒ لا كتابة
             string? cloudName = null;
-            if (raw != "null")
-            {
-                using var doc = JsonDocument.Parse(raw);
+            using (var doc = JsonDocument.Parse(raw))
                 if (doc.RootElement.TryGetProperty("name", out var cn))
                     cloudName = cn.GetString();
-            }
             if (cloudName == name) return;
             var body = new StringContent(JsonSerializer.Serialize(new { name }), Encoding.UTF8, "application/json");
             await _http.PatchAsync(url, body);
