@@ -65,7 +65,7 @@ public partial class SimulationPageTests
         // The code panel opens on the web (Blockly) editor, which is not served here: switch to
         // the page's own block editor. The new sketch starts as WhenRun + Forever; the block goes
         // inside the loop.
-        await Main(() => { Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")); Tap(TestEnv.Field<Border>(page, "EditorSwitch")); });
+        await OpenBlockEditor(page);
         await Main(() => Btn(TestEnv.Field<VerticalStackLayout>(page, "DynamicBlocks"), "+  Add inside").SendClicked());
         await Main(() => Tap(Tree(TestEnv.Field<Grid>(page, "CodePanelGrid")).OfType<Border>()
             .First(b => b.GestureRecognizers.Count > 0 && Tree(b).OfType<Label>().Any(l => l.Text == "Digital Write"))));
