@@ -88,7 +88,12 @@ public class TeamsTests
         await HostPlatform.RunOnMain(async () =>
         {
             HostPlatform.Show(captain);
-            await (Task)TestEnv.Invoke(captain, "RefreshAsync")!;   // the two who joined
+            // the two who joined: the page's own refresh from Show may still be running, so read until both show
+            await Until(async () =>
+            {
+                await (Task)TestEnv.Invoke(captain, "RefreshAsync")!;
+                return F<TeamService.TeamState?>(captain, "_team")?.Members.Count == 3;
+            });
             foreach (var (role, who) in new[] { ("builder", "Mona"), ("wiring", "Omar"), ("coder", "Sara") })
             {
                 HostPlatform.Answers.Enqueue("غيّر المسؤول");
