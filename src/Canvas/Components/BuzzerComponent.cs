@@ -34,12 +34,13 @@ public class BuzzerComponent : CanvasComponent
 
     /// <summary>
     /// One buffer is built per distinct frequency and kept for the life of the process. The cache
-    /// keeps each array referenced while PlaySound may still be reading it asynchronously.
+    /// keeps each array referenced, and pinned so the collector never moves it, while PlaySound may
+    /// still be reading it asynchronously.
     /// </summary>
     private static byte[] GetBuzzerWav(int freq)
     {
         if (!_wavCache.TryGetValue(freq, out var wav))
-            _wavCache[freq] = wav = GenerateBuzzerWav(freq);
+            GCHandle.Alloc(_wavCache[freq] = wav = GenerateBuzzerWav(freq), GCHandleType.Pinned);
         return wav;
     }
 
