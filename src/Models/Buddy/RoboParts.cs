@@ -33,7 +33,7 @@ public static class RoboParts
         new RoboPartInfo(RoboPartKind.Arms, MountType.Servo, "💪", "الذراعات", "سيرفو موتور",
             "موتور بيلفّ لزاوية محدّدة بالظبط ويثبت عندها.", "زي ما تلفّ إيدك لحدّ مكان وتسيبها 🤚.",
             PropKind.Slider, "زاوية الذراع", 0f, 180f, 90f, "°"),
-        new RoboPartInfo(RoboPartKind.Legs, MountType.Servo, "🦿", "الأرجل", "موتور DC + عجل",
+        new RoboPartInfo(RoboPartKind.Legs, MountType.Motor, "🦿", "الأرجل", "موتور DC + عجل",
             "موتور بيدوّر بسرعة عشان البطل يمشي ويتحرّك.", "زي عجلة العربية بتلفّ بسرعة 🚗.",
             PropKind.Slider, "السرعة", 0f, 100f, 60f, "%"),
         new RoboPartInfo(RoboPartKind.Voice, MountType.Buzzer, "🔊", "الصوت", "بازر (Buzzer)",
