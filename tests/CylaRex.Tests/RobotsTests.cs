@@ -62,6 +62,24 @@ public class RobotsTests
         Assert.Equal(saved.Id, CustomChallengeService.Instance.GetAll().Single(c => c.TitleAr == name + " ٢").Id);
     }
 
+    // The simple maze's goal zone can be reached: a robot-sized box walks from the start without meeting a wall.
+    [Fact]
+    public void Maze_GoalZoneReachableFromTheStart()
+    {
+        var a = ChallengeLibrary.GetArena("maze");
+        var cfg = new RobotConfig();
+        var seen = new HashSet<(int, int)>();
+        var todo = new Queue<(int X, int Y)>([((int)a.StartX, (int)a.StartY)]);
+        while (todo.TryDequeue(out var p))
+        {
+            if (a.GoalZone!.Value.Contains(p.X, p.Y)) return;
+            foreach (var (x, y) in new[] { (p.X + 2, p.Y), (p.X - 2, p.Y), (p.X, p.Y + 2), (p.X, p.Y - 2) })
+                if (seen.Add((x, y)) && !ArenaSensorReader.ResolveCollisions(x, y, a.StartHeadingRad, cfg.ChassisWidth, cfg.ChassisLength, a).HitAny)
+                    todo.Enqueue((x, y));
+        }
+        Assert.Fail("the goal zone is walled off");
+    }
+
     [Fact]
     public async Task Builder_ValidatesWithBuilderValidator_ThenOpensArena()
     {

@@ -519,7 +519,7 @@ namespace CylaRex.Models.Robot
                 new() { X=0, Y=35, Width=130, Height=4 },
                 // Vertical walls
                 new() { X=40, Y=110, Width=4, Height=40 },
-                new() { X=100, Y=70, Width=4, Height=40 },
+                new() { X=160, Y=70, Width=4, Height=40 },
             }
         };
 
