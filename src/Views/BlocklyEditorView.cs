@@ -223,6 +223,9 @@ public sealed class BlocklyEditorView : ContentView
                 // A missing or false on field clears the focus flag.
                 HasFocus = (bool?)msg["on"] == true;
                 break;
+            case "back":
+                BackPressed?.Invoke();
+                break;
             case "jsError":
                 break;
         }

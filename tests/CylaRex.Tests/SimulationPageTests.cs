@@ -173,6 +173,17 @@ public partial class SimulationPageTests
     static async Task OpenBlockEditor(SimulationPage2 page) =>
         await Main(() => { Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")); Tap(TestEnv.Field<Border>(page, "EditorSwitch")); });
 
+    // The block editor's back key closes the open code drawer.
+    [Fact]
+    public async Task BlockEditorBack_ClosesTheCodeDrawer()
+    {
+        var page = await OpenSimulator();
+        await Main(() => Tap(TestEnv.Field<Border>(page, "CodeToggleBtn")));
+        await Until(() => TestEnv.Field<bool>(page, "_codePanelOpen") && !TestEnv.Field<bool>(page, "_panelAnimating"), "drawer open");
+        await Main(() => TestEnv.Invoke(TestEnv.Field<BlocklyEditorView>(page, "_blockly"), "OnMessage", """{"type":"back"}"""));
+        Assert.False(TestEnv.Field<bool>(page, "_codePanelOpen"));
+    }
+
     static void TapBlock(SimulationPage2 page, CodeBlock b)
     {
         var shells = TestEnv.Field<Dictionary<string, Border>>(page, "_shellBorders");
