@@ -404,11 +404,11 @@ namespace CylaRex.Views
                 }
             };
 
-            // The existing tournament is archived only now, just before the new one is published.
-            if (existing is not null) await svc.ArchiveTournamentAsync(existing);
             var outcome = await svc.PublishTournamentDetailedAsync(tournament, level);
             if (outcome == TournamentService.PublishOutcome.Success)
             {
+                // The existing tournament is archived only now, once the new one is published.
+                if (existing is not null) await svc.ArchiveTournamentAsync(existing);
                 try
                 {
                     // The reference snapshot is saved after publishing and only on success.

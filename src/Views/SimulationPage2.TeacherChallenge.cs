@@ -380,13 +380,13 @@ namespace CylaRex.Views
                     TraceVersion = 6, TournamentId = id, LockBlocks = lockBlocks,
                 },
             };
-            if (existing != null) await svc.ArchiveTournamentAsync(existing);
             var outcome = await svc.PublishTournamentDetailedAsync(tournament, level);
-            // Only an Ok outcome reports success. Saving the reference snapshot runs afterwards
-            // and is only logged if it throws, so a snapshot failure does not undo a draft that
-            // has already been published.
+            // Only an Ok outcome reports success, and only then is the replaced tournament
+            // archived. Saving the reference snapshot runs afterwards and is only logged if it
+            // throws, so a snapshot failure does not undo a draft that has already been published.
             if (outcome == TournamentService.PublishOutcome.Ok)
             {
+                if (existing != null) await svc.ArchiveTournamentAsync(existing);
                 try { await ProjectService.Instance.SaveChallengeReferenceAsync(id, CaptureReferenceSnapshot(tournament.Title)); }
                 catch (Exception ex) { CrashLogger.Write("SaveChallengeReference", ex); }
                 // Builds the requirement summary: counts above one get a multiplier, so two LEDs
