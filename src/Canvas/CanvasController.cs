@@ -916,6 +916,11 @@ public class CanvasController
             float gy  = MathF.Round(y / 20f) * 20f;
             switch (type)
             {
+                case PlacementType.Arduino:       AddArduino(gx, gy); break;
+                case PlacementType.ArduinoNano:   AddArduino(gx, gy, BoardKind.Nano); break;
+                case PlacementType.ArduinoMega:   AddArduino(gx, gy, BoardKind.Mega); break;
+                case PlacementType.Esp32:         AddArduino(gx, gy, BoardKind.Esp32); break;
+                case PlacementType.LedMatrix:     AddLedMatrix(gx, gy); break;
                 case PlacementType.Led:           AddLed(CylaRex.Models.Components.LedColor.Red, gx, gy); break;
                 case PlacementType.RgbLed:        AddRgbLed(gx, gy); break;
                 case PlacementType.Button:        AddButton(gx, gy); break;
@@ -1275,7 +1280,9 @@ public class CanvasController
     {
         // The whole cleared circuit can be restored by undo.
         PushUndoSnapshot();
-        // The engine is not reset here, while ResetAll does reset it.
+        // Buzzers are silenced and the engine is reset with the canvas, as a deleted part is.
+        foreach (var bz in Components.OfType<BuzzerComponent>()) bz.StopAudio();
+        _engine.Reset();
         Wires.Clear(); Components.Clear(); _liveWire = null;
         _dragging = null; _selected = null; Drawable.SelectedComponent = null; _selectedWire = null;
         _draggingSegWire = null; _draggingWpA = -1; _draggingWpB = -1;

@@ -175,6 +175,19 @@ public class CanvasTests
         Assert.Single(again.Wires);
     }
 
+    // A board dropped from a palette drag lands on the canvas; clearing the canvas empties the engine too.
+    [Fact]
+    public void PaletteDropPlacesABoard_ClearAllEmptiesTheEngine()
+    {
+        var (ctl, eng) = NewBoard();
+        ctl.BeginPlacement(PlacementType.ArduinoNano);
+        ctl.TouchUp(200, 200);
+        Assert.Equal(BoardKind.Nano, Assert.IsType<ArduinoComponent>(Assert.Single(ctl.Components)).Model.Board);
+        Place<LedComponent>(ctl, PlacementType.Led);
+        ctl.ClearAll();
+        Assert.Empty(eng.Components);
+    }
+
     [Fact]
     public void DrawablesPaintOntoARecordingCanvas()
     {
