@@ -117,7 +117,7 @@ public static partial class ArduinoCodeParser
 					toks.Add(new Tok(TokenKind.Ident,word,line));
 					lastTokLine=line;
 				}
-				else if(char.IsDigit(c))
+				else if(char.IsAsciiDigit(c))
 				{
 					int start=i; long value;
 					if(c=='0' && i+1<s.Length && (s[i+1]=='x' || s[i+1]=='X'))
@@ -142,18 +142,18 @@ public static partial class ArduinoCodeParser
 					}
 					else
 					{
-						while(i<s.Length && char.IsDigit(s[i])) i++;
+						while(i<s.Length && char.IsAsciiDigit(s[i])) i++;
 						// A decimal point or exponent makes a Float token whose Text is the literal,
 						// for example "2.5e-3f", with Value left at 0; continue skips the suffix
 						// and letter checks below.
 						if(i<s.Length && (s[i]=='.' || s[i]=='e' || s[i]=='E'))
 						{
-							if(s[i]=='.') { i++; while(i<s.Length && char.IsDigit(s[i])) i++; }
+							if(s[i]=='.') { i++; while(i<s.Length && char.IsAsciiDigit(s[i])) i++; }
 							if(i<s.Length && (s[i]=='e' || s[i]=='E'))
 							{
 								i++;
 								if(i<s.Length && (s[i]=='+' || s[i]=='-')) i++;
-								while(i<s.Length && char.IsDigit(s[i])) i++;
+								while(i<s.Length && char.IsAsciiDigit(s[i])) i++;
 							}
 							if(i<s.Length && (s[i]=='f' || s[i]=='F')) i++;
 							toks.Add(new Tok(TokenKind.Float,s.Substring(start,i-start),line));

@@ -63,6 +63,14 @@ public class CodeServicesTests
         Assert.Empty(r.Blocks);
     }
 
+    // Arabic-Indic digits are named as a symbol the code does not take, not as a number too large.
+    [Fact]
+    public void Parse_names_arabic_digits()
+    {
+        var r = Parse("void setup() {}\nvoid loop() {\n  delay(٥٠٠);\n}");
+        Assert.Contains("«٥»", r.Errors.Single().Message);
+    }
+
     // A comment at the end of an lcd.setCursor line stays on the LCD block.
     [Fact]
     public void Parse_keeps_lcd_cursor_comment()
