@@ -914,36 +914,7 @@ public class CanvasController
             // Snapping to 20 pt means a drop at (47, 51) places the part at (40, 60).
             float gx  = MathF.Round(x / 20f) * 20f;
             float gy  = MathF.Round(y / 20f) * 20f;
-            switch (type)
-            {
-                case PlacementType.Arduino:       AddArduino(gx, gy); break;
-                case PlacementType.ArduinoNano:   AddArduino(gx, gy, BoardKind.Nano); break;
-                case PlacementType.ArduinoMega:   AddArduino(gx, gy, BoardKind.Mega); break;
-                case PlacementType.Esp32:         AddArduino(gx, gy, BoardKind.Esp32); break;
-                case PlacementType.LedMatrix:     AddLedMatrix(gx, gy); break;
-                case PlacementType.Led:           AddLed(CylaRex.Models.Components.LedColor.Red, gx, gy); break;
-                case PlacementType.RgbLed:        AddRgbLed(gx, gy); break;
-                case PlacementType.Button:        AddButton(gx, gy); break;
-                case PlacementType.Resistor:      AddResistor(gx, gy); break;
-                case PlacementType.Potentiometer: AddPotentiometer(gx, gy); break;
-                case PlacementType.Buzzer:        AddBuzzer(gx, gy); break;
-                case PlacementType.Servo:         AddServo(gx, gy); break;
-                case PlacementType.SmokeSensor:   AddSmokeSensor(gx, gy); break;
-                case PlacementType.LightSensor:   AddLightSensor(gx, gy); break;
-                case PlacementType.QtrSensor:     AddQtrSensor(gx, gy); break;
-                case PlacementType.DcMotor:       AddDcMotor(gx, gy); break;
-                case PlacementType.L298Driver:    AddL298Driver(gx, gy); break;
-                case PlacementType.Infrared:       AddInfraredSensor(gx, gy); break;
-                case PlacementType.Ultrasonic:    AddUltrasonicSensor(gx, gy); break;
-                case PlacementType.Battery9V:     AddBattery9V(gx, gy); break;
-                case PlacementType.MiniBreadboard: AddMiniBreadboard(gx, gy); break;
-                case PlacementType.DhtSensor:      AddDhtSensor(gx, gy); break;
-                case PlacementType.ObstacleTarget: AddObstacleTarget(gx, gy); break;
-                case PlacementType.Relay:          AddRelay(gx, gy); break;
-                case PlacementType.AcLamp:         AddAcLamp(gx, gy); break;
-                case PlacementType.LcdDisplay:     AddLcdDisplay(gx, gy); break;
-                case PlacementType.BluetoothModule: AddBluetoothModule(gx, gy); break;
-            }
+            DoPlaceComponent(type, gx, gy);
             StatusChanged?.Invoke($"✅ Component placed — drag to reposition or wire pins");
             Invalidate(); return;
         }
